@@ -1,0 +1,126 @@
+/*
+ * Opens person pages and manages PIN-gated access to the private libraries. Both openers return
+ * early while PersonVisible is true. When they proceed, each pushes a person route with
+ * PushPerson, shows a header on its canvas, binds a favourite button and then awaits a loader that
+ * fills in credits or works. The PIN dialog counts as passed only when CheckTesterPin succeeds in
+ * its primary-button handler. On success, a shared 30-second dispatcher timer runs SpoilerTick and
+ * the entry point is refreshed.
+ */
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+namespace Norrevel.Windows.Dev;
+internal sealed partial class Shell
+{
+    private async Task OpenMetadataPerson(MetadataItem item)
+    {
+        // PushPerson is reached only when the action is one of the two person actions, the value
+        // is non-blank and all the detail state it takes is present.
+        if (PersonVisible || !(item.Action == "open_person" || item.Action == "actor_ppkey")
+            || string.IsNullOrWhiteSpace(item.Value) || detailClient == null
+            || detailCard == null || detailLibrary == null || detailDocument == null)
+            return;
+        PerfTrace.Begin("인물 열기");
+        var route = PushPerson(detailCard, detailLibrary, detailClient, false);
+        var canvas = route.Canvas;
+        try
+        {
+            // The actor_ppkey path builds the header from the item itself, loads credits by the
+            // item value and never binds a favourite.
+            if (item.Action == "actor_ppkey")
+            {
+                canvas.ShowActor(item, route.Card, root.XamlRoot?.Size.Width ?? 1280,
+                    (int)catalog.PosterScale.Value);
+                await LoadActorCredits(route, item.Value);
+                return;
+            }
+            // A linked favourite is bound only when the detail library is not a spoiler library.
+            if (!route.Library.Spoiler)
+                BindLinkedPersonFavorite(route, item);
+            await LoadTmdbPerson(route, item.Value);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch
+        {
+            // A failure raised after the route's scope was cancelled is ignored, so no error is
+            // drawn on that canvas.
+            if (!route.Scope.IsCancellationRequested)
+            {
+                canvas.Fail("인물 정보를 불러오지 못했습니다. 돌아간 뒤 다시 선택해 주세요.");
+                PerfTrace.Shown("인물 오류");
+            }
+        }
+    }
+    private async Task PromptTesterPin()
+    {
+        if (api == null)
+            return;
+        var pin = new PasswordBox { MaxLength = 4, Width = 220 };
+        pin.InputScope = new InputScope { Names = { new InputScopeName(InputScopeNameValue.NumericPin) } };
+        var message = new TextBlock
+        {
+            Foreground = Theme.Accent, TextWrapping = TextWrapping.Wrap,
+            Visibility = Visibility.Collapsed, MaxWidth = 300
+        };
+        var content = new StackPanel { Spacing = 12 };
+        content.Children.Add(new TextBlock
+        {
+            Text = "테스터 전용 핀번호를 입력하세요. (v2.x Debug)", TextWrapping = TextWrapping.Wrap, MaxWidth = 300
+        });
+        content.Children.Add(pin);
+        content.Children.Add(message);
+        var dialog = new ContentDialog
+        {
+            Title = "베타 테스터 인증", Content = content, PrimaryButtonText = "확인", CloseButtonText = "취소",
+            DefaultButton = ContentDialogButton.Primary, XamlRoot = root.XamlRoot
+        };
+        bool opened = false;
+        // Only a primary click sets opened, so closing with the close button leaves it false.
+        dialog.PrimaryButtonClick += (sender, args) => opened = CheckTesterPin(pin, message, args);
+        await dialog.ShowAsync();
+        // The entered PIN is cleared whatever the outcome.
+        pin.Password = "";
+        if (!opened)
+            return;
+        // The timer is created once and reused; removing SpoilerTick before adding it stops the
+        // handler from being attached twice when a PIN is accepted again.
+        spoilerClock ??= window.DispatcherQueue.CreateTimer();
+        spoilerClock.Interval = TimeSpan.FromSeconds(30);
+        spoilerClock.Tick -= SpoilerTick;
+        spoilerClock.Tick += SpoilerTick;
+        spoilerClock.Start();
+        RefreshSpoilerEntry();
+    }
+    private async Task OpenVaultActor(VaultActor actor, bool fromSearch, bool allServerViews)
+    {
+        var main = api;
+        if (main == null || PersonVisible || !Live(actor.Portrait) || !SpoilerAccess.IsOpen
+            || fromSearch && (detailOpen || !catalog.VaultSearchVisible))
+            return;
+        // The first view picks the server and client, so Views must be non-empty.
+        var row = actor.Views[0];
+        var client = SpoilerAccess.For(row);
+        if (client == null)
+            return;
+        PerfTrace.Begin("보관함 배우 열기");
+        var page = PushPerson(actor.Portrait, row, client, fromSearch);
+        page.Canvas.ShowLocalPerson(actor.Portrait, actor.Name, actor.Alt, root.XamlRoot?.Size.Width ?? 1280,
+            (int)catalog.PosterScale.Value);
+        BindVaultFavorite(page.Canvas.PersonFavoriteButton,
+            new VaultFavorite("person", actor.Key, row, actor.Name, actor.Alt, actor.Thumb, default),
+            () => PersonPageOpen(page));
+        // A search opened without allServerViews queries only the actor's own views; otherwise
+        // every library view on the first view's server is queried.
+        var views = fromSearch && !allServerViews
+            ? actor.Views
+            : VaultViews().Where(view => SameVaultServer(view, row)).ToArray();
+        // The loader captures main, the api value read on entry.
+        await LoadLocalPersonWorks(page, actor.Key, views,
+            (view, key, map, token) => LoadVaultPersonWorks(main, view, key, map, token), true);
+    }
+}
