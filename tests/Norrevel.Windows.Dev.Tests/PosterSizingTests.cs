@@ -1,0 +1,26 @@
+using Norrevel.Windows.Dev;
+using Xunit;
+
+namespace Norrevel.Windows.Dev.Tests;
+
+public class PosterSizingTests
+{
+    [Fact]
+    public void SavesALevelAndFallsBackToFourOnBadFiles()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "poster-sizing-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Assert.Equal(4, PosterSizing.Load(dir));
+            Assert.True(PosterSizing.Save(dir, 7));
+            Assert.Equal(7, PosterSizing.Load(dir));
+            Assert.False(PosterSizing.Save(dir, 9));
+            File.WriteAllText(Path.Combine(dir, "view.json"), "{\"poster_size\": 12}");
+            Assert.Equal(4, PosterSizing.Load(dir));
+            File.WriteAllText(Path.Combine(dir, "view.json"), "{broken");
+            Assert.Equal(4, PosterSizing.Load(dir));
+            Assert.Equal(282, PosterSizing.Width(99));
+        }
+        finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+    }
+}
