@@ -40,6 +40,13 @@ sealed record CardRow(
     /// <summary>Subtitle shown in place of the year when set.</summary>
     internal string? AddedSubtitle { get; init; }
 
+    /// <summary>Search results: the label of the match and the name of the library it came from.</summary>
+    internal string? Badge { get; init; }
+    internal string? SearchKind { get; init; }
+
+    /// <summary>The saved playback position a resume card was built from, when it has one.</summary>
+    internal CardResume? Resume { get; init; }
+
     /// <summary>Live override for the poster.</summary>
     string? livePoster;
 
@@ -81,6 +88,9 @@ sealed record CardRow(
 
     public override string ToString() => Title;
 }
+
+/// <summary>A saved position: the share watched in percent (0–100) and the position in seconds.</summary>
+internal sealed record CardResume(double Percent, long Seconds);
 
 /// <summary>One Home section: a titled, ready-to-bind item row. `Featured` rows lead with the hero poster of their first item.</summary>
 sealed record HomeRow(string Title, IReadOnlyList<CardRow> Items, bool Featured, string Kind = "poster")

@@ -213,9 +213,10 @@ internal sealed class HomeCanvas : UserControl
     }
     internal CardBadges? Badges { get; set; }
     /// <summary>
-    /// The enqueue argument is passed unchanged to every tile's UpdateEpisodeBadge.
+    /// force is passed unchanged to every tile's UpdateEpisodeBadge as its enqueue argument, so
+    /// labels not known yet are asked for.
     /// </summary>
-    internal void RefreshBadges(bool enqueue = false) { foreach (var tile in BadgeTiles) tile.UpdateEpisodeBadge(enqueue); }
+    internal void RefreshBadges(bool force = false) { foreach (var tile in BadgeTiles) tile.UpdateEpisodeBadge(force); }
     internal double VerticalOffset => scroll.VerticalOffset;
     private static TextBlock Text(string value, double size) => new() { Text = value, FontSize = size, Foreground = Theme.Ink, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };
     /// <summary>

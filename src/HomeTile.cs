@@ -45,6 +45,35 @@ public sealed class HomeTile : UserControl {
     /// </summary>
     EpisodeBadge episodeBadge; HomeCanvas badgeHome; CardRow artworkRow;
     public string Kind { get; set; }
+    /// <summary>
+    /// Builds panel ⊃ top (digits in the rank column | frame ⊃ artwork ⊃ image and the number
+    /// badge), then title, metadata, progress and remaining. The frame has the 8-pixel corner of
+    /// every home tile; its size comes from Fit once the metrics are known, and the 16-pixel right
+    /// margin is the gap to the next tile. Kind is set after construction (by the template), so
+    /// the shadow that posters and continue tiles carry is added on load.
+    /// </summary>
+    public HomeTile() {
+        image = new PosterImage { HomeCardArtwork = true };
+        number = new TextBlock { FontSize = 12, FontWeight = FontWeights.Bold, Foreground = Theme.AccentInk };
+        badge = new Border { Child = number, Background = Theme.Accent, CornerRadius = new(4), Padding = new(6, 2, 6, 2), Margin = new(6),
+            HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Visibility = Visibility.Collapsed };
+        artwork = new Grid { Children = { image, badge } };
+        frame = new Border { Child = artwork, CornerRadius = new(8), Background = Theme.Surface };
+        rankColumn = new ColumnDefinition { Width = new GridLength(0) };
+        top = new Grid { ColumnDefinitions = { rankColumn, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) } } };
+        digits = new Grid { VerticalAlignment = VerticalAlignment.Bottom };
+        top.Children.Add(digits);
+        Grid.SetColumn(frame, 1); top.Children.Add(frame);
+        title = new TextBlock { Foreground = Theme.Ink, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };
+        metadata = new TextBlock { FontSize = 12, Foreground = Theme.Sub, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };
+        progress = new ProgressBar { Height = 3, Minimum = 0, Maximum = 100, Foreground = Theme.Accent, Visibility = Visibility.Collapsed };
+        remaining = new TextBlock { FontSize = 12, Foreground = Theme.Sub };
+        panel = new StackPanel { Spacing = 4, Margin = new(0, 0, 16, 0), Children = { top, title, metadata, progress, remaining } };
+        Content = panel;
+        DataContextChanged += OnDataContextChanged;
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
     internal Border ArtworkFrame => frame;
     protected override AutomationPeer OnCreateAutomationPeer() => new HomeTileAutomationPeer(this, () => row?.Title ?? "");
     void Resize(object sender, System.ComponentModel.PropertyChangedEventArgs args) => Fit();
@@ -129,7 +158,10 @@ public sealed class HomeTile : UserControl {
         height = frame.ActualHeight,
         poster_source = row is not null && ReferenceEquals(image.DataContext, row),
         title_size = title.FontSize,
-        progress = progress.Visibility == Visibility.Visible
+        progress = progress.Visibility == Visibility.Visible,
+        column_width = ActualWidth,
+        radius = frame.CornerRadius.TopLeft,
+        shadow = frame.Shadow is not null
     };
     /// <summary>
     /// True only when a row is bound, the title is non-empty, and both frame and panel have been
@@ -141,6 +173,7 @@ public sealed class HomeTile : UserControl {
 
     void OnLoaded(object sender, RoutedEventArgs args) {
         metrics = (HomeMetrics)Application.Current.Resources["HomeMetrics"];
+        if (Kind != "wide" && frame.Shadow is null) Theme.PosterShadow(frame, image);
         // The attached flag prevents a second subscription when the tile is loaded again after an
         // unload.
         if (!attached) { metrics.PropertyChanged += Resize; attached = true; }

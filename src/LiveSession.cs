@@ -66,6 +66,83 @@ internal sealed partial class LiveSession{
   await Reconnect(true);
  }
 
+ /// <summary>
+ /// The only way to Load. An explicit selection (start, resume, the same channel pressed again)
+ /// asks for a plain ticket once and lets a failure escape; otherwise a recovery ticket is asked
+ /// for every recoveryInterval seconds until one load works or recoveryMax seconds have passed.
+ /// A call while another reconnect runs does nothing.
+ /// </summary>
+ private async Task Reconnect(bool explicitSelection){
+  if(reconnecting||!Current)return;
+  reconnecting=true;
+  try{
+   var deadline=DateTime.UtcNow.AddSeconds(recoveryMax>0?recoveryMax:600);
+   while(true){
+    try{await Load(!explicitSelection);return;}
+    catch(Exception e)when(e is not OperationCanceledException&&!explicitSelection&&Current&&DateTime.UtcNow.AddSeconds(recoveryInterval)<deadline){}
+    view.Status.Text="방송 연결을 다시 시도합니다…";
+    await Task.Delay(TimeSpan.FromSeconds(recoveryInterval),activity.Token);
+   }
+  }finally{reconnecting=false;}
+ }
+
+ /// <summary>
+ /// Keeps the control socket ("ws/playback", bearer header, no query) open while the session is
+ /// current, reconnecting after 1, 2, 4 … 30 s. A fresh connection sends presence on the next
+ /// tick. "live_session_reset" reopens the channel with a recovery ticket; "force_stop" fails
+ /// the session, whose StopRequested handler then ends it while the socket still carries the stop
+ /// message. Messages naming another channel are ignored.
+ /// </summary>
+ private async Task ControlLoop(){
+  var delay=1;
+  while(Current){
+   var epoch=socketEpoch;
+   var ws=new ClientWebSocket();
+   ws.Options.KeepAliveInterval=TimeSpan.FromSeconds(20);
+   if(api.DefaultRequestHeaders.Authorization is{} auth)ws.Options.SetRequestHeader("Authorization",auth.ToString());
+   ws.Options.SetRequestHeader("X-Device-Id",device);
+   try{
+    var uri=VodSource.SafeUri(api.BaseAddress,"ws/playback",true);
+    using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(activity.Token)){
+     timeout.CancelAfter(TimeSpan.FromSeconds(10));
+     await ws.ConnectAsync(new UriBuilder(uri){Scheme=uri.Scheme=="https"?"wss":"ws"}.Uri,timeout.Token);
+    }
+    if(epoch!=socketEpoch)return;
+    socket=ws;ControlConnections++;lastPresence=DateTime.MinValue;delay=1;
+    while(await Receive(ws,activity.Token) is{} message){
+     using(message){
+      var root=message.RootElement;
+      if(CatalogRules.Number(root,"channel_id") is{} channel&&channel!=ChannelId)continue;
+      var type=CatalogRules.String(root,"type");
+      if(type=="live_session_reset")_=SafeReconnect(false);
+      else if(type=="force_stop")Fail("force-stop");
+     }
+    }
+   }catch(OperationCanceledException)when(activity.IsCancellationRequested){}
+   catch{}
+   finally{
+    if(ReferenceEquals(socket,ws))socket=null;
+    ws.Dispose();
+   }
+   try{await Task.Delay(TimeSpan.FromSeconds(delay),activity.Token);}catch(OperationCanceledException){return;}
+   delay=Math.Min(delay*2,30);
+  }
+ }
+
+ /// <summary>
+ /// One text message of up to 64 KiB, or null when the server closes the socket.
+ /// </summary>
+ private static async Task<JsonDocument> Receive(ClientWebSocket ws,CancellationToken ct){
+  var bytes=new List<byte>();var buffer=new byte[8192];WebSocketReceiveResult result;
+  do{
+   result=await ws.ReceiveAsync(buffer,ct);
+   if(result.MessageType==WebSocketMessageType.Close)return null;
+   if(result.MessageType!=WebSocketMessageType.Text||bytes.Count+result.Count>65536)throw new InvalidDataException();
+   bytes.AddRange(buffer.Take(result.Count));
+  }while(!result.EndOfMessage);
+  return JsonDocument.Parse(bytes.ToArray());
+ }
+
  private async Task Load(bool recovery){
   // Waiting with the activity token lets End's cancellation release a caller still queued behind
   // another load.

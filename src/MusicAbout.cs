@@ -2,6 +2,9 @@
  * Shows a summary clamped to three lines, with a toggle below that expands it fully and collapses
  * it again; the whole panel hides for blank text.
  */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Norrevel.Windows.Dev;
 
 // 소개문, 세 줄을 넘으면 「…더 보기」로 펴고 접는다

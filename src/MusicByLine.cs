@@ -1,6 +1,9 @@
 /*
  * Shows an artist name as a link, followed by a facts text on the same line.
  */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Norrevel.Windows.Dev;
 
 // 가수 자리의 「가수명 · 발매년 · 곡수」, 가수명만 링크

@@ -256,10 +256,10 @@ internal static class MusicChecks
             ]}
             """))
         {
-            var all = MusicTop.Parse(doc.RootElement, views, recentOnly: false);
-            // recentOnly keeps only playable rows: row 2 is unavailable and row 3 names server 9,
+            var all = MusicTop.Parse(doc.RootElement, views, playableOnly: false);
+            // playableOnly keeps only playable rows: row 2 is unavailable and row 3 names server 9,
             // which no row matches.
-            var recent = MusicTop.Parse(doc.RootElement, views, recentOnly: true);
+            var recent = MusicTop.Parse(doc.RootElement, views, playableOnly: true);
             // Row 1 maps to MusicPart(5, 77, 900): the view id comes from the matched row, 77 from
             // source.track_id and 900 from part_id. Its rank text is the position as a string.
             Check("top200_rows", all.Count == 3

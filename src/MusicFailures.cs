@@ -5,6 +5,11 @@
 namespace Norrevel.Windows.Dev;
 
 internal sealed partial class MusicHttpException: HttpRequestException {
+    internal MusicHttpException(int status, bool ticketRequest) : base("HTTP " + status) {
+        Status = status;
+        TicketRequest = ticketRequest;
+    }
+
     internal int Status { get; }
     internal bool TicketRequest { get; }
 }
@@ -20,7 +25,7 @@ internal static class MusicFailures {
     /// </summary>
     internal static MusicFailure Classify(int? status, bool transport) => status switch {
         403 => MusicFailure.StreamLimit,
-        404 or 410 => MusicFailure.SkipTrack,
+        404 or 410 => MusicFailure.Skip,
         >= 502 and <= 504 => MusicFailure.Connection,
         null when transport => MusicFailure.Connection,
         _ => MusicFailure.Failed,
@@ -33,7 +38,7 @@ internal static class MusicFailures {
     };
 
     /// <summary>
-    /// SkipTrack has no message of its own and gets the generic failure text.
+    /// Skip has no message of its own and gets the generic failure text.
     /// </summary>
     internal static string Message(MusicFailure failure) => failure switch {
         MusicFailure.Connection => Connection,

@@ -89,11 +89,11 @@ internal sealed partial class MusicHome : Grid
     /// </summary>
     private readonly Dictionary<string, HttpClient> clients = new Dictionary<string, HttpClient>();
 
-    private readonly List<MusicTopEntry> recentAll = new List<MusicTopEntry>();
+    private List<MusicTopEntry> recentAll = new List<MusicTopEntry>();
 
     private List<MusicTopEntry> recentEntries = new List<MusicTopEntry>();
 
-    private readonly MusicCover seedCover = new MusicCover(1.0, 104, 0.0, circle: true);
+    private readonly MusicCover seedCover = new MusicCover(1.0, 104, 0.0, note: true);
 
     private readonly List<FrameworkElement> pages = new List<FrameworkElement>();
 
@@ -105,17 +105,17 @@ internal sealed partial class MusicHome : Grid
 
     private readonly MusicByLine albumWideLine = new MusicByLine(15.0, HorizontalAlignment.Left);
 
-    private readonly MusicAbout albumAbout = new MusicAbout(wide: true);
+    private readonly MusicAbout albumAbout = new MusicAbout(center: true);
 
-    private readonly MusicAbout albumWideAbout = new MusicAbout(wide: false);
+    private readonly MusicAbout albumWideAbout = new MusicAbout(center: false);
 
     private readonly TextBlock artistLine = DetailLine();
 
     private readonly TextBlock artistWideLine = DetailLine();
 
-    private readonly MusicAbout artistAbout = new MusicAbout(wide: false);
+    private readonly MusicAbout artistAbout = new MusicAbout(center: false);
 
-    private readonly MusicAbout artistWideAbout = new MusicAbout(wide: false);
+    private readonly MusicAbout artistWideAbout = new MusicAbout(center: false);
 
     private readonly MusicSimilar artistSimilar = new MusicSimilar(76.0);
 
@@ -141,7 +141,7 @@ internal sealed partial class MusicHome : Grid
         Offset = 0.0
     };
 
-    private readonly MusicCover albumCover = new MusicCover(220, 440, 18.0, circle: true);
+    private readonly MusicCover albumCover = new MusicCover(220, 440, 18.0, note: true);
 
     private readonly TextBlock albumTitle = new TextBlock
     {
@@ -164,7 +164,7 @@ internal sealed partial class MusicHome : Grid
         HorizontalAlignment = HorizontalAlignment.Center
     };
 
-    private readonly List<MusicTrack> albumTracks = new List<MusicTrack>();
+    private List<MusicTrack> albumTracks = new List<MusicTrack>();
 
     private readonly Grid tilesRow = new Grid
     {
@@ -183,7 +183,7 @@ internal sealed partial class MusicHome : Grid
 
     private readonly ObservableCollection<object> playlistCards = new ObservableCollection<object>();
 
-    private MusicAccent seedAccent = MusicAccent.Pink;
+    private Color seedAccent = MusicAccent.Pink;
 
     private readonly TextBlock toastText = new TextBlock
     {
@@ -211,7 +211,7 @@ internal sealed partial class MusicHome : Grid
 
     private readonly ObservableCollection<object> playlistRows = new ObservableCollection<object>();
 
-    private readonly List<MusicPlaylistTrack> playlistTracks = new List<MusicPlaylistTrack>();
+    private List<MusicPlaylistTrack> playlistTracks = new List<MusicPlaylistTrack>();
 
     private readonly MusicMosaic playlistMosaic = new MusicMosaic(240.0);
 
@@ -292,7 +292,7 @@ internal sealed partial class MusicHome : Grid
 
     private readonly Button[] widePeriodLinks = new Button[2];
 
-    private readonly List<MusicTopCard> topTenCards = new List<MusicTopCard>();
+    private List<MusicTopCard> topTenCards = new List<MusicTopCard>();
 
     /// <summary>
     /// Six shortcut chips each for the narrow and the wide shortcut grids.
@@ -318,26 +318,13 @@ internal sealed partial class MusicHome : Grid
     };
 
     /// <summary>
-    /// Assigned outside the field initializers, so ZoomArtist checks it for null before reading its
-    /// visibility.
+    /// Placed in the wide hero's art slot by BuildAlbumWide.
     /// </summary>
-    private Grid artistPage;
-
-    private readonly MusicCover albumWideCover = new MusicCover(240.0, 440, 16.0, circle: true);
-
-    private MusicCover artistWidePhoto;
+    private readonly MusicCover albumWideCover = new MusicCover(240.0, 440, 16.0, note: true);
 
     private readonly ObservableCollection<object> artistAlbums = new ObservableCollection<object>();
 
-    private LeanGridView artistWideGrid;
-
-    private LeanGridView artistNarrowGrid;
-
     private readonly List<Button> artistButtons = new List<Button>();
-
-    private readonly TextBlock artistStatus = Status();
-
-    private readonly List<MusicAlbum> artistAlbumList = new List<MusicAlbum>();
 
     /// <summary>
     /// Holds the two scale animations added by BuildArtistWide; ZoomArtist is the only code here
@@ -355,8 +342,6 @@ internal sealed partial class MusicHome : Grid
     /// Set by ShowArtistWide when the thumbnail is non-empty; with no photo the zoom stays paused.
     /// </summary>
     private bool artistHasPhoto;
-
-    private bool seen;
 
     /// <summary>
     /// Set on the first Show, before its loads are awaited, so later calls reload only recent
@@ -386,7 +371,7 @@ internal sealed partial class MusicHome : Grid
         // Width is NaN with Stretch so the photo fills the hero's width; the centered
         // RenderTransformOrigin makes the zoom grow from the middle rather than from the top-left
         // corner.
-        artistWidePhoto = new MusicCover(ArtistHeroHeight, 1200, 0.0, circle: false)
+        artistWidePhoto = new MusicCover(ArtistHeroHeight, 1200, 0.0, note: false)
         {
             Width = double.NaN,
             Height = ArtistHeroHeight,

@@ -39,7 +39,7 @@ internal sealed partial class MusicHome : Grid
     {
         // recentAll must be set first, because ShowRecent and ShowSeed both read it; a throw at
         // any step skips the steps after it.
-        try { recentAll = await repository.RecentlyPlayed(views); await ShowRecent(); await ShowSeed(); }
+        try { recentAll = await repository.RecentlyPlayed(views, CancellationToken.None); await ShowRecent(); await ShowSeed(); }
         catch { }
     }
 
@@ -84,7 +84,7 @@ internal sealed partial class MusicHome : Grid
         // Only the period on screen shows loading text, so a background load of another period
         // cannot overwrite its status.
         if (which == period) Feedback(topStatus, "불러오는 중…");
-        try { tops[which] = await repository.Top200(MusicTop.Periods[which].Value, views); }
+        try { tops[which] = await repository.Top200(MusicTop.Periods[which].Period, views, CancellationToken.None); }
         catch { /* tops[which] stays null and shows the error */ }
         // The user may have switched period during the await, so the chart redraws only if this
         // period is still selected.
@@ -137,7 +137,7 @@ internal sealed partial class MusicHome : Grid
     private async Task LoadNewAlbums()
     {
         Feedback(newStatus, "불러오는 중…");
-        var albums = await repository.RecentAlbums(views);
+        var albums = await repository.RecentAlbums(views, CancellationToken.None);
         // A null result is the failure signal here, and nothing catches exceptions in this method.
         if (albums is null)
         {
@@ -349,7 +349,7 @@ internal sealed partial class MusicHome : Grid
     {
         try
         {
-            var context = await MusicDetail.Context(repository, item.View, item.Track.Id);
+            var context = await MusicDetail.Context(repository, item.View, item.Track.Id, CancellationToken.None);
             if (!toArtist)
             {
                 // A view without a client throws, and the outer catch turns that into the notice.
@@ -363,7 +363,7 @@ internal sealed partial class MusicHome : Grid
             // Various-artists is assumed unless the names agree and the server says otherwise; a
             // failed lookup keeps that assumption.
             if (MusicDetail.SameName(item.Artist, context))
-                try { various = (await MusicDetail.Album(repository, item.View, context.AlbumId)).Various; }
+                try { various = (await MusicDetail.Album(repository, item.View, context.AlbumId, CancellationToken.None)).Various; }
                 catch (Exception) { various = true; }
             var (artist, search) = MusicDetail.ArtistRoute(context, item.Artist, various);
             if (artist is not null) await OpenArtist(item.View, artist);
@@ -456,7 +456,7 @@ internal sealed partial class MusicHome : Grid
             // A copy of the loop variable, so each chip's lambda captures its own period and not
             // the final value of i.
             var choice = i;
-            topChips[i] = MusicLists.Pill(MusicTop.Periods[i].Label, false, () => _ = SetPeriod(choice));
+            topChips[i] = MusicLists.Pill(MusicTop.Periods[i].Title, false, () => _ = SetPeriod(choice));
             topChips[i]!.MinWidth = 72;
             topChips[i]!.Height = 34;
             head.Children.Add(topChips[i]!);

@@ -268,7 +268,7 @@ internal sealed partial class MusicHome : Grid
     /// </summary>
     private Task PlayFavorites() => StartTracks(Lists?.FavoriteTracks ?? Array.Empty<MusicPlaylistTrack>(), -1, true);
 
-    private Task StartTracks(IReadOnlyList<MusicPlaylistTrack> tracks, int index, bool shuffled)
+    private Task StartTracks(IReadOnlyList<MusicPlaylistTrack> tracks, int index = -1, bool shuffle = false)
     {
         // Positions are kept from the original list before entries without a queue item are
         // dropped. For tracks [a, b without one, c] and index 2, the kept positions are [0, 2], so
@@ -276,8 +276,8 @@ internal sealed partial class MusicHome : Grid
         var queue = tracks.Select((track, position) => new { position, queued = track.Entry.QueueItem() }).Where(x => x.queued != null).ToList();
         if (queue.Count == 0) return Task.CompletedTask;
         var start = queue.FindIndex(x => x.position == index);
-        if (start < 0) start = shuffled ? Random.Shared.Next(queue.Count) : 0;
-        return play(queue.Select(x => x.queued!).ToList(), start, shuffled);
+        if (start < 0) start = shuffle ? Random.Shared.Next(queue.Count) : 0;
+        return play(queue.Select(x => x.queued!).ToList(), start, shuffle);
     }
 
     private async Task StartRadio()

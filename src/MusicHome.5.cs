@@ -169,14 +169,10 @@ internal sealed partial class MusicHome
 		var itemId = line.Track.ItemId;
 		var actions = MusicPlaylistApi.RowMenu(line.Index, line.Count).Select(label => (label, (Action)(() =>
 		{
-			// Top and bottom pass the whole track count as the delta, which covers the distance
-			// from any position. For example, with 5 tracks a row at index 4 moving -5 reaches the
-			// first place. Any label not matched here falls through to Remove.
-			if (label == "맨 위로") _ = Move(itemId, -playlistTracks.Count);
-			else if (label == "위로 옮기기") _ = Move(itemId, -1);
-			else if (label == "아래로 옮기기") _ = Move(itemId, 1);
-			else if (label == "맨 아래로") _ = Move(itemId, playlistTracks.Count);
-			else Remove(itemId);
+			// Up and down move the row by one place; the remove label removes the track.
+			var delta = RowDelta(label);
+			if (delta != 0) _ = Move(itemId, delta);
+			else _ = Remove(itemId);
 		})));
 		// When the entry yields a queue item, go-to actions with album set are appended after the
 		// edit actions.

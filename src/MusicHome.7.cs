@@ -31,7 +31,7 @@ sealed partial class MusicHome : Grid
     /// <summary>
     /// Each pair is a display label and the search kind it selects; the first pair carries no kind.
     /// </summary>
-    static readonly (string, MusicSearchKind?)[] searchFilters =
+    static readonly (string Title, MusicSearchKind? Kind)[] searchFilters =
     [
         ("전체", null), ("아티스트", MusicSearchKind.Artist), ("앨범", MusicSearchKind.Album), ("곡", MusicSearchKind.Track)
     ];

@@ -14,10 +14,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Norrevel.Core.Lyrics;
-using Norrevel.Core.Music;
 using static Norrevel.Windows.MusicAccent;
-using static Norrevel.Windows.NorrevelPage;
 
 namespace Norrevel.Windows.Dev;
 
@@ -41,14 +38,14 @@ internal sealed partial class MusicHome : Grid
             PrimaryButtonText = "찜 빼기", CloseButtonText = "닫기",
             DefaultButton = ContentDialogButton.Close, XamlRoot = XamlRoot,
         }.ShowAsync();
-        // The pattern copies Saved into a local, so the later Forget call uses the same store that
+        // The pattern copies Saved into a local, so the later Remove call uses the same store that
         // was checked here, even if the property changes during the await.
         if (confirm != ContentDialogResult.Primary || Saved is not { } saved) return;
         // If a page is open and it shows this very item, the app goes back first so that page does
         // not stay on an entry that is being removed.
         if (pages.Count > 0 && ShownSavedKey() == item.Key) Back();
-        // Forget runs on a pool thread, and its result is either a notice for the user or null.
-        var notice = await Task.Run(() => saved.Forget(item.Kind, item.Key));
+        // Remove runs on a pool thread, and its result is either a notice for the user or null.
+        var notice = await Task.Run(() => saved.Remove(item));
         if (notice is not null) Notice(notice);
     }
 }

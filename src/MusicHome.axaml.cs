@@ -24,7 +24,7 @@ internal sealed partial class MusicHome : Grid
         // to the removal prompt.
         if (card.Dim || card.View is not { } view || card.Client is not { } client)
         {
-            await AskMissing(item);
+            await ForgetSaved(item);
             return;
         }
         if (item.Key.Kind == MusicSavedKind.Album)
@@ -39,7 +39,7 @@ internal sealed partial class MusicHome : Grid
             // Action.
             if (item.Available == null && openAlbum == album
                 && albumStatus.Tag is Action)
-                await AskMissing(item);
+                await ForgetSaved(item);
         }
         else
         {
@@ -49,7 +49,7 @@ internal sealed partial class MusicHome : Grid
             if (item.Available == null
                 && openArtist?.Item2.Id == item.Key.ItemId
                 && artistStatus?.Tag is Action)
-                await AskMissing(item);
+                await ForgetSaved(item);
         }
     }
 
@@ -63,7 +63,7 @@ internal sealed partial class MusicHome : Grid
         if (!yes) return;
         // Removal runs on a thread-pool thread. If Saved is null nothing is removed, but the
         // notice is still shown.
-        if (Saved != null) await Task.Run(() => Saved.Remove(item.Key));
+        if (Saved != null) await Task.Run(() => Saved.Remove(item));
         Notice("찜 목록에서 뺐어요");
     }
 

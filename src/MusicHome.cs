@@ -23,10 +23,6 @@ namespace Norrevel.Windows.Dev;
 
 internal sealed partial class MusicHome : Grid
 {
-    /// <summary>
-    /// Placed in the wide hero's art slot by BuildAlbumWide.
-    /// </summary>
-    private readonly MusicCover albumWideCover;
     private LeanListView albumNarrowList = null!;
     private LeanListView albumWideList = null!;
     private TextBlock? albumHeaderTitle;
@@ -41,13 +37,15 @@ internal sealed partial class MusicHome : Grid
     /// reached.
     /// </summary>
     private const int ArtistQueueLimit = 100;
+    /// <summary>
+    /// Assigned outside the field initializers, so ZoomArtist checks it for null before reading its
+    /// visibility.
+    /// </summary>
     private Grid? artistPage;
     private TextBlock artistHeading = null!;
     private TextBlock artistName = null!;
     private TextBlock artistStatus = null!;
     private MusicCover artistPhoto = null!;
-    private readonly ObservableCollection<object> artistAlbums;
-    private readonly List<Button> artistButtons;
     /// <summary>
     /// Token source owned by the most recent OpenArtist; CloseArtist and the next OpenArtist cancel
     /// it, and PlayArtist reuses its token.
@@ -67,13 +65,9 @@ internal sealed partial class MusicHome : Grid
     private bool artistPreparing;
 
     private const double ArtistHeroHeight = 320;
-    private readonly Storyboard artistZoom;
     private MusicCover artistWidePhoto = null!;
     private LeanGridView artistNarrowGrid = null!;
     private LeanGridView artistWideGrid = null!;
-    private bool artistZooming;
-
-    private bool artistHasPhoto;
 
     // 넓은 앨범 — 히어로와 트랙 표, 좁은 목록과 번갈아 보인다
     private void BuildAlbumWide(Grid root, LeanListView narrow)
@@ -246,7 +240,7 @@ internal sealed partial class MusicHome : Grid
         // Only album cards open an album; other clicked items are ignored.
         artistGrid.ItemClick += (_, e) => { if (e.ClickedItem is MusicAlbumCard card) { _ = OpenAlbum(card); } };
         artistGrid.ItemsSource = artistAlbums;
-        AddArtistDetail(inner, bioIndex, artistGrid);
+        AddArtistDetail(inner, bioIndex, artistGrid, false);
         Grid.SetRow(artistGrid, 1);
         page.Children.Add(artistGrid);
         BuildArtistWide(page, artistGrid);
@@ -307,7 +301,7 @@ internal sealed partial class MusicHome : Grid
             {
                 artistAlbums.Add(new MusicAlbumCard(view, album, client));
             }
-            Feedback(artistStatus);
+            Feedback(artistStatus, null);
             // Playback is enabled only when at least one album was found.
             SetArtistButtons(artistAlbumList.Count > 0);
             PerfTrace.Shown("artist");

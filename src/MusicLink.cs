@@ -2,6 +2,11 @@
  * Turns a TextBlock into a link that underlines on hover and shows a hand cursor only while a
  * Click action is set; with no action it behaves as plain text.
  */
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Norrevel.Windows.Dev;
 
 // 글자에 밑줄과 손가락 커서를 붙인 탭 가능한 링크.

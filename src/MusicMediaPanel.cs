@@ -35,7 +35,7 @@ namespace Norrevel.Windows.Dev {
             controls.IsPlayEnabled = true;
             controls.IsPauseEnabled = true;
             controls.IsPreviousEnabled = true;
-            controls.ButtonPressed += (_, e) => {
+            controls.ButtonPressed += (sender, e) => {
                 // Presses is incremented atomically, so concurrent raises of the event are all
                 // counted.
                 System.Threading.Interlocked.Increment(ref Presses);

@@ -17,6 +17,9 @@ using Microsoft.UI.Xaml.Media;
 
 namespace Norrevel.Windows.Dev;
 
+/// <summary>Opens a row's menu for its item at the anchor, or at a point relative to it.</summary>
+internal delegate void MusicMenuOpen(object item, FrameworkElement anchor, global::Windows.Foundation.Point? at);
+
 // A song's three-dot menu, and the dialogs a playlist needs (new name, pick a playlist, are you sure you want to delete).
 
 internal static class MusicMenu

@@ -3,6 +3,9 @@
  * four smaller covers. Both layers are built once in the constructor and stacked in the same cell.
  * Show switches which layer is visible, then loads covers into that layer.
  */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Norrevel.Windows.Dev;
 
 // 모자이크 표지(사진 PhotoMosaic) — 앨범 id 넷이 4분할(2×2)을 채우고, 부족할 때는

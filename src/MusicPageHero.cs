@@ -5,6 +5,10 @@
  * ArtSlot, Title, Line and Buttons after construction. Echo keeps a second TextBlock showing the
  * same text as a source TextBlock.
  */
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Norrevel.Windows.Dev;
 
 // 개별 페이지의 머리(사진 PhotoRecentHeader) — 라벨·제목(최대 2줄)·한 줄 + 액션 줄 +

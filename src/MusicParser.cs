@@ -22,6 +22,8 @@ static class MusicParser
 	/// and duration are kept only when positive.
 	/// </summary>
 	internal static List<MusicTrack> Tracks(JsonElement body)=>[.. Rows(body,static(id,title,row)=>new MusicTrack(id,title,string.IsNullOrWhiteSpace(CatalogRules.String(row,"track_code"))?null:CatalogRules.String(row,"track_code"),CatalogRules.Number(row,"disc_number"),CatalogRules.Number(row,"track_number"),CatalogRules.Number(row,"part_id") is >0 and var part?part:null,Double(row,"duration_sec") is > 0 and var duration?duration:null,CatalogRules.String(row,"artist_title")??CatalogRules.String(row,"artist"))).OrderBy(x=>x.Disc??long.MinValue).ThenBy(x=>x.Number??long.MaxValue).ThenBy(x=>x.Id)];
+	/// <summary>A track can be played only when it has a part.</summary>
+	internal static bool Playable(MusicTrack track)=>track.PartId is > 0;
 	static List<T> Rows<T>(JsonElement list,Func<long,string,JsonElement,T> read)
 	{
 		// Only a body that is not an array throws. Unusable rows are skipped without an error.

@@ -55,7 +55,7 @@ internal sealed class MusicPlayBar : UserControl
 
     internal MusicPlayBar(MusicControls controls, MusicExtras extras, Action open, Action lyrics, Action queue, Action togglePanel)
     {
-        cover = new MusicCover(56, 112, 8, thick: true);
+        cover = new MusicCover(56, 112, 8, note: true);
         title = new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Theme.Ink, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };
         artist = new TextBlock { FontSize = 13, Foreground = Theme.Sub, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };
         note = new TextBlock { FontSize = 12, Foreground = Theme.Accent, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };

@@ -146,7 +146,7 @@ internal static class MusicPlaylistApi {
     /// or cancel failure both come back as false.
     /// </summary>
     internal static async Task<bool> Send(HttpClient client, HttpMethod method, string path,
-                                          JsonObject? body) {
+                                          JsonObject? body = null) {
         try {
             using HttpRequestMessage request = new(method, path) {
                 Content = body is null ? null : new StringContent(

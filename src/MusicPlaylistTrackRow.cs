@@ -38,7 +38,7 @@ internal sealed class MusicPlaylistTrackRow : Grid
 
     internal MusicPlaylistTrackRow(MusicMenuOpen menu)
     {
-        cover = new(46, decodeWidth: 96, corner: 8, blur: true);
+        cover = new(46, pixels: 96, corner: 8, note: true);
         title = new()
         { FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Theme.Ink, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };
         artist = new() { FontSize = 13, Foreground = Theme.Sub, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };

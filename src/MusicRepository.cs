@@ -37,7 +37,7 @@ internal sealed class MusicRepository
     }
 
     internal static bool IsMusicView(LibraryRow row) => row.Kind == "music" && !row.Spoiler;
-    internal Task<HttpClient> Open(LibraryRow view, CancellationToken ct) => open(view, ct);
+    internal Task<HttpClient> Open(LibraryRow view, CancellationToken ct = default) => open(view, ct);
     /// <summary>
     /// For example, AlbumPath(7, 0, true) gives
     /// "auth/norrevel/music/albums?view=7&amp;sort=added&amp;limit=20&amp;chart=exclude&amp;offset=0".

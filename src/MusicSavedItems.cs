@@ -19,7 +19,7 @@ internal sealed record MusicSavedKey(MusicSavedKind Kind, long ViewId, long? Ser
         new(kind, view.Id, view.Peer, itemId);
 }
 
-internal sealed record MusicSavedItem(MusicSavedKey Key, string Title, string Subtitle, string Thumb, bool? Available)
+internal sealed record MusicSavedItem(MusicSavedKey Key, string Title, string? Subtitle, string? Thumb, bool? Available)
 {
     public override string ToString() => Title;
 }

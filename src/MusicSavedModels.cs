@@ -1,15 +1,8 @@
 /*
- * Records for a saved favourite with its key and display fields, and for an artist shown by its
- * title.
+ * The record for an artist shown by its title. (The saved favourite record is MusicSavedItem in
+ * MusicSavedItems.cs.)
  */
 namespace Norrevel.Windows.Dev;
-
-internal sealed record MusicSavedItem(
-    MusicSavedKey Key,
-    string Title,
-    string? Subtitle,
-    string? Thumb,
-    bool? Available);
 
 internal sealed record MusicArtist(long Id, string Title, string? SortTitle, string? Thumb)
 {

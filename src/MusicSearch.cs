@@ -71,7 +71,7 @@ internal sealed record MusicSearchHit
         // With no album, a placeholder album with id 0 and an empty title is built from the hit's
         // artwork and the track's artist.
         return new(View, Album ?? new(0, "", null, null, Artwork,
-            Artist: Track.Artist), Track, new(View.Id, Track.Id, part));
+            ArtistId: null, ArtistTitle: Track.Artist), Track, new(View.Id, Track.Id, part));
     }
 
     public override string ToString() => Title;

@@ -184,7 +184,7 @@ internal sealed partial class MusicSession
             {
                 // The engine is created lazily on the thread pool; appliedOutput is reset so that
                 // ApplyOutput sends all three output settings to the new engine.
-                engine = await Task.Run(() => new VodNative(root, silent));
+                engine = await Task.Run(() => new VodNative(root, silent, audio: true));
                 appliedOutput = null;
                 // The labelled "m" astats filter produces the RMS metadata that Meter reads back
                 // under af-metadata/m.
@@ -298,6 +298,10 @@ internal sealed partial class MusicSession
         catch (Exception failure) { MusicTrace.Write("command failed " + failure.GetType().Name); }
         finally { gate.Release(); }
     }
+
+    private MusicSnapshot Snapshot() =>
+        new(index >= 0 && index < queue.Count ? queue[index] : null, current?.Node ?? lastNode, playing, busy, position, duration,
+            index > 0, Following is not null, error, OutputQuality(quality), queue, index, shuffle, repeat);
 
     private void Notify()
     {
@@ -648,6 +652,61 @@ internal sealed partial class MusicSession
             // while metering during playback, and 200 ms otherwise.
             await Task.Delay(near ? 10 : soundFrom >= 0 ? 20 : metering && playing ? 67 : 200).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// One poll of the engine while a track plays. An engine error, or a stop after the relay
+    /// failed, goes to Failed; a plain stop loads the follower or ends the queue. Once the file has
+    /// loaded it applies a pending seek, swaps in the follower when the engine has moved on to it,
+    /// reads position, duration and quality, times the first sound and the gap, preloads the next
+    /// track 30 s before the end, and meters, journals and reports progress. True within a second
+    /// of the end, so Loop catches the change of track closely.
+    /// </summary>
+    private async Task<bool> Tick()
+    {
+        if (engine == null || current == null || !playing || busy) return false;
+        var now = clock.Elapsed.TotalMilliseconds;
+        var bad = engine.PollEndError();
+        var loaded = engine.Loaded > loadedMark;
+        var stopped = loaded && engine.Read("idle-active") == "yes";
+        if (bad is < 0 || stopped && (current.Relay.Failure.Length > 0 || current.Relay.BodyInterrupted))
+        {
+            await Failed();
+            return false;
+        }
+        if (stopped)
+        {
+            if (Following is { } follow) await LoadCore(follow, 0);
+            else await Ended();
+            return false;
+        }
+        if (!loaded) return false;
+        if (pendingSeek is { } seek)
+        {
+            pendingSeek = null;
+            engine.Command("seek", seek.ToString(CultureInfo.InvariantCulture), "absolute");
+        }
+        if (next != null && Number(engine.Read("playlist-pos")) == 1)
+            await Transition(Number(engine.Read("time-pos")) ?? 0, now);
+        position = Number(engine.Read("time-pos")) ?? position;
+        if (Number(engine.Read("duration")) is > 0 and var length) duration = length;
+        if (engine.Read("core-idle") == "no")
+        {
+            // The first sound counts from the start of the load, and the gap from the moment the
+            // old track would have run out to the moment the new one began.
+            if (soundFrom >= 0) { FirstSoundMs.Add(now - soundFrom); soundFrom = -1; }
+            if (gapFrom is { } gap) { GapMs.Add(now - position * 1000 - gap.From - gap.RemainingMs); gapFrom = null; }
+        }
+        lastPosition = position;
+        lastAt = now;
+        quality ??= MusicParser.Quality(engine.Read("audio-codec-name"),
+            (int)(Number(engine.Read("audio-params/samplerate")) ?? 0), (int)(Number(engine.Read("audio-bitrate")) ?? 0));
+        if (MusicFrames.PrepareNext(position, duration, Following != null, next != null || nextFailed)) await PrepareNext();
+        Meter();
+        RecordTick();
+        await Publish();
+        Notify();
+        return duration > 0 && duration - position <= 1;
     }
 
     private static double? Number(string? text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : null;

@@ -3,6 +3,10 @@
  * every call and hides the section when the list is empty. Each card loads its picture through
  * MusicCover with the given client and view id, and a click passes its artist to Open.
  */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Norrevel.Windows.Dev;
 
 // 「비슷한 가수」, 탭하면 그 가수 화면으로

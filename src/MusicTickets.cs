@@ -35,7 +35,7 @@ internal sealed class MusicTickets {
     /// </summary>
     internal bool Fresh(Ticket ticket) => nowMs() - ticket.IssuedAt < TicketMs * 0.9;
 
-    internal async Task<Ticket> Issue(HttpClient node, MusicPart part, CancellationToken ct) {
+    internal async Task<Ticket> Issue(HttpClient node, MusicPart part, CancellationToken ct = default) {
         using var content = new ByteArrayContent([]);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(10));

@@ -5,6 +5,10 @@
  * pointer events drive Hover. The menu button and right click read the track through a lambda, so
  * rebinding needs no rewiring. MusicDiscLabel makes the heading that separates sections.
  */
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Norrevel.Windows.Dev;
 
 // 사진의 MusicTrackTable 자리 — 열 헤더(#·제목·시간, 하단 선·머리 여백) +

@@ -71,7 +71,7 @@ internal sealed class PopularityFeed {
                         // Only files between 1 byte and 2 MiB that are not reparse points are
                         // read; any other file, a failed transform or bad JSON leaves current
                         // null, so the request is sent without a tag.
-                        if (size is > 0 and < 2_097_152 && (File.GetAttributes(path) & FileAttributes.ReparsePoint) == 0) {
+                        if (size is > 0 and < 2_097_152 && (File.GetAttributes(path) & System.IO.FileAttributes.ReparsePoint) == 0) {
                             var bytes = CredentialProtector.Transform(File.ReadAllBytes(path), device + "|popularity|" + scope, false);
                             // The transformed bytes are zeroed whether or not parsing succeeds; a
                             // schema other than 1 or a different scope is ignored.
@@ -113,7 +113,7 @@ internal sealed class PopularityFeed {
                         try { bytes = CredentialProtector.Transform(plain, device + "|popularity|" + scope, true); }
                         finally { CryptographicOperations.ZeroMemory(plain); }
                         // Do not replace a protected cache file that resolves outside the profile.
-                        if (!File.Exists(path) || (File.GetAttributes(path) & FileAttributes.ReparsePoint) == 0) { var pending = path + "." + Guid.NewGuid().ToString("N") + ".pending"; using (var stream = new FileStream(pending, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(bytes); stream.Flush(true); } File.Move(pending, path, true); }
+                        if (!File.Exists(path) || (File.GetAttributes(path) & System.IO.FileAttributes.ReparsePoint) == 0) { var pending = path + "." + Guid.NewGuid().ToString("N") + ".pending"; using (var stream = new FileStream(pending, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(bytes); stream.Flush(true); } File.Move(pending, path, true); }
                     } catch { }
                 }
                 return Decode(current.Json);

@@ -224,7 +224,7 @@ internal sealed class PosterCache
         Tickets.Clear();
     }
 
-    internal (long, int) Size
+    internal (long Bytes, int Entries) Size
     {
         // Counts stored images only; downloads still in flight are not included.
         get { lock (gate) return (bytes, recent.Count); }

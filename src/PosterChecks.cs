@@ -121,7 +121,7 @@ static class PosterChecks
         ok(retryAfterTimeout != null && retryAfterTimeout.Length == 1, "transport-cancellation-does-not-poison-cache");
 
         // Budget of 256 bytes and 2 entries, so at most two 128-byte posters fit.
-        var bounded = new PosterCache(maximumBytes: 256, maximumEntries: 2);
+        var bounded = new PosterCache(budget: 256, maxEntries: 2);
         // Adding a, b and c in order: after c the cache would hold 384 bytes in 3 entries, so one
         // entry must go, and a is the least recently used.
         foreach (var name in new[] { "a", "b", "c" })

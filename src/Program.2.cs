@@ -16,11 +16,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using Norrevel.Windows.Preferences;
 namespace Norrevel.Windows.Dev;
 internal sealed partial class Shell
 {
-private async Task showPerson(PersonRoute page, string id)
+private async Task LoadTmdbPerson(PersonRoute page, string id)
 {
     CancellationToken stop = page.Scope.Token;
     // The credits request starts before the detail is awaited, so both requests run at the same
@@ -51,7 +50,7 @@ private async Task showPerson(PersonRoute page, string id)
     PerfTrace.Shown("인물 오류");
 }
 }
-private async Task replaceLibraries(bool tellServers)
+private async Task LockSpoiler(bool tellServers)
 {
     ClearVaultExtras();
     ClearVaultSearch();
@@ -84,7 +83,7 @@ private async Task replaceLibraries(bool tellServers)
     if (visible && (tab == "시리즈" || tab == "영화")) await Navigate(tab);
     await access;
 }
-private async Task logout()
+private async Task Logout()
 {
     ClearPreparedNext();
     contentScope.Cancel();
@@ -125,7 +124,7 @@ private async Task logout()
     message.Text = "";
     ShowLogin();
 }
-private async Task openPersonFile(CardRow card, LibraryRow? view)
+private async Task OpenFavoriteWork(CardRow card, LibraryRow? view)
 {
     // Does nothing unless the favorites tab is active, the card is live, and no detail, person
     // page or other favorite open is in progress.
@@ -158,7 +157,7 @@ private async Task openPersonFile(CardRow card, LibraryRow? view)
     }
     finally { favoriteWorkOpening = false; }
 }
-private async Task openPersonCore(PeopleHit hit, bool fromListing)
+private async Task OpenPeopleResult(PeopleHit hit, bool fromListing)
 {
     HttpClient? main = api;
     if (main is null || publicPersonOpening || PersonVisible || !Live(hit.Portrait)) return;

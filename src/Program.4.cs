@@ -213,9 +213,9 @@ internal static class Review3Checks
         require(reused != null && reused.Length == 3 && handler.Calls == 2 && cache.Hits == 1, "spoiler-cache-reuses-across-tickets");
         // Paired slots share one record: the landscape ticket travels with the poster.
         var dual = new CardRow("제목", "2026", "제목", "/image-proxy/local/p?ticket=old", 7, 11, session, 1,
-            posterAlt: "/image-proxy/local/l?ticket=old");
+            Landscape: "/image-proxy/local/l?ticket=old");
         var dualFresh = new CardRow("제목", "2026", "제목", "/image-proxy/local/p?ticket=new", 7, 11, session, 2,
-            posterAlt: "/image-proxy/local/l?ticket=new");
+            Landscape: "/image-proxy/local/l?ticket=new");
         SpoilerPosterTickets.ApplyFreshTickets([dual], [dualFresh]);
         // The alternate landscape link must also take the fresh record's ticket.
         require(dual.Art.CurrentPoster == "/image-proxy/local/l?ticket=new", "spoiler-art-uses-fresh-landscape");

@@ -74,7 +74,7 @@ internal sealed partial class Shell
                 {
                     var poster = item.View.For();
                     var images = new ImageSession(poster, poster.BaseAddress);
-                    var path = PersonPhotos.Path(images.Origin, item.Thumb, thumb: true);
+                    var path = PersonPhotos.Path(images.Origin, item.Thumb, vault: true);
                     var row = new CardRow(item.Title, "", item.Title, path, item.View.Id, 0, images, contentGeneration, null, 0, 0, "", "", "", 0, 0, 0, 0, false);
                     return new VaultActor(item.Key, item.Title, item.Subtitle ?? "", row, 0, [item.View], item.Thumb);
                 })
@@ -163,25 +163,25 @@ internal sealed partial class Shell
                 // entry without the flag is kept.
                 if (element.TryGetProperty("private", out var flag) &&
                     flag.ValueKind != (vault ? JsonValueKind.True : JsonValueKind.False)) continue;
-                var kind = element.String("kind");
-                var key = element.String("key");
-                var title = element.String("title");
+                var kind = CatalogRules.String(element, "kind");
+                var key = CatalogRules.String(element, "key");
+                var title = CatalogRules.String(element, "title");
                 // Only person or item entries that have both a key and a title are kept.
                 if (kind is not ("person" or "item") || string.IsNullOrEmpty(key) || string.IsNullOrEmpty(title)) continue;
                 // A missing library_view_id becomes 0, and an entry whose view cannot be found is
                 // skipped.
-                var view = findView(element.Number("source_server_id"), element.Number("library_view_id") ?? 0);
+                var view = findView(CatalogRules.Number(element, "source_server_id"), CatalogRules.Number(element, "library_view_id") ?? 0);
                 if (view is null) continue;
                 // NumberStyles.None allows digits only: "42" passes, while "-3", "+3" or " 42" are
                 // skipped, as is 0.
                 if (kind == "item" && (!long.TryParse(key, NumberStyles.None, CultureInfo.InvariantCulture, out var itemId) || itemId <= 0)) continue;
                 // A failed parse leaves created at its default, which is still added.
                 DateTimeOffset.TryParse(
-                    element.String("created_at"),
+                    CatalogRules.String(element, "created_at"),
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.None,
                     out var created);
-                parsed.Add(new(kind, key, view, title, element.String("subtitle"), element.String("thumb"), created));
+                parsed.Add(new(kind, key, view, title, CatalogRules.String(element, "subtitle"), CatalogRules.String(element, "thumb"), created));
             }
             return new(HttpStatusCode.OK, [.. parsed]);
         }
@@ -291,7 +291,7 @@ internal sealed partial class Shell
                 if (response.StatusCode == HttpStatusCode.Conflict)
                 {
                     using var data = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation));
-                    message = data.RootElement.String("detail") ?? message;
+                    message = CatalogRules.String(data.RootElement, "detail") ?? message;
                 }
                 if (ReferenceEquals(button.Tag, target) && !cancellation.IsCancellationRequested) await ShowVaultFavoriteError(message);
                 return;
@@ -408,7 +408,7 @@ internal sealed partial class Shell
                     string.Equals(NormalizeVaultRole(actor.Alt), role, StringComparison.OrdinalIgnoreCase))
                 .Take(2)
                 .ToArray();
-            if (accepted.Length == 1) await OpenVaultActor(accepted[0], fromSearch: false);
+            if (accepted.Length == 1) await OpenVaultActor(accepted[0], fromSearch: false, allServerViews: false);
         }
         catch (OperationCanceledException) { }
     }
@@ -420,7 +420,7 @@ internal sealed partial class Shell
         new string(role.Where(c => !char.IsWhiteSpace(c)).ToArray())
             .Normalize(NormalizationForm.FormC);
 
-    private Task OpenVaultSearchActor(VaultActor actor) => OpenVaultActor(actor, fromSearch: true);
+    private Task OpenVaultSearchActor(VaultActor actor) => OpenVaultActor(actor, fromSearch: true, allServerViews: false);
 
     private async Task OpenVaultFavoriteDetails(CardRow card)
     {

@@ -6,8 +6,6 @@
  * compares a captured generation with contentGeneration, or checks cancellation, after each await
  * so results from an outdated load are dropped.
  */
-namespace Norrevel.Windows.Dev;
-
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
@@ -33,6 +31,7 @@ using Windows.Media.Playback;
 using Windows.Security.Credentials;
 using Windows.UI.Text;
 using WinRT.Interop;
+namespace Norrevel.Windows.Dev;
 
 sealed partial class Shell {
     readonly Window window;
@@ -80,7 +79,6 @@ sealed partial class Shell {
     FrameworkElement? pageHeader;
     Grid? pageFrame;
     MusicSession? music;
-    SavedLogin? remembered { get; set; }
 
     /// <summary>
     /// Each view is paged in blocks of 60 until a page returns fewer. For example, 130 works read

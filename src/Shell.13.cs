@@ -24,7 +24,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Windows.AppLifecycle;
-using Norrevel.Presentation;
 
 namespace Norrevel.Windows.Dev;
 
@@ -199,12 +198,9 @@ internal sealed partial class Shell
             }
             // Dropped until ShowMusic has rebuilt the page for the current epoch.
             if (musicEpoch != epoch) return;
-            musicState = next;
+            // cta applies the newest snapshot to every music view and tells home of a new part.
+            cta();
             musicMenu?.Mark(musicHome?.ShownPage() ?? "");
-            musicHome?.NowPlaying(next?.Item);
-            musicPlayer?.Changed(next);
-            musicPlayBar?.Changed(next);
-            musicNow?.Changed(next);
             ShowMusicMenu();
             UpdateMusicPanel();
             MusicSpin();
@@ -302,7 +298,7 @@ internal sealed partial class Shell
     private void InitializeMusicRecord()
     {
         // The resume record lives in a file under the profile root.
-        musicResume = new(Path.Combine(DevProfile.Root, "music-resume.json"));
+        musicResume = new(System.IO.Path.Combine(DevProfile.Root, "music-resume.json"));
         // The history store gets no client while there is no api. Its recent-list changes are
         // moved to the UI thread before the home page reloads.
         musicHistory = new(() => api is null ? null : MainMusicClient())
@@ -567,7 +563,7 @@ internal sealed partial class Shell
         UpdateMusicBar();
     }
 
-    private static string MusicLayoutPath => Path.Combine(DevProfile.Root, "music-layout.json");
+    private static string MusicLayoutPath => System.IO.Path.Combine(DevProfile.Root, "music-layout.json");
 
     // The wide layout has three columns: the side menu, the page and the now-playing panel.
     // The play bar belongs to the window and stretches with it.

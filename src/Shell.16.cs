@@ -162,7 +162,7 @@ internal sealed partial class Shell {
             if (CatalogRules.String(item, "kind") != "cast" || CatalogRules.String(item, "key") is not { Length: > 0 } key || CatalogRules.String(item, "name") is not { Length: > 0 } name) return null;
             var alt = CatalogRules.String(item, "alt") ?? "";
             var thumbnail = CatalogRules.String(item, "thumb");
-            var photo = PersonPhotos.Path(images.Origin, thumbnail, portrait: true);
+            var photo = PersonPhotos.Path(images.Origin, thumbnail, vault: true);
             var portrait = new CardRow(name, "", name, photo, row.Id, 0, images, generation, null, 0, 0, "", "", "");
             return new VaultActor(key, name, alt, portrait, CatalogRules.Number(item, "count") ?? 0, [row], thumbnail);
         }, cancellation);
@@ -408,9 +408,9 @@ internal sealed partial class Shell {
     /// otherwise). If none matches, view id 0 falls back to the first view without a peer, and
     /// every other case gives "".
     /// </summary>
-    string SourceIdOf(CardRow c) => registry.FirstOrDefault(v => !v.Spoiler && v.Id == c.ViewId && (!v.Peer.HasValue ? api!.BaseAddress : SourceAccess.Origin(v)) == c.Images.Origin)?.SourceId ?? (c.ViewId == 0 ? registry.FirstOrDefault(v => !v.Peer.HasValue)?.SourceId ?? "" : "");
+    string Source(CardRow c) => registry.FirstOrDefault(v => !v.Spoiler && v.Id == c.ViewId && (!v.Peer.HasValue ? api!.BaseAddress : SourceAccess.Origin(v)) == c.Images.Origin)?.SourceId ?? (c.ViewId == 0 ? registry.FirstOrDefault(v => !v.Peer.HasValue)?.SourceId ?? "" : "");
 
-    async Task StopPlaybackForExit() {
+    async Task CleanupBeforeExit() {
         // Live and VOD playback stop at the same time, and only then does the optional exit-check
         // hook run.
         await Task.WhenAll(StopLive(false), CloseVod(false));

@@ -338,7 +338,7 @@ internal sealed partial class Shell
         // Saved rows are reused only when the snapshot's account key matches this server and
         // username; otherwise an empty list is used.
         var savedHome = saved.Account == HomeSnapshot.Key(session.BaseAddress!, remembered.Username)
-            ? SnapshotHomeRows(saved, session, generation)
+            ? SnapshotHomeRows(saved, session, generation, false)
             : [];
         homeMemory = savedHome.Count == 0 ? null : savedHome;
         homeGeneration = generation;

@@ -212,7 +212,7 @@ internal sealed partial class Shell
         /// </summary>
         internal Task<HttpClient> Open()
         {
-            return SourceAccess.Open(load.main, row, trailers: false, new Func<Uri, string, HttpClient>(load.owner.Client),
+            return SourceAccess.Open(load.main, row, admin: false, new Func<Uri, string, HttpClient>(load.owner.Client),
                                      load.page.Scope.Token);
         }
     }
@@ -313,7 +313,7 @@ internal sealed partial class Shell
         internal Task<HttpClient> Open()
         {
             return SourceAccess.Open(load.main, row,
-                trailers: false, new Func<Uri, string, HttpClient>(load.owner.Client), load.page.Scope.Token);
+                admin: false, new Func<Uri, string, HttpClient>(load.owner.Client), load.page.Scope.Token);
         }
     }
 

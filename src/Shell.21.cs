@@ -415,8 +415,8 @@ internal sealed partial class Shell
 
         /// <summary>
         /// The busy flag keeps rechecks from overlapping. This handler is async void, so every
-        /// failure is caught here and shown as a message instead. The check runs with enforce set
-        /// to false.
+        /// failure is caught here and shown as a message instead. The check runs with restoreHome
+        /// set to false.
         /// </summary>
         internal async void OnRecheck(object a, RoutedEventArgs b)
         {
@@ -427,7 +427,7 @@ internal sealed partial class Shell
             owner.busy = true;
             try
             {
-                await owner.CheckAccess(owner.epoch, owner.scope.Token, enforce: false);
+                await owner.CheckAccess(owner.epoch, owner.scope.Token, restoreHome: false);
             }
             catch
             {
@@ -445,18 +445,18 @@ internal sealed partial class Shell
         }
     }
 
-    private sealed partial class PlayerSettings
+    private sealed partial class qp
     {
-        public Shell owner;
+        public Shell fpt;
 
         public StackPanel body;
 
         public List<Button> buttons;
 
-        internal void Change(Func<PlayerPreference, PlayerPreference> change)
+        internal void SetPref(Func<PlayerPreference, PlayerPreference> change)
         {
             // Applies the change to the current preference and saves the result through the owner.
-            owner.SavePlayerPreference(change(owner.playerPreference));
+            fpt.SavePlayerPreference(change(fpt.playerPreference));
         }
     }
 }

@@ -1,9 +1,9 @@
 /*
- * Drives the main window's modal flows and its settings panel. The update prompt, the PIN unlock
- * and PIN management each build a ContentDialog on the shell's root XamlRoot. The PIN flows do
- * their async checks inside PrimaryButtonClick under a deferral: they set args.Cancel to keep the
- * dialog open on failure, and set a local flag that the caller reads after ShowAsync returns to
- * start follow-up work. The nested qp class rebuilds its body panel for one of four settings
+ * Drives the main window's modal flows and its settings panel. The update prompt and PIN
+ * management each build a ContentDialog on the shell's root XamlRoot. The PIN flow does its async
+ * checks inside PrimaryButtonClick under a deferral: it sets args.Cancel to keep the dialog open
+ * on failure, and sets a local flag that the caller reads after ShowAsync returns to start
+ * follow-up work. The nested qp class rebuilds its body panel for one of four settings
  * sections, and each control writes back through SetPref with a function that returns a changed
  * copy of the player preference record.
  */
@@ -41,90 +41,14 @@ sealed partial class Shell {
             await RestartForUpdate();
     }
 
-    async Task CreateSpoilerPin() {
-        var pin = new PasswordBox { PlaceholderText = "PIN 4자리", PasswordChar = '*', MaxLength = 4, Width = 200 };
-        var message = new TextBlock {
-            Foreground = Theme.Err,
-            TextWrapping = TextWrapping.Wrap,
-            Visibility = Visibility.Collapsed
-        };
-        // Set only inside the click handler after a successful unlock, and read once ShowAsync has
-        // returned, so the follow-up runs after the dialog has closed.
-        bool opened = false;
-        var dialog = new ContentDialog {
-            Title = "PIN",
-            Content = new StackPanel {
-                Width = 280,
-                Spacing = 12,
-                Children = {
-                    new TextBlock {
-                        Text = "PIN 4자리를 입력해 주세요.",
-                        Foreground = (Brush)app.Resources["MsHint"],
-                        TextWrapping = TextWrapping.Wrap
-                    },
-                    pin,
-                    message
-                }
-            },
-            PrimaryButtonText = "열기",
-            CloseButtonText = "취소",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = root.XamlRoot
-        };
-        dialog.PrimaryButtonClick += async (_, args) => {
-            // The deferral holds the dialog while the unlock is awaited, so it is completed in
-            // finally on every path, including the early return after logout.
-            var deferral = args.GetDeferral();
-            try {
-                // Requires exactly four ASCII digits. For example "12a4", or a three-digit entry,
-                // throws here and reaches the catch below without any network call, so it shows
-                // the same error line as a failed unlock.
-                if (pin.Password.Length != 4 || !pin.Password.All(char.IsAsciiDigit))
-                    throw new SpoilerException("", false, 400);
-                var rows = (await SpoilerAccess.Unlock(api, pin.Password, Client, scope.Token)).Rows;
-                // Drops every current entry flagged Spoiler before adding the returned rows, so
-                // unlocking twice leaves no duplicates.
-                registry.RemoveAll(x => x.Spoiler);
-                registry.AddRange(rows);
-                opened = true;
-            } catch (OperationCanceledException) {
-            } catch (Exception exception) {
-                // An exception with Logout set logs out and returns without setting Cancel, so the
-                // dialog closes instead of asking again.
-                if (exception is SpoilerException { Logout: true }) {
-                    Logout();
-                    return;
-                }
-                args.Cancel = true;
-                pin.Password = "";
-                // Shows Status when the exception is a SpoilerException with a positive Status,
-                // and 500 otherwise. For example, a network exception displays 500.
-                message.Text = $"인증 실패 (Error: {((exception as SpoilerException)?.Status is > 0 ? ((SpoilerException)exception).Status : 500)})";
-                message.Visibility = Visibility.Visible;
-                CloseLater(dialog);
-            } finally {
-                deferral.Complete();
-            }
-        };
-        await dialog.ShowAsync();
-        if (opened) {
-            ReveaRow.cover.StartPreload();
-            CompletePreload();
-            // The page fades in only when home is the active page; the other follow-up steps
-            // always run after an unlock.
-            if (active == "home") FadePage(true);
-            ShowPinPad();
-        }
-    }
-
     /// <summary>
     /// Only "create", "change" and "remove" are told apart. Create hides the current-PIN box,
     /// remove hides the two new-PIN boxes, and change shows all three.
     /// </summary>
-    async Task ManageSpoilerPin(string mode) {
-        var current = new PasswordBox { PlaceholderText = "현재 PIN 4자리", PasswordChar = '*', MaxLength = 4, Width = 200 };
-        var fresh = new PasswordBox { PlaceholderText = "새 PIN 4자리", PasswordChar = '*', MaxLength = 4, Width = 200 };
-        var again = new PasswordBox { PlaceholderText = "새 PIN 확인", PasswordChar = '*', MaxLength = 4, Width = 200 };
+    async Task EditPin(string mode) {
+        var current = new PasswordBox { PlaceholderText = "현재 PIN 4자리", PasswordChar = "*", MaxLength = 4, Width = 200 };
+        var fresh = new PasswordBox { PlaceholderText = "새 PIN 4자리", PasswordChar = "*", MaxLength = 4, Width = 200 };
+        var again = new PasswordBox { PlaceholderText = "새 PIN 확인", PasswordChar = "*", MaxLength = 4, Width = 200 };
         var message = new TextBlock {
             Foreground = Theme.Err,
             TextWrapping = TextWrapping.Wrap,
@@ -158,13 +82,13 @@ sealed partial class Shell {
             try {
                 // The checks run in order, so in change mode with both fields wrong, only the
                 // current-PIN message appears.
-                if (mode != "create" && !IsSpoilerPin(current.Password)) {
+                if (mode != "create" && !IsPin(current.Password)) {
                     Fail("지금 PIN 4자리를 입력해 주세요.");
                     return;
                 }
                 // For example, a new PIN of 1234 with a confirmation of 1243 fails here, before
                 // any request is made.
-                if (mode != "remove" && (!IsSpoilerPin(fresh.Password) || fresh.Password != again.Password)) {
+                if (mode != "remove" && (!IsPin(fresh.Password) || fresh.Password != again.Password)) {
                     Fail("새 PIN 4자리를 두 번 똑같이 입력해 주세요.");
                     return;
                 }
@@ -194,7 +118,7 @@ sealed partial class Shell {
     private sealed partial class qp {
         // 탭은 많아지고 칸은 좁아서, 소리·재생·자막을 각각 칸을 차지하는 상단 탭으로 두지 않는다.
         // 이미 지나온 구획 트레일[b54ad32]처럼 선택한 항목을 한쪽에 바로 펼친다 — 고를 것이 넷이라 한 화면에 다 들어간다.
-        void ShowSettingsSection(int index) {
+        internal void ShowSettingsSection(int index) {
             // Cleared first because every section appends rows to body. The index must be 0 to 3
             // in the array order below; for example, 2 builds the audio rows, and only the button
             // at index 2 gets the accent border.
@@ -233,8 +157,8 @@ sealed partial class Shell {
         void PlaybackSettings() {
             AddComboSetting("기본 배속", new[] { ("0.75×", 0.75), ("1×", 1.0), ("1.25×", 1.25), ("1.5×", 1.5), ("2×", 2.0) },
                 fpt.playerPreference.Speed, (p, v) => p with { Speed = v });
-            AddComboSetting("뒤로 이동", SecondSteps(new[] { 5, 10, 15, 30 }), fpt.playerPreference.SeekBack, (p, v) => p with { SeekBack = v });
-            AddComboSetting("앞으로 이동", SecondSteps(new[] { 5, 10, 15, 30 }), fpt.playerPreference.SeekForward, (p, v) => p with { SeekForward = v });
+            AddComboSetting("뒤로 이동", SecondChoices(new[] { 5, 10, 15, 30 }), fpt.playerPreference.SeekBack, (p, v) => p with { SeekBack = v });
+            AddComboSetting("앞으로 이동", SecondChoices(new[] { 5, 10, 15, 30 }), fpt.playerPreference.SeekForward, (p, v) => p with { SeekForward = v });
             // 0 means off; the other values are the countdown in seconds.
             AddComboSetting("다음 회차 자동 재생", new[] { ("끔", 0), ("5초 뒤", 5), ("10초 뒤", 10), ("15초 뒤", 15), ("30초 뒤", 30) },
                 fpt.playerPreference.NextCountdown, (p, v) => p with { NextCountdown = v });

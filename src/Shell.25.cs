@@ -20,7 +20,6 @@ using Windows.UI;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using VodTrack = Norrevel.Windows.Player.VodTrack;
 using WinRT.Interop;
 
 namespace Norrevel.Windows.Dev;

@@ -1,9 +1,8 @@
 /*
- * Closes the title detail view, runs a PIN dialog, measures image brightness and reloads the
- * library list, as four independent tasks in the shell window. CloseDetail hides the detail layer,
- * shows the collection layer or body again, restores the saved focus and scroll, and then reloads
- * the home page if it was marked stale. EditPin shows only the fields the mode needs and leaves
- * each save to SavePin. RefreshLibraries rebuilds the registry from the federated listing, polling
+ * Closes the title detail view, measures image brightness and reloads the library list, as three
+ * independent tasks in the shell window. CloseDetail hides the detail layer, shows the collection
+ * layer or body again, restores the saved focus and scroll, and then reloads the home page if it
+ * was marked stale. LoadLibraries rebuilds the registry from the federated listing, polling
  * again while servers report they are still refreshing.
  */
 using Windows.Storage;
@@ -24,7 +23,7 @@ namespace Norrevel.Windows.Dev;
 
 internal sealed partial class Shell
 {
-    private async Task CloseDetail()
+    private async Task CloseDetails()
     {
         // An open person view is closed first and the detail view stays open beneath it; the
         // detail view is also left alone when ReturnToPerson returns true.
@@ -58,50 +57,6 @@ internal sealed partial class Shell
                 await LoadApprovedHome(contentGeneration, true);
             }
         }
-    }
-    /// <summary>
-    /// "create" omits the current-PIN box, "remove" omits both new-PIN boxes, and any other mode
-    /// shows all three.
-    /// </summary>
-    private async Task EditPin(string mode)
-    {
-        if (api == null) return;
-        PasswordBox current = PinBox("지금 PIN");
-        PasswordBox fresh = PinBox("새 PIN 4자리");
-        PasswordBox again = PinBox("새 PIN 한 번 더");
-        var message = new TextBlock
-        {
-            Foreground = Theme.Accent, TextWrapping = TextWrapping.Wrap,
-            Visibility = Visibility.Collapsed, MaxWidth = 300
-        };
-        var panel = new StackPanel { Spacing = 12 };
-        if (mode != "create") panel.Children.Add(current);
-        if (mode != "remove")
-        {
-            panel.Children.Add(fresh);
-            panel.Children.Add(again);
-        }
-        panel.Children.Add(message);
-        var dialog = new ContentDialog
-        {
-            Title = mode == "create" ? "PIN 만들기" : mode == "change" ? "PIN 바꾸기" : "PIN 지우기",
-            Content = panel,
-            PrimaryButtonText = mode == "remove" ? "지우기" : "저장",
-            CloseButtonText = "취소",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = root.XamlRoot
-        };
-        bool done = false;
-        // SavePin gets the dialog's click args and the message block, and done takes whatever it
-        // returns.
-        dialog.PrimaryButtonClick += (sender, args) =>
-            done = SavePin(mode, current, fresh, again, message, args);
-        await dialog.ShowAsync();
-        // All three boxes are cleared after the dialog closes, whether the PIN was saved or
-        // cancelled.
-        current.Password = fresh.Password = again.Password = "";
-        if (done) RefreshSpoilerEntry();
-        if (done && tab == "나") await Navigate("나");
     }
     private static async Task<object> ReadPixels(string path)
     {
@@ -138,7 +93,7 @@ internal sealed partial class Shell
             nonblack_ratio = Math.Round((double)readable / count, 4)
         };
     }
-    private async Task RefreshLibraries(CancellationToken cancellation, long stamp)
+    private async Task LoadLibraries(long stamp, CancellationToken cancellation)
     {
         librariesSettled = false;
         // There are at most five requests, spaced 0, 500, 1200, 2500 and 5000 ms apart;

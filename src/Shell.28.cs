@@ -1,10 +1,7 @@
 /*
- * Opens person pages and manages PIN-gated access to the private libraries. Both openers return
- * early while PersonVisible is true. When they proceed, each pushes a person route with
- * PushPerson, shows a header on its canvas, binds a favourite button and then awaits a loader that
- * fills in credits or works. The PIN dialog counts as passed only when CheckTesterPin succeeds in
- * its primary-button handler. On success, a shared 30-second dispatcher timer runs SpoilerTick and
- * the entry point is refreshed.
+ * Opens person pages. Both openers return early while PersonVisible is true. When they proceed,
+ * each pushes a person route with PushPerson, shows a header on its canvas, binds a favourite
+ * button and then awaits a loader that fills in credits or works.
  */
 using System;
 using System.Linq;
@@ -15,7 +12,7 @@ using Microsoft.UI.Xaml.Input;
 namespace Norrevel.Windows.Dev;
 internal sealed partial class Shell
 {
-    private async Task OpenMetadataPerson(MetadataItem item)
+    private async Task OpenPerson(MetadataItem item)
     {
         // PushPerson is reached only when the action is one of the two person actions, the value
         // is non-blank and all the detail state it takes is present.
@@ -55,46 +52,6 @@ internal sealed partial class Shell
                 PerfTrace.Shown("인물 오류");
             }
         }
-    }
-    private async Task PromptTesterPin()
-    {
-        if (api == null)
-            return;
-        var pin = new PasswordBox { MaxLength = 4, Width = 220 };
-        pin.InputScope = new InputScope { Names = { new InputScopeName(InputScopeNameValue.NumericPin) } };
-        var message = new TextBlock
-        {
-            Foreground = Theme.Accent, TextWrapping = TextWrapping.Wrap,
-            Visibility = Visibility.Collapsed, MaxWidth = 300
-        };
-        var content = new StackPanel { Spacing = 12 };
-        content.Children.Add(new TextBlock
-        {
-            Text = "테스터 전용 핀번호를 입력하세요. (v2.x Debug)", TextWrapping = TextWrapping.Wrap, MaxWidth = 300
-        });
-        content.Children.Add(pin);
-        content.Children.Add(message);
-        var dialog = new ContentDialog
-        {
-            Title = "베타 테스터 인증", Content = content, PrimaryButtonText = "확인", CloseButtonText = "취소",
-            DefaultButton = ContentDialogButton.Primary, XamlRoot = root.XamlRoot
-        };
-        bool opened = false;
-        // Only a primary click sets opened, so closing with the close button leaves it false.
-        dialog.PrimaryButtonClick += (sender, args) => opened = CheckTesterPin(pin, message, args);
-        await dialog.ShowAsync();
-        // The entered PIN is cleared whatever the outcome.
-        pin.Password = "";
-        if (!opened)
-            return;
-        // The timer is created once and reused; removing SpoilerTick before adding it stops the
-        // handler from being attached twice when a PIN is accepted again.
-        spoilerClock ??= window.DispatcherQueue.CreateTimer();
-        spoilerClock.Interval = TimeSpan.FromSeconds(30);
-        spoilerClock.Tick -= SpoilerTick;
-        spoilerClock.Tick += SpoilerTick;
-        spoilerClock.Start();
-        RefreshSpoilerEntry();
     }
     private async Task OpenVaultActor(VaultActor actor, bool fromSearch, bool allServerViews)
     {

@@ -23,7 +23,7 @@ using Microsoft.UI.Xaml.Media;
 using WinRT.Interop;
 namespace Norrevel.Windows.Dev;
 sealed partial class Shell {
- async Task RunRedesignFixture(string stage) {
+ async Task RedesignPlayerScene(string stage) {
   // The media variable is required, so the run throws before any state changes if it is unset.
   if(Environment.GetEnvironmentVariable("NORREVEL_REDESIGN_MEDIA")is not{} media)throw new InvalidDataException();
   redesignFixture=new(media){SubtitleMode="external",InitialReady=true};

@@ -72,7 +72,7 @@ internal sealed partial class Shell
         if (name is "시리즈" or "영화") browseClock = Stopwatch.StartNew();
         if (api is null) return;
         UpdateMusicTab();
-        await StopLive(sendStop: false); await CloseVod(sendStop: false);
+        await StopLive(sendStop: false); await CloseVod(restore: false);
         searchDelay?.Stop();
         if (navigation != navigationRevision || closed) return;
         ApplyPageLayout(name);
@@ -125,7 +125,7 @@ internal sealed partial class Shell
             return;
         }
         // Only "홈" reaches this line, and it always forces a refresh.
-        await LoadApprovedHome(stamp, forceRefresh: true);
+        await LoadApprovedHome(stamp, restoreSnapshot: true);
     }
 
     /// <summary>
@@ -248,7 +248,7 @@ internal sealed partial class Shell
         {
             Title = "잠금 해제", PrimaryButtonText = "확인", CloseButtonText = "취소", DefaultButton = ContentDialogButton.Primary,
             XamlRoot = window.Content.XamlRoot,
-            Content = new PasswordBox { PlaceholderText = "시크릿 PIN", WindowActivationMode = PasswordBoxWindowActivationMode.Never }
+            Content = new PasswordBox { PlaceholderText = "시크릿 PIN" }
         };
         // The dialog is shown again after each failed primary attempt; success, cancellation, rate
         // limiting or another error ends the loop.
@@ -259,7 +259,18 @@ internal sealed partial class Shell
             {
                 // Buttons are disabled while the unlock request is in flight.
                 dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled = false;
-                await SpoilerAccess.Unlock(api, pin, scope.Token);
+                var rows = (await SpoilerAccess.Unlock(api, pin, Client, scope.Token)).Rows;
+                // The unlocked views replace any earlier spoiler rows, so unlocking twice leaves no
+                // duplicates.
+                registry.RemoveAll(x => x.Spoiler);
+                registry.AddRange(rows);
+                // The timer is created once and reused; removing SpoilerTick before adding it stops
+                // the handler from being attached twice when a PIN is accepted again.
+                spoilerClock ??= window.DispatcherQueue.CreateTimer();
+                spoilerClock.Interval = TimeSpan.FromSeconds(30);
+                spoilerClock.Tick -= SpoilerTick;
+                spoilerClock.Tick += SpoilerTick;
+                spoilerClock.Start();
                 RefreshSpoilerEntry(); return;
             }
             catch (OperationCanceledException) { return; }
@@ -322,45 +333,11 @@ internal sealed partial class Shell
     }
 
     /// <summary>
-    /// The fields depend on the mode: create has only a new PIN, remove only the current one, and
-    /// change has both. Each null field is read only in modes where it was created.
-    /// </summary>
-    async Task EditPin(string mode)
-    {
-        var panel = new StackPanel { Spacing = 8 };
-        PasswordBox Password(string placeholder)
-        { var value = new PasswordBox { PlaceholderText = placeholder, WindowActivationMode = PasswordBoxWindowActivationMode.Never }; panel.Children.Add(value); return value; }
-        var current = mode == "create" ? null : Password("현재 PIN");
-        var next = mode == "remove" ? null : Password("새 PIN");
-        var dialog = new ContentDialog
-        {
-            Title = mode == "remove" ? "잠금을 지울까요" : mode == "create" ? "PIN 만들기" : "PIN 바꾸기",
-            Content = panel, PrimaryButtonText = "확인", CloseButtonText = "취소",
-            DefaultButton = ContentDialogButton.Primary, XamlRoot = window.Content.XamlRoot
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        try
-        {
-            if (mode == "remove") await SpoilerAccess.Remove(api, current.Password, scope.Token);
-            else if (mode == "create") await SpoilerAccess.Create(api, next.Password, scope.Token);
-            else await SpoilerAccess.Change(api, current.Password, next.Password, scope.Token);
-            // Re-reading availability updates spoilerPinSet, and rebuilding the "나" page swaps the
-            // create button for change and remove, or back.
-            if (api is not null) await CheckSpoiler(contentGeneration);
-            if (tab == "나") await Navigate("나");
-        }
-        catch (Exception error)
-        {
-            MessageBox($"PIN을 저장하지 못했습니다.\n{error.GetType().Name}: {error.Message}".Trim());
-        }
-    }
-
-    /// <summary>
     /// Timer handler. When a refresh is due, a false result locks locally; cancellation ends the
     /// tick silently. Then access that is no longer open is locked, and open access just has its
     /// styling refreshed.
     /// </summary>
-    async void SpoilerTick(DispatcherQueueTimer sender, object args)
+    async void SpoilerTick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object args)
     {
         if (SpoilerAccess.RefreshDue)
         {
@@ -371,21 +348,6 @@ internal sealed partial class Shell
             catch (OperationCanceledException) { return; }
         }
         if (!SpoilerAccess.IsOpen) await LockSpoiler(false); else RefreshSpoilerEntry();
-    }
-
-    /// <summary>
-    /// The local lock and UI update happen first, so the entry disappears even if the server call
-    /// fails. Errors from that call are ignored, and it uses the current page token.
-    /// </summary>
-    async Task LockSpoiler(bool tellServers)
-    {
-        SpoilerAccess.Lock();
-        RefreshSpoilerEntry();
-        if (tellServers)
-        {
-            try { await SpoilerAccess.Lock(api, contentScope?.Token ?? CancellationToken.None); }
-            catch { }
-        }
     }
 
     /// <summary>
@@ -553,27 +515,12 @@ internal sealed partial class Shell
     }
     /// <summary>
     /// Runs every source job with at most six in flight, and the replies come back in SourceJobs
-    /// order. The local job uses the main api with a fixed profile, while external ones fetch a
-    /// profile and use CacheFor.
+    /// order. Each job is one Fetch_source call, which turns any failure into a failed reply.
     /// </summary>
     async Task<SourceReply[]> QuerySources(long content, bool home, string query, CancellationToken cancellation)
     {
         var main = api ?? throw new InvalidOperationException();
         using var slots = new SemaphoreSlim(6);
-        return await Task.WhenAll(SourceJobs().Select(async job =>
-        {
-            // The wait sits outside try, so a cancellation while waiting releases no slot it never
-            // took.
-            await slots.WaitAsync(cancellation);
-            try
-            {
-                var profile = job.Local ? new ServerProfile(Api.LocalBase, "norrevel") : await Api.Profile(job.External);
-                return new SourceReply(job.Local, job.Base, [.. await CardQueries.Load(
-                    job.Local ? main : CacheFor(job.Base), profile, job.Libraries, content, v => contentGeneration == v, home, query, cancellation)]);
-            }
-            catch (OperationCanceledException) { throw; }
-            catch { return new(job.Local, job.Base, []); }
-            finally { slots.Release(); }
-        }));
+        return await Task.WhenAll(SourceJobs().Select(job => Fetch_source(job, main, slots, content, home, query, cancellation)));
     }
 }

@@ -36,7 +36,7 @@ sealed partial class Shell {
                 if (view is null) continue;
                 // Without an in-memory choice it uses the saved sort, region "전체" and no
                 // countries.
-                var choice = viewChoices.GetValueOrDefault(view.Key, (SavedSort(view), "전체", Array.Empty<string>()));
+                var choice = viewChoices.GetValueOrDefault(view.Key, (sort: SavedSort(view), region: "전체", countries: Array.Empty<string>()));
                 var genres = viewGenres.GetValueOrDefault(view.Key, Array.Empty<string>());
                 var query = CatalogRules.Query(view.Kind, choice.sort, choice.countries, genres);
                 var key = $"{view.Key}\n{query}";
@@ -143,7 +143,7 @@ sealed partial class Shell {
     /// </summary>
     async Task<bool> ShowListHead(LibraryRow row, HttpClient request, string resource, long content, long stamp, CancellationToken cancellation) {
         BrowseFetch head;
-        try { head = await FetchRows(row, request, resource, currentSort, content, spoiler: false, initialLimit: ListHeadRows).WaitAsync(cancellation); }
+        try { head = await FetchRows(row, request, resource, currentSort, content, index: false, limit: ListHeadRows).WaitAsync(cancellation); }
         catch (OperationCanceledException) { throw; }
         catch { return false; }
         var rows = head.Rows;
@@ -192,7 +192,7 @@ sealed partial class Shell {
                 var button = new MenuFlyoutItem { Text = label, IsEnabled = available };
                 // Each click checks the generation captured when the menu was built, so an item
                 // from an older view does nothing.
-                button.Click += async (_, _) => { if (content != contentGeneration) return; regionLabel = label; this.countries = countries; catalog.Region.Content = "지역 · " + label; CloseRegionMenu(); await Browse(row, keepChoices: true); };
+                button.Click += async (_, _) => { if (content != contentGeneration) return; regionLabel = label; this.countries = countries; catalog.Region.Content = "지역 · " + label; flyout.Hide(); await Browse(row, keepChoices: true); };
                 flyout.Items.Add(button);
             }
             item("전체", [], true);
@@ -234,7 +234,7 @@ sealed partial class Shell {
             var request = api;
             if (row.Peer is not null) request = viewClient ?? (opened = await Task.Run(() => SourceAccess.Open(api, row, admin: false, Client, cancellation), cancellation));
             var resource = $"libraries/{row.Id}/" + CatalogRules.Query(row.Kind, currentSort, countries, viewGenres.GetValueOrDefault(row.Key, []));
-            var fetched = await FetchRows(row, request, resource, currentSort, content, spoiler: false).WaitAsync(cancellation);
+            var fetched = await FetchRows(row, request, resource, currentSort, content, index: false).WaitAsync(cancellation);
             // Results are discarded if the view, generation, stamp or spoiler access changed
             // during the fetch.
             if (fetched.Denied || !Current(stamp) || content != contentGeneration || selectedView?.Key != row.Key || !SpoilerAccess.IsOpen) return;
@@ -256,7 +256,7 @@ sealed partial class Shell {
     void EnableHomeBadges() {
         var main = api; var cancellation = contentScope.Token; var home = catalog.HomeSurface;
         // Deferred at low priority; skipped if cancelled or badges are already active.
-        home.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => {
+        home.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => {
             if (cancellation.IsCancellationRequested || home.Badges?.Active == true) return;
             // Keyed by origin and id: the main base address for local rows, SourceAccess.Origin
             // for peers. Rows whose origin throws InvalidDataException are left out; a duplicate

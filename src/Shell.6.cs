@@ -250,7 +250,7 @@ internal sealed partial class Shell {
     var embedded = new ServerSubtitle(101, "embedded", "srt", "ko", 42, false, false, false);
     VodTrack[] tracks = [
       new(7, "sub", "und", "", "subrip", 42, false),
-      new(8, "sub", "und", "[한국어]", "ssa", 43, false, External: true),
+      new(8, "sub", "und", "[한국어]", "ssa", 43, External: true),
       new(9, "sub", "eng", "[한국어]", "ass", 44, false),
       new(10, "sub", "", "(Kor)", "ass", 45, false),
       new(11, "sub", "und", "Korea", "ass", 46, false),

@@ -22,6 +22,8 @@ internal sealed partial class Shell
         // LivePlaybackCheck file.
         if(Program.LiveExitOnly){await CheckLiveExit();return;}
         var checks=new List<string>();
+        // A failed check throws with its name, so checks holds only the checks that passed.
+        void Ensure(bool ok,string name){if(!ok)throw new InvalidDataException(name);checks.Add(name);}
         // Declared outside the try so the catch and finally can report on and dispose the fixture
         // even when construction failed; hence the null-conditional reads there.
         LiveFixture?fixture=null;
@@ -114,6 +116,8 @@ internal sealed partial class Shell
     {
         LiveFixture? fixture=null;
         var checks=new List<string>();
+        // A failed check throws with its name, so checks holds only the checks that passed.
+        void Ensure(bool ok,string name){if(!ok)throw new InvalidDataException(name);checks.Add(name);}
         try
         {
             fixture=new(Program.LiveAssets);
@@ -275,6 +279,8 @@ internal sealed partial class Shell
     async Task CheckPosters()
     {
         var checks=new List<string>();
+        // A failed check throws with its name, so checks holds only the checks that passed.
+        void Ensure(bool ok,string name){if(!ok)throw new InvalidDataException(name);checks.Add(name);}
         var observations=new Dictionary<string,object?>();
         try
         {

@@ -81,7 +81,7 @@ sealed partial class Shell
          var local = new ImageSession(main, main.BaseAddress!);
          async Task<PeopleHit> ToPerson(VaultFavorite item)
          {
-            var source = Sources.Find(item.View.Server, item.View.ViewId);
+            var source = Sources.Find(item.View.Peer, item.View.Id);
             // A favourite whose server and view match no current source is still listed, carrying
             // the unavailable text instead of a thumbnail.
             if (source is null) return item.ToPerson(UnavailableFavorite);
@@ -204,7 +204,7 @@ sealed partial class Shell
          // shown and before any click handler is attached.
          if (cancellation.IsCancellationRequested || reply.Status != HttpStatusCode.OK) return;
          var saved = reply.Items.Any(item => item.Key == target.Key
-            && item.View.Server == target.View.Server && item.View.ViewId == target.View.ViewId);
+            && item.View.Peer == target.View.Peer && item.View.Id == target.View.Id);
          SetFavoriteHeart(button, saved);
          button.Click += async (_, _) =>
          {
@@ -220,7 +220,7 @@ sealed partial class Shell
             {
                var current = await ReadPublicPersonFavorites(main, cancellation);
                var existing = current.Items.FirstOrDefault(item => item.Key == target.Key
-                  && item.View.Server == target.View.Server && item.View.ViewId == target.View.ViewId);
+                  && item.View.Peer == target.View.Peer && item.View.Id == target.View.Id);
                var exists = existing is not null;
                // Shows the state just read before toggling, so the heart matches the server even
                // if the toggle then fails.
@@ -272,7 +272,7 @@ sealed partial class Shell
       if (isAdmin || page.Library.Peer is null || api is not { } main) return [];
       var content = contentGeneration;
       var others = registry.Where(candidate => candidate.SourceId != page.Library.SourceId
-         && candidate.Role != "업로더" && candidate.Role != "크리에이터"
+         && candidate.GroupLabel != "업로더" && candidate.GroupLabel != "크리에이터"
          && (!candidate.Spoiler || SpoilerAccess.IsOpen)).ToArray();
       var found = new List<CardRow>();
       using var peers = new SemaphoreSlim(4);

@@ -6,7 +6,6 @@
  * pending music snapshot into the music views, and declares records for source loading, window
  * placement and watchlist bindings.
  */
-using ThemeTransitions = Microsoft.UI.Xaml.Media.Transitions;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -70,7 +69,7 @@ internal sealed partial class Shell
     /// Tests the predicate before any delay, so a condition that is already true returns at once.
     /// The deadline is checked only after a false result, every 40 ms, for 20 seconds by default.
     /// </summary>
-    internal static async Task cra(Func<bool> predicate, int ms = 20_000)
+    internal static async Task Until(Func<bool> predicate, int ms = 20_000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(ms);
         while (!predicate())
@@ -124,9 +123,9 @@ internal sealed partial class Shell
     }
     private bool crh() => !closed;
     /// <summary>
-    /// Same polling as cra, but in 30 ms steps with a 15 second default.
+    /// Same polling as Until, but in 30 ms steps with a 15 second default.
     /// </summary>
-    internal static async Task crj(Func<bool> predicate, int ms = 15_000)
+    internal static async Task WaitFor(Func<bool> predicate, int ms = 15_000)
     {
         DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
         while (!predicate())
@@ -139,10 +138,10 @@ internal sealed partial class Shell
     /// Builds the snapshot for step n. The sixth and eighth values scale with n, so n = 3 gives
     /// 3000 and 300, while the other fields stay fixed.
     /// </summary>
-    internal static Snapshot crk(long n, string state) => new(n, "fixture-session", 7, 3, 41, n * 1000, 24000, n * 100, state);
-    internal static Snapshot crl(long n, string state) => new(n, "fixture-session", 7, 3, 41, n * 1000, 24000, n * 100, state);
-    internal static TimeSpan crm(int a) => TimeSpan.FromMilliseconds(1);
-    internal static async Task crn(Func<bool> predicate, int seconds = 15)
+    internal static Snapshot Wire(long n, string state) => new(n, "fixture-session", 7, 3, 41, n * 1000, 24000, n * 100, state);
+    internal static Snapshot RetrySnapshot(long n, string state) => new(n, "fixture-session", 7, 3, 41, n * 1000, 24000, n * 100, state);
+    internal static TimeSpan RetryDelay(int a) => TimeSpan.FromMilliseconds(1);
+    internal static async Task UntilSeconds(Func<bool> predicate, int seconds = 15)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds); while (!predicate()) { if (DateTime.UtcNow > deadline) throw new TimeoutException(); await Task.Delay(30); }
     }

@@ -11,23 +11,22 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Graphics;
 using Windows.Storage.Streams;
 using WinRT.Interop;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.System.Registry;
 
 namespace Norrevel.Windows.Dev;
 
 static class SingleInstance
 {
     internal static EventWaitHandle Activation;
+    // Held for the life of the process: a collected mutex would release the name to a second
+    // instance.
+    static Mutex mutex;
     internal static bool Enter(bool activate)
     {
         var name = "Local\\Norrevel.Music.Dev";
-        bool owner; var mutex = new Mutex(true, name, out owner);
+        bool owner; mutex = new Mutex(true, name, out owner);
         Activation = new(false, EventResetMode.AutoReset, name + ".Activate");
         // Auto-reset means each Set releases one wait once.
         if (!owner && activate) Activation.Set();
-        GC.KeepAlive(mutex);
         return owner;
     }
 }

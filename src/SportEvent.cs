@@ -3,7 +3,6 @@
  * the current UTC time.
  */
 namespace Norrevel.Windows.Dev;
-using Norrevel.Windows.Core;
 using System.Text.Json;
 
 internal sealed record SportEvent(string Id, string Title, string League, string? Poster,

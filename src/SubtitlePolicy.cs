@@ -76,7 +76,7 @@ internal static class SubtitlePolicy
         return [.. root.EnumerateArray().Select(row => Parse(row, part, true)).OfType<ServerSubtitle>().DistinctBy(x => x.Id)];
     }
 
-    internal static VodTrack[] Menu(VodTrack[] native, ServerSubtitle[] catalog, ServerSubtitle? preferred, bool vod = false)
+    internal static VodTrack[] Menu(VodTrack[] native, ServerSubtitle[] catalog, ServerSubtitle? preferred = null, bool vod = false)
     {
         var values = new System.Collections.Generic.List<VodTrack>();
         foreach (var track in native)

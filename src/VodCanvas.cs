@@ -154,8 +154,8 @@ internal sealed class VodCanvas : UserControl
     private static StackPanel WindowButtons(UIElement status, params UIElement[] buttons)
     {
         StackPanel row = new() { Orientation = Orientation.Horizontal, Spacing = 10d, VerticalAlignment = VerticalAlignment.Top };
-        _ = row.Children.Add(status);
-        foreach (UIElement button in buttons) { _ = row.Children.Add(button); }
+        row.Children.Add(status);
+        foreach (UIElement button in buttons) { row.Children.Add(button); }
         return row;
     }
 
@@ -350,9 +350,9 @@ internal sealed class VodCanvas : UserControl
         };
         header.Children.Add(this.Back);
         StackPanel titleText = new() { Spacing = 4, Margin = new Thickness(16, 0, 0, 0) };
-        _ = titleText.Children.Add(this.title);
+        titleText.Children.Add(this.title);
         this.episode.FontWeight = FontWeights.Bold;
-        _ = titleText.Children.Add(this.episode);
+        titleText.Children.Add(this.episode);
         Grid.SetColumn(titleText, 1);
         header.Children.Add(titleText);
         this.Status.VerticalAlignment = VerticalAlignment.Center;
@@ -370,19 +370,19 @@ internal sealed class VodCanvas : UserControl
             Height = 144d,
         };
         Grid rail = CardInteraction.Rail(railScroll, 144d, 216d);
-        _ = this.controls.Children.Add(rail);
+        this.controls.Children.Add(rail);
         InitEpisodeRail(rail);
 
-        _ = this.timeline.Children.Add(new Rectangle
+        this.timeline.Children.Add(new Rectangle
         {
             Height = 4d,
             Fill = Theme.Line,
             VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false,
         });
-        _ = this.timeline.Children.Add(this.buffered);
-        _ = this.timeline.Children.Add(this.Position);
-        _ = this.timeline.Children.Add(this.markers);
+        this.timeline.Children.Add(this.buffered);
+        this.timeline.Children.Add(this.Position);
+        this.timeline.Children.Add(this.markers);
         StackPanel dockContent = new() { Spacing = 8d };
         dockContent.Children.Add(this.timeline);
         this.dockBox = VodCanvas.Dock(dockContent);
@@ -398,7 +398,7 @@ internal sealed class VodCanvas : UserControl
         Position.SizeChanged += (_, _) => DrawMarkers();
         Position.PointerEntered += (_, _) => Position.Resources["SliderTrackHeight"] = 6d;
         Position.PointerExited += (_, _) => Position.Resources["SliderTrackHeight"] = 4d;
-        _ = this.controls.Children.Add(this.dockBox);
+        this.controls.Children.Add(this.dockBox);
         Grid panel = new()
         {
             ColumnDefinitions =
@@ -409,7 +409,7 @@ internal sealed class VodCanvas : UserControl
             },
         };
         StackPanel left = new() { Orientation = Orientation.Horizontal, Spacing = 12 };
-        _ = left.Children.Add(this.Rewind);
+        left.Children.Add(this.Rewind);
         this.Pause.FontSize = 22d;
         this.Back.Background = Theme.B(0x1FFFFFFFu);
         this.Back.FontSize = 22d;
@@ -417,26 +417,26 @@ internal sealed class VodCanvas : UserControl
         this.Settings.FontSize = 20d;
         this.Pause.Background = Theme.Ink;
         this.Pause.Foreground = Theme.PrimaryInk;
-        _ = left.Children.Add(this.Pause);
-        _ = left.Children.Add(this.Forward);
-        _ = left.Children.Add(this.Mute);
-        _ = left.Children.Add(this.Volume);
+        left.Children.Add(this.Pause);
+        left.Children.Add(this.Forward);
+        left.Children.Add(this.Mute);
+        left.Children.Add(this.Volume);
         this.time.VerticalAlignment = VerticalAlignment.Center;
         this.time.FontFamily = Theme.Font;
         Microsoft.UI.Xaml.Documents.Typography.SetNumeralAlignment(this.time, FontNumeralAlignment.Tabular);
-        _ = left.Children.Add(this.time);
-        _ = panel.Children.Add(left);
+        left.Children.Add(this.time);
+        panel.Children.Add(left);
         StackPanel right = new() { Orientation = Orientation.Horizontal, Spacing = 10 };
-        _ = right.Children.Add(this.subsPill);
-        _ = right.Children.Add(this.audioPill);
-        _ = right.Children.Add(this.speedPill);
-        _ = right.Children.Add(this.Settings);
-        _ = right.Children.Add(this.Next);
-        _ = right.Children.Add(this.episodesPill);
-        _ = right.Children.Add(this.Full);
+        right.Children.Add(this.subsPill);
+        right.Children.Add(this.audioPill);
+        right.Children.Add(this.speedPill);
+        right.Children.Add(this.Settings);
+        right.Children.Add(this.Next);
+        right.Children.Add(this.episodesPill);
+        right.Children.Add(this.Full);
         Grid.SetColumn(right, 2);
-        _ = panel.Children.Add(right);
-        _ = dockContent.Children.Add(panel);
+        panel.Children.Add(right);
+        dockContent.Children.Add(panel);
         this.controls.VerticalAlignment = VerticalAlignment.Bottom;
         this.overlay.Children.Add(this.controls);
 
@@ -457,14 +457,14 @@ internal sealed class VodCanvas : UserControl
         this.tree.Children.Add(this.osd);
         StackPanel nextContent = new() { Spacing = 12, Padding = new Thickness(16) };
         StackPanel titleRow = new() { Orientation = Orientation.Horizontal, Spacing = 12 };
-        _ = titleRow.Children.Add(this.nextArt);
-        _ = titleRow.Children.Add(this.nextLabel);
-        _ = nextContent.Children.Add(titleRow);
+        titleRow.Children.Add(this.nextArt);
+        titleRow.Children.Add(this.nextLabel);
+        nextContent.Children.Add(titleRow);
         StackPanel nextButtons = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-        _ = nextButtons.Children.Add(this.nextNow);
-        _ = nextButtons.Children.Add(this.nextCancel);
-        _ = nextContent.Children.Add(nextButtons);
-        _ = nextContent.Children.Add(this.nextProgress);
+        nextButtons.Children.Add(this.nextNow);
+        nextButtons.Children.Add(this.nextCancel);
+        nextContent.Children.Add(nextButtons);
+        nextContent.Children.Add(this.nextProgress);
         this.nextCard.Child = nextContent;
         this.tree.Children.Add(this.nextCard);
         this.nextNow.Click += async (_, _) =>
@@ -665,7 +665,7 @@ internal sealed class VodCanvas : UserControl
         this.SyncValue.HorizontalAlignment = HorizontalAlignment.Center;
         this.SyncValue.FontSize = 15d;
         this.SyncValue.FontWeight = FontWeights.Bold;
-        _ = syncCard.Children.Add(row);
+        syncCard.Children.Add(row);
         if (this.SubtitleNotice.Text.Length > 0) { this.settingsContent.Children.Add(this.SubtitleNotice); }
 
         Choice("", this.Audio);
@@ -678,7 +678,7 @@ internal sealed class VodCanvas : UserControl
             {
                 Button button = new() { Content = item.Label, Height = 44d, HorizontalAlignment = HorizontalAlignment.Stretch };
                 button.Click += async (_, _) => { if (this.VersionSelected != null) { await this.VersionSelected(item); } };
-                _ = versionsCard.Children.Add(button);
+                versionsCard.Children.Add(button);
             }
         }
         return;
@@ -860,7 +860,7 @@ internal sealed class VodCanvas : UserControl
                 if (CardInteraction.AllowActivation(button) && this.EpisodeClick != null)
                     await this.EpisodeClick(row);
             };
-            _ = this.episodeItems.Children.Add(button);
+            this.episodeItems.Children.Add(button);
         }
         RefreshRail();
     }

@@ -29,15 +29,15 @@ internal static class VodRecoveryChecks
         // One source serves every handler-driven relay. The handler answers whatever is requested,
         // so the host is never contacted.
         var source = new VodSource(new Uri("https://fixture.invalid/media"), new Dictionary<string, string>(), "proxy", "", null, null, null, 0);
-        // The body is empty while the handler declares eight bytes, and its first read throws
-        // IOException.
+        // The body holds four of the eight bytes the handler declares, and the read after them
+        // throws IOException.
         await using (var relay = new VodRelay(source, new Handler(HttpStatusCode.OK, new BrokenBody(false))))
         {
             await Request(relay);
             Require(relay.BodyInterrupted && relay.Bytes == 4, "body-IOException-recorded");
         }
-        // The same empty body read in converted mode returns 0 at once, so the body ends short of
-        // the declared length without throwing.
+        // The same body read in converted mode returns 0 after its four bytes, so the body ends
+        // short of the declared length without throwing.
         await using (var relay = new VodRelay(source, new Handler(HttpStatusCode.OK, new BrokenBody(true))))
         {
             await Request(relay);
@@ -314,10 +314,11 @@ internal static class VodRecoveryChecks
     }
 
     /// <summary>
-    /// The stream is empty, so Position equals Length from the first read. Unconverted, it throws
-    /// IOException; converted, it returns 0. Only the Memory overload of ReadAsync is overridden.
+    /// The stream holds four bytes, so Position equals Length from the second read. Unconverted, it
+    /// then throws IOException; converted, it returns 0. Only the Memory overload of ReadAsync is
+    /// overridden.
     /// </summary>
-    private sealed class BrokenBody(bool converted) : MemoryStream
+    private sealed class BrokenBody(bool converted) : MemoryStream(new byte[4])
     {
         public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) =>
             Position == Length && !converted ? throw new IOException() : base.ReadAsync(buffer, ct);

@@ -471,6 +471,10 @@ internal sealed class VodRelay : IAsyncDisposable
         private readonly long firstOffset = start;
         internal long Position = start;
         internal long End { get; } = start + length;
+        /// <summary>
+        /// The whole resource's length: the upstream Content-Range total, or End for a 200.
+        /// </summary>
+        internal long Total { get; } = response.Content.Headers.ContentRange?.Length ?? start + length;
         internal long Expires;
         /// <summary>
         /// Parkable only while allowed, not cut short, and not holding a finished read that hit EOF
@@ -564,18 +568,33 @@ internal sealed class VodRelay : IAsyncDisposable
     {
         // -1 stands for any request that is not an open-ended range.
         var body = TakeParked(openStart ?? -1);
+        Task? disconnect = null;
+        if (body is not null)
+        {
+            disconnect = WatchClient(stream, timeout.Token);
+            try
+            {
+                // Reads up to the requested offset before answering, so a body that broke while it
+                // was parked is replaced by a fresh request instead of cutting a begun reply short.
+                while (!head && openStart >= body.Position && await body.Read(disconnect, timeout.Token) is int count) body.Consume(count);
+            }
+            catch (Exception error) when (IsBodyError(error) && !timeout.Token.IsCancellationRequested)
+            {
+                body.Dispose();
+                body = null;
+            }
+        }
         if (body is not null)
         {
             reuseRequests++;
-            bool completed;
+            bool keep;
             try
             {
-                if (!head)
-                {
-                    var disconnect = WatchClient(stream, timeout.Token);
-                    while (await body!.Read(disconnect, timeout.Token) is int count) body.Consume(count);
-                }
-                completed = true;
+                // The reply describes the rest of the parked body from the requested offset.
+                var start = openStart!.Value;
+                await stream.WriteAsync(Header(range is null ? 200 : 206, body.End - start,
+                    range is null ? null : $"bytes {start}-{body.End - 1}/{body.Total}"), timeout.Token);
+                keep = head || await Pipe(client, stream, body, start, disconnect!, timeout.Token);
             }
             catch
             {
@@ -584,13 +603,15 @@ internal sealed class VodRelay : IAsyncDisposable
                     Failure = "truncated-upstream";
                 // After an error the body still counts as done if the client is connected and
                 // every byte has been read.
-                completed = client.Connected && body!.End <= body.Position;
+                keep = client.Connected && body.End <= body.Position;
             }
-            // Kept for another request only when done, still parkable, with no further client data
-            // and accepted by Park; otherwise the upstream response is released.
-            if (!completed || !body!.CanPark || client.Available != 0 || !Park(body)) body.Dispose();
+            // Kept for another request only when it stopped early, still parkable, with no further
+            // client data and accepted by Park; otherwise the upstream response is released.
+            if (!keep || !body.CanPark || client.Available != 0 || !Park(body)) body.Dispose();
             return;
         }
+        // Counts this open's sends, so a redirected open (several sends) is told apart.
+        var sends = Volatile.Read(ref Requests);
         var response = await Fetch(range, head, timeout.Token);
         var mediaType = response.Content.Headers.ContentType?.MediaType ?? "";
         if (mediaType.Contains("mpegurl", StringComparison.OrdinalIgnoreCase)
@@ -657,10 +678,10 @@ internal sealed class VodRelay : IAsyncDisposable
                 return;
             }
             var input = await response.Content.ReadAsStreamAsync(timeout.Token);
-            // Parking is allowed only for a known length when this is the relay's first upstream
-            // send and the source is Verified, so a redirected first open, which counts several
-            // sends, never parks.
-            var fresh = new ParkedBody(response, input, firstBodyOffset, length!.Value, length is not null && Requests == 1 && source.Verified, stop.Token);
+            // Parking is allowed only for a known length when this open took a single upstream
+            // send and the source is Verified, so a redirected open, which counts several sends,
+            // never parks.
+            var fresh = new ParkedBody(response, input, firstBodyOffset, length!.Value, length is not null && Requests - sends == 1 && source.Verified, stop.Token);
             // Completes when the player closes its side, which lets Pipe stop waiting on upstream.
             var disconnected = WatchClient(stream, timeout.Token);
             // Returns without disposing only when Park took ownership of the unfinished body.

@@ -202,7 +202,8 @@ internal sealed partial class VodSession {
     /// </summary>
     internal async Task<object> MeasureTransport() {
         if (source is null || relay is null) throw new InvalidOperationException();
-        var original = await Measure(source.Uri, true), relayed = await Measure(new(relay.Url), false);
+        var original = await Measure(source.Uri, true);
+        var relayed = await Measure(new(relay.Url), false);
         return new { original, relayed,
             scope = "same issued source; sequential bounded 64KiB reads, no API credentials passed to mpv" };
     }

@@ -78,6 +78,11 @@ internal static class VodWarmup
 internal sealed record VodSource(Uri Uri, IReadOnlyDictionary<string,string> Headers, string Status, string Generation, string? Context,
     string? Ticket, string? Refresh, int RefreshAfter){
  /// <summary>
+ /// Parse lets only a ready source leave the API origin, so a proxy or preparing source is known
+ /// to be the server's own stream; VodRelay keeps unfinished bodies open only for those.
+ /// </summary>
+ internal bool Verified => Status is "proxy" or "preparing";
+ /// <summary>
  /// Resolves value against origin. Throws InvalidDataException for overlong text, user info, a
  /// fragment, or any scheme other than https, with http allowed only for loopback hosts; apiOnly
  /// also requires origin's scheme and authority.

@@ -1,0 +1,30 @@
+/*
+ * The state that the lowered check helpers of Shell.Subtitles.Common.cs and Shell.16.cs (cqt…crf,
+ * Check(…, ref le)) and the watchlist staleness test csh read by reference: the list of passed
+ * check names, the tile evidence of a home check, and a watchlist binding's request state.
+ */
+using Microsoft.UI.Xaml.Controls;
+using System.Text.Json;
+
+namespace Norrevel.Windows.Dev;
+
+internal sealed partial class Shell
+{
+    private struct le { internal List<string> checks; }
+    private struct lj { internal List<string> checks; }
+    private struct ll { internal List<string> checks; }
+    private struct ln { internal List<string> checks; }
+    private struct lp { internal List<string> checks; }
+    private struct lq { internal List<string> checks; }
+    private struct lv { internal List<string> checks; }
+    private struct mf { internal List<string> checks; }
+    private struct lt { internal JsonElement[] all; }
+    private struct ng
+    {
+        internal CancellationToken cancellation;
+        internal Button button;
+        internal WatchlistBinding binding;
+        internal DetailCanvas canvas;
+        internal DetailDocument document;
+    }
+}
