@@ -158,9 +158,9 @@ internal sealed class CatalogView
         {
             Grid.SetRow(element, 4); Root.Children.Add(element);
         }
-        PosterScale.ValueChanged += async (_, e) => await ApplyPosterSizeAsync((int)Math.Round(e.NewValue), !DevProfile.Testing);
         posterLevel = PosterSizing.Load(DevProfile.Root);
         PosterScale.Value = posterLevel;
+        PosterScale.ValueChanged += async (_, e) => await ApplyPosterSizeAsync((int)Math.Round(e.NewValue), !DevProfile.Testing);
         Apply();
     }
 

@@ -1,8 +1,8 @@
 /*
  * The state of the music home control that its other parts use: the host's stores and callbacks
  * (set by Shell when it creates the control), the layout flags, the page roots that are built on
- * first open, and the controls, stamps and tokens of each page. Also the wide home's refresh bar,
- * the removal of a track from the open playlist and the playlist row menu's choice.
+ * first open, and the controls, stamps and tokens of each page. Also the covers' image fetch, the
+ * wide home's refresh bar, the removal of a track from the open playlist and the row menu's choice.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -76,6 +76,17 @@ internal sealed partial class MusicHome
     private Grid searchTop;
     private StackPanel bestColumn, trackColumn, albumSection, artistSection;
     private MusicSearchBest searchBest;
+
+    private static PosterCache coverCache;
+
+    /// <summary>
+    /// The image bytes of a cover, through the poster cache: the thumb on the client's origin, asked
+    /// at the decode width, with the client's credentials only on that origin.
+    /// </summary>
+    private static Task<byte[]> CoverBytes(HttpClient client, long viewId, string thumb, int pixels, CancellationToken ct) =>
+        client.BaseAddress is { } origin
+            ? (coverCache ??= new PosterCache()).Get(client, origin, viewId, thumb, ct, pixels)
+            : Task.FromResult<byte[]>(null);
 
     /// <summary>
     /// The 듣기 갱신 bar under the wide home's tiles: reloads the recent plays and with them the

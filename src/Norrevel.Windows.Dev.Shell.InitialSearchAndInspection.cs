@@ -29,7 +29,7 @@ internal sealed partial class Shell
 	/// Each Check call adds its outcome to the checks list, so a failure report shows how far the
 	/// run got.
 	/// </summary>
-	private async Task RunInitialSearchCheck()
+	private async Task CheckInitialSearch()
 	{
 		List<string> checks = new List<string>();
 		try
@@ -101,7 +101,7 @@ internal sealed partial class Shell
 		}
 	}
 
-	private async Task RunLiveSurfaceCheck()
+	private async Task CheckLiveDisplay()
 	{
 		// LiveDisplayActual is tested before LiveClickOnly, so it wins when both are set.
 		if (Program.LiveDisplayActual)

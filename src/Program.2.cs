@@ -185,7 +185,9 @@ private async Task OpenPeopleResult(PeopleHit hit, bool fromListing)
         else
         {
             page.Canvas.ShowLocalPerson(hit.Portrait, hit.Name, hit.Subtitle, root.XamlRoot?.Size.Width ?? 1280, (int)catalog.PosterScale.Value);
-            await LoadLocalPersonWorks(page, hit.Key, hit.Views, (library, path, map, token) => ReadPersonWorks(main, images, library, path, map, token), false);
+            // PeopleRead reuses the open session for the hit's own view and opens one for each other view.
+            var read = new PeopleRead { images = images, match = new PeopleViewMatch { view = view, owner = this, main = main } };
+            await LoadLocalPersonWorks(page, hit.Key, hit.Views, read.Read, false);
         }
     }
     catch (OperationCanceledException) {}

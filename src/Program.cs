@@ -30,7 +30,7 @@ namespace Norrevel.Windows.Dev;
 
 internal sealed partial class Shell
 {
-    async Task OnLoaded(object sender, RoutedEventArgs e)
+    async Task CheckApprovedLive()
     {
         // The catch writes step as stage, so it must change before each stage's first call that
         // can throw.

@@ -1,8 +1,9 @@
 /*
  * Searches the registry's non-spoiler TV and movie libraries for titles and people, and warms
- * server-side search indexes in the background. There are two title paths. SearchInitials
- * downloads every library's title list and matches the query locally through KoreanSearch.
- * SearchMeili asks each server to search and redraws the grid as each reply arrives. Both paths
+ * server-side search indexes in the background. There are two title paths. SearchInitials asks
+ * each library's initial-search endpoint, or reads its whole title list where there is none
+ * (LibrarySearch), and matches the query locally through KoreanSearch. SearchMeili asks each
+ * server to search and redraws the grid as each reply arrives (ViewSearch). Both paths
  * check the content generation and the current search box text before touching the UI, so replies
  * to an older query are dropped. All people reads and warm-ups to one server origin share a
  * two-slot semaphore. Protected libraries have their own warm-up, keyed by access client, and a
@@ -32,56 +33,20 @@ internal sealed partial class Shell
         PerfTrace.Begin("초성 검색 결과");
         var failuresByType = new Dictionary<string, int>();
         var wireKeys = new HashSet<string>();
-        var sessions = new Dictionary<string, Task<ImageSession>>();
+        var resultSessions = new Dictionary<string, ImageSession>();
+        var search = new LibrarySearch
+        {
+            failuresByType = failuresByType, owner = this, main = main, cancellation = cancellation, content = content,
+            sessions = [], query = query, wireKeys = wireKeys, resultSessions = resultSessions
+        };
         subtitle.Text = "초성 검색을 위해 라이브러리 제목을 확인하고 있습니다…";
         // The title reads are started but not awaited until the people search below has also
-        // started, so both run concurrently.
+        // started, so both run concurrently. A library the server refuses (403) is denied and
+        // removed from the registry further down.
         var titleReads = Task.WhenAll(snapshot.Select(async row =>
         {
-            var path = $"auth/norrevel/initial-search/titles?view={row.Id}&kind={row.Kind}";
-            try
-            {
-                var session = await OpenPeopleSession(main, row, cancellation);
-                using var response = await session.Client.GetAsync(path, cancellation);
-                // Also stops when the shell-wide scope is cancelled, even if this search's own
-                // token is still live.
-                scope.Token.ThrowIfCancellationRequested();
-                // A 404 counts as an empty, successful library, so it adds no titles and does not
-                // trigger the partial-failure note.
-                if (response.StatusCode == HttpStatusCode.NotFound)
-                    return (View: row, Titles: Array.Empty<SearchTitle>(), Failed: false, Denied: false);
-                // Any other error status marks the library as both failed and denied, and denied
-                // libraries are removed from the registry further down.
-                if (!response.IsSuccessStatusCode)
-                    return (View: row, Titles: Array.Empty<SearchTitle>(), Failed: true, Denied: true);
-                using var body = await response.Content.ReadAsStreamAsync(cancellation);
-                using var document = await JsonDocument.ParseAsync(body, cancellationToken: cancellation);
-                var root = document.RootElement;
-                return (View: row, Titles: root.EnumerateArray().Select(item => new SearchTitle(
-                        row,
-                        CatalogRules.String(item, "title") ?? "",
-                        CatalogRules.String(item, "spoiler"),
-                        CatalogRules.Integer(item, "year"),
-                        CatalogRules.String(item, "poster"),
-                        CatalogRules.String(item, "logo"),
-                        CatalogRules.String(item, "mtime"),
-                        CatalogRules.Integer(item, "art"),
-                        CatalogRules.Number(item, "rating"))).ToArray(), Failed: false, Denied: false);
-            }
-            catch (OperationCanceledException) when (cancellation.IsCancellationRequested || content != contentGeneration)
-            {
-                // Only cancellation from this search's token, or from a newer content generation,
-                // propagates. Any other OperationCanceledException, such as an HttpClient timeout,
-                // falls through to the failure return.
-                throw;
-            }
-            catch (HttpRequestException) { }
-            catch (IOException) { }
-            catch (JsonException) { }
-            catch (InvalidOperationException) { }
-            // Network, stream, JSON and invalid-operation errors are treated exactly like an error
-            // status, so the library is also removed.
-            return (View: row, Titles: Array.Empty<SearchTitle>(), Failed: true, Denied: true);
+            var (view, titles, failed, forbidden) = await search.SearchLibrary(row);
+            return (View: view, Titles: titles, Failed: failed, Denied: forbidden);
         }));
         // People search runs alongside the title reads, and its task is only awaited in
         // ShowSearchPeople after the grid is drawn.
@@ -92,7 +57,7 @@ internal sealed partial class Shell
         // mismatch abandons the result.
         if (closed || content != contentGeneration || query != searchText.Text.Trim())
             return;
-        // Example: libraries A, B and C, where B returned 500. B is forgotten in the title index,
+        // Example: libraries A, B and C, where B answered 403. B is forgotten in the title index,
         // removed from registry and viewChoices, and the library filter is re-run.
         var exposed = loaded.Where(x => x.Denied).Select(x => x.View).ToArray();
         if (exposed.Length > 0)
@@ -120,13 +85,12 @@ internal sealed partial class Shell
         // Matching happens entirely on the client across every downloaded title, which is what
         // allows initial-consonant queries.
         var matches = KoreanSearch.Match(loaded.SelectMany(x => x.Titles), query);
-        var resultSessions = new Dictionary<string, ImageSession>();
         var failures = loaded.Count(x => x.Failed);
 
-        // A session is opened once per distinct library key rather than once per match.
-        foreach (var library in matches.Select(x => x.Library).DistinctBy(LibraryKey))
+        // A session is opened once per distinct session key rather than once per match.
+        foreach (var library in matches.Select(x => x.Library).DistinctBy(search.SessionKey))
         {
-            try { resultSessions[LibraryKey(library)] = await OpenPeopleSession(main, library, cancellation); }
+            try { resultSessions[search.SessionKey(library)] = await search.Session(library); }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested || content != contentGeneration) { return; }
             catch { failures++; }
         }
@@ -135,11 +99,7 @@ internal sealed partial class Shell
 
         // Example: three matches, two from A and one from B, where B's session failed to open.
         // Only the two cards from A are shown and the subtitle carries the partial-failure note.
-        var cards = matches.Where(match => resultSessions.ContainsKey(LibraryKey(match.Library))).Select(match =>
-        {
-            var card = ToCard(match, resultSessions[LibraryKey(match.Library)], content);
-            return card with { Badge = Badge(match), SearchKind = match.Library.Title };
-        }).ToArray();
+        var cards = matches.Where(search.HasSession).Select(search.ToCard).ToArray();
         catalog.UseGrid("search");
         catalog.Browse(cards, false);
         catalog.HideBrowseTools();
@@ -147,118 +107,30 @@ internal sealed partial class Shell
         // The people rail is filled only after the title grid, and only if the search is still
         // current.
         await ShowSearchPeople(people, content, query);
-
-        static string LibraryKey(LibraryRow library) => library.Key;
     }
 
     /// <summary>
     /// Sends the query to every library's server search endpoint at once. Each library's reply is
     /// stored in its own slot, and the whole grid is redrawn from all replies so far whenever one
-    /// arrives.
+    /// arrives (ViewSearch).
     /// </summary>
     private async Task SearchMeili(long content, string query, CancellationToken cancellation)
     {
         var main = api ?? throw new InvalidOperationException();
         var views = PeopleViews();
-        // Indexed by view position, so each reply's session can later be matched back to its view
-        // key.
-        var replies = new (SearchTitle[] Titles, ImageSession Session, bool Used)[views.Length];
-        var visible = new List<SearchTitle>();
+        var search = new ViewSearch
+        {
+            replies = new (SearchTitle[], ImageSession, bool)[views.Length], owner = this, content = content,
+            query = query, visible = [], views = views, main = main, cancellation = cancellation
+        };
         catalog.UseGrid("search");
         // Each library is answered independently, so one slow remote cannot hold back
         // results already received from the others.
-        await Task.WhenAll(views.Select(async (view, index) =>
-        {
-            var path = $"auth/norrevel/search/v2?view={view.Id}&q={Uri.EscapeDataString(query)}";
-            try
-            {
-                var session = await OpenPeopleSession(main, view, cancellation);
-                using var response = await session.Client.GetAsync(path, cancellation);
-                // Error statuses and swallowed exceptions leave the slot unused, and unlike the
-                // initial-consonant search no partial-failure note is shown.
-                if (!response.IsSuccessStatusCode) return;
-                using var body = await response.Content.ReadAsStreamAsync(cancellation);
-                using var document = await JsonDocument.ParseAsync(body, cancellationToken: cancellation);
-                var titles = document.RootElement.EnumerateArray().Select(item =>
-                {
-                    var kind = CatalogRules.String(item, "kind");
-                    var folder = CatalogRules.String(item, "folder") ?? "";
-                    Library? owner = null;
-                    // For peer views, the title's folder is mapped to the peer library it lives
-                    // under. Example: library path "/media/tv/" trims to "/media/tv", which
-                    // matches folder "/media/tv/Show" by prefix but not "/media/tvx". If nothing
-                    // matches that way, a library whose path equals the folder's parent path is
-                    // used.
-                    if (view.Peer is { } local)
-                    {
-                        // Items of kind "radio" are resolved against the peer's radio libraries
-                        // instead of its regular ones.
-                        var libraries = kind == "radio" ? local.Radio : local.Library;
-                        owner = libraries.FirstOrDefault(x => folder == x.Path.TrimEnd('/')
-                            || folder.StartsWith(x.Path.TrimEnd('/') + "/", StringComparison.Ordinal))
-                                ?? libraries.FirstOrDefault(x => x.Path == CatalogRules.ParentPath(folder));
-                    }
-                    // The resolved row keeps the view's Id and Key, so session lookup in Show
-                    // still finds the view's session while the title and name come from the owning
-                    // library.
-                    var row = owner is null ? view : owner.ToRow() with
-                    {
-                        Id = view.Id, Key = view.Key,
-                        Peer = view.Peer?.WithNames(true, owner.Name)
-                    };
-                    return new SearchTitle(
-                        row,
-                        CatalogRules.String(item, "title") ?? CatalogRules.String(item, "sortTitle") ?? "",
-                        owner?.Spoiler ?? CatalogRules.String(item, "spoiler"),
-                        CatalogRules.Integer(item, "year"),
-                        CatalogRules.String(item, "poster"),
-                        CatalogRules.String(item, "logo"),
-                        CatalogRules.String(item, "mtime"),
-                        CatalogRules.Integer(item, "art"),
-                        CatalogRules.Number(item, "rating"));
-                }).ToArray();
-                cancellation.ThrowIfCancellationRequested();
-                // A stale reply is discarded before being recorded, so it never reaches the grid.
-                if (content != contentGeneration || query != searchText.Text.Trim())
-                    return;
-                // The reply is recorded before visible is extended, so every title in visible has
-                // a used reply whose session Show can look up.
-                replies[index] = (titles, session, true);
-                visible.AddRange(titles);
-                Show(false);
-            }
-            catch (OperationCanceledException) when (cancellation.IsCancellationRequested || content != contentGeneration)
-            {
-                throw;
-            }
-            catch { }
-        }));
+        await Task.WhenAll(views.Select(search.Collect));
         // The final pass also hides browse tools and sets the count, but only if nothing
         // superseded the search.
-        if (Current())
-            Show(true);
-
-        bool Current() => !closed && !cancellation.IsCancellationRequested
-            && content == contentGeneration && query == searchText.Text.Trim();
-
-        void Show(bool final)
-        {
-            // Sessions are rebuilt on every redraw from the used replies, keyed by view key, which
-            // is the key each title row carries.
-            var sessions = new Dictionary<string, ImageSession>();
-            for (var i = 0; i < views.Length; i++)
-                if (replies[i].Used)
-                    sessions[views[i].Key] = replies[i].Session;
-            var cards = visible.Select(match =>
-            {
-                var card = ToCard(match, sessions[match.Library.Key], content);
-                return card with { Badge = Badge(match), SearchKind = match.Library.Title };
-            }).ToArray();
-            catalog.Browse(cards, false);
-            if (!final) return;
-            catalog.HideBrowseTools();
-            subtitle.Text = $"{cards.Length}작품";
-        }
+        if (!cancellation.IsCancellationRequested && search.IsCurrent())
+            search.Render(complete: true);
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ namespace Norrevel.Windows.Dev;
 
 internal sealed partial class Shell
 {
-    private async Task RunHomeVerificationAsync()
+    private async Task CheckApprovedHome()
     {
         var checks = new List<string>();
         // Both evidence values start as null so the failure report can still serialize whatever

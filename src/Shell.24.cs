@@ -28,21 +28,19 @@ internal sealed partial class Shell {
  /// include whatever was captured before a check threw. The finally block always clears the update
  /// state and closes the window, whether the run passed or failed.
  /// </summary>
- public async Task RunAsync() { var checks=new List<string>(); object? header=null,home=null; object[]? tiles=null;
+ public async Task CheckHomeStyle() { var checks=new List<string>(); object? header=null,home=null; object[]? tiles=null;
   // A failed check throws its own name as the message, and the catch reports that message as
   // failed_check. Names of passing checks collect in the order they ran.
   void Check(bool ok,string name){ if(!ok) throw new InvalidDataException(name); checks.Add(name); }
   try {
   Program.Stage="corrected-rank-order";
-  string[][] genres=[["서사‧드라마"],["코미디","로맨스"],["가족"],["액션"],["판타지‧SF"],["로맨스"],["가족","판타지‧SF"],["드라마","가족"],["애니메이션"],["스포츠"],["액션","가족"],["스릴러"],["가족","코미디"],["액션","공포‧미스터리"],["드라마"]];
-  // Builds fifteen ranked items. Even ranks are movies, rank 2 is the only adult item, and no item
-  // has a poster, so every item reaches the filter.
-  string json=JsonSerializer.Serialize(new{boards=new{overall=Enumerable.Range(1,15).Select(rank=>new{item=new{title=$"이어보기 차트{rank}",type=rank%2==0?"movie":"series",genres=genres[rank-1],adult=rank==2,images=new{poster=(string?)null}}}).ToArray()}});
+  // Builds fifteen ranked movies (Sample_title); items 2, 6, 10 and 14 are still in theaters.
+  string json=JsonSerializer.Serialize(new{boards=new{overall=Enumerable.Range(1,15).Select(Sample_title).ToArray()}});
   using var document=JsonDocument.Parse(json); var entries=PopularityRules.Parse(document.RootElement,Array.Empty<LibraryRow>(),"overall");
-  // The check requires the kept items to be renumbered 1 through 10 and their ids to be exactly
-  // this list. Items 2, 6, 10 and 14 must therefore be dropped, and with only ten entries
+  // The check requires the kept items to be renumbered 1 through 10 and their source positions to
+  // be exactly this list. Items 2, 6, 10 and 14 must therefore be dropped, and with only ten entries
   // expected, item 15 is not among them.
-  Check(entries.Select(item=>(long)item.Rank).SequenceEqual(Enumerable.Range(1,10).Select(rank=>(long)rank)) && entries.Select(item=>item.Basic.Id).SequenceEqual(new long[]{1,3,4,5,7,8,9,11,12,13}),"filtered-OTT-order-displays-1-through-10");
+  Check(entries.Select(item=>(long)item.Rank).SequenceEqual(Enumerable.Range(1,10).Select(rank=>(long)rank)) && entries.Select(item=>item.SourceRank).SequenceEqual(new long[]{1,3,4,5,7,8,9,11,12,13}),"filtered-OTT-order-displays-1-through-10");
   Program.Stage="home-poster-layout"; var poster=await StyleImage(168,252,true); var backdrop=await StyleImage(320,180,false);
   // Replaces the image fetch with a counting stub whose count is later reported as image_fetches.
   // A row whose aspect ratio truncates to 2 gets a 158-pixel-high image with the flag false. Every
@@ -60,7 +58,7 @@ internal sealed partial class Shell {
   Check(basic.Poster=="/poster" && basic.Landscape=="/backdrop" && CatalogView.Parse(missingPoster.RootElement,session,generation,true,null).Poster is null,"episode-poster-field-is-separated-from-still-and-missing-poster");
   // The row sizes set the tile counts checked below: three continue cards, ten ranking posters and
   // two wide cards.
-  catalog.Home([new("이어보기",[basic,basic with{Title="이어보기 두 작품"},basic with{Title="이어보기 세 작품"}],false,"continue"),new("인기 TOP 10",entries.Select(item=>item.Card).ToArray(),false,"ranking"),new("최근 추가된 회차",[basic,basic with{Title="새 회차"}],false,"wide")]);
+  catalog.Home([new("이어보기",[basic,basic with{Title="이어보기 두 작품"},basic with{Title="이어보기 세 작품"}],false,"continue"),new("인기 TOP 10",entries.Select(item=>Popular(basic,item)).ToArray(),false,"ranking"),new("최근 추가된 회차",[basic,basic with{Title="새 회차"}],false,"wide")]);
   // The delay and the layout pass let the rows render before their measured evidence is read.
   await Task.Delay(650); root.UpdateLayout();
   header=HeaderStyleEvidence; home=catalog.HomeSurface.LayoutEvidence; tiles=catalog.HomeSurface.TileStyleEvidence;

@@ -26,7 +26,7 @@ namespace Norrevel.Windows.Dev;
 
 internal sealed partial class Shell
 {
-    private async Task RunSubtitleSelectionSuiteAsync()
+    private async Task CheckSubtitleRetention()
     {
         // Both start null and are nulled again after cleanup on the success path, so the finally
         // block only ends or disposes what was not already released.
@@ -57,9 +57,9 @@ internal sealed partial class Shell
                     5,
                     new ProgressScope("fixture", "home", Guid.NewGuid().ToString("N")),
                     () => !closed,
-                    autoEnd: true,
-                    subtitleSmokeMode: true,
-                    subtitleCheckPath: Program.SubtitleCheck + ".journal");
+                    silent: true,
+                    controlEnabled: true,
+                    journal: Program.SubtitleCheck + ".journal");
                 // Published in the shared vodSession field, which every exit path clears again.
                 vodSession = session;
                 await session.Start();

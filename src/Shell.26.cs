@@ -27,6 +27,15 @@ internal sealed partial class Shell
         FixtureServer fixture = null;
         VodSession active = null;
         object failure = null;
+        // Each stage opens one fixture-backed session through SubtitleRun and settles it again.
+        var run = new SubtitleRun(this);
+        async Task Open(string mode, string asset = null, int subtitleStatus = 0, int body = 0)
+        {
+            await run.Start(mode, asset, subtitleStatus, body);
+            fixture = run.Fixture; active = run.Active;
+        }
+        Task Settle() => run.Stop();
+        VodSource Source(string generation) => run.Source(generation);
         try
         {
             try
@@ -85,7 +94,7 @@ internal sealed partial class Shell
                 // success report later checks whether it exists.
                 active.Native.Command("screenshot-to-file", Program.SubtitleCheck + ".korean.png", "window");
                 Program.Stage = "subtitle-source-replacement";
-                await active.Load(Source("subtitle-two"), 6);
+                await active.Load(Source("subtitle-two"), 6, false, false);
                 // Selection is read only after SubtitlesSettled completes, so restoring after the
                 // reload has finished.
                 await active.SubtitlesSettled;
@@ -96,7 +105,7 @@ internal sealed partial class Shell
                 // A track with Id 0 stands for subtitles off, the same Id the live menu check
                 // accepts.
                 await active.SelectSubtitle(new VodTrack(0, "sub", "", "", "", null, false, null, false, false, false, false, "", false));
-                await active.Load(Source("subtitle-three"), 6);
+                await active.Load(Source("subtitle-three"), 6, false, false);
                 await active.SubtitlesSettled;
                 // A native "sid" of "no" means no subtitle is active, and the off choice must
                 // survive the new source.

@@ -138,8 +138,8 @@ internal sealed partial class Shell
             // except owned rows with no source.
             if (refreshing)
                 received.AddRange(registry.Where(item => item is not
-                    { Owned: true, Source: null } && !sources.Contains(item.Source)));
-            if (registry.Any(item => item is { Owned: true, Source: null }))
+                    { Peer: null, SourceId: null } && !sources.Contains(item.SourceId)));
+            if (registry.Any(item => item is { Peer: null, SourceId: null }))
                 ResetCaches();
             received.AddRange(VaultViews());
             // titleIndex reconciles against the new rows while the registry still holds the old

@@ -66,18 +66,19 @@ internal sealed partial class Shell
             return;
         PerfTrace.Begin("보관함 배우 열기");
         var page = PushPerson(actor.Portrait, row, client, fromSearch);
+        // PersonVaultRead carries the page, the first view and main for the checks and reads below.
+        var read = new PersonVaultRead { owner = this, page = page, row = row, main = main };
         page.Canvas.ShowLocalPerson(actor.Portrait, actor.Name, actor.Alt, root.XamlRoot?.Size.Width ?? 1280,
             (int)catalog.PosterScale.Value);
         BindVaultFavorite(page.Canvas.PersonFavoriteButton,
             new VaultFavorite("person", actor.Key, row, actor.Name, actor.Alt, actor.Thumb, default),
-            () => PersonPageOpen(page));
+            read.IsPageCurrent);
         // A search opened without allServerViews queries only the actor's own views; otherwise
         // every library view on the first view's server is queried.
         var views = fromSearch && !allServerViews
             ? actor.Views
-            : VaultViews().Where(view => SameVaultServer(view, row)).ToArray();
+            : VaultViews().Where(read.IsSameSource).ToArray();
         // The loader captures main, the api value read on entry.
-        await LoadLocalPersonWorks(page, actor.Key, views,
-            (view, key, map, token) => LoadVaultPersonWorks(main, view, key, map, token), true);
+        await LoadLocalPersonWorks(page, actor.Key, views, read.Read, true);
     }
 }

@@ -34,9 +34,9 @@ sealed partial class Shell {
   detailLibrary=new("fixture","합성 시리즈","tv",3,null,"fixture",null);registry.Add(detailLibrary);
   detailDocument=new(4,41,"달의 기록","시리즈","",null,[],[],null);
   detailCard=new("달의 기록","","",null,3,41,new(api,redesignFixture.Origin),contentGeneration,null,0,0,"","","",4,0,0,0,false);
-  // Episode n becomes row (31+n, 4, n, n*2), so n=1 gives (32, 4, 1, 2), and index 1 is the second
-  // episode used later.
-  EpisodeRow[] seed=Enumerable.Range(1,6).Select(n=>new EpisodeRow(31+n,4,n,n*2,$"합성 {n}화",[],DownloadStatus.None)).ToArray();
+  // Episode n becomes id 31+n, number n and duration n*2, so n=1 gives (32, 1, 2), and index 1 is
+  // the second episode used later.
+  EpisodeRow[] seed=Enumerable.Range(1,6).Select(n=>new EpisodeRow(31+n,$"합성 {n}화","",$"{n}화",detailCard,n,n*2,Markers:[])).ToArray();
   // versionTarget 5 matches the third value of the only version row.
   detailEpisodes.AddRange(seed);versionTarget=5;versionsReceived=true;detail.SetVersions([new(7,"원본 1080p · 한국어 자막",5)]);VodTestSilent=true;body.Visibility=Visibility.Collapsed;
   if(stage.Contains("startcheck")){

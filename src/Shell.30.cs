@@ -60,8 +60,8 @@ sealed partial class Shell
         var library = detailLibrary;
         // These values are recorded before the first await and compared after each await, so that
         // work for a detail view that has since changed is dropped.
-        int stamp = epoch;
-        int content = contentGeneration;
+        long stamp = epoch;
+        long content = contentGeneration;
         long versionRevision = this.versionRevision;
         VodPrepared? preparation = null;
         var timing = System.Diagnostics.Stopwatch.StartNew();
@@ -127,10 +127,10 @@ sealed partial class Shell
                 // reason other than "source-unavailable" shows the stream-limit message.
                 created.StopRequested = reason =>
                 {
-                    _ = DispatcherQueue.TryEnqueue(async () =>
+                    _ = window.DispatcherQueue.TryEnqueue(async () =>
                     {
                         if (!Current(stamp) || content != contentGeneration || versionRevision != this.versionRevision || !detailOpen || windowExiting) return;
-                        detail.Status.Text = reason == "source-unavailable" ? "현재 재생 중인 경로에 접근할 수 없습니다." : VodSession.StreamLimitException.Message;
+                        detail.Status.Text = reason == "source-unavailable" ? "현재 재생 중인 경로에 접근할 수 없습니다." : "동시 스트림 한도를 넘어 재생을 멈췄습니다.";
                         if (!VodTestSilent) await new ContentDialog { XamlRoot = root.XamlRoot, Content = detail.Status.Text, CloseButtonText = "확인" }.ShowAsync();
                     });
                 };

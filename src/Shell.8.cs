@@ -294,13 +294,12 @@ internal sealed partial class Shell
             ShowConnected();BeginContent();posters.Clear();PosterImage.ClearDecoded();
             using var handler=new PosterChecks.Images();
             using var http=new HttpClient(handler){BaseAddress=new("https://fixture.invalid/")};
-            // Replaces the global fetch. Rows with P 0 get the fixed PNG bytes, and the rest get a
-            // generated PNG whose colour comes from Seed; for example Seed 3 gives channels 3, 69
-            // and 141.
-            var images=new ImageSession(http,http.BaseAddress);PosterImage.Fetch=async(row,token)=>await Task.Run(()=>row.P==0?Encoding.UTF8.GetBytes(StaticPosterPng):PosterChecks.Png(((byte)row.Seed,(byte)(row.Seed*23),(byte)(row.Seed*47))),token);
-            // Builds 300 rows with ids from 1000000000. Every 60th row (0, 60, 120, 180 and 240)
-            // has P 0 and the others have P i+1.
-            var rows=Enumerable.Range(0,300).Select(i=>new CardRow(1000000000L+i,2,(i%60==0)?0:i+1,$"실제 이미지 {i:000}","TV","신규",BaseUri:http.BaseAddress)).ToArray();
+            // Replaces the global fetch: every poster is read through the mock handler, which counts
+            // each path and answers with the fixture PNG bytes.
+            var images=new ImageSession(http,http.BaseAddress);PosterImage.Fetch=async(row,token)=>await http.GetByteArrayAsync(row.Poster,token);
+            // Builds 300 rows with item ids from 1000000000, each with its own poster path
+            // /observed/i.
+            var rows=Enumerable.Range(0,300).Select(i=>new CardRow($"실제 이미지 {i:000}","TV",$"실제 이미지 {i:000}",$"/observed/{i}",2,1000000000L+i,images,contentGeneration)).ToArray();
             catalog.Browse(rows,false);
             await WaitFor(()=>handler.Requests>=1);
             await Task.Delay(ListHeadRows);

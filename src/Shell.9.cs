@@ -310,9 +310,8 @@ internal sealed partial class Shell
         var generation = BeginContent();
         var cards = new ImageSession(api, api.BaseAddress);
         var card = new CardRow("달의 기록", "2026", "달의 기록", "/poster", 7, 101, cards, generation, "/backdrop", Progress: 0.32,
-            Play: "2화 · 47분 남음", Info: "2026 · 시리즈 · 시즌 1 · 12화 제공",
-            Synopsis: "오래된 관측소에서 시작된 이야기. 서로 다른 시간을 살아온 사람들이 한 장의 기록을 따라 다시 만난다.",
-            Total: 55);
+            Remaining: "2화 · 47분 남음", Metadata: "2026 · 시리즈 · 시즌 1 · 12화 제공",
+            Description: "오래된 관측소에서 시작된 이야기. 서로 다른 시간을 살아온 사람들이 한 장의 기록을 따라 다시 만난다.");
         // "herofallback" removes the landscape image and the hero details, so the home hero has to
         // render without them.
         if (stage == "herofallback") { card = card with { Landscape = null }; catalog.HomeSurface.HeroDetails = null; }

@@ -28,3 +28,17 @@ internal sealed partial class Shell
         internal DetailDocument document;
     }
 }
+
+internal sealed partial class Shell
+{
+    /// <summary>
+    /// The state BuildEntry reads while the favourites listing turns watchlist records into cards:
+    /// the shell and the content generation, the image-session opener and the main-server session.
+    /// </summary>
+    private sealed partial class ni
+    {
+        internal (Shell fjb, long content) fjd;
+        internal Func<LibraryRow, Task<ImageSession>> fji;
+        internal ImageSession local;
+    }
+}

@@ -73,41 +73,27 @@ sealed partial class Shell
          var worksRequest = ReadFavoriteWorks(main, cancellation);
          var peopleReply = await peopleRequest;
          var worksReply = await worksRequest;
-         if (!Current()) return;
-         // Holds one opening task per source key, so favourites that share a remote source open it
-         // only once even while their thumbnails load concurrently. Local sources all reuse one
-         // session on the main client.
-         var clients = new Dictionary<string, Task<ImageSession>>();
+         if (!FavoritesCurrent(content, cancellation)) return;
+         // Holds one opening task per view, so favourites that share a view open it only once even
+         // while their thumbnails load concurrently.
          var local = new ImageSession(main, main.BaseAddress!);
-         async Task<PeopleHit> ToPerson(VaultFavorite item)
-         {
-            var source = Sources.Find(item.View.Peer, item.View.Id);
-            // A favourite whose server and view match no current source is still listed, carrying
-            // the unavailable text instead of a thumbnail.
-            if (source is null) return item.ToPerson(UnavailableFavorite);
-            var client = source.Local ? local
-               : await (clients.TryGetValue(source.Key, out var opening) ? opening
-                  : (clients[source.Key] = source.OpenAsync(cancellation)));
-            return item.ToPerson(await client.Image(item.Thumb, 184));
-         }
+         var sessions = new FavoriteSessions(this, main, content, local, cancellation);
          // Only entries of kind person are kept, newest first. Task.WhenAll returns results in
          // that same order.
          var people = await Task.WhenAll(peopleReply.Items
             .Where(item => item.Kind == "person")
             .OrderByDescending(item => item.Created)
-            .Select(ToPerson));
-         // A work whose public view cannot be found is still built against registry[0]. It carries
-         // a null view, so the catalog receives it in the set of cards without a view.
-         var rows = worksReply is null ? [] : await Task.WhenAll(worksReply.Select(async item =>
-         {
-            var view = FindPublicFavoriteView(item.Peer, item.ViewId);
-            return (await RowFromRecord(view ?? registry[0], item.Record, cancellation), view);
-         }));
-         if (!Current()) return;
+            .Select(sessions.Person));
+         // A work whose public view cannot be found or opened is still built, on the main session.
+         // It carries a null view, so the catalog receives it in the set of cards without a view.
+         var works = new ni { fjd = (this, content), local = local, fji = sessions.TrySession };
+         var rows = worksReply is null ? [] : await Task.WhenAll(worksReply.Select(works.BuildEntry));
+         if (!FavoritesCurrent(content, cancellation)) return;
          // The map is keyed by the exact card instances passed to the catalog, so the click
          // handler finds each card's view even if two rows compare equal by value.
          var byCard = rows.ToDictionary(item => item.Item1, item => item.Item2,
             ReferenceEqualityComparer.Instance);
+         foreach (var (card, view) in rows) if (view is not null) sessions.ByCard[card] = view;
          catalog.ShowFavoriteWorks(
             rows.Select(item => item.Item1).ToArray(),
             people,
@@ -115,11 +101,11 @@ sealed partial class Shell
             OpenListedPerson,
             async card =>
             {
-               // A card with a view registers its image URIs and opens through the public
-               // favourite path. A card without one opens as ordinary details, and gets the main
-               // client only when its images came from the main server.
-               if (byCard[card] is { } view) { RegisterItemHint(view, card.Images.Uris); await OpenFavoriteWork(card, view); }
-               else { SyncFavoriteChoices(); await OpenDetails(card, rememberBack: false, sourceClient: card.Images.Origin == main.BaseAddress ? main : null); }
+               // A card with a view opens through the public favourite path. A card without one opens
+               // as ordinary details, and gets the main client only when its images came from the
+               // main server.
+               if (byCard[card] is not null) await sessions.Open(card);
+               else await OpenDetails(card, rememberBack: false, sourceClient: card.Images.Origin == main.BaseAddress ? main : null);
             });
          // A missing works reply or a non-OK people status gives the partial-failure text. Zero
          // rows plus zero people gives the empty text. Anything else clears the subtitle; for
@@ -209,9 +195,8 @@ sealed partial class Shell
          button.Click += async (_, _) =>
          {
             // Ignores clicks while a toggle is still running and clicks after the button has left
-            // the visual tree. Spoiler views also require SpoilerAccess.EnsureOpen to succeed
-            // first.
-            if (button.IsEnabled == false || button.XamlRoot is null || target.View.Spoiler && !SpoilerAccess.EnsureOpen()) return;
+            // the visual tree. Spoiler views also require spoiler access to be open.
+            if (button.IsEnabled == false || button.XamlRoot is null || target.View.Spoiler && !SpoilerAccess.IsOpen) return;
             // The button stays disabled for the whole round trip. The finally block re-enables it
             // unless the page has been cancelled.
             button.IsEnabled = false;
@@ -230,11 +215,16 @@ sealed partial class Shell
                   var done = exists
                      ? await DeleteVaultFavorite(main, target, cancellation)
                      : await SaveVaultFavorite(main, [target], cancellation);
-                  SetFavoriteHeart(button, done);
+                  // A done request flips the state read above; a refused one keeps it.
+                  SetFavoriteHeart(button, done != exists);
                   // Marks the listing stale only while the favourites tab is active, so
                   // RefreshFavoriteListing reloads it when the person page closes.
                   favoriteListingDirty = tab == "찜 목록";
-                  button.XamlRoot?.ShowNotice($"{target.Name}을(를) 찜 목록에서 뺐습니다.", "출연자");
+                  if (done) button.XamlRoot?.ShowNotice(exists ? $"{target.Title}을(를) 찜 목록에서 뺐습니다."
+                     : $"{target.Title}을(를) 찜 목록에 담았습니다.", "출연자");
+                  else button.XamlRoot?.ShowNotice(exists
+                     ? "찜 해제에 실패했습니다."
+                     : "인물을 찜할 수 없습니다.", AppNotificationSeverity.Error);
                }
                catch (Exception) when (!cancellation.IsCancellationRequested)
                {
@@ -263,43 +253,25 @@ sealed partial class Shell
    }
    /// <summary>
    /// Returns nothing for admins, for pages without a peer, or when there is no client. Otherwise
-   /// it searches every other library except uploader and creator ones, including spoiler libraries
-   /// only while access is open. At most four searches run at once, and it keeps the cards of hits
-   /// whose TMDB id equals the id from value.
+   /// it reads the TMDB person from the other tv and movie libraries of the page's source
+   /// (PersonCreditsLoad), at most four at once, and keeps the credits each one lists.
    /// </summary>
    async Task<CardRow[]> OtherLibraryCredits(PersonRoute page, string value)
    {
       if (isAdmin || page.Library.Peer is null || api is not { } main) return [];
-      var content = contentGeneration;
-      var others = registry.Where(candidate => candidate.SourceId != page.Library.SourceId
-         && candidate.GroupLabel != "업로더" && candidate.GroupLabel != "크리에이터"
-         && (!candidate.Spoiler || SpoilerAccess.IsOpen)).ToArray();
-      var found = new List<CardRow>();
-      using var peers = new SemaphoreSlim(4);
-      try { await Task.WhenAll(others.Select(async other =>
+      var load = new PersonCreditsLoad
       {
-         await peers.WaitAsync(page.Scope.Token);
-         try
-         {
-            var source = await other.OpenAsync(page.Scope.Token);
-            // A library is skipped when the page has closed, the content has changed, or the
-            // favourites tab is active. It is also skipped when an open person page already shows
-            // this same person from that library.
-            if (!page.Scope.IsCancellationRequested && contentGeneration == content && tab != "찜 목록"
-               && !peoplePages.Any(candidate => candidate.Library.SourceId == other.SourceId
-                  && candidate.Value == page.Value && candidate.Key == EntityKey(value))
-               && await ReadPeopleHits(main, other, () => Task.FromResult(source),
-                  value, 100, content, page.Scope.Token) is { } hits
-               && TmdbId(value) is var id && hits.FirstOrDefault(hit => hit.TmdbId == id) is { } exact)
-               lock (found) found.AddRange(exact.Cards);
-         }
-         finally { peers.Release(); }
-      })); } catch (OperationCanceledException) { }
+         page = page, gate = new SemaphoreSlim(4), main = main, owner = this, value = value,
+         content = contentGeneration, found = []
+      };
+      try { await Task.WhenAll(registry.Where(load.IsCreditSource).ToArray().Select(load.LoadCredits)); }
+      catch (OperationCanceledException) { }
+      finally { load.gate.Dispose(); }
       // Cancellation is swallowed, so any cards found before it are still returned.
-      return found.ToArray();
+      return load.found.ToArray();
    }
    /// <summary>
-   /// Requests the person page for ppkey from every visible library, four at a time, and counts
+   /// Requests the shows of the actor ppkey from every visible library, four at a time, and counts
    /// failures instead of aborting. The cards are then merged, deduplicated and sorted before the
    /// canvas shows them along with the failure count.
    /// </summary>
@@ -309,31 +281,15 @@ sealed partial class Shell
       var content = contentGeneration;
       var views = registry.Where(view => !view.Spoiler || SpoilerAccess.IsOpen).ToArray();
       var found = new List<CardRow>();
-      var failed = 0;
       var peers = new SemaphoreSlim(4);
       try
       {
-         try { await Task.WhenAll(views.Select(async view =>
-         {
-            await peers.WaitAsync(page.Scope.Token);
-            try
-            {
-               var imageSource = await view.OpenAsync(page.Scope.Token);
-               // This check is repeated after each await because the page may have been closed, or
-               // the content reloaded, while the request was pending.
-               if (page.Scope.IsCancellationRequested || contentGeneration != content
-                  || tab == "찜 목록" || !peoplePages.Contains(page)) return;
-               using var doc = await ReadDetail(main, $"libraries/{view.Id}/people/{ppkey}", page.Scope.Token);
-               if (page.Scope.IsCancellationRequested || contentGeneration != content || tab == "찜 목록"
-                  || !peoplePages.Contains(page)) return;
-               var cards = DetailWire.Array(doc.RootElement, "cards").EnumerateArray()
-                  .Select(element => Card(element, imageSource)).ToArray();
-               lock (found) found.AddRange(cards);
-            }
-            catch (Exception) when (!page.Scope.IsCancellationRequested) { Interlocked.Increment(ref failed); }
-            finally { peers.Release(); }
-         })); }
+         // ActorShowsLoad reads each library's shows filtered by the actor key and counts the
+         // libraries whose read failed.
+         var load = new ActorShowsLoad { gate = peers, page = page, main = main, owner = this, ppkey = ppkey, content = content, found = found };
+         try { await Task.WhenAll(views.Select(load.LoadShows)); }
          catch (OperationCanceledException) { return; }
+         var failed = load.failed;
          if (page.Scope.IsCancellationRequested || !peoplePages.Contains(page)) return;
          // Duplicates are removed by origin, view and item, so the same item reported twice from
          // one view appears once, while an item seen in two views stays twice. Titles are ordered

@@ -79,6 +79,8 @@ internal sealed partial class Shell
     long navigationRevision;
     Dictionary<string, string>? lastLibraries;
     const int ListHeadRows = 60;
+    // Twenty-one Hangul syllables: the subtitle checks cut dialogue of 19 and 20 from it.
+    const string ExampleHangul = "가나다라마바사아자차카타파하가나다라마바사";
 
     // Collection grid.
     readonly Grid collectionLayer;

@@ -121,8 +121,11 @@ internal sealed partial class Shell
             () => WithMusic(x => x.CycleRepeat()),
             index => WithMusic(x => x.Select(index)));
         var extras = MusicExtras();
+        // The player covers the page row; it joins the root before the body, so it is raised
+        // above it.
         musicPlayer = new MusicNowPlaying(controls, extras, CloseMusicPlayer);
         Grid.SetRow(musicPlayer, 1);
+        Canvas.SetZIndex(musicPlayer, 1);
         root.Children.Add(musicPlayer);
         musicBar = new MusicMiniPlayer(controls.Toggle, controls.Next, controls.Seek, OpenMusicPlayer);
         Grid.SetRow(musicBar, 2);
@@ -159,5 +162,108 @@ internal sealed partial class Shell
         MusicSpin();
         ShowMusicPanel();
         UpdateMusicBar();
+    }
+}
+
+internal sealed partial class Shell
+{
+    /// <summary>
+    /// Removes one public favourite from the main server; true when the server took the change.
+    /// </summary>
+    async Task<bool> DeleteVaultFavorite(HttpClient main, VaultFavorite target, CancellationToken cancellation)
+    {
+        using var response = await ChangeVideoFavorite(main, target, false, true, cancellation);
+        return response.IsSuccessStatusCode;
+    }
+
+    /// <summary>
+    /// Saves public favourites on the main server one by one; true when every one was taken.
+    /// </summary>
+    async Task<bool> SaveVaultFavorite(HttpClient main, VaultFavorite[] targets, CancellationToken cancellation)
+    {
+        foreach (var target in targets)
+        {
+            using var response = await ChangeVideoFavorite(main, target, false, false, cancellation);
+            if (!response.IsSuccessStatusCode) return false;
+        }
+        return true;
+    }
+}
+
+internal sealed partial class Shell
+{
+    /// <summary>
+    /// The check-report form of Check: the condition, its name, then the list it is added to.
+    /// </summary>
+    static void Check(bool ok, string name, List<string> checks) => Check(checks, ok, name);
+
+    /// <summary>
+    /// A generated PNG for the style and detail checks: a portrait image shades from top to
+    /// bottom, a landscape one from left to right, so posters and stills tell apart in captures.
+    /// </summary>
+    static async Task<byte[]> StyleImage(int width, int height, bool portrait = true)
+    {
+        var pixels = new byte[width * height * 4];
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                var shade = (byte)(portrait ? 40 + 160 * y / Math.Max(1, height - 1) : 40 + 160 * x / Math.Max(1, width - 1));
+                var at = (y * width + x) * 4;
+                pixels[at] = (byte)(shade / 2);
+                pixels[at + 1] = (byte)(shade * 2 / 3);
+                pixels[at + 2] = shade;
+                pixels[at + 3] = 255;
+            }
+        using var stream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+        var encoder = await global::Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(global::Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
+        encoder.SetPixelData(global::Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, global::Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, (uint)width, (uint)height, 96, 96, pixels);
+        await encoder.FlushAsync();
+        var bytes = new byte[stream.Size];
+        using var reader = new global::Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0));
+        await reader.LoadAsync((uint)stream.Size);
+        reader.ReadBytes(bytes);
+        return bytes;
+    }
+
+    /// <summary>
+    /// Writes the window as rendered to path, replacing an earlier capture of the same check.
+    /// </summary>
+    async Task SaveDetailCapture(string path)
+    {
+        File.Delete(path);
+        await Copy(path);
+    }
+}
+
+internal sealed partial class Shell
+{
+    /// <summary>
+    /// Runs a capture with the window shown, hiding it again afterwards when it was hidden, since
+    /// a hidden window renders nothing.
+    /// </summary>
+    async Task CaptureWhilePresented(Func<Task> work)
+    {
+        var hidden = !window.AppWindow.IsVisible;
+        if (hidden) window.AppWindow.Show();
+        try
+        {
+            await Task.Delay(150);
+            root.UpdateLayout();
+            await work();
+        }
+        finally { if (hidden) window.AppWindow.Hide(); }
+    }
+
+    /// <summary>
+    /// Opens the player's subtitle menu and saves the window beside the subtitle report as
+    /// "&lt;report&gt;.&lt;name&gt;.png".
+    /// </summary>
+    async Task CaptureSubtitleMenu(string name)
+    {
+        vod.Wake();
+        vod.Subs.IsDropDownOpen = true;
+        await Task.Delay(200);
+        try { await SaveDetailCapture(Program.SubtitleCheck + "." + name + ".png"); }
+        finally { vod.Subs.IsDropDownOpen = false; }
     }
 }

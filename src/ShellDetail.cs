@@ -44,7 +44,6 @@ internal sealed partial class Shell
     long detailRevision, episodeRevision, versionRevision;
     Control? detailReturnFocus;
     object? detailContextFacts;
-    /// <summary>Where the last detail load stopped and with what exception type.</summary>
     string detailFailureStage, detailFailureType;
     /// <summary>The episode whose versions were asked for last, and whether they arrived.</summary>
     long? versionTarget;
@@ -109,7 +108,6 @@ internal sealed partial class Shell
         detailLayer.Visibility = Visibility.Visible;
         HeaderMode(true);
         detail.SetLoading(card);
-        detailFailureStage = "library";
         var library = detailLibrary = DetailLibraryOf(card);
         // A card with no view or title id (an unmatched ranking entry) has no detail to read.
         if (library is null || card.ViewId <= 0 || card.MetadataId <= 0 || api is not { } main)
@@ -119,12 +117,10 @@ internal sealed partial class Shell
         }
         try
         {
-            detailFailureStage = "client";
             var client = sourceClient ?? (library.Peer is null && !library.Spoiler ? main
                 : await SourceAccess.Open(main, library, false, Client, cancellation));
             if (!DetailCurrent(revision)) return;
             detailClient = client; ownsDetailClient = false;
-            detailFailureStage = "document";
             var series = library.Kind == "tv";
             DetailDocument document;
             using (var body = await ReadDetail(client, $"libraries/{library.Id}/{(series ? "shows" : "movies")}/{card.MetadataId}", cancellation))
@@ -140,7 +136,6 @@ internal sealed partial class Shell
                 await LoadDetailVersions(document.MediaId);
                 return;
             }
-            detailFailureStage = "seasons";
             using (var body = await ReadDetail(client, $"libraries/{library.Id}/shows/{document.MediaId}/seasons", cancellation))
             {
                 if (!DetailCurrent(revision)) return;
@@ -156,7 +151,6 @@ internal sealed partial class Shell
         catch (Exception failure) when (failure is HttpRequestException or JsonException or InvalidDataException or IOException)
         {
             if (!DetailCurrent(revision)) return;
-            detailFailureType = failure.GetType().Name;
             detailDocument = null;
             detail.Status.Text = failure is HttpRequestException { StatusCode: HttpStatusCode.Forbidden }
                 ? "이 작품을 볼 수 있는 권한이 없습니다." : "작품 정보를 불러오지 못했습니다.";
@@ -317,7 +311,7 @@ internal sealed partial class Shell
         subtitle.Text = "불러오는 중…";
         catalog.GridKey = row.Key;
         catalog.GridBadges = row.Kind == "tv" && !row.Spoiler
-            ? CreateCardBadges(main, cancellation, isAdmin, card => card.ViewId == row.Id && Live(card) ? row : null, Refresh_badges) : null;
+            ? CreateCardBadges(main, cancellation, isAdmin, card => card.ViewId == row.Id ? row : null, Refresh_badges) : null;
         catalog.Loading();
         var query = CatalogRules.Query(row.Kind, currentSort, countries, genres);
         var key = $"{row.Key}\n{query}";
@@ -348,7 +342,9 @@ internal sealed partial class Shell
         }
         catch (Exception failure) when (failure is HttpRequestException or JsonException or InvalidDataException or IOException)
         {
-            if (content == contentGeneration) subtitle.Text = "작품 목록을 불러오지 못했습니다.";
+            if (content != contentGeneration) return;
+            if (visibleRows.Count == 0) catalog.Suspend();
+            subtitle.Text = "작품 목록을 불러오지 못했습니다.";
         }
         finally { source.TrySetResult(null); }
 

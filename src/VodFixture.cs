@@ -7,6 +7,8 @@
  * CompleteCloud and ForceStop push messages into the open WebSocket channels, and every HTTP reply
  * closes its connection.
  */
+// Shell's subtitle checks name this fixture FixtureServer.
+global using FixtureServer = Norrevel.Windows.Dev.VodFixture;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
@@ -82,6 +84,7 @@ sealed class VodFixture : IAsyncDisposable
     // route; MismatchAck makes progress acknowledgements name a foreign part;
     // InitialReady reports the decision's source as ready instead of preparing.
     internal bool BadCloudMedia, MismatchAck, InitialReady;
+    internal bool Ready => InitialReady;
     internal int CloudSubscriptions, ControlMessages, ControlTerminals;
     internal bool CredentialLeak, ScopeBad, CloudAuthBad;
     /// <summary>

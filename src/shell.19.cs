@@ -301,7 +301,7 @@ internal sealed partial class Shell
     /// address, and peer views use SourceAccess.Origin. A view whose lookup throws counts as no
     /// match.
     /// </summary>
-    bool Own(CardRow card) => views.Any(row =>
+    bool Own(CardRow card) => registry.Any(row =>
     {
         try { return row.Id == card.ViewId && (row.Peer is null ? api!.BaseAddress : SourceAccess.Origin(row)) == card.Images.Origin; }
         catch { return false; }

@@ -92,7 +92,7 @@ internal sealed partial class Shell
     private void ConnectDetail()
     {
         detail.Scrolled = offset => { if (detailOpen) HeaderScroll(offset); };
-        detail.ActivateMetadata = ActivateDetailMetadata;
+        detail.ActivateMetadata = OpenPerson;
         detail.ActivatePerson = OpenDetailPerson;
         detail.BindVaultItem = BindVideoFavorite;
         // A null library makes both cast checks false. Spoiler cast additionally needs
