@@ -37,6 +37,17 @@ internal sealed record LibraryRow(string Key, string Name, string Kind, long Id,
     internal string VaultCaption(string year) =>
         !Spoiler ? year : string.IsNullOrWhiteSpace(year) ? Label : Label + " · " + year;
 
+    /// <summary>Whether this view browses the kind: "series" is a tv view, any other kind itself.</summary>
+    internal bool CanBrowse(string kind) => Kind == (kind == "series" ? "tv" : kind);
+
+    /// <summary>
+    /// Whether a saved position (its depicted title and content key) belongs to this view: it needs
+    /// a content key, and its title must be the title part of Name, compared as KoreanSearch
+    /// normalizes titles ("방영 · 유모" holds "유모").
+    /// </summary>
+    internal bool Contains(string? title, string? key) =>
+        !string.IsNullOrEmpty(key) && title is not null && KoreanSearch.Normalize(title) == KoreanSearch.Normalize(Label);
+
     /// <summary>The reverse of VaultCaption: the bare year, or "" when the caption holds none.</summary>
     internal string VaultYear(string caption)
     {
