@@ -566,8 +566,6 @@ internal sealed partial class MusicHome : Grid
         this.repository = repository;
         this.views = views;
         this.play = play;
-        // The covers fetch their art through CoverBytes unless the host has set a fetch of its own.
-        MusicCover.Fetch ??= CoverBytes;
         StackPanel stackPanel = new StackPanel
         {
             Padding = new Thickness(0.0, 0.0, 8.0, 24.0)

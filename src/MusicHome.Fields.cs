@@ -77,17 +77,6 @@ internal sealed partial class MusicHome
     private StackPanel bestColumn, trackColumn, albumSection, artistSection;
     private MusicSearchBest searchBest;
 
-    private static PosterCache coverCache;
-
-    /// <summary>
-    /// The image bytes of a cover, through the poster cache: the thumb on the client's origin, asked
-    /// at the decode width, with the client's credentials only on that origin.
-    /// </summary>
-    private static Task<byte[]> CoverBytes(HttpClient client, long viewId, string thumb, int pixels, CancellationToken ct) =>
-        client.BaseAddress is { } origin
-            ? (coverCache ??= new PosterCache()).Get(client, origin, viewId, thumb, ct, pixels)
-            : Task.FromResult<byte[]>(null);
-
     /// <summary>
     /// The 듣기 갱신 bar under the wide home's tiles: reloads the recent plays and with them the
     /// radio seed.

@@ -120,6 +120,8 @@ internal sealed partial class Shell
             on => WithMusic(x => x.SetShuffle(on)),
             () => WithMusic(x => x.CycleRepeat()),
             index => WithMusic(x => x.Select(index)));
+        // Music covers fetch their art through the shell's poster cache.
+        MusicCover.Fetch = (client, view, thumb, pixels, ct) => posters.Get(client, client.BaseAddress!, view, thumb, ct, pixels);
         var extras = MusicExtras();
         // The player covers the page row; it joins the root before the body, so it is raised
         // above it.
