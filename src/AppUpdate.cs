@@ -43,8 +43,7 @@ internal static class AppUpdate
                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) }
             .Any(root => root.Length > 0 && path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
-    static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORREVEL", "Windows.Dev", "updates");
+    static string Folder => Path.Combine(DevProfile.Root, "updates");
     static string Marker => Path.Combine(Folder, "launched.json");
 
     /// <summary>

@@ -1,6 +1,5 @@
 /*
- * Appends a record of each crash to crash.log in the user's profile folder
- * (%LOCALAPPDATA%\NORREVEL\Windows.Dev): one JSON line with the time, the kind, the exception type,
+ * Appends a record of each crash to crash.log in the profile folder (DevProfile.Root): one JSON line with the time, the kind, the exception type,
  * HResult, message and stack. Install hooks the exceptions that never reach the XAML handler:
  * those escaping any thread, and faulted tasks nobody observed. Writing never throws.
  */
@@ -28,8 +27,7 @@ internal static class CrashLog
     {
         try
         {
-            var directory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORREVEL", "Windows.Dev");
+            var directory = DevProfile.Root;
             Directory.CreateDirectory(directory);
             var record = JsonSerializer.Serialize(new
             {
