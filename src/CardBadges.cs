@@ -18,10 +18,10 @@ namespace Norrevel.Windows.Dev;
 internal sealed class CardBadges(CancellationToken lifetime, HttpClient main, Func<CardRow, LibraryRow?> source,
     Func<LibraryRow, long[], CancellationToken, Task<Dictionary<long, long>>> stats, Action changed)
 {
-    /// <summary>Episode counts by source library key and view item id.</summary>
-    private readonly Dictionary<(string Source, long Item), long> counts = [];
+    /// <summary>Episode counts by source library and view item id.</summary>
+    private readonly Dictionary<(LibraryRow Source, long Item), long> counts = [];
     /// <summary>Ids asked for or in flight, so each is requested once.</summary>
-    private readonly HashSet<(string Source, long Item)> requested = [];
+    private readonly HashSet<(LibraryRow Source, long Item)> requested = [];
     /// <summary>Ids waiting for the next batch, grouped by their source in first-seen order.</summary>
     private readonly List<(LibraryRow Source, List<long> Ids)> pending = [];
     private EpisodeAlert[] alerts = [];
@@ -33,7 +33,7 @@ internal sealed class CardBadges(CancellationToken lifetime, HttpClient main, Fu
     internal string? Label(CardRow card, bool enqueue)
     {
         if (lifetime.IsCancellationRequested || source(card) is not { } library) return null;
-        var key = (library.Key, card.ItemId);
+        var key = (library, card.ItemId);
         var unread = alerts.Any(alert => alert.Matches(library, card));
         if (counts.TryGetValue(key, out var count)) return ShowStats.Label(count, unread);
         if (enqueue && card.ItemId > 0 && requested.Add(key))
@@ -62,13 +62,13 @@ internal sealed class CardBadges(CancellationToken lifetime, HttpClient main, Fu
         {
             var values = await stats(library, ids, lifetime);
             if (lifetime.IsCancellationRequested) return;
-            foreach (var id in ids) counts[(library.Key, id)] = values.GetValueOrDefault(id);
+            foreach (var id in ids) counts[(library, id)] = values.GetValueOrDefault(id);
             changed();
         }
         catch
         {
             // A failed batch may be asked for again by a later realization.
-            foreach (var id in ids) requested.Remove((library.Key, id));
+            foreach (var id in ids) requested.Remove((library, id));
         }
     }
 

@@ -129,7 +129,8 @@ internal sealed class CatalogView
         Cards.ItemContainerStyle = new(typeof(GridViewItem));
         Cards.ItemContainerStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
         Cards.ItemContainerStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0)));
-        Cards.Loaded += (_, _) => FitGrid();
+        // The grid creates its panel late, after the first Browse; fit on every layout pass, as the collection grid does.
+        Cards.LayoutUpdated += (_, _) => FitGrid();
         Cards.ItemClick += async (sender, e) =>
         {
             if (workClick is not null) { if (e.ClickedItem is CardRow work) await workClick(work); }

@@ -309,7 +309,7 @@ internal sealed class DetailCanvas : UserControl
     /// <summary>
     /// Snapshot of the current display state as an anonymous object.
     /// </summary>
-    internal object Evidence => new { title = title.Text, meta = meta.Text, seasons = seasons.Count, episodes = Episodes.Items.Count, versions = Versions.Items.Count, hero_height = hero.ActualHeight, play_enabled = Play.IsEnabled, summary = summary.Text, metadata_sections = Document?.Sections.Length ?? 0 };
+    internal object Evidence => new { title = title.Text, meta = meta.Text, seasons = seasons.Count, episodes = Episodes.Items.Count, versions = Versions.Items.Count, hero_height = hero.ActualHeight, title_x = heroCopy.ActualOffset.X + title.ActualOffset.X, play_enabled = Play.IsEnabled, summary = summary.Text, metadata_sections = Document?.Sections.Length ?? 0 };
     /// <summary>
     /// Registering the action in tabActions lets RestoreTab replay it later; extra tabs are
     /// appended after the season tabs.

@@ -238,7 +238,8 @@ internal sealed partial class Shell
         // The `auth/me` request is started before the saved startup home is awaited, so both run
         // at the same time during restore.
         var session = api ?? throw new InvalidOperationException();
-        var authentication = session.GetAsync("auth/me", cancellation);
+        var auth = new AuthCheck { session = session, cancellation = cancellation, restoreHome = restoreHome, owner = this };
+        var authentication = auth.RequestMe();
         if (restoreHome) heading.Text = "추천";
         var saved = restoreHome ? await ShowStartupHome(stamp, session) : null;
         using var response = await authentication;
@@ -311,11 +312,11 @@ internal sealed partial class Shell
                 var wait = new StackPanel { Spacing = 20, MaxWidth = 480, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 wait.Children.Add(Text("승인을 기다리고 있어요", 30));
                 wait.Children.Add(Text(message.Text, 17));
-                // The recheck takes a fresh `epoch` value, which invalidates any operation that
-                // started before it.
-                var check = new Button { Content = "승인 확인" }; check.Click += async (_, _) => { login.IsEnabled = false; await CheckAccess(++epoch, scope.Token); };
+                // The recheck runs under the busy flag, and a failure shows as a message instead of
+                // escaping the click handler.
+                var check = new Button { Content = "승인 확인" }; check.Click += auth.OnRecheck;
                 wait.Children.Add(check);
-                var out2 = new Button { Content = "로그아웃" }; out2.Click += async (_, _) => await Logout(); wait.Children.Add(out2);
+                var out2 = new Button { Content = "로그아웃" }; out2.Click += auth.OnLogout; wait.Children.Add(out2);
                 body.Children.Clear();
                 body.Children.Add(wait);
             }

@@ -291,6 +291,8 @@ internal sealed partial class Shell
                 _ = CloseLater(dialog);
                 return;
             }
+            // The server signs the account out after too many wrong PINs; the window follows it.
+            catch (SpoilerException signedOut) when (signedOut.Logout) { await Logout(); return; }
             catch(Exception error){
                 dialog.Content=$"PIN을 확인하지 못했습니다.\n{error.GetType().Name}: {error.Message}".Trim();dialog.PrimaryButtonText="";_=CloseLater(dialog);return;
             }

@@ -103,12 +103,12 @@ sealed partial class Shell
                 var scope = new ProgressScope(VodSession.Hash(username.Trim().ToLowerInvariant() + "|" + baseUrl),
                     VodSession.Hash(baseUrl), VodSession.Hash(library.SourceId));
                 // A version whose MetadataId is not positive falls back to versionTarget, then to
-                // 0. The lambda reports the session as stopped once it is replaced, cancelled or
-                // closing.
+                // 0. The lambda reports the session as no longer allowed once it is replaced,
+                // cancelled or closing.
                 var created = new VodSession(
                     persistence, vod, device, version.PartId, library.Id, detailDocument!.ViewItemId,
                     version.MetadataId > 0 ? version.MetadataId : versionTarget ?? 0L,
-                    scope, () => vodSession == null || vodSession.Token.IsCancellationRequested || vodClosing,
+                    scope, () => !(vodSession == null || vodSession.Token.IsCancellationRequested || vodClosing),
                     VodTestSilent, true, null, null, null, preparation);
                 // The session now owns the client, and clearing this reference keeps the finally
                 // block from disposing it.

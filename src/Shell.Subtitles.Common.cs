@@ -173,7 +173,7 @@ internal sealed partial class Shell
         musicBar.Show(next);
         musicPlayer.Show(next);
         musicPlayBar?.Show(next);
-        if (musicPanelShown && musicPlayer.Visibility == Visibility.Visible) musicNow?.Show(next);
+        if (musicPanelShown && musicPlayer.Visibility != Visibility.Visible) musicNow?.Show(next);
         // A snapshot without an item closes the player, but only after every view has shown that
         // empty state.
         if (!musicActive)

@@ -312,6 +312,7 @@ internal sealed partial class Shell
         catalog.GridKey = row.Key;
         catalog.GridBadges = row.Kind == "tv" && !row.Spoiler
             ? CreateCardBadges(main, cancellation, isAdmin, card => card.ViewId == row.Id ? row : null, Refresh_badges) : null;
+        catalog.GridBadges?.RefreshAlerts(null);
         catalog.Loading();
         var query = CatalogRules.Query(row.Kind, currentSort, countries, genres);
         var key = $"{row.Key}\n{query}";

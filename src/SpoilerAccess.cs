@@ -62,7 +62,7 @@ internal static class SpoilerAccess {
     /// Any failed status, parse error or network error gives (false, false), while cancellation
     /// still propagates. When the home server has no views, the server list is fetched as well.
     /// </summary>
-    internal static async Task<(bool PinSet, bool HasViews)> Available(HttpClient main, CancellationToken ct) {
+    internal static async Task<(bool Available, bool PinSet)> Available(HttpClient main, CancellationToken ct) {
         try {
             using var response = await main.GetAsync("spoiler/client/status", ct);
             if (!response.IsSuccessStatusCode) return (false, false);

@@ -6,7 +6,9 @@ using Xunit;
 namespace Norrevel.Windows.Dev.Tests;
 
 // One class, so its tests (which point the profile folder at a temporary directory) run one after
-// the other.
+// the other; and alone, since other tests set Program's check paths, which move DevProfile.Root.
+[CollectionDefinition(nameof(CoreInfraTests), DisableParallelization = true)]
+[Collection(nameof(CoreInfraTests))]
 public class CoreInfraTests
 {
     static void InProfile(Action<string> test)
