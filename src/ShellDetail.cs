@@ -133,6 +133,7 @@ internal sealed partial class Shell
             SetDetailPlayLabel(null);
             if (!series)
             {
+                detail.RestoreTab();
                 await LoadDetailVersions(document.MediaId);
                 return;
             }
@@ -146,6 +147,8 @@ internal sealed partial class Shell
             var season = detailSeasons.FirstOrDefault(x => RememberedSeason(x, card))
                 ?? detailSeasons.FirstOrDefault(x => x.Number > 0) ?? detailSeasons.FirstOrDefault();
             if (season is not null) await LoadDetailEpisodes(season, false);
+            // A cast or video tab chosen on an earlier visit comes back over the episodes.
+            if (DetailCurrent(revision)) detail.RestoreTab();
         }
         catch (OperationCanceledException) { }
         catch (Exception failure) when (failure is HttpRequestException or JsonException or InvalidDataException or IOException)

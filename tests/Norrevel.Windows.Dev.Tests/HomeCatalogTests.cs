@@ -4,6 +4,8 @@ using Xunit;
 
 namespace Norrevel.Windows.Dev.Tests;
 
+// Sets Program's check paths (and so DevProfile.Root): runs alone, with CoreInfraTests.
+[Collection(nameof(CoreInfraTests))]
 public class HomeCatalogTests
 {
     static readonly ImageSession Images = new(null!, new Uri("https://fixture.invalid/"));
@@ -40,9 +42,10 @@ public class HomeCatalogTests
         var asked = new List<long[]>();
         var badges = new CardBadges(lifetime.Token, null!, _ => library,
             (_, ids, _) => { asked.Add(ids); return Task.FromResult(new Dictionary<long, long> { [12] = 7 }); }, () => painted.TrySetResult());
-        // Unknown counts give no label; asking twice sends one request.
-        Assert.Null(badges.Label(card, true));
-        Assert.Null(badges.Label(card, true));
+        // Unknown counts give no label; asking twice in one turn of the (UI-like, single) thread sends one request.
+        var turn = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
+        var labels = await Task.Factory.StartNew(() => new[] { badges.Label(card, true), badges.Label(card, true) }, CancellationToken.None, TaskCreationOptions.None, turn);
+        Assert.All(labels, Assert.Null);
         await painted.Task.WaitAsync(TimeSpan.FromSeconds(3));
         Assert.Equal("7화", badges.Label(card, false));
         Assert.Single(asked);

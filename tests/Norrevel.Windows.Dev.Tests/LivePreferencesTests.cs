@@ -3,6 +3,8 @@ using Xunit;
 
 namespace Norrevel.Windows.Dev.Tests;
 
+// Sets Program's check paths (and so DevProfile.Root): runs alone, with CoreInfraTests.
+[Collection(nameof(CoreInfraTests))]
 public class LivePreferencesTests
 {
     [Fact]

@@ -1,0 +1,59 @@
+using System.Reflection;
+using System.Text.Json;
+using Norrevel.Windows.Dev;
+using Xunit;
+
+namespace Norrevel.Windows.Dev.Tests;
+
+public class ShellRuleTests
+{
+    static Uri Endpoint(string raw)
+    {
+        try { return (Uri)typeof(Shell).GetMethod("Endpoint", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [raw])!; }
+        catch (TargetInvocationException error) { throw error.InnerException!; }
+    }
+
+    [Fact]
+    public void SignInTakesOnlyAServerRootOverHttpsOrLoopbackHttp()
+    {
+        Assert.Equal("https://media.example/", Endpoint(" https://media.example// ").AbsoluteUri);
+        Assert.Equal("http://localhost:8080/", Endpoint("http://localhost:8080").AbsoluteUri);
+        foreach (var bad in new[] { "http://media.example", "https://media.example/app", "https://user@media.example", "https://media.example/?a=1" })
+            Assert.Throws<InvalidDataException>(() => Endpoint(bad));
+    }
+
+    [Fact]
+    public void PinIsExactlyFourAsciiDigits()
+    {
+        Assert.True(Shell.IsPin("0420"));
+        Assert.All(new[] { "12a4", "123", "12345", "١٢٣٤" }, pin => Assert.False(Shell.IsPin(pin)));
+    }
+
+    [Fact]
+    public void PersonHeartLinksTheTmdbMatchElseOneUnambiguousCastName()
+    {
+        static PeopleHit Hit(string key, string name, bool cast = true) => new(key, name, "", "", "", null!, 0, [], cast);
+        var item = new MetadataItem("Kim Min-ji", "", "", Value: "77");
+        Assert.Equal("tmdb:77", Shell.LinkedPerson([Hit("p1", "Kim Minji"), Hit("tmdb:77", "Other")], item)?.Key);
+        var unknown = item with { Value = "5" };
+        Assert.Equal("p1", Shell.LinkedPerson([Hit("p1", "kim minji"), Hit("p1", "KIM-MINJI"), Hit("p2", "Kim Minji", cast: false)], unknown)?.Key);
+        Assert.Null(Shell.LinkedPerson([Hit("p1", "Kim Minji"), Hit("p2", "Kim Minji")], unknown));
+        Assert.Null(Shell.LinkedPerson([Hit("tmdb:9", "Kim Minji")], unknown));
+        Assert.Null(Shell.LinkedPerson([Hit("p1", "!!")], new MetadataItem("!!", "", "")));
+    }
+
+    [Fact]
+    public void VaultCardsCaptionTheYearWithTheViewAndDateTheRelease()
+    {
+        var images = new ImageSession(null!, new Uri("https://fixture.invalid/"));
+        var vault = new LibraryRow("spoiler/local/7", "방영 · 유모", "tv", 7, -1, "spoiler-local", null, true);
+        using var document = JsonDocument.Parse("""[{"title":"A","year":987},{"title":"B","year":2024,"released_at":"2024-03-05"},{"title":"C"}]""");
+        var items = document.RootElement.EnumerateArray().ToArray();
+        var (card, date, _) = Shell.VaultCard(items[0], images, vault, 3);
+        Assert.Equal(("유모 · 987", "0987", 7L), (card.Year, date, card.ViewId));
+        Assert.Equal("2024-03-05", Shell.VaultCard(items[1], images, vault, 3).Date);
+        var bare = Shell.VaultCard(items[2], images, vault, 3);
+        Assert.Equal(("유모", ""), (bare.Card.Year, bare.Date));
+        Assert.Equal("987", Shell.VaultCard(items[0], images, vault with { Spoiler = false }, 3).Card.Year);
+    }
+}
