@@ -102,7 +102,6 @@ private async Task Logout()
     contentScope.Cancel();
     foreach (var item in contentClients) item.Dispose();
     contentClients.Clear();
-    viewClient?.Dispose();
     viewClient = null;
     selectedView = null;
     viewChoices.Clear();

@@ -53,7 +53,8 @@ internal sealed partial class Shell
         // A pending browse wait is completed with null rather than left hanging, so whatever
         // awaits it can return.
         browseSource?.TrySetResult(null); browseSource = null;
-        viewClient?.Dispose(); viewClient = null;
+        // viewClient comes from SourceAccess.Open, which shares it: it is let go, not disposed.
+        viewClient = null;
         visibleRows = [];
         return contentGeneration;
     }

@@ -222,7 +222,7 @@ sealed partial class Shell {
     /// <summary>
     /// Only for the selected spoiler view with this id. TryBegin stops overlapping refreshes of one
     /// key and End in finally always releases it. A client opened here (only when viewClient is
-    /// null) is disposed; viewClient is not.
+    /// null) is SourceAccess.Open's shared one, so neither it nor viewClient is disposed.
     /// </summary>
     async Task RefreshSpoilerListQuietly(long viewId) {
         if (closed || api is null || selectedView is not { Spoiler: true } row || row.Id != viewId || SpoilerAccess.For(row) is null) return;
@@ -245,7 +245,7 @@ sealed partial class Shell {
             if (browseMemory.TryGetValue(key, out var remembered) && !ReferenceEquals(remembered, visibleRows)) SpoilerPosterTickets.ApplyFreshTickets(remembered, fetched.Rows);
             PosterImage.RetrySpoilerPosters(row.Id);
         } catch { /* 표시 중인 옛 티켓은 그대로 둡니다. */ }
-        finally { opened?.Dispose(); spoilerRefresh.End(key); }
+        finally { spoilerRefresh.End(key); }
     }
     /// <summary>
     /// Cards failing Live map to no library and get no stats. Stats run on the thread pool, with a
