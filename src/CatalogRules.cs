@@ -146,7 +146,7 @@ internal static class CatalogRules
         Case("bool-only-true", Bool(e, "t") && !Bool(e, "no") && !Bool(e, "s") && !Bool(e, "x"));
         var origin = new Uri("https://fixture.invalid/");
         Case("image-relative", ImageUri(origin, "/image-proxy/local/a?ticket=t")?.AbsoluteUri == "https://fixture.invalid/image-proxy/local/a?ticket=t");
-        Case("image-https-kept", ImageUri(origin, "https://image.tmdb.org/t/p/w342/a.jpg")?.Host == "image.tmdb.org");
+        Case("image-https-kept", ImageUri(origin, "https://images.fixture.invalid/a.jpg")?.Host == "images.fixture.invalid");
         Case("image-rejected", ImageUri(origin, "http://other.invalid/a.jpg") == null && ImageUri(origin, "https://user:pw@x.invalid/a.jpg") == null
             && ImageUri(origin, "file:///etc/passwd") == null && ImageUri(origin, "javascript:alert(1)") == null && ImageUri(origin, " ") == null);
         Case("image-local-http", ImageUri(new Uri("http://localhost:8080/"), "http://localhost:8080/a.jpg") != null);

@@ -1,8 +1,8 @@
 /*
  * Rewrites an image link of a known image host so it asks for about the pixel width the card
  * draws, instead of the size the server happened to store. Each host spells the width its own way
- * (a TMDB size tier, tving's /dims/resize/N, wavve's thumbnails/W_H prefix, disney's width=,
- * drive's sz=wN, cloudinary's w_N transform). A proxied media-assets link has its inner src
+ * (a size tier, a /dims/resize/N path, a thumbnails/W_H prefix, a width= or sz=wN query, a w_N
+ * transform). A proxied media-assets link has its inner src
  * resized and keeps its ticket. Links on other hosts, and a width of 0, come back unchanged.
  */
 using System.Text.RegularExpressions;

@@ -118,7 +118,9 @@ internal sealed class Journal(string directory)
                 foreach (var old in Directory.GetFiles(directory, key + ".*.acknowledged").Order(StringComparer.Ordinal).SkipLast(Retained))
                     File.Delete(old);
             }
-            catch (Exception error) when (error is CryptographicException or PlatformNotSupportedException or IOException or UnauthorizedAccessException) { }
+            // As with PopularityFeed's protected cache, a copy that cannot be protected or written is
+            // simply not kept.
+            catch { }
         }
     }
 

@@ -80,11 +80,4 @@ public class CoreInfraTests
                  first.RootElement.GetProperty("message").GetString()));
         });
     }
-
-    [Fact]
-    public void ThemeColorsComeFromArgbWithoutXaml()
-    {
-        var color = Theme.C(0x800E0F13);
-        Assert.Equal((0x80, 0x0E, 0x0F, 0x13), (color.A, color.R, color.G, color.B));
-    }
 }

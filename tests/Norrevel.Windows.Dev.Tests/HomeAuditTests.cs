@@ -18,20 +18,23 @@ public class HomeAuditTests
         var card = new CardRow("시리즈", "", "", null, 4, 12, Images, 1, null, 0, 0, "", "", "", 50, IsShow: true);
         var asked = new List<(LibraryRow Source, int Count)>();
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var badges = new CardBadges(CancellationToken.None, null!, item => item.ViewId == 4 ? library : peer,
+        using var lifetime = new CancellationTokenSource();
+        var badges = new CardBadges(lifetime.Token, null!, item => item.ViewId == 4 ? library : peer,
             (source, ids, _) => { asked.Add((source, ids.Length)); return Task.FromResult(ids.ToDictionary(id => id, _ => source == peer ? 3L : 7L)); },
             () => { if (asked.Count == 3) done.TrySetResult(); });
         // One dispatcher-like thread, as on the UI thread: the batch leaves after every Label of the turn.
         var turn = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
-        await Task.Factory.StartNew(() =>
-        {
-            foreach (var item in new[] { card, card, card with { ViewId = 6 } }.Concat(Enumerable.Range(100, 250).Select(i => card with { ItemId = i })))
-                badges.Label(item, true);
-        }, CancellationToken.None, TaskCreationOptions.None, turn);
+        // Unknown counts give no label until their batch is back.
+        var labels = await Task.Factory.StartNew(() =>
+            new[] { card, card, card with { ViewId = 6 } }.Concat(Enumerable.Range(100, 250).Select(i => card with { ItemId = i }))
+                .Select(item => badges.Label(item, true)).ToArray(), CancellationToken.None, TaskCreationOptions.None, turn);
+        Assert.All(labels, Assert.Null);
         await done.Task.WaitAsync(TimeSpan.FromSeconds(3));
         Assert.Equal([(library, 200), (library, 51), (peer, 1)], asked);
         Assert.Equal("7화", badges.Label(card, false));
         Assert.Equal("3화", badges.Label(card with { ViewId = 6 }, false));
+        lifetime.Cancel();
+        Assert.Null(badges.Label(card, false));
     }
 
     [Fact]

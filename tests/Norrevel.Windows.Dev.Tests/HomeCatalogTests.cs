@@ -33,27 +33,6 @@ public class HomeCatalogTests
     }
 
     [Fact]
-    public async Task BadgeLabelsComeFromAlertsThenCounts()
-    {
-        var library = new LibraryRow("node", "시리즈", "tv", 4, 3, "node");
-        var card = new CardRow("시리즈", "", "", null, 4, 12, Images, 1, null, 0, 0, "", "", "", 50, IsShow: true);
-        var painted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var lifetime = new CancellationTokenSource();
-        var asked = new List<long[]>();
-        var badges = new CardBadges(lifetime.Token, null!, _ => library,
-            (_, ids, _) => { asked.Add(ids); return Task.FromResult(new Dictionary<long, long> { [12] = 7 }); }, () => painted.TrySetResult());
-        // Unknown counts give no label; asking twice in one turn of the (UI-like, single) thread sends one request.
-        var turn = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
-        var labels = await Task.Factory.StartNew(() => new[] { badges.Label(card, true), badges.Label(card, true) }, CancellationToken.None, TaskCreationOptions.None, turn);
-        Assert.All(labels, Assert.Null);
-        await painted.Task.WaitAsync(TimeSpan.FromSeconds(3));
-        Assert.Equal("7화", badges.Label(card, false));
-        Assert.Single(asked);
-        lifetime.Cancel();
-        Assert.Null(badges.Label(card, false));
-    }
-
-    [Fact]
     public void EpisodeOrderKeepsInputOrderWhenANumberIsMissing()
     {
         var card = new CardRow("t", "", "", null, 1, 1, Images, 1);

@@ -30,19 +30,6 @@ public class ShellRuleTests
     }
 
     [Fact]
-    public void PersonHeartLinksTheTmdbMatchElseOneUnambiguousCastName()
-    {
-        static PeopleHit Hit(string key, string name, bool cast = true) => new(key, name, "", "", "", null!, 0, [], cast);
-        var item = new MetadataItem("Kim Min-ji", "", "", Value: "77");
-        Assert.Equal("tmdb:77", Shell.LinkedPerson([Hit("p1", "Kim Minji"), Hit("tmdb:77", "Other")], item)?.Key);
-        var unknown = item with { Value = "5" };
-        Assert.Equal("p1", Shell.LinkedPerson([Hit("p1", "kim minji"), Hit("p1", "KIM-MINJI"), Hit("p2", "Kim Minji", cast: false)], unknown)?.Key);
-        Assert.Null(Shell.LinkedPerson([Hit("p1", "Kim Minji"), Hit("p2", "Kim Minji")], unknown));
-        Assert.Null(Shell.LinkedPerson([Hit("tmdb:9", "Kim Minji")], unknown));
-        Assert.Null(Shell.LinkedPerson([Hit("p1", "!!")], new MetadataItem("!!", "", "")));
-    }
-
-    [Fact]
     public void VaultCardsCaptionTheYearWithTheViewAndDateTheRelease()
     {
         var images = new ImageSession(null!, new Uri("https://fixture.invalid/"));

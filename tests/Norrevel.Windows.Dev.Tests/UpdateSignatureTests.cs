@@ -12,7 +12,7 @@ public class UpdateSignatureTests
     static string KeyBase64 => Convert.ToBase64String(Convert.FromHexString(Key));
 
     [Fact]
-    public void AcceptsTheRfcVectorAndRejectsATamperedMessageOrSignature()
+    public void AcceptsTheRfcVectorAndRejectsTamperedOrMalformedInput()
     {
         var signature = Convert.FromHexString(Signature);
         Assert.True(UpdateSignature.Verify([0x72], signature, KeyBase64));
@@ -20,12 +20,6 @@ public class UpdateSignatureTests
         var tampered = (byte[])signature.Clone();
         tampered[40] ^= 1;
         Assert.False(UpdateSignature.Verify([0x72], tampered, KeyBase64));
-    }
-
-    [Fact]
-    public void RefusesWrongLengthsAndBadKeys()
-    {
-        var signature = Convert.FromHexString(Signature);
         Assert.False(UpdateSignature.Verify([0x72], signature[..63], KeyBase64));
         Assert.False(UpdateSignature.Verify([0x72], signature, "not base64"));
         // An s at or above the group order is refused.
