@@ -17,6 +17,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using static Norrevel.Windows.Dev.VodFixture;
 
 namespace Norrevel.Windows.Dev;
 
@@ -90,15 +91,6 @@ sealed class LiveFixture : IAsyncDisposable
         catch (OperationCanceledException) { }
         catch (SocketException) when (stop.IsCancellationRequested) { }
     }
-
-    static async Task Reply(Stream stream, byte[] body, string type = "application/json", int status = 200, CancellationToken ct = default)
-    {
-        await stream.WriteAsync(Encoding.ASCII.GetBytes(
-            $"HTTP/1.1 {status} OK\r\nConnection: close\r\nContent-Type: {type}\r\nContent-Length: {body.Length}\r\n\r\n"), ct);
-        await stream.WriteAsync(body, ct);
-    }
-
-    static byte[] Json(object value) => JsonSerializer.SerializeToUtf8Bytes(value);
 
     static string Ticket(long channel) => "fixture-ticket-" + channel;
 
@@ -258,13 +250,11 @@ sealed class LiveFixture : IAsyncDisposable
         sockets[ws] = 0;
         try
         {
-            var buffer = new byte[65536];
             while (!stop.IsCancellationRequested && ws.State == WebSocketState.Open)
             {
-                var result = await ws.ReceiveAsync(buffer, stop.Token);
-                if (result.MessageType == WebSocketMessageType.Close) return;
-                if (!result.EndOfMessage) throw new InvalidDataException();
-                using var document = JsonDocument.Parse(buffer.AsMemory(0, result.Count));
+                var message = await Read(ws, stop.Token);
+                if (message.Length == 0) return;
+                using var document = JsonDocument.Parse(message);
                 var root = document.RootElement;
                 long channel = root.TryGetProperty("channel_id", out var id) && id.TryGetInt64(out long value) ? value : 0;
                 if (channel == 0) ScopeBad = true;

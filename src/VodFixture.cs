@@ -164,7 +164,7 @@ sealed class VodFixture : IAsyncDisposable
     /// extra header lines must each end in CRLF, because the final CRLF only closes the header
     /// block.
     /// </summary>
-    static async Task Reply(Stream stream, byte[] body, string type = "application/json", int status = 200,
+    internal static async Task Reply(Stream stream, byte[] body, string type = "application/json", int status = 200,
         string extra = "", CancellationToken ct = default)
     {
         await stream.WriteAsync(Encoding.ASCII.GetBytes(
@@ -239,7 +239,7 @@ sealed class VodFixture : IAsyncDisposable
         finally { alternating.TryRemove(client, out _); }
     }
 
-    static byte[] Json(object value) => JsonSerializer.SerializeToUtf8Bytes(value);
+    internal static byte[] Json(object value) => JsonSerializer.SerializeToUtf8Bytes(value);
 
     async Task Handle(TcpClient client)
     {
@@ -603,7 +603,7 @@ sealed class VodFixture : IAsyncDisposable
     /// Expects each message in a single receive of at most 65,536 bytes, and otherwise throws
     /// InvalidDataException. A close frame returns an empty array, which ends the control loop.
     /// </summary>
-    static async Task<byte[]> Read(WebSocket ws, CancellationToken ct)
+    internal static async Task<byte[]> Read(WebSocket ws, CancellationToken ct)
     {
         var buffer = new byte[65536];
         var result = await ws.ReceiveAsync(buffer, ct);
