@@ -215,6 +215,28 @@ internal sealed partial class Shell
     }
 
     /// <summary>
+    /// Asks playback/versions which versions the server offers for one metadata item of a library
+    /// view, as this device and client profile.
+    /// </summary>
+    async Task<VersionRow[]> ReadVersions(HttpClient client, long metadataId, long libraryId, long viewItemId, CancellationToken cancellation)
+    {
+        using var body = new StringContent(JsonSerializer.Serialize(new
+        {
+            metadata_item_id = metadataId,
+            library_view_id = libraryId,
+            view_item_id = viewItemId,
+            platform = "general",
+            client_app = "norrevel-windows",
+            device_id = device,
+            client_profile = ClientProfile.Vod
+        }), Encoding.UTF8, "application/json");
+        using var response = await client.PostAsync("playback/versions", body, cancellation);
+        response.EnsureSuccessStatusCode();
+        using var reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation));
+        return DetailWire.Versions(reply.RootElement);
+    }
+
+    /// <summary>
     /// Asks playback/versions for one episode (or the movie) in the page's view context. Versions
     /// already received for the same episode are kept, so a replay makes no request.
     /// </summary>
@@ -230,20 +252,7 @@ internal sealed partial class Shell
         versionTarget = metadataId; versionsReceived = false;
         try
         {
-            using var body = new StringContent(JsonSerializer.Serialize(new
-            {
-                metadata_item_id = metadataId,
-                library_view_id = library.Id,
-                view_item_id = document.ViewItemId,
-                platform = "general",
-                client_app = "norrevel-windows",
-                device_id = device,
-                client_profile = ClientProfile.Vod
-            }), Encoding.UTF8, "application/json");
-            using var response = await client.PostAsync("playback/versions", body, versionScope.Token);
-            response.EnsureSuccessStatusCode();
-            using var reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync(versionScope.Token));
-            var versions = DetailWire.Versions(reply.RootElement);
+            var versions = await ReadVersions(client, metadataId, library.Id, document.ViewItemId, versionScope.Token);
             if (!DetailCurrent(parent) || revision != versionRevision) return;
             detail.SetVersions(versions);
             versionsReceived = true;

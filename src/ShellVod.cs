@@ -49,20 +49,7 @@ internal sealed partial class Shell
             client = library.Peer is null
                 ? Client(api.BaseAddress, api.DefaultRequestHeaders.Authorization?.Parameter)
                 : await SourceAccess.Open(api, library, false, Client, ct);
-            using var versionsBody = new StringContent(JsonSerializer.Serialize(new
-            {
-                metadata_item_id = episode.Id,
-                library_view_id = library.Id,
-                view_item_id = detailDocument.ViewItemId,
-                platform = "general",
-                client_app = "norrevel-windows",
-                device_id = device,
-                client_profile = ClientProfile.Vod
-            }), Encoding.UTF8, "application/json");
-            using var versionsReply = await client.PostAsync("playback/versions", versionsBody, ct);
-            versionsReply.EnsureSuccessStatusCode();
-            using var versionData = JsonDocument.Parse(await versionsReply.Content.ReadAsStringAsync(ct));
-            var options = DetailWire.Versions(versionData.RootElement);
+            var options = await ReadVersions(client, episode.Id, library.Id, detailDocument.ViewItemId, ct);
             if (options.Length == 0)
             {
                 return;
