@@ -1,6 +1,6 @@
 /*
  * The application resources that code reads by key and App.xaml does not define: the shared
- * HomeMetrics and CollectionMetrics objects, the MsHint brush, and the item templates of the home
+ * HomeMetrics and CollectionMetrics objects, and the item templates of the home
  * rails (HomePoster, HomeWide, HomeContinue), the browse grid (PosterGridCard), collection grids
  * (CollectionPosterCard) and the detail episode list (DetailEpisode). They are built from XAML text
  * with XamlReader.Load, as MusicLists builds its styles, and merged into the given dictionary once.
@@ -21,8 +21,6 @@ internal static class AppTemplates
         $"<ResourceDictionary {Ns}>" +
         "<local:HomeMetrics x:Key='HomeMetrics'/>" +
         "<local:PosterMetrics x:Key='CollectionMetrics'/>" +
-        // The dark theme's secondary text colour.
-        "<SolidColorBrush x:Key='MsHint' Color='#C5FFFFFF'/>" +
         "<DataTemplate x:Key='HomePoster'><local:HomeTile Kind='poster'/></DataTemplate>" +
         "<DataTemplate x:Key='HomeWide'><local:HomeTile Kind='wide'/></DataTemplate>" +
         "<DataTemplate x:Key='HomeContinue'><local:HomeTile Kind='continue'/></DataTemplate>" +

@@ -40,10 +40,6 @@ sealed record CardRow(
     /// <summary>Subtitle shown in place of the year when set.</summary>
     internal string? AddedSubtitle { get; init; }
 
-    /// <summary>Search results: the label of the match and the name of the library it came from.</summary>
-    internal string? Badge { get; init; }
-    internal string? SearchKind { get; init; }
-
     /// <summary>The saved playback position a resume card was built from, when it has one.</summary>
     internal CardResume? Resume { get; init; }
 

@@ -37,7 +37,7 @@ namespace Norrevel.Windows.Dev;
 
 // Tiles show the art of the current snapshot; continue-watching tiles show progress, and poster tiles for shows repaint their episode badge.
 public sealed class HomeTile : UserControl {
-    readonly StackPanel panel; readonly Border frame; readonly Grid artwork; readonly PosterImage image; readonly TextBlock title, metadata, number; readonly Border badge; readonly ProgressBar progress; readonly TextBlock remaining; readonly Grid top, digits; readonly ColumnDefinition rankColumn;
+    readonly StackPanel panel; readonly Border frame; readonly Grid artwork; readonly PosterImage image; readonly TextBlock title, metadata, number; readonly Border badge; readonly ProgressBar progress; readonly TextBlock remaining; readonly Grid top, digits, shade; readonly ColumnDefinition rankColumn;
     HomeMetrics metrics; CardRow row; bool attached;
     /// <summary>
     /// artworkRow remembers whose art is bound so repeated snapshot updates skip rebinding the
@@ -69,7 +69,10 @@ public sealed class HomeTile : UserControl {
         progress = new ProgressBar { Height = 3, Minimum = 0, Maximum = 100, Foreground = Theme.Accent, Visibility = Visibility.Collapsed };
         remaining = new TextBlock { FontSize = 12, Foreground = Theme.Sub };
         panel = new StackPanel { Spacing = 4, Margin = new(0, 0, 16, 0), Children = { top, title, metadata, progress, remaining } };
-        Content = panel;
+        // The frame's shadow falls on this layer behind the panel; a shadow's receiver can't be an
+        // ancestor of the element that casts it.
+        shade = new Grid { Background = Theme.Bg };
+        Content = new Grid { Children = { shade, panel } };
         DataContextChanged += OnDataContextChanged;
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
@@ -173,7 +176,7 @@ public sealed class HomeTile : UserControl {
 
     void OnLoaded(object sender, RoutedEventArgs args) {
         metrics = (HomeMetrics)Application.Current.Resources["HomeMetrics"];
-        if (Kind != "wide" && frame.Shadow is null) Theme.PosterShadow(frame, image);
+        if (Kind != "wide" && frame.Shadow is null) Theme.PosterShadow(frame, shade);
         // The attached flag prevents a second subscription when the tile is loaded again after an
         // unload.
         if (!attached) { metrics.PropertyChanged += Resize; attached = true; }

@@ -173,10 +173,6 @@ public sealed class PosterImage : UserControl
 	}
 	private string AutomationTitle() => (DataContext as CardRow)?.Title ?? "";
 	/// <summary>
-	/// Rounds physical pixels up to a multiple of 64 and clamps to 96–8192. Example: width 174 at
-	/// scale 1.5 gives 261, and ceil(261/64) = 5, so 320.
-	/// </summary>
-	/// <summary>
 	/// The shape of the art a card shows: a poster is 2:3, a card with only a wide still is 16:9.
 	/// </summary>
 	internal static double AspectRatio(CardRow row) => row.Poster is null && row.Landscape is not null ? 16.0 / 9 : 2.0 / 3;
@@ -185,6 +181,10 @@ public sealed class PosterImage : UserControl
 	/// by 252 poster (HomeMetrics).
 	/// </summary>
 	internal static global::Windows.Foundation.Size TargetSize(CardRow row) => AspectRatio(row) > 1 ? new(280, 158) : new(168, 252);
+	/// <summary>
+	/// Rounds physical pixels up to a multiple of 64 and clamps to 96–8192. Example: width 174 at
+	/// scale 1.5 gives 261, and ceil(261/64) = 5, so 320.
+	/// </summary>
 	internal static int DecodeWidth(double width, double scale) => Math.Clamp((int)(Math.Ceiling(width * scale / 64) * 64), 96, 8192);
 	internal bool VisibleOnScreen => IsLoaded && VisibleNow();
 	private bool VisibleNow()

@@ -90,6 +90,8 @@ private async Task Logout()
     await HomeSnapshot.Clear();
     await StopLive(false, "stopped");
     await CloseVod(false, "stopped");
+    // The live, collection, detail and people layers go, so the sign-in form below them shows.
+    DismissLive(); DismissContentPages();
     await LogoutMusic();
     searchDelay?.Stop();
     ResetCaches();

@@ -436,9 +436,9 @@ internal sealed partial class Shell
             var beforeOutage = fixture.ProgressStates.Count;
             active.TogglePause();
             await UntilSeconds(() => active.ProgressHeld, 15);
-            // 45 seconds allows both failures to be consumed across the retry delays, before the
-            // last saved state must be paused.
-            await UntilSeconds(() => fixture.ProgressFailures.IsEmpty, 45);
+            // 45 seconds allows both failures to be consumed across the retry delays and the next
+            // report to be saved, before the last saved state must be paused.
+            await UntilSeconds(() => fixture.ProgressFailures.IsEmpty && fixture.ProgressStates.Count > beforeOutage, 45);
             require(fixture.ProgressFailures.IsEmpty && fixture.ProgressStates.Count > beforeOutage && fixture.ProgressStates[^1] == "paused", "server-error-and-dropped-connection-retried-then-saved");
             var afterOutage = fixture.ProgressStates.Count;
             // Resuming must clear the held state and produce a new report with the playing state.

@@ -323,12 +323,15 @@ internal sealed partial class Shell
 
         internal async Task<(int index, SearchTitle[] titles, ImageSession client, bool failed)> SearchView(LibraryRow view, int index)
         {
-            // The slot is taken before try, so finally releases only a slot that was actually
-            // acquired.
-            SemaphoreSlim slot = owner.SearchSlots(main, view);
-            await slot.WaitAsync(cancellation);
+            // Release only after WaitAsync succeeded; a cancellation during the wait must not
+            // release a slot that was never taken.
+            bool entered = false;
+            SemaphoreSlim slot = null;
             try
             {
+                slot = owner.SearchSlots(main, view);
+                await slot.WaitAsync(cancellation);
+                entered = true;
                 ImageSession session = await owner.OpenPeopleSession(main, view, cancellation);
                 // metadata_type is 2 for tv and 1 otherwise; at most 40 results per view.
                 string path = "libraries/" + view.Id + "/search?q=" + Uri.EscapeDataString(query) + "&metadata_type=" + ((view.Kind == "tv") ? "2" : "1") + "&limit=40";
@@ -342,21 +345,18 @@ internal sealed partial class Shell
             {
                 throw;
             }
-            catch (HttpRequestException)
+            catch (Exception)
             {
-                return (index: index, titles: Array.Empty<SearchTitle>(), client: null, failed: true);
-            }
-            catch (JsonException)
-            {
-                return (index: index, titles: Array.Empty<SearchTitle>(), client: null, failed: true);
-            }
-            catch (InvalidDataException)
-            {
+                // Every other failure (an HTTP error or timeout, a bad reply, an address the
+                // source rejects) leaves this library empty, as LibrarySearch does.
                 return (index: index, titles: Array.Empty<SearchTitle>(), client: null, failed: true);
             }
             finally
             {
-                slot.Release();
+                if (entered)
+                {
+                    slot.Release();
+                }
             }
         }
     }

@@ -286,16 +286,17 @@ internal sealed partial class Shell
                 // The wait is rounded up to whole seconds, so a RetryAfter of 2.1 s is shown as 3.
                 var wholeSeconds = (int)Math.Ceiling(error.RetryAfter.Value.TotalSeconds);
                 dialog.Content = $"너무 많이 시도했습니다.\n{wholeSeconds}초 뒤 다시 시도하세요.";
-                // An empty primary text hides that button, leaving only cancel while the message
-                // is shown until CloseLater dismisses it.
+                // The dialog shows again with the message. An empty primary text hides that button,
+                // leaving only cancel while the message is shown until CloseLater dismisses it.
                 dialog.PrimaryButtonText = "";
                 _ = CloseLater(dialog);
+                await dialog.ShowAsync();
                 return;
             }
             // The server signs the account out after too many wrong PINs; the window follows it.
             catch (SpoilerException signedOut) when (signedOut.Logout) { await Logout(); return; }
             catch(Exception error){
-                dialog.Content=$"PIN을 확인하지 못했습니다.\n{error.GetType().Name}: {error.Message}".Trim();dialog.PrimaryButtonText="";_=CloseLater(dialog);return;
+                dialog.Content=$"PIN을 확인하지 못했습니다.\n{error.GetType().Name}: {error.Message}".Trim();dialog.PrimaryButtonText="";_=CloseLater(dialog);await dialog.ShowAsync();return;
             }
         }
     }

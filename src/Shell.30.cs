@@ -104,11 +104,12 @@ sealed partial class Shell
                     VodSession.Hash(baseUrl), VodSession.Hash(library.SourceId));
                 // A version whose MetadataId is not positive falls back to versionTarget, then to
                 // 0. The lambda reports the session as no longer allowed once it is replaced,
-                // cancelled or closing.
+                // cancelled or closing, or once reopen finds the page or the library gone.
+                var reopen = new VodReopen { owner = this, stamp = stamp, content = content, library = library };
                 var created = new VodSession(
                     persistence, vod, device, version.PartId, library.Id, detailDocument!.ViewItemId,
                     version.MetadataId > 0 ? version.MetadataId : versionTarget ?? 0L,
-                    scope, () => !(vodSession == null || vodSession.Token.IsCancellationRequested || vodClosing),
+                    scope, () => reopen.IsStillCurrent() && !(vodSession == null || vodSession.Token.IsCancellationRequested || vodClosing),
                     VodTestSilent, true, null, null, null, preparation);
                 // The session now owns the client, and clearing this reference keeps the finally
                 // block from disposing it.
@@ -123,20 +124,13 @@ sealed partial class Shell
                 created.Preferences(playerPreference);
                 vod.AutoSkipIntro = playerPreference.AutoSkipIntro;
                 vod.AutoSkipCredits = playerPreference.AutoSkipCredits;
-                // The handler works through the dispatcher queue before it touches the UI. Any
-                // reason other than "source-unavailable" shows the stream-limit message.
-                created.StopRequested = reason =>
-                {
-                    _ = window.DispatcherQueue.TryEnqueue(async () =>
-                    {
-                        if (!Current(stamp) || content != contentGeneration || versionRevision != this.versionRevision || !detailOpen || windowExiting) return;
-                        detail.Status.Text = reason == "source-unavailable" ? "현재 재생 중인 경로에 접근할 수 없습니다." : "동시 스트림 한도를 넘어 재생을 멈췄습니다.";
-                        if (!VodTestSilent) await new ContentDialog { XamlRoot = root.XamlRoot, Content = detail.Status.Text, CloseButtonText = "확인" }.ShowAsync();
-                    });
-                };
+                // The handler works through the dispatcher queue before it touches the UI, and
+                // closes the player with the session's reason while it is still the active one.
+                var close = new VodClose { active = created, reopen = reopen };
+                created.StopRequested = reason => _ = window.DispatcherQueue.TryEnqueue(() => close.OnClosed(reason));
                 PlayerConstructionMs = constructionTimer.Elapsed.TotalMilliseconds;
                 var uiPreparationTimer = System.Diagnostics.Stopwatch.StartNew();
-                var episode = detailEpisodes.FirstOrDefault(x => x.Id == version.PartId);
+                var episode = detailEpisodes.FirstOrDefault(reopen.IsVersionTarget);
                 vod.SetTitle((detailCard?.Title ?? "영상") + (episode == null ? "" : " · " + episode.Title));
                 // In silent test mode, or without an api, no quality tracker is created.
                 vodQuality = api == null || VodTestSilent ? null : new VodQuality(api, created, (detailCard?.Title ?? "영상") + (episode == null ? "" : " · " + episode.Title), library.SourceId, version.MetadataId, version.PartId);

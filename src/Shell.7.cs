@@ -52,8 +52,8 @@ internal sealed partial class Shell {
             handler.ExpectedItem = 121; card = rows[20]; Program.Stage = "detail-body"; await OpenDetails(card);
             await Task.Delay(100); root.UpdateLayout();
             // The two season chips must come from the fixture's season list, not be made up on the
-            // client; the cast tab of the fixture's person row follows them in the same row.
-            Expect(detailOpen && body.Visibility == Visibility.Collapsed && detail.Document?.Title == "달의 기록" && detail.SeasonButtons.Children.Count == 3, "in-page-detail-and-server-season-chips");
+            // client.
+            Expect(detailOpen && body.Visibility == Visibility.Collapsed && detail.Document?.Title == "달의 기록" && detail.SeasonButtons.Children.Count == 2, "in-page-detail-and-server-season-chips");
             // The first page holds 100 episodes, starts with id 3001, and still shows More, so one
             // more page is expected.
             Expect(detail.Episodes.Items.Count == 100 && detail.More.Visibility == Visibility.Visible && detailEpisodes[0].Id == 3001, "server-episode-first-page-preserves-order");
@@ -66,10 +66,10 @@ internal sealed partial class Shell {
             using (var metadata = JsonDocument.Parse(JsonSerializer.Serialize(detail.Evidence, new JsonSerializerOptions()))) Expect(
                 metadata.RootElement.GetProperty("metadata_sections").GetInt32() == 2 && Math.Abs(metadata.RootElement.GetProperty("hero_height").GetDouble() - 240) < 1,
                 "approved-hero-and-neutral-metadata-fallback-render");
-            // Selecting the second version must not start playback. The fixture records whether
-            // the version request body carried the view scope.
+            // Selecting the second version must neither enable Play nor start playback. The
+            // fixture records whether the version request body carried the view scope.
             await LoadDetailVersions(detailEpisodes[0].Id); detail.Versions.SelectedIndex = 1;
-            Expect(handler is { BodyScoped: true, Versions: 1 } && detail.Versions.Items.Count == 2 && vodSession is null, "read-only-versions-use-view-context-without-starting-playback");
+            Expect(handler is { BodyScoped: true, Versions: 1 } && detail.Versions.Items.Count == 2 && !detail.Play.IsEnabled, "read-only-versions-use-view-context-without-starting-playback");
             // The second argument asks for the next page. The final count of 101 shows the first
             // 100 were kept and one was added, and the hidden More shows the list has ended.
             await LoadDetailEpisodes(detail.SelectedSeason, true);

@@ -256,11 +256,12 @@ internal sealed partial class Shell
             // Immersive mode is entered first, so that dismissing the page has to undo it as well.
             SetLiveImmersive(true);
             DismissLive();
-            // Finds the first non-live, non-VOD child in row 0, the content the live page covered.
-            var prior=root.Children.OfType<FrameworkElement>().First(x=>x!=liveLayer&&x!=vodLayer&&Grid.GetRow(x)==0);
-            // After leaving, the live layer must be collapsed and back in row 1, with the prior
-            // element visible again.
-            if(liveOpen||liveLayer.Visibility!=Visibility.Collapsed||Grid.GetRow(liveLayer)!=1||prior.Visibility!=Visibility.Visible)throw new InvalidDataException();
+            // The header row is what the immersive live page covered, and the body what it took
+            // the place of.
+            var prior=windowChrome!;
+            // After leaving, the live layer must be collapsed and back in row 1, with the header
+            // and the body visible again.
+            if(liveOpen||liveLayer.Visibility!=Visibility.Collapsed||Grid.GetRow(liveLayer)!=1||prior.Visibility!=Visibility.Visible||body.Visibility!=Visibility.Visible)throw new InvalidDataException();
             checks.Add("leaving-idle-live-restores-header-and-content-row");
             File.WriteAllText(Program.LivePlaybackCheck,JsonSerializer.Serialize(new{performed_by="Codex",success=true,checks,scope="new source-open failure and idle exit only; prior 7 checks not repeated"})+"\n");
         }
@@ -294,9 +295,9 @@ internal sealed partial class Shell
             ShowConnected();BeginContent();posters.Clear();PosterImage.ClearDecoded();
             using var handler=new PosterChecks.Images();
             using var http=new HttpClient(handler){BaseAddress=new("https://fixture.invalid/")};
-            // Replaces the global fetch: every poster is read through the mock handler, which counts
-            // each path and answers with the fixture PNG bytes.
-            var images=new ImageSession(http,http.BaseAddress);PosterImage.Fetch=async(row,token)=>await http.GetByteArrayAsync(row.Poster,token);
+            // Replaces the global fetch: every poster is read through the shell's poster cache on
+            // the mock handler, which counts each path and answers with the fixture PNG bytes.
+            var images=new ImageSession(http,http.BaseAddress);PosterImage.Fetch=FetchPoster;
             // Builds 300 rows with item ids from 1000000000, each with its own poster path
             // /observed/i.
             var rows=Enumerable.Range(0,300).Select(i=>new CardRow($"실제 이미지 {i:000}","TV",$"실제 이미지 {i:000}",$"/observed/{i}",2,1000000000L+i,images,contentGeneration)).ToArray();

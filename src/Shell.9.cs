@@ -311,7 +311,8 @@ internal sealed partial class Shell
         var cards = new ImageSession(api, api.BaseAddress);
         var card = new CardRow("달의 기록", "2026", "달의 기록", "/poster", 7, 101, cards, generation, "/backdrop", Progress: 0.32,
             Remaining: "2화 · 47분 남음", Metadata: "2026 · 시리즈 · 시즌 1 · 12화 제공",
-            Description: "오래된 관측소에서 시작된 이야기. 서로 다른 시간을 살아온 사람들이 한 장의 기록을 따라 다시 만난다.");
+            Description: "오래된 관측소에서 시작된 이야기. 서로 다른 시간을 살아온 사람들이 한 장의 기록을 따라 다시 만난다.",
+            MetadataId: 55);
         // "herofallback" removes the landscape image and the hero details, so the home hero has to
         // render without them.
         if (stage == "herofallback") { card = card with { Landscape = null }; catalog.HomeSurface.HeroDetails = null; }

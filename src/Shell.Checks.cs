@@ -1,5 +1,5 @@
 /*
- * The window check modes of Main that had no body: each drives the window's own flow (sign-in
+ * Window check modes of Main: each drives the window's own flow (sign-in
  * restore, tabs, detail page, players) against a fixture or the saved account and writes one JSON
  * result line to its mode's path, as the neighbouring checks of the same family do. WindowCheck
  * holds the shared frame: passed checks collect in order, a failure records Program.Stage, the
@@ -50,7 +50,7 @@ internal sealed partial class Shell
             await RedesignScene("3");
             await Task.Delay(400);
             root.UpdateLayout();
-            if (!detailOpen) throw new InvalidDataException("detail-scene");
+            if (detail.Document is null) throw new InvalidDataException("detail-scene");
             File.WriteAllText(Program.ReviewCheck, JsonSerializer.Serialize(new
             {
                 success = true, performed_by = "Codex", date_only_episode_title = true, detail = detail.Evidence,
@@ -252,6 +252,14 @@ internal sealed partial class Shell
         root.UpdateLayout();
         Check(checks, catalog.HomeSurface.Rows.Select(Home_kind).SequenceEqual(["continue", "ranking", "wide"]) && catalog.HomeSurface.Rows.Sum(Home_count) == 15,
             "home-surface-keeps-row-order-and-cards");
+        // Each kind's realized tiles: count, frame size and whether the poster artwork is bound
+        // (wide tiles show the still).
+        using var tileJson = JsonDocument.Parse(JsonSerializer.Serialize(catalog.HomeSurface.TileStyleEvidence));
+        var passed = new lq { checks = checks };
+        var tiles = new lt { all = tileJson.RootElement.EnumerateArray().ToArray() };
+        cqy("continue", 3, 168, 252, true, ref passed, ref tiles);
+        cqy("poster", 10, 132, 198, true, ref passed, ref tiles);
+        cqy("wide", 2, 280, 158, false, ref passed, ref tiles);
         var layout = catalog.HomeSurface.LayoutEvidence;
         if (Program.SurfaceLayoutOnly) return new { layout };
         Program.Stage = "surface-artwork";
@@ -260,8 +268,8 @@ internal sealed partial class Shell
     });
 
     /// <summary>
-    /// Against DetailFixture: the search and account tabs switch the page, a card opens its detail
-    /// page and back closes it again.
+    /// Against DetailFixture: the search and account tabs switch the page, a focused grid card
+    /// opens its detail page, and back closes it again and returns focus to that card.
     /// </summary>
     Task CheckNavigation() => WindowCheck(Program.NavigationCheck, async checks =>
     {
@@ -275,10 +283,17 @@ internal sealed partial class Shell
         await Navigate("나");
         Check(checks, tab == "나" && searchPanel.Visibility == Visibility.Collapsed, "account-tab-hides-search-box");
         Program.Stage = "navigation-detail-back";
-        await OpenDetails(new CardRow("달의 기록", "2026", "달의 기록", "/poster", 7, 101, new ImageSession(api, api.BaseAddress!), contentGeneration, "/backdrop", 0, 0, "", "", "", 55));
+        // The card is focused in the series grid, so Back has a card to return focus to.
+        tab = "시리즈"; ApplyPageLayout(tab); BeginContent();
+        var card = new CardRow("달의 기록", "2026", "달의 기록", "/poster", 7, 101, new ImageSession(api, api.BaseAddress!), contentGeneration, "/backdrop", 0, 0, "", "", "", 55);
+        catalog.Browse([card], true); selectedView = registry[0];
+        var focus = new mf { checks = checks };
+        crf(await catalog.JumpToAsync(card, contentScope.Token) && cre(card, ref focus), "card-holds-focus-before-detail", ref focus);
+        await OpenDetails(card);
         Check(checks, detailOpen && detail.Document?.Title == "달의 기록", "card-opens-detail-page");
         await GoBackAsync();
         Check(checks, !detailOpen && detailLayer.Visibility == Visibility.Collapsed, "back-closes-detail-page");
+        crf(cre(card, ref focus), "back-returns-focus-to-card", ref focus);
         return new { tabs = navigation.Children.OfType<Microsoft.UI.Xaml.Controls.Button>().Where(Button_visible).Select(Button_label).ToArray() };
     });
 

@@ -205,10 +205,11 @@ sealed partial class Shell
    else if(Program.Capture!=null)await Capture(Program.Capture);
    else
    {
-    // Live TV opens at launch only if the flag is set and restoring the sign-in produced an api.
+    // Live TV opens at launch only if the flag is set and the restored sign-in was granted access
+    // with live TV allowed, which is when its tab is enabled.
     await RestoreLogin();
     ReviewTrace.Write("startup-focus",new{nav_visuals=tabs.Values.Count(x=>x.UseSystemFocusVisuals)});
-    if(Program.OpenLiveOnLaunch && api!=null)await Navigate("Live TV");
+    if(Program.OpenLiveOnLaunch && api!=null && tabs["Live TV"].IsEnabled)await Navigate("Live TV");
    }
   };
   // Choosing a library in the sidebar browses it with false, while a sort change passes true.

@@ -13,7 +13,8 @@
  *     detailCard, detailDocument, detailLibrary, detailClient, ownsDetailClient, detailScope,
  *     episodeScope, versionScope, detailRevision, episodeRevision, versionRevision,
  *     detailReturnFocus, detailContextFacts, detailFailureStage, detailFailureType,
- *     versionTarget, versionsReceived, activatingEpisode, preferredEpisode, followingSeason;
+ *     versionTarget, versionsReceived, activatingEpisode, preferredEpisode, playLabelEpisode,
+ *     followingSeason;
  *   browse: selectedView, viewClient, browseSource, browseClock.
  */
 using System.Diagnostics;
@@ -51,6 +52,8 @@ internal sealed partial class Shell
     long? activatingEpisode;
     /// <summary>The episode Play starts when the card names none: the first one with progress that is not finished.</summary>
     long preferredEpisode;
+    /// <summary>The episode the Play label names, which Play starts.</summary>
+    long? playLabelEpisode;
     /// <summary>The season after the current one, when the next episode to play was found there.</summary>
     SeasonRow? followingSeason;
 
@@ -184,6 +187,8 @@ internal sealed partial class Shell
         {
             episodeRevision++;
             detailEpisodes.Clear();
+            // The season's chooser empties the versions list, so the version state starts over.
+            versionRevision++; versionTarget = null; versionsReceived = false;
             detail.ChooseSeason(season);
         }
         var revision = episodeRevision;

@@ -1,13 +1,8 @@
 /*
- * The Live TV controller of the window (a partial of Shell, written by the "live" helper).
- * Declares these Shell fields: live, liveLayer, liveSession, liveOpen, liveAllowed, livePeer,
- * liveChannels, liveGroup, liveChoice, liveStarting, lastLiveFailure, LiveTestSilent,
- * guideClock, redesignLiveFixture, sportsEvents, sportBookings, sportNotified, sportsLoadedAt.
- * Declares these Shell methods: InitializeLive, LoadLivePage, StartLiveChannel, StopLive,
- * DismissLive, ToggleLiveFull, SetLiveImmersive, LiveFrameFacts (and the private LiveClient).
- *
- * The 라이브 tab (Navigate → LoadLive) and --open-live reach LoadLivePage, which shows the live
- * layer over the body and fills the page with the channels and the guide. A channel button runs
+ * Runs Live TV in the window: the live page with its channel list and guide, one playback session
+ * at a time, full screen, and the frame facts the live checks read. The 라이브 tab
+ * (Navigate → LoadLive) and --open-live reach LoadLivePage, which shows the live layer over the
+ * body and fills the page with the channels and the guide. A channel button runs
  * StartLiveChannel: one LiveSession per channel, on its own client (the live peer's when auth/me
  * names one); the previous session ends first. StopLive ends the session and keeps the page;
  * DismissLive leaves the page. liveChoice is the selection stamp: every stop, navigation and exit
@@ -195,10 +190,13 @@ sealed partial class Shell
     {
         var active = liveSession;
         if (active is null) return;
-        liveSession = null;
         if (reason != "stopped") lastLiveFailure = reason;
+        // liveSession stays set until End has returned, and is cleared only if it still holds this
+        // session.
         try { await active.End(); } catch { }
-        if (!sendStop || liveSession is not null) return;
+        if (liveSession != active) return;
+        liveSession = null;
+        if (!sendStop) return;
         live.SetPlaying(false);
         live.Pause.Content = "Ⅱ";
         live.livePaused = false;

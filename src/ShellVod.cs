@@ -263,9 +263,10 @@ internal sealed partial class Shell
         {
             return;
         }
-        // If versions have not arrived yet, they are loaded for the first listed episode before
-        // trying to play.
-        if (!versionsReceived && detailEpisodes.FirstOrDefault() is { } first)
+        // A series plays the episode its Play label names (the first listed one when the label
+        // names none), so its versions are loaded first unless they are the ones received.
+        if ((detailEpisodes.FirstOrDefault(x => x.Id == playLabelEpisode) ?? detailEpisodes.FirstOrDefault()) is { } first
+            && (!versionsReceived || versionTarget != first.Id))
         {
             await LoadDetailVersions(first.Id);
         }

@@ -92,7 +92,7 @@ internal sealed partial class Shell
     private void ConnectDetail()
     {
         detail.Scrolled = offset => { if (detailOpen) HeaderScroll(offset); };
-        detail.ActivateMetadata = OpenPerson;
+        detail.ActivateMetadata = ActivateDetailMetadata;
         detail.ActivatePerson = OpenDetailPerson;
         detail.BindVaultItem = BindVideoFavorite;
         // A null library makes both cast checks false. Spoiler cast additionally needs
@@ -148,6 +148,73 @@ internal sealed partial class Shell
             await StartVod();
         }
         finally { if (request == episodePlayRevision) activatingEpisode = null; }
+    }
+
+    /// <summary>
+    /// A person action opens the person page. A bonus video (play_preview) plays in the player as
+    /// a preview session: its address is loaded as a ready source, with no playback decision and
+    /// no progress reports, and Back or its end closes it to this page. Any other item whose value
+    /// is a title id is a related work, opened as the favourite-work path opens a title: its
+    /// view_item_id is read first, then its own detail page opens.
+    /// </summary>
+    private async Task ActivateDetailMetadata(MetadataItem item)
+    {
+        if (item.Action is "open_person" or "actor_ppkey") { await OpenPerson(item); return; }
+        if (!detailOpen || api == null || detailClient is not { } client || detailLibrary is not { } library
+            || detailDocument is not { } document || detailCard is not { } card || detailScope is null) return;
+        var revision = detailRevision;
+        if (item.Action == "play_preview")
+        {
+            if (vodSession != null || vodClosing || vodStartPending || string.IsNullOrWhiteSpace(item.Value)) return;
+            try
+            {
+                var uri = VodSource.SafeUri(client.BaseAddress!, item.Value);
+                // The client's headers go only to its own origin.
+                var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                if (uri.Authority == client.BaseAddress!.Authority)
+                    foreach (var header in client.DefaultRequestHeaders) headers[header.Key] = string.Join(", ", header.Value);
+                var reopen = new VodReopen { owner = this, stamp = epoch, content = contentGeneration, library = library };
+                var created = new VodSession(Client(client.BaseAddress!, client.DefaultRequestHeaders.Authorization?.Parameter),
+                    vod, device, 0, library.Id, document.ViewItemId, 0, new("preview", "preview", "preview"),
+                    () => reopen.IsStillCurrent() && vodSession != null && !vodClosing, VodTestSilent, false, null, null,
+                    new VodSource(uri, headers, "ready", "", null, null, null, 0));
+                var close = new VodClose { active = created, reopen = reopen };
+                created.StopRequested = reason => _ = window.DispatcherQueue.TryEnqueue(() => close.OnClosed(reason));
+                vodSession = created;
+                // The preview is no episode: closing it records no duration or progress.
+                playingEpisode = null;
+                created.Volume(vod.Volume.Value);
+                vod.SetTitle(card.Title + " · " + item.Title);
+                vod.SetMarkers([]); vod.SetEpisodes([], 0, []);
+                vod.Status.Text = "재생을 준비하고 있습니다…";
+                SetVodImmersive(true); vodLayer.Visibility = Visibility.Visible; detailLayer.Visibility = Visibility.Collapsed;
+                vod.Back.Focus(FocusState.Programmatic);
+                await created.Start();
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception)
+            {
+                if (vodSession != null) await CloseVod(true, "start");
+                else if (DetailCurrent(revision)) detail.Status.Text = "영상을 재생할 수 없습니다.";
+            }
+            return;
+        }
+        if (!long.TryParse(item.Value, out var id) || id <= 0) return;
+        try
+        {
+            using var body = await ReadDetail(client, $"libraries/{library.Id}/{(library.Kind == "tv" ? "shows" : "movies")}/{id}", detailScope.Token);
+            if (!DetailCurrent(revision)) return;
+            var itemId = DetailWire.Number(body.RootElement, "view_item_id") ?? 0;
+            if (itemId > 0)
+                await OpenDetails(new CardRow(item.Title, "", item.Title, item.Image, card.ViewId, itemId, card.Images, card.Generation,
+                    MetadataId: id, IsShow: library.Kind == "tv"));
+            else detail.Status.Text = "이 작품의 정보를 찾을 수 없습니다.";
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception failure) when (failure is HttpRequestException or JsonException or InvalidDataException or IOException)
+        {
+            if (DetailCurrent(revision)) detail.Status.Text = "작품 정보를 불러오지 못했습니다.";
+        }
     }
 
     // Size and fill the visible wrap grid so opening one page and changing its
@@ -288,6 +355,7 @@ internal sealed partial class Shell
 
     private void SetDetailPlayLabel(EpisodeRow? row)
     {
+        playLabelEpisode = row?.Id;
         // The first-episode button is hidden for movies or when no episodes are loaded. For a
         // partly watched episode the label shows the minutes left, treating Duration as seconds:
         // Duration 3000 with Progress 0.4 gives ceil(1800 / 60) = 30.

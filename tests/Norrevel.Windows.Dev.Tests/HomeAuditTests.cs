@@ -49,4 +49,15 @@ public class HomeAuditTests
         using var untitled = JsonDocument.Parse("""{"start_sec":600}""");
         Assert.Null(CatalogView.CardFromTitle(owner, untitled.RootElement, false));
     }
+
+    [Fact]
+    public void AnEpisodeAlertWithoutASourceServerMarksAMainServerSeries()
+    {
+        using var body = JsonDocument.Parse("""{"items":[{"id":"a","payload":{"kind":"episode","view_id":4,"view_item_id":12}},{"id":"b","payload":{"kind":"episode","source_server_id":0,"view_id":4,"family_id":50}}]}""");
+        var alerts = EpisodeAlert.Parse(body.RootElement);
+        var main = new LibraryRow("main/4", "시리즈", "tv", 4, null, "main");
+        var card = new CardRow("시리즈", "", "", null, 4, 12, Images, 1, MetadataId: 50, IsShow: true);
+        Assert.True(alerts.Length == 2 && alerts.All(alert => alert.Matches(main, card)));
+        Assert.DoesNotContain(alerts, alert => alert.Matches(main with { Peer = 3 }, card));
+    }
 }

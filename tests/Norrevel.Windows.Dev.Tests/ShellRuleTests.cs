@@ -43,4 +43,36 @@ public class ShellRuleTests
         Assert.Equal(("유모", ""), (bare.Card.Year, bare.Date));
         Assert.Equal("987", Shell.VaultCard(items[0], images, vault with { Spoiler = false }, 3).Card.Year);
     }
+
+    sealed class Stalled : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
+        {
+            await Task.Delay(Timeout.Infinite, cancellation);
+            throw new InvalidOperationException();
+        }
+    }
+
+    [Fact]
+    public async Task FullTextSearchTreatsEveryFailureButItsOwnCancellationAsAnEmptyLibrary()
+    {
+        var shell = (Shell)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Shell));
+        typeof(Shell).GetField("searchServerSlots", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(shell, new Dictionary<Uri, SemaphoreSlim>());
+        using var main = new HttpClient(new Stalled()) { BaseAddress = new Uri("https://media.example/"), Timeout = TimeSpan.FromMilliseconds(50) };
+        using var lifetime = new CancellationTokenSource();
+        var type = typeof(Shell).GetNestedType("ViewSearch", BindingFlags.NonPublic)!;
+        var search = Activator.CreateInstance(type)!;
+        foreach (var (name, value) in new (string, object)[] { ("owner", shell), ("main", main), ("query", "달"), ("cancellation", lifetime.Token) })
+            type.GetField(name)!.SetValue(search, value);
+        async Task<(int, SearchTitle[], ImageSession, bool)> Search(LibraryRow view) =>
+            await (Task<(int, SearchTitle[], ImageSession, bool)>)type.GetMethod("SearchView", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(search, [view, 1])!;
+        var library = new LibraryRow("main/1", "영화", "movie", 1, null, "main");
+        // A library that times out, and a peer whose address the source rejects, come back empty.
+        var timedOut = await Search(library);
+        Assert.True(timedOut.Item4 && timedOut.Item2.Length == 0 && timedOut.Item1 == 1);
+        Assert.True((await Search(library with { Peer = 3, BaseUrl = "http://peer.example" })).Item4);
+        // The search's own cancellation still ends it.
+        lifetime.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Search(library));
+    }
 }
