@@ -197,7 +197,7 @@ internal sealed class DetailCanvas : UserControl
         var lowQuality = string.IsNullOrWhiteSpace(doc.Art);
         // A copy of the card whose Poster is the document art, falling back to the card poster,
         // with Landscape removed.
-        artwork.LowQuality = lowQuality; artwork.DataContext = value with { Poster = doc.Art ?? value.Poster, Landscape = null };
+        artwork.LowQuality = lowQuality; artwork.DataContext = value with { Poster = lowQuality ? value.Poster : doc.Art, Landscape = null };
         artwork.Margin = lowQuality ? new(-60) : new(ActualWidth * 0.25, 0, 0, 0);
         artwork.Opacity = lowQuality ? .45 : 1;
         // The empty-hero background is used only when there is neither document art nor a card
@@ -423,12 +423,12 @@ internal sealed class DetailCanvas : UserControl
         metadata.Children.Clear();
         var grid = new LeanGridView { SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true }; videoGrid = grid;
         foreach (var item in values) {
-            var text = new StackPanel { Width = 260, Spacing = 8 };
+            var text = new StackPanel { Width = 260, Spacing = 8, Tag = item };
             text.Children.Add(new PosterImage { DataContext = card with { Poster = item.Image, Landscape = null }, Height = 146 });
             text.Children.Add(Label(item.Title, 14)); var subtitle = Label(item.Subtitle, 12); subtitle.Foreground = Theme.Mute; text.Children.Add(subtitle);
             grid.Items.Add(new GridViewItem { Content = text, Tag = item });
         }
-        grid.ItemClick += async (_, e) => { if (e.ClickedItem is GridViewItem { Tag: MetadataItem preview } && ActivateMetadata != null) await ActivateMetadata(preview); };
+        grid.ItemClick += async (_, e) => { if (e.ClickedItem is FrameworkElement { Tag: MetadataItem preview } && ActivateMetadata != null) await ActivateMetadata(preview); };
         metadata.Children.Add(grid); grid.SizeChanged += (_, _) => FitVideos();
     }
     /// <summary>
