@@ -49,7 +49,7 @@ internal sealed class HomeCanvas : UserControl
     internal IReadOnlyList<HomeRow> Rows = []; internal CardRow? Featured; internal readonly HashSet<HomeTile> BadgeTiles = [];
     internal Action<double>? Scrolled;
     /// <summary>
-    /// enriched holds origin/view/item keys, so HeroDetails is requested at most once per card
+    /// enriched holds origin/view/item keys (with the title for itemless cards), so HeroDetails is requested at most once per card
     /// until Clear empties the set.
     /// </summary>
     internal Func<CardRow, Task>? Info, Play, Hide; internal Func<CardRow, Task<CardRow?>>? HeroDetails; private readonly HashSet<string> enriched = [];
@@ -314,7 +314,13 @@ internal sealed class HomeCanvas : UserControl
     internal void SetContinue(IReadOnlyList<HomeRow> rows, CardRow removed = null)
     {
         Rows = rows; var items = rows.First(x => x.Kind == "continue").Items;
-        foreach (var pair in lists.Where(x => x.Kind == "continue")) pair.List.ItemsSource=items.Take(20).ToArray();
+        foreach (var pair in lists.Where(x => x.Kind == "continue"))
+        {
+            var rail = snapshotRails.FirstOrDefault(x => x.List == pair.List);
+            if (rail is null) { pair.List.ItemsSource=items.Take(20).ToArray(); continue; }
+            rail.Items.Clear();
+            foreach (var item in items.Take(20)) rail.Items.Add(item);
+        }
         if (removed is not null) candidates = candidates.Where(x => x != removed).ToArray();
     }
     /// <summary>
@@ -767,6 +773,7 @@ internal sealed class HomeCanvas : UserControl
         // With replaceScene, no scene is treated as old, so the new one is shown at once and the
         // caller handles the earlier scenes.
         var oldScene = replaceScene ? null : oldScenes.LastOrDefault();
+        var previousFeatured = Featured; var previousArt = art; var previousTitle = heroTitle; var previousRefresh = refreshHero;
         var scene = new Grid
         {
             Opacity = oldScene is null ? 1 : 0, IsHitTestVisible = oldScene is null
@@ -901,7 +908,12 @@ internal sealed class HomeCanvas : UserControl
                 _ = t.Exception; return t.IsCompletedSuccessfully && t.Result;
             }, TaskScheduler.FromCurrentSynchronizationContext());
             if (revision != heroRevision || hero != host) { host.Children.Remove(scene); return; }
-            if (!ready) { host.Children.Remove(scene); return; }
+            if (!ready)
+            {
+                host.Children.Remove(scene);
+                Featured = previousFeatured; copy = oldCopy; heroTitle = previousTitle; art = previousArt; refreshHero = previousRefresh;
+                return;
+            }
             scene.IsHitTestVisible = true;
             // The scene fades in over 400 ms, the new copy fades in during the last 200 ms and the
             // old copy fades out during the first 200 ms. On completion every scene that existed
@@ -970,12 +982,12 @@ internal sealed class HomeCanvas : UserControl
         }
     }
     /// <summary>
-    /// The key is origin/view/item. A repeated key fails Add, so details are fetched at most once
+    /// The key is origin/view/item, plus the title when ItemId is not positive. A repeated key fails Add, so details are fetched at most once
     /// per card until Clear. The fetch runs without being awaited.
     /// </summary>
     private void EnrichHero(CardRow card)
     {
-        if (HeroDetails is null || !enriched.Add($"{card.Images.Origin}/{card.ViewId}/{card.ItemId}")) return;
+        if (HeroDetails is null || !enriched.Add($"{card.Images.Origin}/{card.ViewId}/{card.ItemId}/{(card.ItemId > 0 ? null : card.Title)}")) return;
         _ = CompleteHero(card);
     }
     /// <summary>
