@@ -154,7 +154,7 @@ public sealed class HomeTile : UserControl {
     /// </summary>
     void Fit() { if (metrics is null) return; var width = Kind == "continue" ? metrics.ContinueWidth : Kind == "wide" ? metrics.WideWidth : metrics.PosterWidth;
         if (row?.Rank > 0 && Kind == "poster") { panel.Width = 216; frame.Width = 132; frame.Height = 198; return; }
-        panel.Width = width; frame.Height = Kind == "continue" ? metrics.ContinueHeight : Kind == "wide" ? metrics.WideHeight : metrics.PosterHeight; }
+        panel.Width = width; frame.Width = width; frame.Height = Kind == "continue" ? metrics.ContinueHeight : Kind == "wide" ? metrics.WideHeight : metrics.PosterHeight; }
     internal object StyleEvidence => new {
         kind = Kind,
         width = frame.ActualWidth,
