@@ -175,5 +175,11 @@ internal sealed class LazyImageTickets
     /// <summary>
     /// Bumping generation keeps answers to requests made before this call out of minted.
     /// </summary>
-    internal void Clear() { lock (gate) { generation++; minted.Clear(); open.Clear(); } }
+    internal void Clear()
+    {
+        KeyValuePair<HttpClient, Batch>[] pending;
+        lock (gate) { generation++; minted.Clear(); pending = open.ToArray(); open.Clear(); }
+        // Batches that were still gathering are sent now, so their callers still get an answer.
+        foreach (var pair in pending) _ = Send(pair.Key, pair.Value);
+    }
 }

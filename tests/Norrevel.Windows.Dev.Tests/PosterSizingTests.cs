@@ -23,4 +23,16 @@ public class PosterSizingTests
         }
         finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public async Task ClearWhileABatchGathersStillAnswersItsCallers()
+    {
+        var tickets = new LazyImageTickets((_, urls, _) => Task.FromResult<Dictionary<string, string?>?>(urls.ToDictionary(x => x, _ => (string?)"/image-proxy/local/t")));
+        using var client = new HttpClient();
+        var origin = new Uri("https://node.invalid/");
+        var waiting = tickets.Resolve(client, origin, new Uri(origin, "/media/1?lazy=1"), CancellationToken.None);
+        tickets.Clear();
+        Assert.Equal(new Uri(origin, "/image-proxy/local/t"), await waiting.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(1, tickets.Posts);
+    }
 }
