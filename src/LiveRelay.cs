@@ -57,7 +57,8 @@ internal sealed class LiveRelay : IAsyncDisposable
         // Content-Length and Content-Range pass through unchanged.
         http = new(handler ?? new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = SharedHttp.UseProxy, AutomaticDecompression = DecompressionMethods.None }) { Timeout = TimeSpan.FromSeconds(45) };
         listener.Start();
-        Url = Map(Validate(entry));
+        try { Url = Map(Validate(entry)); }
+        catch { listener.Stop(); http.Dispose(); stop.Dispose(); throw; }
         accept = Accept();
     }
     internal string Url { get; }
