@@ -267,7 +267,7 @@ internal sealed partial class LiveSession{
  /// </summary>
  internal object DisplayFacts()=>new{ready=Ready,stage=Stage,panel_width=view.Video.ActualWidth,panel_height=view.Video.ActualHeight,
   video_width=Number("video-params/w"),video_height=Number("video-params/h"),time_pos=Number("time-pos"),current_vo=native?.Read("current-vo"),
-  composition_size=native?.Read("d3d11-composition-size"),surface_bound=bridge?.Attached!=IntPtr.Zero,
+  composition_size=native?.Read("d3d11-composition-size"),surface_bound=(bridge?.Attached??IntPtr.Zero)!=IntPtr.Zero,
   current_chain_matches=long.TryParse(native?.Read("display-swapchain"),NumberStyles.Integer,CultureInfo.InvariantCulture,out var hwnd)&&bridge?.Attached is{} b&&b.ToInt64()==hwnd,
   vo_frames=native?.Read("vo-delayed-frame-count"),render_frames=native?.Read("estimated-frame-number")};
 
