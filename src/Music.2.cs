@@ -109,6 +109,7 @@ internal sealed class MusicNetTrace : System.Diagnostics.Tracing.EventListener
     /// The static reference keeps the single listener alive for the life of the process.
     /// </summary>
     private static MusicNetTrace? listener;
+    private static readonly object startSync = new();
     /// <summary>
     /// Counts HandshakeStart events. The increment is interlocked because events can arrive on any
     /// thread.
@@ -117,7 +118,7 @@ internal sealed class MusicNetTrace : System.Diagnostics.Tracing.EventListener
 
     internal static void Start()
     {
-        if (listener is null && MusicTrace.On) listener = new();
+        lock (startSync) if (listener is null && MusicTrace.On) listener = new();
     }
 
     protected override void OnEventSourceCreated(System.Diagnostics.Tracing.EventSource source)
