@@ -45,6 +45,8 @@ internal sealed class MusicAbout : StackPanel {
         more.Text = "더 보기";
         Visibility = string.IsNullOrWhiteSpace(text) ? Visibility.Collapsed : Visibility.Visible;
         toggle.Visibility = Visibility.Collapsed;
+        body.UpdateLayout();
+        ShowToggle();
     }
 
     private void Flip() {
