@@ -161,8 +161,7 @@ internal sealed class MusicCover : UserControl
       }
       if (!ct.IsCancellationRequested && shownKey == key) Tinted(color);
     }
-    catch (OperationCanceledException) { }
-    catch { }
+    catch { if (!ct.IsCancellationRequested && shownKey == key) Tinted?.Invoke(MusicCoverColor.Surface); }
   }
 
   // the decodes shared by every cover, the oldest dropped past 400
