@@ -15,14 +15,20 @@ namespace Norrevel.Windows.Dev;
 internal static class MusicDetail {
     internal const string Failed = "상세를 열 수 없어요";
 
-    internal static async Task<MusicArtistInfo> Artist(MusicRepository repository, LibraryRow view, long id, CancellationToken ct)
-        => ParseArtist((await Read(repository, view, $"artists/{id}", ct)).RootElement);
+    internal static async Task<MusicArtistInfo> Artist(MusicRepository repository, LibraryRow view, long id, CancellationToken ct) {
+        using var document = await Read(repository, view, $"artists/{id}", ct);
+        return ParseArtist(document.RootElement);
+    }
 
-    internal static async Task<MusicAlbumInfo> Album(MusicRepository repository, LibraryRow view, long id, CancellationToken ct)
-        => ParseAlbum((await Read(repository, view, $"albums/{id}", ct)).RootElement);
+    internal static async Task<MusicAlbumInfo> Album(MusicRepository repository, LibraryRow view, long id, CancellationToken ct) {
+        using var document = await Read(repository, view, $"albums/{id}", ct);
+        return ParseAlbum(document.RootElement);
+    }
 
-    internal static async Task<MusicTrackContext> Context(MusicRepository repository, LibraryRow view, long trackId, CancellationToken ct)
-        => ParseContext((await Read(repository, view, $"tracks/{trackId}/context", ct)).RootElement);
+    internal static async Task<MusicTrackContext> Context(MusicRepository repository, LibraryRow view, long trackId, CancellationToken ct) {
+        using var document = await Read(repository, view, $"tracks/{trackId}/context", ct);
+        return ParseContext(document.RootElement);
+    }
 
     /// <summary>
     /// Open is awaited before the request, and the path is prefixed with the view's library id,
