@@ -105,6 +105,7 @@ internal sealed partial class MusicHome : Grid
         // Takes the first 20 entries and drops any with a rank above 20; a missing rank counts as
         // 0 and is kept. Example: an entry with Rank 25 in the first 20 is dropped.
         var cards = await Cards([.. entries.Take(20).Where(x => (x.Rank ?? 0) <= 20)]);
+        if (!ReferenceEquals(entries, tops[period])) return;
         // Four cards per page: 20 cards make 5 pages, and 18 make 5 pages with 2 on the last.
         Replace(topPages, [.. cards.Chunk(4).Select(x => new MusicTopPage(x))]);
         ShowTopTen(cards);
@@ -501,11 +502,13 @@ internal sealed partial class MusicHome : Grid
 
     private async Task FillTopList()
     {
-        var entries = tops[period] ?? [];
-        // The target collection is taken before the await, and the cards go there even if the
-        // period changed meanwhile.
+        var source = tops[period];
+        var entries = source ?? [];
+        // The target collection is taken before the await, and the cards are dropped if the
+        // shown chart list changed meanwhile.
         var tiles = topRows;
         var cards = await Cards(entries);
+        if (!ReferenceEquals(source, tops[period])) return;
         Replace(tiles, cards);
         PerfTrace.Shown("top200");
     }
