@@ -109,13 +109,13 @@ internal sealed partial class MusicHome : Grid
             albumTracks = tracks;
             // Headings appear only when tracks span more than one distinct Disc value. Starting
             // disk at -1 gives the first track a heading. Discs 1,1,2 give heading 1, track,
-            // track, heading 2, track. A null disc is labelled 1.
-            var disks = tracks.Select(t => t.Disc).Distinct().Count() > 1;
+            // track, heading 2, track. A null disc counts as disc 1 and is labelled 1.
+            var disks = tracks.Select(t => t.Disc ?? 1).Distinct().Count() > 1;
             long? disk = -1;
             foreach (var track in tracks)
             {
-                if (disks && track.Disc != disk) albumRows.Add(new MusicDisc(track.Disc ?? 1));
-                disk = track.Disc;
+                if (disks && (track.Disc ?? 1) != disk) albumRows.Add(new MusicDisc(track.Disc ?? 1));
+                disk = track.Disc ?? 1;
                 albumRows.Add(track);
             }
             ShowAlbumLine();
