@@ -222,9 +222,12 @@ internal sealed partial class MusicHome
 		// The request starts before the title changes, so the header updates at once while the
 		// save runs. The title is changed only if that playlist is still open, and `with` creates
 		// a renamed copy of the record.
-		var saved = Edit((main, id) => MusicPlaylistApi.RenameTo(main, id, name));
+		var done = false;
+		var saved = Edit(async (main, id) => done = await MusicPlaylistApi.RenameTo(main, id, name));
 		if (openPlaylist?.Id == playlist.Id) { openPlaylist = playlist with { Name = name }; playlistTitle.Text = name; }
 		await saved;
+		// When the save did not go through, the open playlist and title return to the old name.
+		if (!done && openPlaylist?.Id == playlist.Id) { openPlaylist = playlist; playlistTitle.Text = playlist.Name; }
 	}
 
 	async Task DeletePlaylist(MusicPlaylist playlist)
