@@ -279,6 +279,11 @@ internal sealed partial class MusicHome : Grid
             return;
         }
 
+        if (client is null)
+        {
+            Feedback(artistStatus, "연결을 확인해 주세요.", () => OpenArtist(view, artist));
+            return;
+        }
         artistPhoto.Show(client, view.Id, artist.Thumb);
         ShowArtistWide(client, view.Id, artist.Thumb);
         LoadArtistInfo(view, artist, client, cancel.Token);
