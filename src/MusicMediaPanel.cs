@@ -64,6 +64,7 @@ namespace Norrevel.Windows.Dev {
             string itemKey = item.Part.ToString();
             if (itemKey == shownItem) return false;
             shownItem = itemKey;
+            coverKey = null;
             // The text is written first without a thumbnail. Display clears the record, so the
             // previous track's cover is removed at once.
             Display(item, null);
