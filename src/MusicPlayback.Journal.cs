@@ -85,9 +85,8 @@ internal sealed class MusicJournal
     {
         if (previous is { } last)
         {
-            // This call is not forced, so the end report still faces the interval, threshold and
-            // same-position checks.
-            Report(last with { PositionMs = positionMs });
+            // This call is forced, so the end report faces only the same-position check.
+            Report(last with { PositionMs = positionMs }, force: true);
         }
     }
 }

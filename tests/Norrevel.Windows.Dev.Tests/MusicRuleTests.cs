@@ -113,4 +113,19 @@ public class MusicRuleTests
         var merged = MusicSearch.Build("사랑", [view], [Hit(other, MusicSearchKind.Track, 7, "a"), Hit(view, MusicSearchKind.Track, 8, "b")]);
         Assert.Equal([8L, 7L], merged.Groups[MusicSearchKind.Track].Select(x => x.Id));
     }
+
+    [Fact]
+    public void TheEndOfAPassIsReportedEvenRightAfterTheRecentReport()
+    {
+        long clock = 0;
+        var sent = new List<long>();
+        var journal = new MusicJournal(() => clock, (state, _) => sent.Add(state.PositionMs));
+        var state = new MusicPlaybackState(new MusicPart(5, 77, 900), null, "", 200_000, 0, false, "off");
+        journal.Reset();
+        clock = 1_000;
+        journal.Report(state with { PositionMs = 180_000 });
+        clock = 21_000;
+        journal.Finished(200_000);
+        Assert.Equal([180_000L, 200_000L], sent);
+    }
 }
