@@ -174,12 +174,13 @@ internal sealed partial class MusicSession
         position = startAt;
         duration = item.Track.DurationSec ?? 0;
         Notify();
+        VodRelay? relay = null;
         try
         {
             var node = await repository.Open(item.View);
             var ticket = await tickets.Issue(node, item.Part);
             lease.TicketChecked(item.Part);
-            var relay = new VodRelay(MusicTickets.Source(node, item.Part, ticket));
+            relay = new VodRelay(MusicTickets.Source(node, item.Part, ticket));
             if (engine == null)
             {
                 // The engine is created lazily on the thread pool; appliedOutput is reset so that
@@ -215,6 +216,7 @@ internal sealed partial class MusicSession
             // an automatic retry, so a failed retry does not arm itself again.
             if (MusicFailures.Of(failure) == MusicFailure.Connection) ConnectionStopped(item.Part, startAt);
             if (engine != null) engine.Command("set", "pause", "yes");
+            if (relay != null && current?.Relay != relay) await relay.DisposeAsync();
             await DropRelays();
             playing = false;
             lease.Release();
@@ -716,11 +718,12 @@ internal sealed partial class MusicSession
     {
         // Callers must have checked that Following has a value.
         var item = queue[Following!.Value];
+        VodRelay? relay = null;
         try
         {
             var node = await repository.Open(item.View);
             var ticket = await tickets.Issue(node, item.Part);
-            var relay = new VodRelay(MusicTickets.Source(node, item.Part, ticket));
+            relay = new VodRelay(MusicTickets.Source(node, item.Part, ticket));
             engine!.Command("loadfile", relay.Url, "append");
             next = new Loaded(item, node, relay, ticket);
             MusicTrace.Write("next appended " + item.Part.PartId);
@@ -730,6 +733,7 @@ internal sealed partial class MusicSession
             // nextFailed stops further attempts until a load, a transition or DropNext clears it.
             nextFailed = true;
             MusicTrace.Write("next failed " + MusicFailures.Of(failure));
+            if (relay != null && next?.Relay != relay) await relay.DisposeAsync();
         }
     }
 
