@@ -177,8 +177,8 @@ internal sealed partial class Shell
 				}
 				string xamlPath = Program.LiveDisplayCheck + ".xaml.png";
 				StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(xamlPath));
-				// FailIfExists makes a PNG left from an earlier run throw, which fails the check.
-				StorageFile file = await folder.CreateFileAsync(Path.GetFileName(xamlPath), CreationCollisionOption.FailIfExists);
+				// ReplaceExisting overwrites a PNG left from an earlier run.
+				StorageFile file = await folder.CreateFileAsync(Path.GetFileName(xamlPath), CreationCollisionOption.ReplaceExisting);
 				using (IRandomAccessStream stream = await file.OpenAsync(FileAccessMode.ReadWrite))
 				{
 					BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream);
