@@ -177,7 +177,7 @@ static class PosterChecks
                 request.RequestUri.AbsolutePath + request.RequestUri.Query, 1, (_, n) => n + 1);
             // Increment returns the new count, which becomes the candidate for the peak.
             var active = Interlocked.Increment(ref Active);
-            Maximum = Math.Max(Maximum, active);
+            for (var peak = Volatile.Read(ref Maximum); active > peak && Interlocked.CompareExchange(ref Maximum, active, peak) != peak; peak = Volatile.Read(ref Maximum)) { }
             try
             {
                 // Cancellation ends the wait with OperationCanceledException instead of a
