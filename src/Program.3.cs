@@ -171,8 +171,9 @@ static class Program
             // the title's leading part without its parenthesized suffix.
             var passed = episode.Title == "1화" && episode.Summary == "실제 회차 줄거리" && episode.Caption == "2026.10.10";
             File.WriteAllText(Path.GetFullPath(datePath), System.Text.Json.JsonSerializer.Serialize(new {
-                design = "Claude", performed_by = "Codex", success = passed, leading_date_paragraph_removed = true,
-                actual_synopsis_retained = true, old_simple_date_case_repeated = false
+                design = "Claude", performed_by = "Codex", success = passed,
+                leading_date_paragraph_removed = episode.Summary is not null && !episode.Summary.Contains("2026.10.10.(토)"),
+                actual_synopsis_retained = episode.Summary?.Contains("실제 회차 줄거리") == true, old_simple_date_case_repeated = false
             }) + "\n");
             // The exit code is set after the file is written, so a failed comparison still leaves
             // a result.
