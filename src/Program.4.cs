@@ -32,7 +32,7 @@ internal sealed class RedesignStartGate(Uri target) : DelegatingHandler(new Http
     {
         if (request.RequestUri!.AbsolutePath == "/federation/servers/1/browse-token")
         {
-            Requests++;
+            Interlocked.Increment(ref Requests);
             Entered.TrySetResult();
             // Passing ct lets a canceled request stop waiting even if Release never completes.
             await Release.Task.WaitAsync(ct);
