@@ -84,10 +84,10 @@ internal sealed partial class Shell
             }
 
             // The image path is the report path plus ".png", so check.json gives check.json.png in
-            // the same folder; FailIfExists makes creation throw if that file already exists.
+            // the same folder; ReplaceExisting overwrites that file if it already exists.
             string output = Program.LiveCheck + ".png";
             var folder = await global::Windows.Storage.StorageFolder.GetFolderFromPathAsync(System.IO.Path.GetDirectoryName(output));
-            var file = await folder.CreateFileAsync(System.IO.Path.GetFileName(output), global::Windows.Storage.CreationCollisionOption.FailIfExists);
+            var file = await folder.CreateFileAsync(System.IO.Path.GetFileName(output), global::Windows.Storage.CreationCollisionOption.ReplaceExisting);
             using (var stream = await file.OpenAsync(global::Windows.Storage.FileAccessMode.ReadWrite))
             {
                 var encoder = await global::Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
