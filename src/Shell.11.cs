@@ -125,7 +125,18 @@ internal sealed partial class Shell
                 (_, id) => views.GetValueOrDefault(id),
                 cancellation);
         }
-        var result = await request;
+        ServerFavorites result;
+        try
+        {
+            result = await request;
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled task is evicted only while it is still the cached one, so later reads
+            // start a new request.
+            if (vaultFavorites.GetValueOrDefault(client) == request) vaultFavorites.Remove(client);
+            throw;
+        }
         // If the anchor now resolves to another client or the server was marked unavailable
         // meanwhile, the result is reported as Forbidden instead of being used.
         if (cancellation.IsCancellationRequested || anchor.For() != client || vaultUnavailable.Contains(client)) return new(HttpStatusCode.Forbidden, []);
