@@ -318,6 +318,7 @@ internal sealed partial class Shell
         if (musicLyricsLast is { } last && last.Key == key) return last.Read;
         var read = LoadMusicLyrics(item, key);
         musicLyricsLast = (key, read);
+        if (read.IsCompletedSuccessfully && read.Result.Load == MusicLyricsLoad.Failed) musicLyricsLast = null;
         return read;
     }
 
