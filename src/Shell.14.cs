@@ -159,7 +159,7 @@ sealed partial class Shell
                     // Moves one channel up or down and clamps at the ends of the list. If the
                     // current channel is not listed, FindIndex gives -1, so both PageUp and
                     // PageDown land on index 0.
-                    int index = Math.Clamp(Array.FindIndex(liveChannels, x => x.Id == liveSession.ChannelId) + (e.Key == VirtualKey.PageUp ? -1 : 1), 0, liveChannels.Length - 1);
+                    int index = Math.Clamp(Array.FindIndex(liveChannels, x => x.Id == liveSession.ChannelId) + (e.Key == VirtualKey.PageUp ? -1 : 1), 0, Math.Max(0, liveChannels.Length - 1));
                     if (liveChannels.Length > 0) await StartLiveChannel(liveChannels[index]);
                 }
                 else if (e.Key == VirtualKey.Escape)
