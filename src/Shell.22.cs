@@ -26,17 +26,21 @@ sealed partial class Shell {
         // Set before the await, so a second call while the dialog is open returns instead of
         // stacking another dialog.
         updateAsked = true;
-        var result = await new ContentDialog {
-            Title = "업데이트",
-            Content = $"NORREVEL {artifact.Version}이 준비됐습니다. 지금 다시 시작해서 설치할까요?\n나중에 하면 앱을 닫을 때 설치됩니다.",
-            PrimaryButtonText = "지금 다시 시작",
-            CloseButtonText = "나중에",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = root.XamlRoot
-        }.ShowAsync();
-        // Cleared whichever button was chosen, so choosing later doesn't stop a later call from
-        // asking again.
-        updateAsked = false;
+        ContentDialogResult result;
+        try {
+            result = await new ContentDialog {
+                Title = "업데이트",
+                Content = $"NORREVEL {artifact.Version}이 준비됐습니다. 지금 다시 시작해서 설치할까요?\n나중에 하면 앱을 닫을 때 설치됩니다.",
+                PrimaryButtonText = "지금 다시 시작",
+                CloseButtonText = "나중에",
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = root.XamlRoot
+            }.ShowAsync();
+        } finally {
+            // Cleared whichever button was chosen, or when the dialog could not be shown, so a
+            // later call can ask again.
+            updateAsked = false;
+        }
         if (result == ContentDialogResult.Primary)
             await RestartForUpdate();
     }
