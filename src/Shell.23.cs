@@ -88,9 +88,9 @@ internal sealed partial class Shell
                 using (var reader = DataReader.FromBuffer(buffer)) reader.ReadBytes(bytes);
                 var png = Program.HomeCheck + ".png";
                 var folder = await StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(png)!);
-                // FailIfExists makes a leftover PNG throw here. The inner catch records that as a
-                // failed capture without failing the whole run.
-                var image = await folder.CreateFileAsync(Path.GetFileName(png), CreationCollisionOption.FailIfExists);
+                // ReplaceExisting overwrites a leftover PNG here. The inner catch records any error
+                // as a failed capture without failing the whole run.
+                var image = await folder.CreateFileAsync(Path.GetFileName(png), CreationCollisionOption.ReplaceExisting);
                 IRandomAccessStream? stream = await image.OpenAsync(FileAccessMode.ReadWrite);
                 try
                 {
