@@ -107,6 +107,7 @@ internal sealed partial class Shell
                     scope = "new old-sidecar native-track retention boundary only; " +
                         "previous 14/cancel/actual suites not repeated"
                 }) + "\n");
+                session = null;
             }
             catch (Exception error)
             {
