@@ -39,9 +39,8 @@ sealed partial class Shell
         var bytes = new byte[(int)pixels.Length];
         using (var reader = global::Windows.Storage.Streams.DataReader.FromBuffer(pixels)) reader.ReadBytes(bytes);
         var folder = await global::Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(path));
-        // FailIfExists makes this call throw when the file is already there, so an existing file
-        // is never overwritten.
-        var file = await folder.CreateFileAsync(Path.GetFileName(path), global::Windows.Storage.CreationCollisionOption.FailIfExists);
+        // ReplaceExisting overwrites a file left from an earlier run.
+        var file = await folder.CreateFileAsync(Path.GetFileName(path), global::Windows.Storage.CreationCollisionOption.ReplaceExisting);
         using var stream = await file.OpenAsync(global::Windows.Storage.FileAccessMode.ReadWrite);
         var encoder = await global::Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(global::Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
         encoder.SetPixelData(global::Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, global::Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, bytes);
@@ -67,7 +66,7 @@ sealed partial class Shell
         var timing = System.Diagnostics.Stopwatch.StartNew();
         PerfTrace.Begin("재생");
         await PauseMusicForVideo();
-        detail.Play.IsEnabled = true;
+        detail.Play.IsEnabled = false;
         HttpClient? persistence = null;
         object? cleanup = null;
         var cleanupKind = 0;
