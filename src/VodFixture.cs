@@ -208,7 +208,8 @@ sealed class VodFixture : IAsyncDisposable
         // The end is clamped to the file. For example, "bytes=3221225472-" gives start =
         // AlternatingOffset and end = AlternatingLength - 1, which is 67,108,864 bytes, or 2,048
         // chunks sent at least 20 seconds apart in total.
-        long start = rv?.From ?? 0, end = Math.Min(rv?.To ?? AlternatingLength - 1,
+        long start = rv is { From: null } ? Math.Max(0, AlternatingLength - (rv.To ?? AlternatingLength)) : rv?.From ?? 0,
+            end = Math.Min(rv is { From: null } ? AlternatingLength - 1 : rv?.To ?? AlternatingLength - 1,
             AlternatingLength - 1);
         string header = range is null
             ? ""
