@@ -130,7 +130,7 @@ internal sealed class VodProgress
                 }
                 catch
                 {
-                    held = true; running = false;
+                    held = true; running = false; pending = value;
                     Changed?.Invoke(); return;
                 }
             }
