@@ -1173,8 +1173,11 @@ internal sealed partial class VodSession {
         using var request = new HttpRequestMessage(HttpMethod.Get, source.Uri);
         request.Headers.Range = new RangeHeaderValue(0, 0);
         foreach (var item in source.Headers) request.Headers.TryAddWithoutValidation(item.Key, item.Value);
-        using var answer = await direct.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, activity.Token);
-        if (answer.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) Fail("source-denied");
+        try {
+            using var answer = await direct.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, activity.Token);
+            if (answer.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) Fail("source-denied");
+        } catch (HttpRequestException) {
+        }
     }
     internal Task SubtitlesSettled => subtitleSettling;
 
