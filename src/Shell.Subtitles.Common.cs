@@ -211,7 +211,7 @@ internal sealed partial class Shell
         /// </summary>
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
         {
-            Requests++;
+            Interlocked.Increment(ref Requests);
             Entered.TrySetResult();
             await Release.Task;
             return new HttpResponseMessage(System.Net.HttpStatusCode.OK)
