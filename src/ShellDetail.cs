@@ -5,7 +5,7 @@
  * LoadDetailEpisodes pages a season DetailWire.PageSize episodes at a time, LoadDetailVersions asks
  * playback/versions for one episode, and every reply is dropped unless the page that asked is
  * still current (detailRevision, and the episode and version revisions for season switches and
- * version requests). Closing is CloseDetails (Shell.27.cs). Browse shows one library view: the
+ * version requests). Closing is CloseDetails (Shell.CloseDetailAndLibraries.cs). Browse shows one library view: the
  * cached list at once when there is one, else the first ListHeadRows rows, then the full list.
  *
  * Shell fields declared here:

@@ -1,5 +1,5 @@
 /*
- * The state that the lowered check helpers of Shell.Subtitles.Common.cs and Shell.16.cs (cqt…crf,
+ * The state that the lowered check helpers of Shell.CheckHelpers.cs and Shell.VaultSearch.cs (cqt…crf,
  * Check(…, ref le)) and the watchlist staleness test csh read by reference: the list of passed
  * check names, the tile evidence of a home check, and a watchlist binding's request state.
  */
