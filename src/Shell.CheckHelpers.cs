@@ -19,27 +19,27 @@ internal sealed partial class Shell
     /// The result is taken by ref, so names are added to the caller's list. A failing check throws
     /// before its name is added, so the list holds only checks that passed.
     /// </summary>
-    private static void cqt(bool pass, string name, ref lj a)
+    private static void Check(bool pass, string name, ref lj a)
     {
         if (!pass) throw new InvalidDataException(name);
         a.checks.Add(name);
     }
-    private static void cqu(bool ok, string name, ref ll a)
+    private static void Check(bool ok, string name, ref ll a)
     {
         if (!ok) throw new InvalidDataException(name);
         a.checks.Add(name);
     }
-    private static void cqv(bool ok, string name, ref ln a)
+    private static void Check(bool ok, string name, ref ln a)
     {
         if (!ok) throw new InvalidDataException(name);
         a.checks.Add(name);
     }
-    private static void cqw(bool ok, string label, ref lp a)
+    private static void Check(bool ok, string label, ref lp a)
     {
         if (!ok) throw new InvalidDataException(label);
         a.checks.Add(label);
     }
-    private static void cqx(bool ok, string name, ref lq a)
+    private static void Check(bool ok, string name, ref SurfaceChecks a)
     {
         if (!ok) throw new InvalidDataException(name);
         a.checks.Add(name);
@@ -50,16 +50,16 @@ internal sealed partial class Shell
     /// 180 passes but 180.2 fails. A card missing a property makes GetProperty throw rather than
     /// fail the check.
     /// </summary>
-    private static void cqy(string kind, int count, double width, double height, bool usesPoster, ref lq a, ref lt b)
+    private static void CheckCardKind(string kind, int count, double width, double height, bool usesPoster, ref SurfaceChecks a, ref SurfaceTiles b)
     {
         var cards = b.all.Where(x => x.GetProperty("kind").GetString() == kind).ToArray();
-        cqx(cards.Length == count && cards.All(x =>
+        Check(cards.Length == count && cards.All(x =>
             x.GetProperty("poster_source").GetBoolean() == usesPoster &&
             Math.Abs(x.GetProperty("width").GetDouble() - width) < .1 &&
             Math.Abs(x.GetProperty("height").GetDouble() - height) < .1),
             $"{kind}-cards-use-approved-artwork-and-size", ref a);
     }
-    private static void cqz(bool ok, string name, ref lv a)
+    private static void Check(bool ok, string name, ref lv a)
     {
         if (!ok) throw new InvalidDataException(name);
         a.checks.Add(name);
@@ -78,7 +78,7 @@ internal sealed partial class Shell
             await Task.Delay(40);
         }
     }
-    internal static async Task crb(Func<bool> condition)
+    internal static async Task UntilTenSeconds(Func<bool> condition)
     {
         DateTime until = DateTime.UtcNow.AddSeconds(10);
         while (!condition())
@@ -87,7 +87,7 @@ internal sealed partial class Shell
             await Task.Delay(20);
         }
     }
-    internal static async Task crd(Func<bool> ready)
+    internal static async Task UntilSixSeconds(Func<bool> ready)
     {
         DateTime deadline = DateTime.UtcNow.AddSeconds(6);
         while (!ready())
@@ -100,19 +100,19 @@ internal sealed partial class Shell
     /// True only while the container generated for this row holds focus in the catalog's XAML root.
     /// It is false when the root is null or the row has no container yet.
     /// </summary>
-    private bool cre(CardRow row, ref mf a)
+    private bool CardHasFocus(CardRow row, ref NavigationChecks a)
     {
         Microsoft.UI.Xaml.XamlRoot? root = catalog.Cards.XamlRoot;
         return root != null &&
             catalog.Cards.ContainerFromItem(row) is Microsoft.UI.Xaml.Controls.Control target &&
             Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(root) == target;
     }
-    private void crf(bool ok, string name, ref mf a)
+    private void Check(bool ok, string name, ref NavigationChecks a)
     {
         if (!ok) throw new InvalidDataException(name);
         a.checks.Add(name);
     }
-    internal static async Task crg(Func<bool> test)
+    internal static async Task UntilFiveSeconds(Func<bool> test)
     {
         DateTime until = DateTime.UtcNow.AddSeconds(5);
         while (!test())
@@ -121,7 +121,7 @@ internal sealed partial class Shell
             await Task.Delay(30);
         }
     }
-    private bool crh() => !closed;
+    private bool WindowOpen() => !closed;
     /// <summary>
     /// Same polling as Until, but in 30 ms steps with a 15 second default.
     /// </summary>
@@ -145,7 +145,7 @@ internal sealed partial class Shell
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds); while (!predicate()) { if (DateTime.UtcNow > deadline) throw new TimeoutException(); await Task.Delay(30); }
     }
-    internal static async Task cro(Func<bool> condition)
+    internal static async Task UntilFifteenSeconds(Func<bool> condition)
     {
         DateTime until = DateTime.UtcNow.AddSeconds(15);
         while (!condition())
@@ -159,8 +159,8 @@ internal sealed partial class Shell
     /// this binding, and the canvas still showing this document. Any change lets a late result be
     /// dropped.
     /// </summary>
-    private static bool csh(ref ng a) => !a.cancellation.IsCancellationRequested && a.button.Tag == a.binding && a.canvas.Document == a.document;
-    private void cta()
+    private static bool WatchlistRequestCurrent(ref WatchlistRequest a) => !a.cancellation.IsCancellationRequested && a.button.Tag == a.binding && a.canvas.Document == a.document;
+    private void ApplyPendingMusic()
     {
         MusicSnapshot? next;
         // Takes only the newest pending snapshot and clears the queued flag under the lock, so the

@@ -1,7 +1,8 @@
 /*
- * The state that the lowered check helpers of Shell.CheckHelpers.cs and Shell.VaultSearch.cs (cqt…crf,
- * Check(…, ref le)) and the watchlist staleness test csh read by reference: the list of passed
- * check names, the tile evidence of a home check, and a watchlist binding's request state.
+ * The state that the check helpers of Shell.CheckHelpers.cs and Shell.VaultSearch.cs (the Check
+ * overloads, CheckCardKind, CardHasFocus) and the watchlist staleness test WatchlistRequestCurrent
+ * read by reference: the list of passed check names, the tile evidence of a home check, and a
+ * watchlist binding's request state.
  */
 using Microsoft.UI.Xaml.Controls;
 using System.Text.Json;
@@ -15,11 +16,11 @@ internal sealed partial class Shell
     private struct ll { internal List<string> checks; }
     private struct ln { internal List<string> checks; }
     private struct lp { internal List<string> checks; }
-    private struct lq { internal List<string> checks; }
+    private struct SurfaceChecks { internal List<string> checks; }
     private struct lv { internal List<string> checks; }
-    private struct mf { internal List<string> checks; }
-    private struct lt { internal JsonElement[] all; }
-    private struct ng
+    private struct NavigationChecks { internal List<string> checks; }
+    private struct SurfaceTiles { internal JsonElement[] all; }
+    private struct WatchlistRequest
     {
         internal CancellationToken cancellation;
         internal Button button;
@@ -35,10 +36,10 @@ internal sealed partial class Shell
     /// The state BuildEntry reads while the favourites listing turns watchlist records into cards:
     /// the shell and the content generation, the image-session opener and the main-server session.
     /// </summary>
-    private sealed partial class ni
+    private sealed partial class WatchlistEntries
     {
-        internal (Shell fjb, long content) fjd;
-        internal Func<LibraryRow, Task<ImageSession>> fji;
+        internal (Shell shell, long content) scope;
+        internal Func<LibraryRow, Task<ImageSession>> openSession;
         internal ImageSession local;
     }
 }

@@ -255,11 +255,11 @@ internal sealed partial class Shell
         // Each kind's realized tiles: count, frame size and whether the poster artwork is bound
         // (wide tiles show the still).
         using var tileJson = JsonDocument.Parse(JsonSerializer.Serialize(catalog.HomeSurface.TileStyleEvidence));
-        var passed = new lq { checks = checks };
-        var tiles = new lt { all = tileJson.RootElement.EnumerateArray().ToArray() };
-        cqy("continue", 3, 168, 252, true, ref passed, ref tiles);
-        cqy("poster", 10, 132, 198, true, ref passed, ref tiles);
-        cqy("wide", 2, 280, 158, false, ref passed, ref tiles);
+        var passed = new SurfaceChecks { checks = checks };
+        var tiles = new SurfaceTiles { all = tileJson.RootElement.EnumerateArray().ToArray() };
+        CheckCardKind("continue", 3, 168, 252, true, ref passed, ref tiles);
+        CheckCardKind("poster", 10, 132, 198, true, ref passed, ref tiles);
+        CheckCardKind("wide", 2, 280, 158, false, ref passed, ref tiles);
         var layout = catalog.HomeSurface.LayoutEvidence;
         if (Program.SurfaceLayoutOnly) return new { layout };
         Program.Stage = "surface-artwork";
@@ -287,13 +287,13 @@ internal sealed partial class Shell
         tab = "시리즈"; ApplyPageLayout(tab); BeginContent();
         var card = new CardRow("달의 기록", "2026", "달의 기록", "/poster", 7, 101, new ImageSession(api, api.BaseAddress!), contentGeneration, "/backdrop", 0, 0, "", "", "", 55);
         catalog.Browse([card], true); selectedView = registry[0];
-        var focus = new mf { checks = checks };
-        crf(await catalog.JumpToAsync(card, contentScope.Token) && cre(card, ref focus), "card-holds-focus-before-detail", ref focus);
+        var focus = new NavigationChecks { checks = checks };
+        Check(await catalog.JumpToAsync(card, contentScope.Token) && CardHasFocus(card, ref focus), "card-holds-focus-before-detail", ref focus);
         await OpenDetails(card);
         Check(checks, detailOpen && detail.Document?.Title == "달의 기록", "card-opens-detail-page");
         await GoBackAsync();
         Check(checks, !detailOpen && detailLayer.Visibility == Visibility.Collapsed, "back-closes-detail-page");
-        crf(cre(card, ref focus), "back-returns-focus-to-card", ref focus);
+        Check(CardHasFocus(card, ref focus), "back-returns-focus-to-card", ref focus);
         return new { tabs = navigation.Children.OfType<Microsoft.UI.Xaml.Controls.Button>().Where(Button_visible).Select(Button_label).ToArray() };
     });
 

@@ -3,7 +3,7 @@
  * management each build a ContentDialog on the shell's root XamlRoot. The PIN flow does its async
  * checks inside PrimaryButtonClick under a deferral: it sets args.Cancel to keep the dialog open
  * on failure, and sets a local flag that the caller reads after ShowAsync returns to start
- * follow-up work. The nested qp class rebuilds its body panel for one of four settings
+ * follow-up work. The nested PlayerSettingsPage class rebuilds its body panel for one of four settings
  * sections, and each control writes back through SetPref with a function that returns a changed
  * copy of the player preference record.
  */
@@ -119,7 +119,7 @@ sealed partial class Shell {
         if (done) RefreshSpoiler();
     }
 
-    private sealed partial class qp {
+    private sealed partial class PlayerSettingsPage {
         // 탭은 많아지고 칸은 좁아서, 소리·재생·자막을 각각 칸을 차지하는 상단 탭으로 두지 않는다.
         // 이미 지나온 구획 트레일[b54ad32]처럼 선택한 항목을 한쪽에 바로 펼친다 — 고를 것이 넷이라 한 화면에 다 들어간다.
         internal void ShowSettingsSection(int index) {
@@ -160,53 +160,53 @@ sealed partial class Shell {
 
         void PlaybackSettings() {
             AddComboSetting("기본 배속", new[] { ("0.75×", 0.75), ("1×", 1.0), ("1.25×", 1.25), ("1.5×", 1.5), ("2×", 2.0) },
-                fpt.playerPreference.Speed, (p, v) => p with { Speed = v });
-            AddComboSetting("뒤로 이동", SecondChoices(new[] { 5, 10, 15, 30 }), fpt.playerPreference.SeekBack, (p, v) => p with { SeekBack = v });
-            AddComboSetting("앞으로 이동", SecondChoices(new[] { 5, 10, 15, 30 }), fpt.playerPreference.SeekForward, (p, v) => p with { SeekForward = v });
+                owner.playerPreference.Speed, (p, v) => p with { Speed = v });
+            AddComboSetting("뒤로 이동", SecondChoices(new[] { 5, 10, 15, 30 }), owner.playerPreference.SeekBack, (p, v) => p with { SeekBack = v });
+            AddComboSetting("앞으로 이동", SecondChoices(new[] { 5, 10, 15, 30 }), owner.playerPreference.SeekForward, (p, v) => p with { SeekForward = v });
             // 0 means off; the other values are the countdown in seconds.
             AddComboSetting("다음 회차 자동 재생", new[] { ("끔", 0), ("5초 뒤", 5), ("10초 뒤", 10), ("15초 뒤", 15), ("30초 뒤", 30) },
-                fpt.playerPreference.NextCountdown, (p, v) => p with { NextCountdown = v });
+                owner.playerPreference.NextCountdown, (p, v) => p with { NextCountdown = v });
             AddComboSetting("인트로 · 지난 이야기", new[] { ("수동", false), ("자동 (3초 뒤 건너뛰기)", true) },
-                fpt.playerPreference.AutoSkipIntro, (p, v) => p with { AutoSkipIntro = v });
+                owner.playerPreference.AutoSkipIntro, (p, v) => p with { AutoSkipIntro = v });
             AddComboSetting("크레딧", new[] { ("수동", false), ("자동 (3초 뒤 건너뛰기)", true) },
-                fpt.playerPreference.AutoSkipCredits, (p, v) => p with { AutoSkipCredits = v });
-            AddToggle("전체 화면으로 영상 시작", fpt.playerPreference.StartFullscreen, (p, v) => p with { StartFullscreen = v });
+                owner.playerPreference.AutoSkipCredits, (p, v) => p with { AutoSkipCredits = v });
+            AddToggle("전체 화면으로 영상 시작", owner.playerPreference.StartFullscreen, (p, v) => p with { StartFullscreen = v });
         }
 
         void SubtitleSettings() {
             AddComboSetting("글자 크기", new[] { ("작게", 0), ("보통", 1), ("크게", 2), ("아주 크게", 3) },
-                fpt.playerPreference.Size, (p, v) => p with { Size = v });
+                owner.playerPreference.Size, (p, v) => p with { Size = v });
             AddComboSetting("글자 색", new[] { ("흰색", "white"), ("노란색", "yellow") },
-                fpt.playerPreference.SubtitleColor, (p, v) => p with { SubtitleColor = v });
-            AddToggle("굵은 글자", fpt.playerPreference.SubtitleBold, (p, v) => p with { SubtitleBold = v });
+                owner.playerPreference.SubtitleColor, (p, v) => p with { SubtitleColor = v });
+            AddToggle("굵은 글자", owner.playerPreference.SubtitleBold, (p, v) => p with { SubtitleBold = v });
             AddComboSetting("배경", new[] { ("없음", 0), ("반투명 30%", 30), ("반투명 50%", 50), ("진하게 70%", 70) },
-                fpt.playerPreference.SubtitleBackground, (p, v) => p with { SubtitleBackground = v });
+                owner.playerPreference.SubtitleBackground, (p, v) => p with { SubtitleBackground = v });
             // The values run from 100 at the bottom down to 85. Because the bottom entry is listed
             // first, an unlisted stored position displays as the bottom.
             AddComboSetting("세로 위치", new[] { ("맨 아래", 100), ("조금 위", 95), ("위", 90), ("더 위", 85) },
-                fpt.playerPreference.SubtitlePosition, (p, v) => p with { SubtitlePosition = v });
-            AddToggle("ASS · SSA 원본 스타일 유지", fpt.playerPreference.KeepAssStyle, (p, v) => p with { KeepAssStyle = v });
+                owner.playerPreference.SubtitlePosition, (p, v) => p with { SubtitlePosition = v });
+            AddToggle("ASS · SSA 원본 스타일 유지", owner.playerPreference.KeepAssStyle, (p, v) => p with { KeepAssStyle = v });
         }
 
         void AudioSettings() {
             // An unlisted stored volume, such as 60, displays as 50%, the first entry, and isn't
             // written until the user picks one.
             AddComboSetting("기본 음량", new[] { ("50%", 50), ("70%", 70), ("85%", 85), ("100%", 100) },
-                fpt.playerPreference.Volume, (p, v) => p with { Volume = v });
+                owner.playerPreference.Volume, (p, v) => p with { Volume = v });
             // An unlisted stored delay displays as -500ms, the first entry, while the stored value
             // stays as it is.
             AddComboSetting("오디오 싱크 (+는 늦게)", new[] {
                     ("-500ms", -500), ("-250ms", -250), ("-100ms", -100), ("0ms", 0),
                     ("+100ms", 100), ("+250ms", 250), ("+500ms", 500)
-                }, fpt.playerPreference.AudioDelay, (p, v) => p with { AudioDelay = v });
-            AddToggle("대사가 작으면 스테레오로 듣기", fpt.playerPreference.Stereo, (p, v) => p with { Stereo = v });
-            AddToggle("음량 평준화", fpt.playerPreference.Normalize, (p, v) => p with { Normalize = v });
-            AddToggle("HDMI 무손실 오디오 패스스루", fpt.playerPreference.Passthrough, (p, v) => p with { Passthrough = v });
+                }, owner.playerPreference.AudioDelay, (p, v) => p with { AudioDelay = v });
+            AddToggle("대사가 작으면 스테레오로 듣기", owner.playerPreference.Stereo, (p, v) => p with { Stereo = v });
+            AddToggle("음량 평준화", owner.playerPreference.Normalize, (p, v) => p with { Normalize = v });
+            AddToggle("HDMI 무손실 오디오 패스스루", owner.playerPreference.Passthrough, (p, v) => p with { Passthrough = v });
         }
 
         void PlaybackDeviceSettings() {
             var deviceBox = new ComboBox { Width = 320 };
-            var bitPerfect = new CheckBox { IsChecked = fpt.playerPreference.MusicBitPerfect, MinWidth = 0 };
+            var bitPerfect = new CheckBox { IsChecked = owner.playerPreference.MusicBitPerfect, MinWidth = 0 };
             // Index 0 is always the Windows default, and it has an empty Name. An empty Name means
             // "no specific device" throughout this method.
             var devices = new List<MusicOutputDevice> { new("", "Windows 기본 장치") };
@@ -217,14 +217,14 @@ sealed partial class Shell {
                 deviceBox.ItemsSource = devices.ToArray();
                 // FindIndex gives -1 when the saved name isn't in the list, and Math.Max turns
                 // that into 0, the default entry.
-                deviceBox.SelectedIndex = Math.Max(0, devices.FindIndex(x => x.Name == fpt.playerPreference.MusicDevice));
+                deviceBox.SelectedIndex = Math.Max(0, devices.FindIndex(x => x.Name == owner.playerPreference.MusicDevice));
                 filling = false;
             }
             // 다른 장치를 고르면 비트퍼펙트를 켜고, Windows 기본으로 돌리면 끈다.
             deviceBox.SelectionChanged += (_, _) => {
                 // Skips re-selecting the device that is already saved, so the refill after the
                 // async load doesn't reset bit-perfect.
-                if (filling || deviceBox.SelectedItem is not MusicOutputDevice chosen || chosen.Name == fpt.playerPreference.MusicDevice) return;
+                if (filling || deviceBox.SelectedItem is not MusicOutputDevice chosen || chosen.Name == owner.playerPreference.MusicDevice) return;
                 bool external = chosen.Name.Length > 0;
                 bitPerfect.IsChecked = external;
                 // MusicDeviceName keeps the label, so the placeholder entry can show it before the
@@ -234,8 +234,8 @@ sealed partial class Shell {
             bitPerfect.Click += (_, _) => SetPref(p => p with { MusicBitPerfect = bitPerfect.IsChecked ?? false });
             // Before the real list arrives, a saved device is added as a placeholder marked as
             // being checked, so the box can select it right away.
-            if (fpt.playerPreference.MusicDevice.Length > 0)
-                devices.Add(new(fpt.playerPreference.MusicDevice, (fpt.playerPreference.MusicDeviceName.Length > 0 ? fpt.playerPreference.MusicDeviceName : "고른 장치") + " (확인 중)"));
+            if (owner.playerPreference.MusicDevice.Length > 0)
+                devices.Add(new(owner.playerPreference.MusicDevice, (owner.playerPreference.MusicDeviceName.Length > 0 ? owner.playerPreference.MusicDeviceName : "고른 장치") + " (확인 중)"));
             FillDevices();
             AddSetting("출력 장치", deviceBox);
             AddSetting("비트퍼펙트 (독점 모드)", bitPerfect);
@@ -261,8 +261,8 @@ sealed partial class Shell {
                 // survives.
                 devices = new List<MusicOutputDevice>(1 + found.Count) { new("", "Windows 기본 장치") };
                 devices.AddRange(found);
-                if (fpt.playerPreference.MusicDevice.Length > 0 && found.All(x => x.Name != fpt.playerPreference.MusicDevice))
-                    devices.Add(new(fpt.playerPreference.MusicDevice, (fpt.playerPreference.MusicDeviceName.Length > 0 ? fpt.playerPreference.MusicDeviceName : "고른 장치") + " (연결 안 됨)"));
+                if (owner.playerPreference.MusicDevice.Length > 0 && found.All(x => x.Name != owner.playerPreference.MusicDevice))
+                    devices.Add(new(owner.playerPreference.MusicDevice, (owner.playerPreference.MusicDeviceName.Length > 0 ? owner.playerPreference.MusicDeviceName : "고른 장치") + " (연결 안 됨)"));
                 FillDevices();
             }
             // Not awaited: the section shows at once with the placeholder list and refills when

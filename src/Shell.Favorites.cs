@@ -86,7 +86,7 @@ sealed partial class Shell
             .Select(sessions.Person));
          // A work whose public view cannot be found or opened is still built, on the main session.
          // It carries a null view, so the catalog receives it in the set of cards without a view.
-         var works = new ni { fjd = (this, content), local = local, fji = sessions.TrySession };
+         var works = new WatchlistEntries { scope = (this, content), local = local, openSession = sessions.TrySession };
          var rows = worksReply is null ? [] : await Task.WhenAll(worksReply.Select(works.BuildEntry));
          if (!FavoritesCurrent(content, cancellation)) return;
          // The map is keyed by the exact card instances passed to the catalog, so the click

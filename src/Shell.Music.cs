@@ -198,8 +198,8 @@ internal sealed partial class Shell
             }
             // Dropped until ShowMusic has rebuilt the page for the current epoch.
             if (musicEpoch != epoch) return;
-            // cta applies the newest snapshot to every music view and tells home of a new part.
-            cta();
+            // ApplyPendingMusic applies the newest snapshot to every music view and tells home of a new part.
+            ApplyPendingMusic();
             musicMenu?.Mark(musicHome?.ShownPage() ?? "");
             ShowMusicMenu();
             UpdateMusicPanel();

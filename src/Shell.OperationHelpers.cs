@@ -46,7 +46,7 @@ namespace Norrevel.Windows.Dev;
 
 internal sealed partial class Shell
 {
-    private sealed partial class ni
+    private sealed partial class WatchlistEntries
     {
         /// <summary>
         /// Returns the card and, only when an image session could be opened, the library row that
@@ -56,8 +56,8 @@ internal sealed partial class Shell
         {
             // Only items marked available look up a public favourite view; the rest go straight to
             // the fallback artwork rules below.
-            LibraryRow? libraryRow = item.Available ? fjd.fjb.FindPublicFavoriteView(item.Peer, item.View) : null;
-            ImageSession? imageSession = ((libraryRow == null) ? null : (await fji(libraryRow)));
+            LibraryRow? libraryRow = item.Available ? scope.shell.FindPublicFavoriteView(item.Peer, item.View) : null;
+            ImageSession? imageSession = ((libraryRow == null) ? null : (await openSession(libraryRow)));
             // A thumbnail that is not already absolute cannot be constructed without
             // knowing which peer to ask first; do not guess another host.
             string? artwork;
@@ -76,7 +76,7 @@ internal sealed partial class Shell
             // The card falls back to the local image session when none was opened, and the row is
             // returned only alongside a session it actually served.
             return (new CardRow(item.Title, item.Year, item.Title, artwork, item.View,
-                item.ViewItem, imageSession ?? local, fjd.content, null, 0L, 0.0, "", "", "", item.Metadata,
+                item.ViewItem, imageSession ?? local, scope.content, null, 0L, 0.0, "", "", "", item.Metadata,
                 0L, 0L, 0L, false), imageSession == null ? null : libraryRow);
         }
     }

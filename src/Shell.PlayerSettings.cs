@@ -1,6 +1,6 @@
 /*
  * The Shell methods that its parts call and no part wrote: the player settings pages behind the
- * tabs of PlayerSettings (each page is one section of the qp settings builder), the "나" page
+ * tabs of PlayerSettings (each page is one section of the PlayerSettingsPage settings builder), the "나" page
  * refresh after a PIN change, and the other small joins listed below.
  */
 using Microsoft.UI.Xaml;
@@ -30,7 +30,7 @@ internal sealed partial class Shell
     /// </summary>
     UIElement SettingsSection(int index)
     {
-        var page = new qp { fpt = this, body = new StackPanel { Spacing = 8 }, buttons = [] };
+        var page = new PlayerSettingsPage { owner = this, body = new StackPanel { Spacing = 8 }, buttons = [] };
         page.ShowSettingsSection(index);
         return page.body;
     }

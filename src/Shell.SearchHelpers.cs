@@ -445,9 +445,9 @@ internal sealed partial class Shell
         }
     }
 
-    private sealed partial class qp
+    private sealed partial class PlayerSettingsPage
     {
-        public Shell fpt;
+        public Shell owner;
 
         public StackPanel body;
 
@@ -456,7 +456,7 @@ internal sealed partial class Shell
         internal void SetPref(Func<PlayerPreference, PlayerPreference> change)
         {
             // Applies the change to the current preference and saves the result through the owner.
-            fpt.SavePlayerPreference(change(fpt.playerPreference));
+            owner.SavePlayerPreference(change(owner.playerPreference));
         }
     }
 }
