@@ -121,7 +121,7 @@ sealed partial class Shell {
 
     private sealed partial class PlayerSettingsPage {
         // 탭은 많아지고 칸은 좁아서, 소리·재생·자막을 각각 칸을 차지하는 상단 탭으로 두지 않는다.
-        // 이미 지나온 구획 트레일[b54ad32]처럼 선택한 항목을 한쪽에 바로 펼친다 — 고를 것이 넷이라 한 화면에 다 들어간다.
+        // 이미 지나온 구획 트레일처럼 선택한 항목을 한쪽에 바로 펼친다 — 고를 것이 넷이라 한 화면에 다 들어간다.
         internal void ShowSettingsSection(int index) {
             // Cleared first because every section appends rows to body. The index must be 0 to 3
             // in the array order below; for example, 2 builds the audio rows, and only the button
