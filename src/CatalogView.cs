@@ -121,7 +121,7 @@ internal sealed class CatalogView
         resume.ContainerContentChanging += (_, e) =>
         {
             if (e.InRecycleQueue || VaultResumeHide is null) return;
-            VaultResumeRemove.Attach((ContentControl)e.ItemContainer, VaultResumeHide);
+            VaultResumeRemove.Attach(e.ItemContainer, VaultResumeHide);
         };
         Grid.SetRow(resume, 3); Root.Children.Add(resume);
         // The content area.

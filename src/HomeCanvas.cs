@@ -877,9 +877,9 @@ internal sealed class HomeCanvas : UserControl
             {
                 progress = new() { Width = 360, Height = 4, Foreground = Theme.Accent, HorizontalAlignment = HorizontalAlignment.Left };
                 remain = Text("", 13); remain.Foreground = Theme.Sub;
-                int daemonIndex = incomingCopy.Children.IndexOf(actions);
-                incomingCopy.Children.Insert(daemonIndex, progress);
-                incomingCopy.Children.Insert(daemonIndex + 1, remain);
+                int actionsIndex = incomingCopy.Children.IndexOf(actions);
+                incomingCopy.Children.Insert(actionsIndex, progress);
+                incomingCopy.Children.Insert(actionsIndex + 1, remain);
             }
             if (progress is not null) { progress.Value = card.ProgressPercent; progress.Visibility = remain.Visibility = card.Progress>0 ? Visibility.Visible : Visibility.Collapsed;
                 remain.Text = card.Remaining; }
@@ -931,12 +931,12 @@ internal sealed class HomeCanvas : UserControl
             storyboard.Children.Add(copyFade);
             if (oldCopy is not null)
             {
-                var brightnessFade = new DoubleAnimation
+                var oldCopyFade = new DoubleAnimation
                 { From = 1, To = 0,
                   Duration = TimeSpan.FromMilliseconds(200) };
-                Storyboard.SetTarget(brightnessFade, oldCopy);
-                Storyboard.SetTargetProperty(brightnessFade, "Opacity");
-                storyboard.Children.Add(brightnessFade);
+                Storyboard.SetTarget(oldCopyFade, oldCopy);
+                Storyboard.SetTargetProperty(oldCopyFade, "Opacity");
+                storyboard.Children.Add(oldCopyFade);
             }
             storyboard.Completed += (_, _) =>
             {

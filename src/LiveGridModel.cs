@@ -31,10 +31,10 @@ internal static class LiveGridModel {
             .Select(i => (Offset: i * Step, Label: clock(from.AddMinutes(i * Step))))];
         LiveGridRow[] rows = [.. channels.Select(channel => new LiveGridRow(channel, [..
             LiveWire.Guide(channel, programs).Where(p => p.End > from && p.Start < to).Select(p => {
-                DateTimeOffset end = p.Start > from ? p.Start : from;
-                DateTimeOffset stop = p.End < to ? p.End : to;
+                DateTimeOffset clippedStart = p.Start > from ? p.Start : from;
+                DateTimeOffset clippedEnd = p.End < to ? p.End : to;
                 return new LiveGridCell(p.Title, $"{clock(p.Start)}–{clock(p.End)}",
-                    Minutes(from, end), Math.Max(1, Minutes(end, stop)), p.Start <= at && p.End > at);
+                    Minutes(from, clippedStart), Math.Max(1, Minutes(clippedStart, clippedEnd)), p.Start <= at && p.End > at);
             })]))];
         return new LiveGridData(from, minutes, Math.Clamp(Minutes(from, at), 0, minutes), ticks, rows);
     }

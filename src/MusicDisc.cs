@@ -50,7 +50,7 @@ sealed class MusicArtworkTile : StackPanel {
         if (menu is not null) MusicMenu.RightClick(this, () => item, menu);
         Width = 160;
         Spacing = 5;
-        Children.Add((UIElement)cover);
+        Children.Add(cover);
         Children.Add(title);
         Children.Add(caption);
     }
@@ -78,7 +78,7 @@ sealed class MusicArtworkTile : StackPanel {
         }
         // Only saved cards can be dimmed. Every other value resets the tile to full opacity, so a
         // tile that showed a dimmed card recovers when it is rebound.
-        Opacity = value is MusicSavedCard dim && dim.Dim ? 0.45 : 1;
+        Opacity = value is MusicSavedCard { Dim: true } ? 0.45 : 1;
         // Artist items get a rounded cover and centred labels, and everything else is
         // left-aligned, so both settings follow the item type on every Bind.
         var artist = MusicSavedApi.IsArtist(value);

@@ -314,21 +314,21 @@ internal sealed partial class MusicHome : Grid
     {
         // The queue item comes from an album track with a positive part while an album is open,
         // from a top card's entry, or from a track-kind search hit; any other item gives no menu.
-        var part = item is MusicTrack track && track.PartId is > 0 && openAlbum is { } card
+        var queueItem = item is MusicTrack track && track.PartId is > 0 && openAlbum is { } card
             ? new MusicQueueItem(card.View, card.Album, track, new MusicPart(card.View.Id, track.Id, track.PartId!.Value))
             : item is MusicTopCard top ? top.Entry.QueueItem()
             : item is MusicSearchCard { Hit.Kind: MusicSearchKind.Track } searched ? searched.Hit!.QueueItem()
             : null;
-        if (part == null || Lists is not { } lists) return;
+        if (queueItem == null || Lists is not { } lists) return;
         // The first label adds to a playlist and the second toggles the favourite, worded by
         // whether Lists already holds the item. GoItems are appended, flagged for items outside
         // the album list.
-        var items = MusicPlaylistApi.TrackMenu(lists.Contains(part));
+        var items = MusicPlaylistApi.TrackMenu(lists.Contains(queueItem));
         MusicMenu.Show(anchor, at,
         [
-            (items[0], () => _ = AddToPlaylist(lists, part)),
-            (items[1], () => _ = ToggleFavorite(lists, part)),
-            .. GoItems(part, item is not MusicTrack)
+            (items[0], () => _ = AddToPlaylist(lists, queueItem)),
+            (items[1], () => _ = ToggleFavorite(lists, queueItem)),
+            .. GoItems(queueItem, item is not MusicTrack)
         ]);
     }
 }

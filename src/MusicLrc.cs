@@ -49,7 +49,7 @@ internal sealed record MusicLyricsResult(
 /// </summary>
 internal static partial class MusicLrc
 {
-    // `G is deliberate, not decorative: each match must start exactly where the
+    // \G is deliberate, not decorative: each match must start exactly where the
     // previous one ended. A multi-stamp header such as [00:12.00][00:34.56]line
     // yields one timestamp per occurrence, and the text after the last bracket
     // belongs to every one of them — anchoring keeps a bracket inside the lyric
@@ -76,10 +76,10 @@ internal static partial class MusicLrc
 
         // The last `[offset:±ms]` tag wins; it is subtracted from every timestamp.
         var offset = 0;
-        foreach (var tag in raw)
+        foreach (var line in raw)
         {
             // If the value is out of int range, TryParse fails and the previous offset stays.
-            if (OffsetTag().Match(tag.TrimEnd()) is { Success: true } match
+            if (OffsetTag().Match(line.TrimEnd()) is { Success: true } match
                 && int.TryParse(match.Groups[1].Value, out var ms))
             {
                 offset = ms;
@@ -87,13 +87,13 @@ internal static partial class MusicLrc
         }
 
         var lines = new List<MusicLrcLine>();
-        foreach (var tag in raw)
+        foreach (var line in raw)
         {
             var pos = 0;
             var stamps = new List<long>();
             // The trailing `is var ms` always succeeds; it only binds the computed value. For
             // example, [01:02.50] gives 60000 + 2000 + 500 (the "50" padded to "500") = 62500.
-            while (Timestamp().Match(tag, pos) is { Success: true } stamp
+            while (Timestamp().Match(line, pos) is { Success: true } stamp
                    && long.Parse(stamp.Groups[1].Value) * 60_000
                       + long.Parse(stamp.Groups[2].Value) * 1_000
                       + long.Parse(stamp.Groups[3].Value.PadRight(3, '0')) is var ms)
@@ -106,7 +106,7 @@ internal static partial class MusicLrc
 
             // No timestamp means `ID:` metadata, which yields no cue:
             // `[ar:Queen]` would otherwise read as a lyric line.
-            var text = tag[pos..].Trim();
+            var text = line[pos..].Trim();
             lines.AddRange(stamps.Select(x => new MusicLrcLine(x, text)));
         }
 

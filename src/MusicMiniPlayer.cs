@@ -112,9 +112,9 @@ internal sealed class MusicMiniPlayer : UserControl
             Margin = new Thickness(16, 4, 16, 10),
             Child = grid,
         };
-        AutomationProperties.SetName((DependencyObject)Content, "재생 화면 열기");
+        AutomationProperties.SetName(Content, "재생 화면 열기");
         // Open the player unless the tap landed on one of the two buttons or the seek line, which carry their own commands.
-        ((Border)Content).Tapped += (_, e) =>
+        Content.Tapped += (_, e) =>
         {
             // OriginalSource is the innermost element hit, such as a glyph inside a button, so the
             // check climbs the tree rather than comparing directly.

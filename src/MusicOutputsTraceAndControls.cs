@@ -437,8 +437,8 @@ internal sealed class MusicSlotLease
     {
         // Expired when never renewed, or once elapsed time reaches 20000 ms after a ticket check
         // or 40000 ms after a report.
-        return renewedAt is not { } the
-            || nowMs() - the >= (reservation ? ReservationMs : LeaseMs);
+        return renewedAt is not { } renewed
+            || nowMs() - renewed >= (reservation ? ReservationMs : LeaseMs);
     }
 
     internal void TicketChecked(MusicPart part)
@@ -462,6 +462,6 @@ internal sealed class MusicSlotLease
     {
         // True before any report and after Release; otherwise true once 5000 ms have passed since
         // the last report.
-        return reportedAt is not { } the || nowMs() - the >= ProgressMs;
+        return reportedAt is not { } reported || nowMs() - reported >= ProgressMs;
     }
 }

@@ -28,7 +28,7 @@ internal sealed class MusicJournal
 
     internal const long IntervalMs = 30000;
 
-    private long reportAt;
+    private long lastReportAt;
     private long? reportedPosition;
 
     private bool recentReported;
@@ -47,7 +47,7 @@ internal sealed class MusicJournal
         previous = null;
         // Starting the clock here means the first periodic report waits a full interval; anything
         // earlier needs force or a threshold crossing.
-        reportAt = nowMs();
+        lastReportAt = nowMs();
     }
 
     /// <summary>The cadence decision, callable on its own.</summary>
@@ -66,8 +66,8 @@ internal sealed class MusicJournal
         }
         bool passed = recent && !recentReported;
         long now = nowMs();
-        // With reportAt at 10000, an ordinary call at 39999 is skipped and one at 40000 goes out.
-        bool attempt = force | passed | (now - reportAt >= IntervalMs);
+        // With lastReportAt at 10000, an ordinary call at 39999 is skipped and one at 40000 goes out.
+        bool attempt = force | passed | (now - lastReportAt >= IntervalMs);
         // A position equal to the last one sent is never resent, even when forced; after Reset
         // reportedPosition is null, so the first report always passes this check.
         if (state.PositionMs == reportedPosition || !attempt)
@@ -75,7 +75,7 @@ internal sealed class MusicJournal
             return;
         }
         reportedPosition = state.PositionMs;
-        reportAt = now;
+        lastReportAt = now;
         recentReported |= passed;
         send(state, passed);
     }

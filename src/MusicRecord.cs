@@ -16,7 +16,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Hosting;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using NumericsVec = System.Numerics.Vector3;
+using Vector3 = System.Numerics.Vector3;
 
 namespace Norrevel.Windows.Dev;
 
@@ -215,7 +215,7 @@ internal sealed class MusicRecord : Grid
         vinyl.Children.Add(Circle(Diameter * 0.31, label));
         var spindleDot = Circle(spindle, new SolidColorBrush(MusicAccent.Alpha(Theme.Ink.Color, 0.26)));
         // Shifting the dot 0.22 × 206.5 ≈ 45.4 to the right of center makes the rotation visible.
-        spindleDot.Translation = new NumericsVec((float)(radius * 0.22), 0, 0);
+        spindleDot.Translation = new Vector3((float)(radius * 0.22), 0, 0);
         vinyl.Children.Add(spindleDot);
         vinyl.Children.Add(Circle(center, Theme.Bg));
         disc.Children.Add(vinyl);
@@ -276,7 +276,7 @@ internal sealed class MusicRecord : Grid
         // The transition is set before Translation so that assignment either animates or jumps.
         disc.TranslationTransition = animate ? slide : null;
         // Fraction 0 puts the disc's left edge at 7; 0.5 puts it at 7 + 206.5 = 213.5.
-        disc.Translation = new NumericsVec((float)(7 + Diameter * amount), 0, 0);
+        disc.Translation = new Vector3((float)(7 + Diameter * amount), 0, 0);
     }
 
     // The first request loads the front slot directly; later ones load the
@@ -374,7 +374,7 @@ internal sealed class MusicRecord : Grid
         var compositor = visual.Compositor;
         // Half of 413 is 206.5, so the vinyl rotates about its center.
         const float c = (float)Diameter / 2;
-        visual.CenterPoint = new NumericsVec(c, c, 0);
+        visual.CenterPoint = new Vector3(c, c, 0);
 
         using var animation = compositor.CreateScalarKeyFrameAnimation();
         using var linear = compositor.CreateLinearEasingFunction();

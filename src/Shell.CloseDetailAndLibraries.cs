@@ -46,7 +46,7 @@ internal sealed partial class Shell
             detailLayer.Visibility = Visibility.Collapsed;
             detail.Clear();
             ApplyPageLayout(tab);
-            (collectionOpen ? (UIElement)collectionLayer : body).Visibility = Visibility.Visible;
+            (collectionOpen ? collectionLayer : body).Visibility = Visibility.Visible;
             await RestoreReturn(detailReturnFocus, detailScroll);
             await RefreshFavoriteListing();
             // The flag is cleared before the await, so a second close during the load does not
@@ -73,7 +73,7 @@ internal sealed partial class Shell
             global::Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
         byte[] values = pixels.DetachPixelData();
         long brightness = 0;
-        long readable = 0;
+        long nonBlack = 0;
         for (int position = 0; position < values.Length; position += 4)
         {
             // Each pixel is scored by its brightest colour channel; the fourth byte at position +
@@ -83,14 +83,14 @@ internal sealed partial class Shell
             brightness += max;
             // A pixel counts as non-black only when its brightest channel exceeds 24; for two
             // pixels scoring 30 and 10, the mean is 20 and the ratio 0.5.
-            if (max > 24) readable++;
+            if (max > 24) nonBlack++;
         }
         int count = values.Length / 4;
         return new
         {
             width = decoder.PixelWidth, height = decoder.PixelHeight,
             mean_max_rgb = Math.Round((double)brightness / count, 2),
-            nonblack_ratio = Math.Round((double)readable / count, 4)
+            nonblack_ratio = Math.Round((double)nonBlack / count, 4)
         };
     }
     private async Task LoadLibraries(long stamp, CancellationToken cancellation)

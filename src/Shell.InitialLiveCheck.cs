@@ -126,7 +126,7 @@ internal sealed partial class Shell
             watch.Stop();
             // The Cast to CardRow throws if the card control holds other item types, and that is
             // reported under this stage.
-            var results = ((ItemsControl)catalog.Cards).Items.Cast<CardRow>().ToArray();
+            var results = catalog.Cards.Items.Cast<CardRow>().ToArray();
             check["initial_search_results"] = results.Length;
             check["known_owned_title_found"] = results.Any(x => x.Title == target.Title);
             check["title_index_views"] = titleIndex.Count;

@@ -273,8 +273,8 @@ internal sealed partial class Shell
     private async Task PauseMusicForVideo()
     {
         CloseMusicPlayer();
-        if (music is { } state && (state.Playing || state.ReconnectWaiting))
-            await Task.WhenAny(state.Pause(), Task.Delay(4000));
+        if (music is { } session && (session.Playing || session.ReconnectWaiting))
+            await Task.WhenAny(session.Pause(), Task.Delay(4000));
     }
 
     private void InitializeMusicGo()
@@ -627,7 +627,7 @@ internal sealed partial class Shell
         musicRoom = room;
         MusicTrace.Write("music width " + Math.Round(inner) + (wide ? " wide" : " narrow") + (compact ? " icons" : "") + (room ? " panel" : ""));
         // The menu column is 220 when full, 72 with icons and 0 in the narrow layout.
-        musicMenuColumn.Width = new(wide ? compact ? 72 : 220 : 0);
+        musicMenuColumn.Width = new(wide ? compact ? MusicSideMenu.IconWidth : MusicSideMenu.FullWidth : 0);
         if (musicMenu is not null)
         {
             musicMenu.Visibility = wide ? Visibility.Visible : Visibility.Collapsed;

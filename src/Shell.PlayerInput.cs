@@ -99,7 +99,6 @@ sealed partial class Shell
             seekRunning = true;
             try
             {
-                double pending;
                 while (seekTarget is { } target)
                 {
                     if (!ReferenceEquals(session, vodSession) || revision != seekRevision) break;
@@ -108,8 +107,7 @@ sealed partial class Shell
                     // If the target did not change during the Seek, the queue is cleared and the
                     // loop ends; otherwise it seeks again to the newer target. A target nulled
                     // elsewhere becomes NaN here, never matches, and the while test then exits.
-                    pending = seekTarget ?? double.NaN;
-                    if (pending == target) { seekTarget = null; break; }
+                    if ((seekTarget ?? double.NaN) == target) { seekTarget = null; break; }
                 }
             }
             finally { if (revision == seekRevision) seekRunning = false; }

@@ -59,10 +59,10 @@ internal sealed partial class Shell
             return;
         // Example: libraries A, B and C, where B answered 403. B is forgotten in the title index,
         // removed from registry and viewChoices, and the library filter is re-run.
-        var exposed = loaded.Where(x => x.Denied).Select(x => x.View).ToArray();
-        if (exposed.Length > 0)
+        var denied = loaded.Where(x => x.Denied).Select(x => x.View).ToArray();
+        if (denied.Length > 0)
         {
-            foreach (var row in exposed)
+            foreach (var row in denied)
             {
                 titleIndex.Forget(row);
                 registry.RemoveAll(x => x.Key == row.Key);
@@ -79,7 +79,7 @@ internal sealed partial class Shell
         initialSearchStatus = new
         {
             views = snapshot.Length, loaded = loaded.Count(x => !x.Failed),
-            denied = exposed.Length, records = loaded.Sum(x => x.Titles.Length), failures = failuresByType,
+            denied = denied.Length, records = loaded.Sum(x => x.Titles.Length), failures = failuresByType,
             wire_keys = wireKeys.Order().ToArray(), kind_counts = snapshot.GroupBy(x => x.Kind).ToDictionary(g => g.Key, g => g.Count())
         };
         // Matching happens entirely on the client across every downloaded title, which is what

@@ -121,7 +121,7 @@ internal sealed partial class Shell {
     try {
       using var response = await client.GetAsync(path, cancellation).ConfigureAwait(false);
       return response.IsSuccessStatusCode
-        ? JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false)) : (JsonDocument?)null;
+        ? JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false)) : null;
     }
     catch (HttpRequestException) { return null; }
     catch (IOException) { return null; }
@@ -143,8 +143,7 @@ internal sealed partial class Shell {
       api = Client(Endpoint(remembered.Server), remembered.Token);
       using (var response = await api.GetAsync("auth/me")) {
         response.EnsureSuccessStatusCode();
-        var document = await response.Content.ReadAsStringAsync();
-        using var auth = JsonDocument.Parse(document);
+        using var auth = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         // The session must report "ok" here, otherwise the run fails as unauthorized.
         if (CatalogRules.String(auth.RootElement, "norrevel_access") != "ok") {
           throw new UnauthorizedAccessException();
@@ -163,7 +162,7 @@ internal sealed partial class Shell {
         // A placeholder object keeps the key in the report even when the status is null; it
         // serializes as an empty object.
         observations["first_search_status"] = initialSearchStatus ?? new object();
-        observations["first_query_results"] = ((ItemsControl)catalog.Cards).Items.Count;
+        observations["first_query_results"] = catalog.Cards.Items.Count;
         var indexEntries = titleIndex.Entries;
         observations["indexed_titles"] = indexEntries.Length;
         observations["known_continue_title_in_index"] = indexEntries.Any(x => KoreanSearch.Normalize(x.Title) == KoreanSearch.Normalize("킬러들의 쇼핑몰"));
@@ -174,7 +173,7 @@ internal sealed partial class Shell {
         stage = "indexed-title-query";
         searchText.Text = KoreanSearch.Choseong(target.Title);
         await SearchAll();
-        var cards = ((ItemsControl)catalog.Cards).Items.Cast<CardRow>().ToArray();
+        var cards = catalog.Cards.Items.Cast<CardRow>().ToArray();
         // Success needs a result card whose normalized title equals the target's.
         var targetFound = cards.Any(x => KoreanSearch.Normalize(x.Title) == KoreanSearch.Normalize(target.Title));
         observations["indexed_title_found"] = targetFound;
@@ -230,10 +229,9 @@ internal sealed partial class Shell {
     require(!AssKorean.Matches([]), "ass-empty");
     // A zero-filled input one byte over 4 MiB must be rejected.
     require(!AssKorean.Matches(new byte[4 * 1024 * 1024 + 1]), "ass-oversize");
-    var malformed = AssFixture(ExampleHangul);
     // A trailing 0xc3 leaves an incomplete UTF-8 sequence; that input, and a lone Dialogue line
     // with no script sections, must be rejected.
-    byte[] invalid = [.. malformed, 0xc3];
+    byte[] invalid = [.. AssFixture(ExampleHangul), 0xc3];
     require(!AssKorean.Matches(invalid) && !AssKorean.Matches(Encoding.UTF8.GetBytes("Dialogue: 가나다라마바사아자차카타파하가나다라마바사")), "ass-malformed");
     // Takes the first hangul characters of ExampleHangul and appends that many 'A' letters.
     static byte[] Subtitle(int hangul, int letters) => AssFixture(ExampleHangul[..hangul] + new string('A', letters));

@@ -230,7 +230,7 @@ sealed partial class Shell
   homeButton.Click+=async(_,_)=>await Navigate("홈");
   // PreviewKeyDown fires before KeyDown. Any key press turns system focus visuals on for the
   // navigation tabs before player input is handled.
-  root.PreviewKeyDown+=async(_,e)=>{foreach(var markerControl in tabs.Values)markerControl.UseSystemFocusVisuals=true;await HandlePlayerInput(e);};
+  root.PreviewKeyDown+=async(_,e)=>{foreach(var tabButton in tabs.Values)tabButton.UseSystemFocusVisuals=true;await HandlePlayerInput(e);};
   // The handler is registered with handledEventsToo set to true, so the mouse back button
   // (XButton1) navigates back even when a child has already handled the press. All other buttons
   // are ignored.
@@ -292,8 +292,7 @@ sealed partial class Shell
    // Index 1 maps to "title". Index 2 maps to "latest_episode" for tv views and "added" otherwise,
    // and anything else maps to "added". Title order is applied locally without a fetch, while the
    // other sorts browse again.
-   var value=catalog.Sort.SelectedIndex switch{1=>"title",2=>selectedView.Kind=="tv"?"latest_episode":"added",_=>"added"};
-   currentSort=value;
+   currentSort=catalog.Sort.SelectedIndex switch{1=>"title",2=>selectedView.Kind=="tv"?"latest_episode":"added",_=>"added"};
    if(currentSort=="title")
    {
     SaveChoice();

@@ -107,7 +107,7 @@ internal sealed partial class Shell
         detailScope = CancellationTokenSource.CreateLinkedTokenSource(contentScope.Token);
         var cancellation = detailScope.Token;
         detailCard = card; detailOpen = true; preferredEpisode = 0; followingSeason = null;
-        (collectionOpen ? (UIElement)collectionLayer : body).Visibility = Visibility.Collapsed;
+        (collectionOpen ? collectionLayer : body).Visibility = Visibility.Collapsed;
         detailLayer.Visibility = Visibility.Visible;
         HeaderMode(true);
         detail.SetLoading(card);
@@ -126,10 +126,10 @@ internal sealed partial class Shell
             detailClient = client; ownsDetailClient = false;
             var series = library.Kind == "tv";
             DetailDocument document;
-            using (var body = await ReadDetail(client, $"libraries/{library.Id}/{(series ? "shows" : "movies")}/{card.MetadataId}", cancellation))
+            using (var json = await ReadDetail(client, $"libraries/{library.Id}/{(series ? "shows" : "movies")}/{card.MetadataId}", cancellation))
             {
                 if (!DetailCurrent(revision)) return;
-                document = DetailWire.Document(body.RootElement, library, card);
+                document = DetailWire.Document(json.RootElement, library, card);
             }
             detailDocument = document;
             detail.Set(document, card, series);
@@ -140,10 +140,10 @@ internal sealed partial class Shell
                 await LoadDetailVersions(document.MediaId);
                 return;
             }
-            using (var body = await ReadDetail(client, $"libraries/{library.Id}/shows/{document.MediaId}/seasons", cancellation))
+            using (var json = await ReadDetail(client, $"libraries/{library.Id}/shows/{document.MediaId}/seasons", cancellation))
             {
                 if (!DetailCurrent(revision)) return;
-                detailSeasons = EpisodeOrder.Seasons(DetailWire.Seasons(body.RootElement, library.Id, document.ViewItemId));
+                detailSeasons = EpisodeOrder.Seasons(DetailWire.Seasons(json.RootElement, library.Id, document.ViewItemId));
             }
             detail.SetSeasons(detailSeasons);
             // The remembered (or continued) season, else the first numbered one, else the first.
