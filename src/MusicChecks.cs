@@ -550,22 +550,22 @@ internal static class MusicChecks
 
         // The first PUT gets 409 and the re-read order is 5, 1, 2, 3. Moving 2 up within that
         // order gives 5, 2, 1, 3, which the second PUT accepts.
-        var (once, twice) = await Move(TwoRowsBody([5, 1, 2, 3]), HttpStatusCode.Conflict,
+        var (retried, retryRequests) = await Move(TwoRowsBody([5, 1, 2, 3]), HttpStatusCode.Conflict,
             HttpStatusCode.OK);
-        Check("move_409_retry", once && twice.SequenceEqual([
+        Check("move_409_retry", retried && retryRequests.SequenceEqual([
             "PUT /music-playlists/7/items/order {\"item_ids\":[2,1,3]}",
             "GET /music-playlists/7",
             "PUT /music-playlists/7/items/order {\"item_ids\":[5,2,1,3]}"]));
-        var (withheld, stops) = await Move(TwoRowsBody([1, 2, 3]), HttpStatusCode.Conflict);
+        var (movedAfterTwoConflicts, conflictRequests) = await Move(TwoRowsBody([1, 2, 3]), HttpStatusCode.Conflict);
         // With 409 on both PUTs the move fails after exactly one re-read and one retry: three
         // requests.
-        Check("move_409_twice", !withheld && stops.Count == 3
-            && stops.Count(x => x.StartsWith("PUT")) == 2);
+        Check("move_409_twice", !movedAfterTwoConflicts && conflictRequests.Count == 3
+            && conflictRequests.Count(x => x.StartsWith("PUT")) == 2);
         // The re-read list no longer holds item 2, so no second PUT is sent and the move fails
         // right after the GET.
-        var (gone, rows) = await Move(TwoRowsBody([1, 3]), HttpStatusCode.Conflict,
+        var (movedGone, goneRequests) = await Move(TwoRowsBody([1, 3]), HttpStatusCode.Conflict,
             HttpStatusCode.OK);
-        Check("move_409_gone", !gone && rows.Count == 2 && rows[1] == "GET /music-playlists/7");
+        Check("move_409_gone", !movedGone && goneRequests.Count == 2 && goneRequests[1] == "GET /music-playlists/7");
     }
 
     /// <summary>A slim body with the given order.</summary>
@@ -842,8 +842,8 @@ internal static class MusicChecks
     /// A null row gives no part; otherwise the part id is ten times the track id, as in the resume
     /// items.
     /// </summary>
-    private static MusicTopEntry Detail(long part, LibraryRow row) => new(null, "곡" + part,
-        "가수", null, null, null, 180, row, row is null ? null : new MusicPart(row.Id, part, part * 10));
+    private static MusicTopEntry Detail(long trackId, LibraryRow row) => new(null, "곡" + trackId,
+        "가수", null, null, null, 180, row, row is null ? null : new MusicPart(row.Id, trackId, trackId * 10));
 
     /// <summary>
     /// The caller owns the returned document and must dispose it.

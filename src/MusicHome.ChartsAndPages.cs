@@ -73,7 +73,7 @@ internal sealed partial class MusicHome : Grid
         // null artwork.
         seed = recentAll.FirstOrDefault(x => x.Playable);
         seedCover!.Show(seed is { } ? await Client(seed.View) : null,
-                        (long)(seed?.View?.Id ?? 0), seed?.Artwork);
+                        seed?.View?.Id ?? 0, seed?.Artwork);
         ShowTiles();
     }
 
@@ -161,13 +161,13 @@ internal sealed partial class MusicHome : Grid
         // Each entry keeps its original index, so selected refers to positions in entries even
         // after entries without a queue item are dropped. Example: [a, b (no item), c] with
         // selected 2 keeps indexes 0 and 2, so start becomes 1.
-        var items = entries.Select((entry, index) => new { X = index, Y = entry.QueueItem() })
-            .Where(x => x.Y is not null).ToList();
+        var items = entries.Select((entry, index) => new { Index = index, Item = entry.QueueItem() })
+            .Where(x => x.Item is not null).ToList();
         // A negative selection plays from the first item. If the chosen entry has no queue item,
         // FindIndex gives -1 and nothing plays.
-        var start = selected < 0 ? 0 : items.FindIndex(x => x.X == selected);
+        var start = selected < 0 ? 0 : items.FindIndex(x => x.Index == selected);
         return start < 0 || items.Count == 0 ? Task.CompletedTask
-            : play([.. items.Select(x => x.Y!)], start, false);
+            : play([.. items.Select(x => x.Item!)], start, false);
     }
 
     private static void Replace(

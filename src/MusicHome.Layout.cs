@@ -213,7 +213,7 @@ internal sealed partial class MusicHome : Grid
 
     private List<MusicPlaylistTrack> playlistTracks = new List<MusicPlaylistTrack>();
 
-    private readonly MusicMosaic playlistMosaic = new MusicMosaic(240.0);
+    private readonly MusicMosaic playlistMosaic = new MusicMosaic(MusicPageHero.Art);
 
     private readonly ObservableCollection<object> savedAlbums = new ObservableCollection<object>();
 
@@ -320,7 +320,7 @@ internal sealed partial class MusicHome : Grid
     /// <summary>
     /// Placed in the wide hero's art slot by BuildAlbumWide.
     /// </summary>
-    private readonly MusicCover albumWideCover = new MusicCover(240.0, 440, 16.0, note: true);
+    private readonly MusicCover albumWideCover = new MusicCover(MusicPageHero.Art, 440, 16.0, note: true);
 
     private readonly ObservableCollection<object> artistAlbums = new ObservableCollection<object>();
 
@@ -566,13 +566,13 @@ internal sealed partial class MusicHome : Grid
         this.repository = repository;
         this.views = views;
         this.play = play;
-        StackPanel stackPanel = new StackPanel
+        StackPanel home = new StackPanel
         {
             Padding = new Thickness(0.0, 0.0, 8.0, 24.0)
         };
-        stackPanel.Children.Add(SearchEntry());
-        stackPanel.Children.Add(BuildTiles());
-        stackPanel.Children.Add(BuildShortcuts(wide: false));
+        home.Children.Add(SearchEntry());
+        home.Children.Add(BuildTiles());
+        home.Children.Add(BuildShortcuts(wide: false));
         // The recent section starts collapsed. A tapped card plays the whole recentEntries list
         // from that card's Index, and tiles on this shelf get the track menu.
         recentSection.Children.Add(Heading("최근 재생"));
@@ -583,11 +583,11 @@ internal sealed partial class MusicHome : Grid
                 PlayEntries(recentEntries, card.Index);
             }
         }, TrackMenu), 222.0, 176.0));
-        stackPanel.Children.Add(recentSection);
-        stackPanel.Children.Add(BuildPlaylistsRow());
-        stackPanel.Children.Add(BuildSaved());
+        home.Children.Add(recentSection);
+        home.Children.Add(BuildPlaylistsRow());
+        home.Children.Add(BuildSaved());
         // Heading returns its panel so the period links can be appended beside the title.
-        StackPanel stackPanel2 = Heading("TOP 200");
+        StackPanel topHeading = Heading("TOP 200");
         for (int num = 0; num < MusicTop.Periods.Length; num++)
         {
             // A copy of the loop variable: a for loop's variable is shared across iterations, so
@@ -597,7 +597,7 @@ internal sealed partial class MusicHome : Grid
             // period 1.
             if (num > 0)
             {
-                stackPanel2.Children.Add(new TextBlock
+                topHeading.Children.Add(new TextBlock
                 {
                     Text = "·",
                     Foreground = Theme.Mute,
@@ -608,47 +608,47 @@ internal sealed partial class MusicHome : Grid
             {
                 SetPeriod(choice);
             });
-            stackPanel2.Children.Add(periodLinks[num]);
+            topHeading.Children.Add(periodLinks[num]);
         }
-        stackPanel.Children.Add(stackPanel2);
-        LeanListView leanListView = MusicLists.Shelf(250.0);
+        home.Children.Add(topHeading);
+        LeanListView topShelf = MusicLists.Shelf(250.0);
         // Item clicks are off because each column handles its own cards, playing the current
         // period's list from the clicked card's Index.
-        leanListView.IsItemClickEnabled = false;
-        MusicLists.Tiles(leanListView, (object _) => new MusicTopColumn(delegate(MusicTopCard card)
+        topShelf.IsItemClickEnabled = false;
+        MusicLists.Tiles(topShelf, (object _) => new MusicTopColumn(delegate(MusicTopCard card)
         {
             _ = PlayEntries(tops[period] ?? new List<MusicTopEntry>(), card.Index);
         }), delegate(FrameworkElement tile, object item)
         {
             ((MusicTopColumn)tile).Bind((MusicTopPage)item);
         });
-        leanListView.ItemsSource = topPages;
-        stackPanel.Children.Add(CardInteraction.Rail(leanListView, 250.0, 416.0));
-        StackPanel stackPanel3 = new StackPanel
+        topShelf.ItemsSource = topPages;
+        home.Children.Add(CardInteraction.Rail(topShelf, 250.0, 416.0));
+        StackPanel topActions = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 10.0,
             Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
         };
-        stackPanel3.Children.Add(MusicLists.Pill("전체 듣기", primary: true, delegate
+        topActions.Children.Add(MusicLists.Pill("전체 듣기", primary: true, delegate
         {
             // Passes -1 in place of a card index; an unloaded period gives an empty list.
             PlayEntries(tops[period] ?? new List<MusicTopEntry>(), -1);
         }));
-        stackPanel3.Children.Add(MusicLists.Pill("전체 보기", primary: false, OpenTop));
-        stackPanel.Children.Add(stackPanel3);
-        stackPanel.Children.Add(topStatus);
-        stackPanel.Children.Add(Heading("새로 들어온 앨범"));
-        stackPanel.Children.Add(CardInteraction.Rail(ArtworkShelf(newAlbums, delegate(object item)
+        topActions.Children.Add(MusicLists.Pill("전체 보기", primary: false, OpenTop));
+        home.Children.Add(topActions);
+        home.Children.Add(topStatus);
+        home.Children.Add(Heading("새로 들어온 앨범"));
+        home.Children.Add(CardInteraction.Rail(ArtworkShelf(newAlbums, delegate(object item)
         {
             if (item is MusicAlbumCard album)
             {
                 OpenAlbum(album);
             }
         }), 222.0, 176.0));
-        stackPanel.Children.Add(newStatus);
-        homePage.Content = stackPanel;
-        BuildWide(stackPanel);
+        home.Children.Add(newStatus);
+        homePage.Content = home;
+        BuildWide(home);
         base.Children.Add(homePage);
         BuildTop();
         BuildAlbum();
@@ -657,14 +657,14 @@ internal sealed partial class MusicHome : Grid
 
     private static StackPanel Heading(string text)
     {
-        StackPanel stackPanel = new StackPanel
+        StackPanel row = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 6.0,
             Margin = new Thickness(0.0, 22.0, 0.0, 10.0)
         };
-        stackPanel.Children.Add(MusicLists.Title(text));
-        return stackPanel;
+        row.Children.Add(MusicLists.Title(text));
+        return row;
     }
 
     /// <summary>
@@ -673,17 +673,17 @@ internal sealed partial class MusicHome : Grid
     /// </summary>
     private LeanListView ArtworkShelf(ObservableCollection<object> items, Action<object> open, MusicMenuOpen menu = null)
     {
-        LeanListView leanListView = MusicLists.Shelf(222.0);
-        MusicLists.Tiles(leanListView, (object _) => new MusicArtworkTile(menu), delegate(FrameworkElement tile, object item)
+        LeanListView shelf = MusicLists.Shelf(222.0);
+        MusicLists.Tiles(shelf, (object _) => new MusicArtworkTile(menu), delegate(FrameworkElement tile, object item)
         {
             ((MusicArtworkTile)tile).Bind(item);
         });
-        leanListView.ItemClick += delegate(object _, ItemClickEventArgs e)
+        shelf.ItemClick += delegate(object _, ItemClickEventArgs e)
         {
             open(e.ClickedItem);
         };
-        leanListView.ItemsSource = items;
-        return leanListView;
+        shelf.ItemsSource = items;
+        return shelf;
     }
 
     /// <summary>
@@ -731,11 +731,9 @@ internal sealed partial class MusicHome : Grid
         }
         try
         {
-            Dictionary<string, HttpClient> dictionary = clients;
-            string key = view.Key;
             // The client is stored only after Open finishes; if it throws, the catch returns null
             // and nothing is cached.
-            return dictionary[key] = await repository.Open(view, CancellationToken.None);
+            return clients[view.Key] = await repository.Open(view, CancellationToken.None);
         }
         catch
         {

@@ -24,18 +24,18 @@ internal sealed partial class MusicHome
 {
 	Grid BuildPlaylist()
 	{
-		var shell = PageHeader("", ClosePlaylist, out var panel);
+		var header = PageHeader("", ClosePlaylist, out var panel);
 		// The cast takes the header's second child as the title and throws if that child is not a
 		// TextBlock.
-		playlistTitle = (TextBlock)shell.Children[1];
+		playlistTitle = (TextBlock)header.Children[1];
 		// Adds a third column so the more button can sit at column 2, to the right of the title.
-		shell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+		header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 		// The lambdas read openPlaylist when invoked rather than when built, so the menu always
 		// targets the playlist that is open now.
 		playlistMore = MusicMenu.More(() => openPlaylist, (_, anchor, at) => PageMenu(anchor, at));
 		MusicMenu.RightClick(playlistTitle, () => openPlaylist, (_, anchor, at) => PageMenu(anchor, at));
 		Grid.SetColumn(playlistMore, 2);
-		shell.Children.Add(playlistMore);
+		header.Children.Add(playlistMore);
 		var head = new StackPanel { Spacing = 10, Margin = new(0, 0, 0, 10) };
 		playlistCount = new TextBlock { FontSize = 14, Foreground = Theme.Sub };
 		head.Children.Add(playlistCount);

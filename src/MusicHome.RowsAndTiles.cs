@@ -128,7 +128,7 @@ internal sealed class MusicHomeTile : Button
         icon.VerticalAlignment = VerticalAlignment.Top;
         icon.Margin = new Thickness(14);
 
-        var rich = new Grid
+        var surface = new Grid
         {
             Background = new LinearGradientBrush
             {
@@ -147,7 +147,7 @@ internal sealed class MusicHomeTile : Button
                 Corner,
             },
         };
-        Content = new Border { CornerRadius = new CornerRadius(16), Height = 96, Child = rich };
+        Content = new Border { CornerRadius = new CornerRadius(16), Height = 96, Child = surface };
         // A click only invokes the callback given to the constructor.
         Click += (_, _) => click();
     }

@@ -123,7 +123,7 @@ internal sealed partial class MusicHome : Grid
         // The item is built from the open album or artist. It is null when the matching page has
         // nothing open, and then the toggle does nothing.
         var item = album
-            ? (openAlbum is { } view ? MusicSavedApi.Album(view.View, view.Album) : null)
+            ? (openAlbum is { } albumCard ? MusicSavedApi.Album(albumCard.View, albumCard.Album) : null)
             : openArtist is { } pair && pair.Item1 is { } v && pair.Item2 is { } a
                 ? MusicSavedApi.Artist(v, a) : null;
         if (item is null) return;
@@ -255,9 +255,8 @@ internal sealed partial class MusicHome : Grid
 
     Grid BuildSearch()
     {
-        var page = new Grid { Visibility = Visibility.Collapsed };
-        // body is the page itself. Its rows are the search bar, the filter chips and the results.
-        var body = page;
+        var body = new Grid { Visibility = Visibility.Collapsed };
+        // Its rows are the search bar, the filter chips and the results.
         body.RowDefinitions.Add(new() { Height = GridLength.Auto });
         body.RowDefinitions.Add(new() { Height = GridLength.Auto });
         body.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
@@ -428,7 +427,7 @@ internal sealed partial class MusicHome : Grid
         {
             // Cancelling during the delay throws OperationCanceledException, which the catch below
             // absorbs.
-            if (wait) await Task.Delay(300, ct);
+            if (wait) await Task.Delay(MusicSearch.DebounceMs, ct);
             PerfTrace.Begin("음악 검색");
             var clock = System.Diagnostics.Stopwatch.StartNew();
             var firstTrack = false;

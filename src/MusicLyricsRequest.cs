@@ -90,22 +90,22 @@ internal static class MusicLyricsRequest
             || CatalogRules.Number(data, "track_id") != part.TrackId
             || CatalogRules.String(data, "format") != entry.Format
             || CatalogRules.String(data, "source") is null
-            || CatalogRules.String(data, "data") is not { } data2)
+            || CatalogRules.String(data, "data") is not { } lyrics)
         {
             return MusicLyricsResult.Failed;
         }
         if (entry.Format == "lrc")
         {
-            var parsed = MusicLrc.Parse(data2);
+            var parsed = MusicLrc.Parse(lyrics);
             // Handles a null parse as well as an empty one. Either counts as Missing.
             return parsed is { Count: > 0 }
                 ? new MusicLyricsResult(MusicLyricsLoad.Ready, parsed)
                 : MusicLyricsResult.Missing;
         }
         // Whitespace-only text is Missing, not an empty Ready panel.
-        return string.IsNullOrWhiteSpace(data2)
+        return string.IsNullOrWhiteSpace(lyrics)
             ? MusicLyricsResult.Missing
-            : new MusicLyricsResult(MusicLyricsLoad.Ready, Text: data2);
+            : new MusicLyricsResult(MusicLyricsLoad.Ready, Text: lyrics);
     }
 
     // Status first, body second: a 404 is a verdict, not a transport failure —

@@ -224,8 +224,7 @@ internal sealed class MusicNowPlaying : Grid
         BuildQueue();
         lyricsPage.HorizontalAlignment = HorizontalAlignment.Stretch;
         Children.Add(lyricsPage);
-        var c = new Viewbox { MaxWidth = 600, MaxHeight = 600, Margin = new(24), Child = bigCover };
-        coverPage.Children.Add(c);
+        coverPage.Children.Add(new Viewbox { MaxWidth = 600, MaxHeight = 600, Margin = new(24), Child = bigCover });
         AutomationProperties.SetName(coverPage, "앨범 표지 닫기");
         // A tap anywhere on the overlay, including on the enlarged cover, closes it.
         coverPage.Tapped += (_, _) => CloseCover();
@@ -286,12 +285,10 @@ internal sealed class MusicNowPlaying : Grid
         calmParts.Add(line);
         player.Children.Add(times);
 
-        // This local shadows the controls field for the rest of the method. Button lambdas made
-        // earlier in the constructor captured the MusicControls instance instead.
-        var controls = new Grid { Margin = new(0, 6, 0, 0) };
+        var transport = new Grid { Margin = new(0, 6, 0, 0) };
         foreach (var _ in new[] { shuffle, previous, toggle, next, repeat })
         {
-            controls.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            transport.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
         // Five equal star columns. Index 0 hugs the left, 4 hugs the right, and 1 to 3 centre, so
         // the play button sits in the middle column.
@@ -301,12 +298,12 @@ internal sealed class MusicNowPlaying : Grid
             button.VerticalAlignment = VerticalAlignment.Center;
             button.HorizontalAlignment = i switch { 0 => HorizontalAlignment.Left, 4 => HorizontalAlignment.Right, _ => HorizontalAlignment.Center };
             Grid.SetColumn(button, i++);
-            controls.Children.Add(button);
+            transport.Children.Add(button);
         }
-        Grid.SetRow(controls, 6);
-        calmParts.Add(controls);
+        Grid.SetRow(transport, 6);
+        calmParts.Add(transport);
         calmParts.Add(radio);
-        player.Children.Add(controls);
+        player.Children.Add(transport);
 
         Grid.SetRow(radio, 7);
         player.Children.Add(radio);
@@ -900,7 +897,7 @@ internal sealed class MusicNowPlaying : Grid
     {
         if (isWide)
         {
-            record.Reveal(0.5, playing ? 0.5 : 0.2542372881355932);
+            record.Reveal(WideRecordSpace, playing ? WideRecordSpace : 0.2542372881355932);
         }
         else
         {

@@ -241,9 +241,9 @@ internal sealed class MusicPlayBar : UserControl
         AutomationProperties.SetName(shuffle, value.Shuffle ? "셔플 끄기" : "셔플 켜기");
         // Repeat 0 uses the dim brush, and any other value uses the accent; only 2 swaps the
         // glyph, and every value other than 0 or 1 gets the same accessible name as 2.
-        repeat.Foreground = value.Repeat == 0 ? off : accent;
-        repeatGlyph.Glyph = value.Repeat == 2 ? "\uE8ED" : "\uE8EE";
-        AutomationProperties.SetName(repeat, value.Repeat switch { 0 => "반복 끄기", 1 => "전체 반복", _ => "한 곡 반복" });
+        repeat.Foreground = value.Repeat == MusicRepeat.Off ? off : accent;
+        repeatGlyph.Glyph = value.Repeat == MusicRepeat.One ? "\uE8ED" : "\uE8EE";
+        AutomationProperties.SetName(repeat, value.Repeat switch { MusicRepeat.Off => "반복 끄기", MusicRepeat.All => "전체 반복", _ => "한 곡 반복" });
         next.IsEnabled = value.HasNext;
         // With no next track the button is both disabled and dimmed to 0.4.
         next.Opacity = value.HasNext ? 1 : 0.4;

@@ -22,7 +22,7 @@ internal static class MusicPlaylistApi {
     internal const string Up = "위로", Down = "아래로", Remove = "빼기";
     internal const string Rename = "이름 바꾸기", Delete = "플리 지우기";
 
-    internal static string TracksPath(long id) => $"{Path}/{id}";
+    internal static string PlaylistPath(long id) => $"{Path}/{id}";
     internal static string ItemsPath(long id) => $"{Path}/{id}/items";
     internal static string ItemPath(long id, long itemId) => $"{Path}/{id}/items/{itemId}";
     internal static string OrderPath(long id) => $"{Path}/{id}/items/order";
@@ -165,7 +165,7 @@ internal static class MusicPlaylistApi {
     internal static async Task<List<MusicPlaylistTrack>?> LoadTracks(
         HttpClient main, long id, IReadOnlyList<LibraryRow> views) {
         using JsonDocument? body = await MusicRadio.Json(
-            main, HttpMethod.Get, TracksPath(id)).ConfigureAwait(false);
+            main, HttpMethod.Get, PlaylistPath(id)).ConfigureAwait(false);
         return body is null ? null : Tracks(body.RootElement, views);
     }
 
@@ -176,10 +176,10 @@ internal static class MusicPlaylistApi {
     }
 
     internal static Task<bool> RenameTo(HttpClient main, long id, string name) =>
-        Send(main, HttpMethod.Patch, TracksPath(id), NameBody(name));
+        Send(main, HttpMethod.Patch, PlaylistPath(id), NameBody(name));
 
     internal static Task<bool> DeleteList(HttpClient main, long id) =>
-        Send(main, HttpMethod.Delete, TracksPath(id), null);
+        Send(main, HttpMethod.Delete, PlaylistPath(id), null);
 
     // 행 메뉴 「플리에 추가」 — 트랙 행이 여는 담기와 같은 단계
     internal static Task<bool> AddTrack(

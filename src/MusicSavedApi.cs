@@ -277,7 +277,7 @@ internal static class MusicSavedApi
                 : null
             : null;
 
-        int? before_after = was + 1 < before.Count
+        int? nextNeighbourSlot = was + 1 < before.Count
             ? result.FindIndex(x => x.Key == before[was + 1].Key) is int upper and >= 0
                 ? upper
                 : null
@@ -285,7 +285,7 @@ internal static class MusicSavedApi
 
         result.Insert(
             after
-                ?? (was == 0 ? before_after ?? 0 : result.Count),
+                ?? (was == 0 ? nextNeighbourSlot ?? 0 : result.Count),
             before[was]);
         return result;
     }

@@ -141,9 +141,9 @@ internal static class MusicSearch
 	{
 		MusicSearchHit? best = null;
 		var score = int.MaxValue;
-		foreach (var group in Enum.GetValues<MusicSearchKind>())
+		foreach (var kind in Enum.GetValues<MusicSearchKind>())
 		{
-			foreach (var hit in groups[group])
+			foreach (var hit in groups[kind])
 			{
 				var a = KoreanSearch.Score(hit.Title, query);
 				var b = hit.Original is { } text ? KoreanSearch.Score(text, query) : null;

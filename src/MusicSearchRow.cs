@@ -54,7 +54,7 @@ internal sealed class MusicSearchRow : Grid {
 	};
 
 	internal void Bind(MusicSearchCard value) {
-		var c = card = value; var hit = c.Hit;
+		card = value; var hit = value.Hit;
 		// Only rows built with a menu have this button, and only playable tracks show it.
 		if (more is not null)
 			more.Visibility = hit.Kind == MusicSearchKind.Track && hit.Playable
@@ -63,8 +63,8 @@ internal sealed class MusicSearchRow : Grid {
 		caption.Text = Caption(hit);
 		// Collapsing an empty caption leaves the title alone in the vertically centred stack.
 		caption.Visibility = caption.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-		cover.Show(c.Client, hit.View.Id, hit.Artwork);
-		Background = c.Best ? Theme.Surface2 : Theme.Clear;
+		cover.Show(value.Client, hit.View.Id, hit.Artwork);
+		Background = value.Best ? Theme.Surface2 : Theme.Clear;
 		Opacity = hit.Playable ? 1 : .55;
 	}
 }

@@ -190,7 +190,7 @@ internal sealed partial class MusicSession
                 // The labelled "m" astats filter produces the RMS metadata that Meter reads back
                 // under af-metadata/m.
                 engine.Command("set", "af", "@m:lavfi=[astats=metadata=1:reset=1]");
-                engine.Command("set", "loop-file", repeat == 2 ? "inf" : "no");
+                engine.Command("set", "loop-file", repeat == MusicRepeat.One ? "inf" : "no");
             }
             ApplyOutput(true);
             loadedMark = engine.Loaded;
@@ -288,7 +288,7 @@ internal sealed partial class MusicSession
         // disposed.
         current = null;
         next = null;
-        foreach (var part in old) if (part != null) await part.Relay.DisposeAsync();
+        foreach (var loaded in old) if (loaded != null) await loaded.Relay.DisposeAsync();
     }
 
     private async Task Locked(Func<Task> work)
@@ -318,12 +318,12 @@ internal sealed partial class MusicSession
     /// With 3 tracks at index 2, repeat 0 gives null and repeat 1 gives 0; repeat 2 always gives
     /// null because the engine loops the file itself.
     /// </summary>
-    private int? Following => repeat == 2 ? null : index + 1 < queue.Count ? index + 1 : repeat == 1 && queue.Count > 0 ? 0 : null;
+    private int? Following => repeat == MusicRepeat.One ? null : index + 1 < queue.Count ? index + 1 : repeat == MusicRepeat.All && queue.Count > 0 ? 0 : null;
 
     internal Task CycleRepeat() => Locked(async () =>
     {
         repeat = (repeat + 1) % 3;
-        engine?.Command("set", "loop-file", repeat == 2 ? "inf" : "no");
+        engine?.Command("set", "loop-file", repeat == MusicRepeat.One ? "inf" : "no");
         // Changing the mode can change Following, so any preloaded follower is discarded.
         await DropNext();
         SaveResume();
@@ -621,14 +621,14 @@ internal sealed partial class MusicSession
         var text = engine.Read("af-metadata/m/lavfi.astats.Overall.RMS_level");
         // The RMS level in dB becomes a linear amplitude, e.g. -20 dB gives 0.1; text that does
         // not parse, or any value at or below -200, gives 0.
-        var db = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) && parsed > -200 ? Math.Pow(10, parsed / 20) : 0;
+        var linearRms = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) && parsed > -200 ? Math.Pow(10, parsed / 20) : 0;
         // The raw reading is traced once per track, since TrackStarted clears levelTraced.
         if (!levelTraced && text != null)
         {
             levelTraced = true;
             MusicTrace.Write("level " + text + " dB");
         }
-        level = MusicAccent.Brightness(level, db);
+        level = MusicAccent.Brightness(level, linearRms);
         Level(level);
     }
 
@@ -780,11 +780,11 @@ internal sealed partial class MusicSession
     {
         var relay = current!.Relay;
         // An HTTP status is kept only for source-access failures or statuses of 400 and above.
-        var error = relay.Failure == "source-access" || relay.LastStatus >= 400 ? (int?)relay.LastStatus : null;
-        var kind = MusicFailures.Classify(error, relay.Failure == "transport" || relay.BodyInterrupted);
+        var status = relay.Failure == "source-access" || relay.LastStatus >= 400 ? (int?)relay.LastStatus : null;
+        var kind = MusicFailures.Classify(status, relay.Failure == "transport" || relay.BodyInterrupted);
         // A plain failure with no status and no relay failure tries the output fallback once and
         // reloads at the same position.
-        if (kind == MusicFailure.Failed && error == null && relay.Failure.Length == 0 && FallBackOutput())
+        if (kind == MusicFailure.Failed && status == null && relay.Failure.Length == 0 && FallBackOutput())
         {
             await LoadCore(index, position);
             return;

@@ -14,7 +14,7 @@ namespace Norrevel.Windows.Dev;
 
 // Reports playback start, progress and stop. The socket outlives tracks and is replaced when the node changes.
 internal sealed class MusicSocket {
-    private readonly string devices, deviceName;
+    private readonly string device, deviceName;
     private readonly SemaphoreSlim sendGate = new(1, 1);
     private ClientWebSocket? socket;
     private HttpClient? source;
@@ -24,7 +24,7 @@ internal sealed class MusicSocket {
     internal int Connections, Frames;
     internal Action<string>? ForceStop;
     internal Action? Denied;
-    public MusicSocket(string device, string deviceName) => (this.devices, this.deviceName) = (device, deviceName);
+    public MusicSocket(string device, string deviceName) => (this.device, this.deviceName) = (device, deviceName);
     internal bool Open => socket?.State == WebSocketState.Open;
     internal bool Tracking(MusicPart part) => Open && active == part;
 
@@ -102,7 +102,7 @@ internal sealed class MusicSocket {
             ws.Options.CollectHttpResponseDetails = true;
             ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
             if (node.DefaultRequestHeaders.Authorization is { } auth) ws.Options.SetRequestHeader("Authorization", auth.ToString());
-            ws.Options.SetRequestHeader("X-Device-Id", devices);
+            ws.Options.SetRequestHeader("X-Device-Id", device);
             ws.Options.SetRequestHeader("User-Agent", AppUpdate.UserAgent);
             ws.Options.SetRequestHeader("X-Norrevel-Client", "windows");
             ws.Options.SetRequestHeader("X-Norrevel-Form", DeviceForm.Current);

@@ -35,13 +35,13 @@ internal sealed class MusicTrackTableRow : Grid
         Columns(grid);
         foreach (var (column, text) in new[] { (0, "#"), (1, "제목"), (2, "시간") })
         {
-            var part = new TextBlock
+            var label = new TextBlock
             {
                 Text = text, FontSize = 13, Foreground = Theme.Mute, VerticalAlignment = VerticalAlignment.Center,
                 TextAlignment = column == 0 ? TextAlignment.Center : TextAlignment.Left,
             };
-            SetColumn(part, column);
-            grid.Children.Add(part);
+            SetColumn(label, column);
+            grid.Children.Add(label);
         }
         return grid;
     }
