@@ -50,14 +50,14 @@ internal sealed partial class Shell
     /// 180 passes but 180.2 fails. A card missing a property makes GetProperty throw rather than
     /// fail the check.
     /// </summary>
-    private static void CheckCardKind(string kind, int count, double width, double height, bool usesPoster, ref SurfaceChecks a, ref SurfaceTiles b)
+    private static void CheckCardKind(string kind, int count, double width, double height, bool usesPoster, ref SurfaceChecks passed, ref SurfaceTiles tiles)
     {
-        var cards = b.all.Where(x => x.GetProperty("kind").GetString() == kind).ToArray();
+        var cards = tiles.all.Where(x => x.GetProperty("kind").GetString() == kind).ToArray();
         Check(cards.Length == count && cards.All(x =>
             x.GetProperty("poster_source").GetBoolean() == usesPoster &&
             Math.Abs(x.GetProperty("width").GetDouble() - width) < .1 &&
             Math.Abs(x.GetProperty("height").GetDouble() - height) < .1),
-            $"{kind}-cards-use-approved-artwork-and-size", ref a);
+            $"{kind}-cards-use-approved-artwork-and-size", ref passed);
     }
     private static void Check(bool ok, string name, ref lv a)
     {

@@ -137,17 +137,17 @@ internal sealed partial class Shell
     /// detail page it started from is still current, the versions belong to this episode, and a
     /// version is selected.
     /// </summary>
-    private async Task PlayDetailEpisodeCore(long metadataId, long request, long parent)
+    private async Task PlayDetailEpisodeCore(long metadataId, long playRevision, long startDetailRevision)
     {
         try
         {
             await LoadDetailVersions(metadataId);
-            if (request != episodePlayRevision || !DetailCurrent(parent) ||
+            if (playRevision != episodePlayRevision || !DetailCurrent(startDetailRevision) ||
                 versionTarget != metadataId || !versionsReceived ||
                 detail.Versions.SelectedItem is not VersionRow) return;
             await StartVod();
         }
-        finally { if (request == episodePlayRevision) activatingEpisode = null; }
+        finally { if (playRevision == episodePlayRevision) activatingEpisode = null; }
     }
 
     /// <summary>
@@ -202,9 +202,9 @@ internal sealed partial class Shell
         if (!long.TryParse(item.Value, out var id) || id <= 0) return;
         try
         {
-            using var body = await ReadDetail(client, $"libraries/{library.Id}/{(library.Kind == "tv" ? "shows" : "movies")}/{id}", detailScope.Token);
+            using var workJson = await ReadDetail(client, $"libraries/{library.Id}/{(library.Kind == "tv" ? "shows" : "movies")}/{id}", detailScope.Token);
             if (!DetailCurrent(revision)) return;
-            var itemId = DetailWire.Number(body.RootElement, "view_item_id") ?? 0;
+            var itemId = DetailWire.Number(workJson.RootElement, "view_item_id") ?? 0;
             if (itemId > 0)
                 await OpenDetails(new CardRow(item.Title, "", item.Title, item.Image, card.ViewId, itemId, card.Images, card.Generation,
                     MetadataId: id, IsShow: library.Kind == "tv"));
@@ -405,12 +405,7 @@ internal sealed partial class Shell
             !detailOpen || PersonVisible || !ReferenceEquals(detail, binding.Canvas) ||
             !ReferenceEquals(api, binding.Main)) return;
         // One write slot follows the stable saved client/profile/title.
-        (HttpClient Main, DetailCanvas Canvas, DetailDocument Document, LibraryRow Outer) =
-            binding;
-        HttpClient main = Main;
-        DetailCanvas canvas = Canvas;
-        DetailDocument document = Document;
-        LibraryRow outer = Outer;
+        var (main, canvas, document, outer) = binding;
         var identity = (main, outer.Peer, document.MediaId);
         // At most one write runs per client, peer and media id; a second click during it is
         // ignored.

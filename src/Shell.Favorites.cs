@@ -281,12 +281,12 @@ sealed partial class Shell
       var content = contentGeneration;
       var views = registry.Where(view => !view.Spoiler || SpoilerAccess.IsOpen).ToArray();
       var found = new List<CardRow>();
-      var peers = new SemaphoreSlim(4);
+      var gate = new SemaphoreSlim(4);
       try
       {
          // ActorShowsLoad reads each library's shows filtered by the actor key and counts the
          // libraries whose read failed.
-         var load = new ActorShowsLoad { gate = peers, page = page, main = main, owner = this, ppkey = ppkey, content = content, found = found };
+         var load = new ActorShowsLoad { gate = gate, page = page, main = main, owner = this, ppkey = ppkey, content = content, found = found };
          try { await Task.WhenAll(views.Select(load.LoadShows)); }
          catch (OperationCanceledException) { return; }
          var failed = load.failed;
@@ -301,7 +301,7 @@ sealed partial class Shell
          page.Canvas.ShowActorCards(cardRows, failed);
          PerfTrace.Shown("인물 모아보기");
       }
-      finally { peers.Dispose(); }
+      finally { gate.Dispose(); }
    }
    /// <summary>
    /// True only when the top of the stack is a person page that is currently shown; a page hidden
@@ -320,8 +320,8 @@ sealed partial class Shell
       var page = new PersonRoute(canvas, source, library, client,
          CancellationTokenSource.CreateLinkedTokenSource(contentScope!.Token))
       {
-         Focus = root.XamlRoot is { } window
-            ? FocusManager.GetFocusedElement(window) as Control : null,
+         Focus = root.XamlRoot is { } xamlRoot
+            ? FocusManager.GetFocusedElement(xamlRoot) as Control : null,
          Offset = fromListing ? 0 : detail.PersonOffset,
          FromListing = fromListing
       };
@@ -354,11 +354,11 @@ sealed partial class Shell
       {
          try
          {
-            using var detail = await ReadDetail(card.Images.Client,
+            using var workJson = await ReadDetail(card.Images.Client,
                $"libraries/{library.Id}/" + (library.Kind == "tv" ? "shows" : "movies") + $"/{card.MetadataId}",
                page.Scope.Token);
             if (!PersonVisible || peoplePages.Peek() != page || page.Scope.IsCancellationRequested) return;
-            if ((card = card with { ItemId = DetailWire.Number(detail.RootElement, "view_item_id") ?? 0 }).ItemId <= 0)
+            if ((card = card with { ItemId = DetailWire.Number(workJson.RootElement, "view_item_id") ?? 0 }).ItemId <= 0)
                throw new InvalidDataException();
          }
          catch (OperationCanceledException) { return; }

@@ -121,14 +121,14 @@ sealed partial class Shell {
                 || (vault && !SpoilerAccess.IsOpen)) return;
             // Cards are ordered by name with ordinal comparison, descending, and ties are broken
             // by item id, also descending.
-            var adult = perView.SelectMany(items => items)
+            var ordered = perView.SelectMany(items => items)
                 .OrderByDescending(work => work.Name, StringComparer.Ordinal)
                 .ThenByDescending(work => work.Card.ItemId)
                 .Select(work => work.Card);
             // Outside the vault, a work found again with the same origin, view and item id is
             // shown once. The vault keeps every entry.
-            page.Canvas.ShowLocalWorks((vault ? adult
-                : adult.DistinctBy(card => (card.Images.Origin, card.ViewId, card.ItemId))).ToArray());
+            page.Canvas.ShowLocalWorks((vault ? ordered
+                : ordered.DistinctBy(card => (card.Images.Origin, card.ViewId, card.ItemId))).ToArray());
             PerfTrace.Shown(vault ? "보관함 출연작" : "인물 출연작");
         } catch (OperationCanceledException) { }
     }
@@ -177,18 +177,18 @@ sealed partial class Shell {
     /// pages restore the 248-pixel sidebar and the margins. Elements not yet built are skipped.
     /// </summary>
     void ApplyPageLayout(string name) {
-        var movie = name == "홈";
+        var isHome = name == "홈";
         // The home header mode gets the current scroll offset so its state matches where the
         // surface is scrolled. Other pages always pass 0.
-        HeaderMode(movie, movie ? catalog.HomeSurface.VerticalOffset : 0);
+        HeaderMode(isHome, isHome ? catalog.HomeSurface.VerticalOffset : 0);
         if (sidebarColumn != null)
-            sidebarColumn.Width = new GridLength(movie ? 0 : 248);
+            sidebarColumn.Width = new GridLength(isHome ? 0 : 248);
         if (sidebarPanel != null)
-            sidebarPanel.Visibility = movie ? Visibility.Collapsed : Visibility.Visible;
+            sidebarPanel.Visibility = isHome ? Visibility.Collapsed : Visibility.Visible;
         if (pageHeader != null)
-            pageHeader.Visibility = movie ? Visibility.Collapsed : Visibility.Visible;
+            pageHeader.Visibility = isHome ? Visibility.Collapsed : Visibility.Visible;
         if (pageFrame != null)
-            pageFrame.Margin = movie ? new Thickness(0, -88, 0, 0)
+            pageFrame.Margin = isHome ? new Thickness(0, -88, 0, 0)
                 : new Thickness(40, 28, 40, 24);
     }
     /// <summary>
@@ -308,13 +308,13 @@ sealed partial class Shell {
             var inProgress = new List<(CardRow Card, DateTimeOffset Time)>();
             var seen = new HashSet<string>();
             foreach (var reply in replies.Where(x => x.Images != null))
-                foreach (var conversion in reply.Continue) {
-                var card = CatalogView.Parse(conversion, reply.Images!, content, true);
+                foreach (var item in reply.Continue) {
+                var card = CatalogView.Parse(item, reply.Images!, content, true);
                 // The first reply to report a source, view and item pair wins. Sorting by last
                 // play time then puts entries with a missing or unreadable time, which become
                 // MinValue, last.
                 var key = $"{reply.Job.Source}/{card.ViewId}/{card.ItemId}";
-                if (seen.Add(key)) inProgress.Add((card, LastPlayed(conversion)));
+                if (seen.Add(key)) inProgress.Add((card, LastPlayed(item)));
             }
             var unified = inProgress.OrderByDescending(x => x.Time).Select(x => x.Card).ToList();
             if (unified.Count > 0) rows.Add(new HomeRow("이어보기", unified, false, "continue"));
@@ -328,10 +328,10 @@ sealed partial class Shell {
                     // A ranked entry uses the reply that covers its view. A view with no peer
                     // takes the local job; otherwise the job whose source equals the view's source
                     // id. The reply must also have images.
-                    if (entry.Library is { } view && entry.Card is { } conversion && replies.FirstOrDefault(x =>
+                    if (entry.Library is { } view && entry.Card is { } cardJson && replies.FirstOrDefault(x =>
                             (view.Peer == null ? x.Job.Local : x.Job.Source == view.SourceId)
                             && x.Job.Views.Any(v => v.Id == view.Id) && x.Images != null) is { Images: { } images })
-                        card = CatalogView.Parse(conversion, images, content, true) with {
+                        card = CatalogView.Parse(cardJson, images, content, true) with {
                             Rank = entry.Rank, ViewId = view.Id };
                     // With no matching server item, a placeholder on the main API is built. Year
                     // 2019 gives "2019 · 서버에 없음" and year 0 gives just "서버에 없음".

@@ -62,8 +62,7 @@ internal sealed partial class Shell
             catalog.Home(rows);
             // The 450 ms wait and the forced layout pass let measurements settle before
             // LayoutEvidence is read.
-            await Task.Delay(450); root.UpdateLayout(); var metrics = catalog.HomeSurface.LayoutEvidence;
-            layoutEvidence = metrics;
+            await Task.Delay(450); root.UpdateLayout(); layoutEvidence = catalog.HomeSurface.LayoutEvidence;
             if (!Program.HomeCardsOnly)
             {
                 Check(sidebarColumn.Width.Value == 0 && sidebarPanel.Visibility == Visibility.Collapsed &&

@@ -154,8 +154,8 @@ internal sealed partial class Shell
         {
             foreach (var group in saved.Rows.SelectMany(row => row.Cards).GroupBy(c => c.Source))
             {
-                var sessions = new ImageSession(main, SnapshotOrigin(group.Key));
-                foreach (var card in group) images[(card.Source, card.View)] = sessions;
+                var session = new ImageSession(main, SnapshotOrigin(group.Key));
+                foreach (var card in group) images[(card.Source, card.View)] = session;
             }
         }
         else

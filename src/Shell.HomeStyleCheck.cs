@@ -48,7 +48,7 @@ internal sealed partial class Shell {
   int fetches=0; PosterImage.Fetch=(row,token)=>{Interlocked.Increment(ref fetches); return StyleImage((int)Math.Round(PosterImage.TargetSize(row).Width),(int)PosterImage.AspectRatio(row)==2?158:252,(int)PosterImage.AspectRatio(row)!=2);};
   // Live access has not been set at this point, so the Live TV tab must still be hidden even
   // though every tab has just been enabled.
-  ShowConnected(); ApplyPageLayout("홈"); foreach(var tab in tabs.Values) tab.IsEnabled=true; SelectTopTab("홈"); Check(((Button)tabs["Live TV"]).Visibility==Visibility.Collapsed,"live-hidden-before-access-is-known");
+  ShowConnected(); ApplyPageLayout("홈"); foreach(var tab in tabs.Values) tab.IsEnabled=true; SelectTopTab("홈"); Check(tabs["Live TV"].Visibility==Visibility.Collapsed,"live-hidden-before-access-is-known");
   liveAllowed=true; UpdateLiveTab(); long generation=BeginContent(); using var http=new HttpClient(); var session=new ImageSession(http,new Uri("https://fixture.invalid/"));
   using var episodeDocument=JsonDocument.Parse("""{"type":"episode","card_title":"포스터 작품","card_subtitle":"3화","show_thumb_url":"/poster","thumb_url":"/backdrop","percent":55}""");
   var basic=CatalogView.Parse(episodeDocument.RootElement,session,generation,true,null)with{Remaining="23분 남음"};
@@ -86,13 +86,13 @@ internal sealed partial class Shell {
   var widerMetrics=(HomeMetrics)Application.Current.Resources["HomeMetrics"];
   Check(widerMetrics.PosterWidth==168 && widerMetrics.ContinueWidth==168,"wider-window-keeps-the-approved-home-poster-cap");
   window.AppWindow.Resize(new(1280,820)); await Task.Delay(150); root.UpdateLayout();
-  Program.Stage="update-indicator-and-live-access"; var account=(Button)tabs["나"]; var avatar=(NavigationHeader.AccountAvatar)account.Content;
+  Program.Stage="update-indicator-and-live-access"; var account=tabs["나"]; var avatar=(NavigationHeader.AccountAvatar)account.Content;
   var indicator=avatar.Children.OfType<Ellipse>().Single();
   // The account button's bounds are taken before the update state changes. They are compared
   // afterwards to show that the indicator does not move or resize the button.
-  var abstractRoot=new global::Windows.Foundation.Rect(0,0,account.ActualWidth,account.ActualHeight);
-  var abstractBounds=account.TransformToVisual(root).TransformBounds(abstractRoot);
-  Check(indicator.Visibility==Visibility.Collapsed && (string)AutomationProperties.GetName(account)=="내 설정","account-starts-without-update-indicator");
+  var accountRect=new global::Windows.Foundation.Rect(0,0,account.ActualWidth,account.ActualHeight);
+  var boundsBefore=account.TransformToVisual(root).TransformBounds(accountRect);
+  Check(indicator.Visibility==Visibility.Collapsed && AutomationProperties.GetName(account)=="내 설정","account-starts-without-update-indicator");
   liveAllowed=false; UpdateLiveTab();
   Check(tabs["Live TV"].Visibility==Visibility.Collapsed && !tabs["Live TV"].IsEnabled,"live-tab-hidden-without-access");
   liveAllowed=true; UpdateLiveTab();
@@ -101,10 +101,10 @@ internal sealed partial class Shell {
   // The remembered account name starts with "é", so the avatar must show the uppercase initial "É"
   // while the indicator stays visible.
   remembered=new(1,"https://fixture.invalid/","étoile","",null); root.UpdateLayout();
-  var indicatorBounds=account.TransformToVisual(root).TransformBounds(new(0,0,account.ActualWidth,account.ActualHeight));
-  Check(indicator.Visibility==Visibility.Visible && indicator.ActualWidth==9 && abstractBounds==indicatorBounds
+  var boundsWithIndicator=account.TransformToVisual(root).TransformBounds(new(0,0,account.ActualWidth,account.ActualHeight));
+  Check(indicator.Visibility==Visibility.Visible && indicator.ActualWidth==9 && boundsBefore==boundsWithIndicator
         && avatar.Children.OfType<TextBlock>().Single().Text=="É"
-        && (string)AutomationProperties.GetName(account)=="내 설정, 업데이트 있음","update-indicator-overlays-stable-account-button-and-survives-initial-change");
+        && AutomationProperties.GetName(account)=="내 설정, 업데이트 있음","update-indicator-overlays-stable-account-button-and-survives-initial-change");
   Program.Stage="new-style-single-capture"; var bitmap=new RenderTargetBitmap(); await bitmap.RenderAsync(root);
   // The rendered pixels are copied into a byte array, which the encoder later writes as
   // premultiplied BGRA8 at 96 DPI.
@@ -120,7 +120,7 @@ internal sealed partial class Shell {
   // Clearing the update artifact must hide the indicator again and restore the button's plain
   // accessible name.
   SetUpdateReady(null);
-  Check(indicator.Visibility==Visibility.Collapsed && (string)AutomationProperties.GetName(account)=="내 설정","update-indicator-clears-with-artifact");
+  Check(indicator.Visibility==Visibility.Collapsed && AutomationProperties.GetName(account)=="내 설정","update-indicator-clears-with-artifact");
   // This report is written only after every check has passed, so success is fixed at true. The
   // checks list records each passed check in the order it ran.
   File.WriteAllText(Program.StyleCheck,JsonSerializer.Serialize(new{performed_by="Codex",success=true,checks,header,layout=home,tiles,image_fetches=fetches,server_requests=0,capture=new{bitmap.PixelWidth,bitmap.PixelHeight},scope="new ranks/poster/header integration and app-owned XAML capture only; no physical input or replay of completed search/cache/server suites"})+"\n");

@@ -77,10 +77,10 @@ internal sealed partial class Shell
             var pixels = await bitmap.GetPixelsAsync();
             // The buffer holds raw pixel bytes copied from the render; the encoder below turns
             // them into PNG data.
-            var png = new byte[pixels.Length];
+            var pixelBytes = new byte[pixels.Length];
             using (var reader = global::Windows.Storage.Streams.DataReader.FromBuffer(pixels))
             {
-                reader.ReadBytes(png);
+                reader.ReadBytes(pixelBytes);
             }
 
             // The image path is the report path plus ".png", so check.json gives check.json.png in
@@ -99,7 +99,7 @@ internal sealed partial class Shell
                     (uint)bitmap.PixelHeight,
                     96,
                     96,
-                    png);
+                    pixelBytes);
                 await encoder.FlushAsync();
             }
             check["rendered_size"] = new

@@ -258,10 +258,10 @@ internal sealed partial class Shell
             DismissLive();
             // The header row is what the immersive live page covered, and the body what it took
             // the place of.
-            var prior=windowChrome!;
+            var header=windowChrome!;
             // After leaving, the live layer must be collapsed and back in row 1, with the header
             // and the body visible again.
-            if(liveOpen||liveLayer.Visibility!=Visibility.Collapsed||Grid.GetRow(liveLayer)!=1||prior.Visibility!=Visibility.Visible||body.Visibility!=Visibility.Visible)throw new InvalidDataException();
+            if(liveOpen||liveLayer.Visibility!=Visibility.Collapsed||Grid.GetRow(liveLayer)!=1||header.Visibility!=Visibility.Visible||body.Visibility!=Visibility.Visible)throw new InvalidDataException();
             checks.Add("leaving-idle-live-restores-header-and-content-row");
             File.WriteAllText(Program.LivePlaybackCheck,JsonSerializer.Serialize(new{performed_by="Codex",success=true,checks,scope="new source-open failure and idle exit only; prior 7 checks not repeated"})+"\n");
         }
@@ -303,7 +303,7 @@ internal sealed partial class Shell
             var rows=Enumerable.Range(0,300).Select(i=>new CardRow($"실제 이미지 {i:000}","TV",$"실제 이미지 {i:000}",$"/observed/{i}",2,1000000000L+i,images,contentGeneration)).ToArray();
             catalog.Browse(rows,false);
             await WaitFor(()=>handler.Requests>=1);
-            await Task.Delay(ListHeadRows);
+            await Task.Delay(60);
             var first=handler.Requests;
             observations["first_view_downloads"]=first;observations["initial_decoded_state"]=PosterImage.CacheSize;
             // The first view must fetch at least 6 posters and fewer than 60, far below the 300
@@ -314,13 +314,13 @@ internal sealed partial class Shell
             // Scrolling to the last row must raise the fourth State counter before its value is
             // kept as the baseline.
             await WaitFor(()=>PosterImage.State.Item4>0);
-            await Task.Delay(ListHeadRows);
+            await Task.Delay(60);
             var reuse=PosterImage.State.Item4;
             catalog.Cards.ScrollIntoView(rows[0],ScrollIntoViewAlignment.Leading);
             // Scrolling back waits until the first row's path has been fetched exactly once and
             // the fourth counter has grown past the baseline.
             await WaitFor(()=>handler.Counts.TryGetValue("/observed/0",out var before) && before==1 && PosterImage.State.Item4>reuse);
-            await Task.Delay(ListHeadRows);
+            await Task.Delay(60);
             observations["scroll_total_downloads"]=handler.Requests;observations["peak_image_requests"]=handler.Maximum;
             // Every path in the mock handler must have been requested exactly once across both
             // scrolls.
@@ -331,7 +331,7 @@ internal sealed partial class Shell
             // must not change, so new decodes come only from cached bytes.
             await catalog.ApplyPosterSizeAsync(8,false);
             await WaitFor(()=>PosterImage.State.Item3>decodes);
-            await Task.Delay(ListHeadRows);
+            await Task.Delay(60);
             observations["final_decoded_state"]=PosterImage.CacheSize;
             Ensure(handler.Counts.Values.All(x=>x==1),"larger-poster-redecodes-cached-bytes-without-repeat-download");
             posters.Clear();PosterImage.ClearDecoded();
@@ -360,7 +360,7 @@ internal sealed partial class Shell
         isAdmin=me.RootElement.TryGetProperty("is_admin",out var admin)&&admin.ValueKind==JsonValueKind.True;
         // liveAllowed is only changed when live_tv is present. Otherwise it keeps its earlier
         // value, which then drives the Live TV tab below.
-        if(me.RootElement.TryGetProperty("live_tv",out var live)){liveAllowed=live.TryGetProperty("enabled",out var output)&&output.ValueKind==JsonValueKind.True;}
+        if(me.RootElement.TryGetProperty("live_tv",out var liveTv)){liveAllowed=liveTv.TryGetProperty("enabled",out var enabled)&&enabled.ValueKind==JsonValueKind.True;}
         await LoadLibraries(epoch,scope!.Token);ShowConnected();
         // Every tab is enabled except Live TV, which follows liveAllowed.
         foreach(var item in tabs)item.Value.IsEnabled=item.Key!="Live TV"||liveAllowed;

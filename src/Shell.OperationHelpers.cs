@@ -134,7 +134,7 @@ internal sealed partial class Shell
 
         internal bool IsCreditSource(LibraryRow x)
         {
-            bool flag;
+            bool isCreditKind;
 
             // Only rows from the page's own source that have a peer and are not spoilers can
             // qualify.
@@ -143,14 +143,14 @@ internal sealed partial class Shell
                 string kind = x.Kind;
                 // For example, a "tv" or "movie" row passes this step, while any other kind is
                 // excluded.
-                flag = ((kind == "tv" || kind == "movie") ? true : false);
+                isCreditKind = ((kind == "tv" || kind == "movie") ? true : false);
             }
             else
             {
-                flag = false;
+                isCreditKind = false;
             }
 
-            if (flag)
+            if (isCreditKind)
                 return x.Key != page.Library.Key;
             return false;
         }
@@ -271,9 +271,9 @@ internal sealed partial class Shell
                         // The source is registered before parsing, so it is recorded even when the
                         // array is empty.
                         page.Sources[(images.Origin, open.row.Id)] = open.row;
-                        foreach (JsonElement item2 in document.RootElement.EnumerateArray())
+                        foreach (JsonElement item in document.RootElement.EnumerateArray())
                         {
-                            CardRow card = CatalogView.Parse(item2, images, content, false, null);
+                            CardRow card = CatalogView.Parse(item, images, content, false, null);
                             // A card without a positive view id takes the library's id; a card
                             // parsed with ViewId 0 from row 7 becomes ViewId 7.
                             found.Add(card.ViewId > 0 ? card : card with
@@ -461,9 +461,7 @@ internal sealed partial class Shell
             LiveSession active = owner.liveSession;
             // Each click chains onto the previous pause task and captures the session that was
             // active at click time.
-            Task value = (pointerPause = PauseAfter(pointerPause, active));
-
-            await value;
+            await (pointerPause = PauseAfter(pointerPause, active));
         }
 
         internal void OnFullScreen(object _, RoutedEventArgs _1)
@@ -555,11 +553,10 @@ internal sealed partial class Shell
 
         internal bool IsVersionTarget(EpisodeRow x)
         {
-            long? obj = owner.versionTarget;
-            long value = x.Id;
+            long? target = owner.versionTarget;
             // The HasValue term keeps a null versionTarget from matching id 0: GetValueOrDefault
             // gives 0, 0 == 0 is true, but true & false is false.
-            return ((value == obj.GetValueOrDefault()) & obj.HasValue);
+            return ((x.Id == target.GetValueOrDefault()) & target.HasValue);
         }
     }
 

@@ -30,12 +30,12 @@ private async Task LoadTmdbPerson(PersonRoute page, string id)
         JsonDocument detail = await ReadDetail(page.Client, "people/tmdb/" + Uri.EscapeDataString(id), stop);
         try
         {
-            CardRow[] files = await listed;
+            CardRow[] credits = await listed;
             // The page may have been popped from peoplePages during the awaits, and drawing it
             // then would update a page that is no longer shown.
             if (stop.IsCancellationRequested || !peoplePages.Contains(page)) return;
             // Falls back to a width of 1280 when the XAML root is not available yet.
-            page.Canvas.Show(detail.RootElement, page.Card, root.XamlRoot?.Size.Width ?? 1280, (int)catalog.PosterScale.Value, files);
+            page.Canvas.Show(detail.RootElement, page.Card, root.XamlRoot?.Size.Width ?? 1280, (int)catalog.PosterScale.Value, credits);
             PerfTrace.Shown("인물");
         }
         finally { detail.Dispose(); }

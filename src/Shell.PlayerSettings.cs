@@ -1,5 +1,5 @@
 /*
- * The Shell methods that its parts call and no part wrote: the player settings pages behind the
+ * Shell methods called from the other partial files: the player settings pages behind the
  * tabs of PlayerSettings (each page is one section of the PlayerSettingsPage settings builder), the "나" page
  * refresh after a PIN change, and the other small joins listed below.
  */

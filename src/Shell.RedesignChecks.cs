@@ -67,7 +67,7 @@ internal sealed partial class Shell
             {
                 nativeVideo.Command("screenshot-to-file", path + ".video.png", "window");
             }
-            var fingerprint = path + ".json";
+            var reportPath = path + ".json";
             // Stages starting with "real" report a null request count and credentials_used true,
             // and all other stages report zero requests.
             var record = new
@@ -84,7 +84,7 @@ internal sealed partial class Shell
                 production_server_requests = args[0].StartsWith("real") ? null : (int?)0,
                 credentials_used = args[0].StartsWith("real")
             };
-            File.WriteAllText(fingerprint, JsonSerializer.Serialize(record) + "\n");
+            File.WriteAllText(reportPath, JsonSerializer.Serialize(record) + "\n");
             // "hold" stages keep the window open for up to 20 minutes. Cancelling scope.Token ends
             // the wait, and that cancellation is ignored only when the window is already closing.
             if (args[0].Contains("hold")) await Task.Delay(TimeSpan.FromMinutes(20), scope.Token);
@@ -110,7 +110,7 @@ internal sealed partial class Shell
     }
     async Task CheckRedesignPerformance()
     {
-        var fingerprint = Program.RedesignPerformance;
+        var reportPath = Program.RedesignPerformance;
         VodSession active = null;
         HttpClient listingClient = null;
         try
@@ -195,12 +195,12 @@ internal sealed partial class Shell
                     }
                 }
             }
-            File.WriteAllText(fingerprint, JsonSerializer.Serialize(new { design = "Claude", performed_by = "Codex", success = true, metrics, markers = new { episodes_sampled = sampled, field_present = present, valid_markers = valid }, measurement = "click to mpv current output frame metadata + bound composition surface; 10ms sampling, not photon/physical screen timing", completed_suites_repeated = false, server_changes = false }) + "\n");
+            File.WriteAllText(reportPath, JsonSerializer.Serialize(new { design = "Claude", performed_by = "Codex", success = true, metrics, markers = new { episodes_sampled = sampled, field_present = present, valid_markers = valid }, measurement = "click to mpv current output frame metadata + bound composition surface; 10ms sampling, not photon/physical screen timing", completed_suites_repeated = false, server_changes = false }) + "\n");
         }
         catch (Exception cause)
         {
             Environment.ExitCode = 1;
-            File.WriteAllText(fingerprint, JsonSerializer.Serialize(new { success = false, stage = Program.Stage, type = cause.GetType().Name, session_failure = active?.Failure }) + "\n");
+            File.WriteAllText(reportPath, JsonSerializer.Serialize(new { success = false, stage = Program.Stage, type = cause.GetType().Name, session_failure = active?.Failure }) + "\n");
         }
         finally
         {
@@ -303,13 +303,13 @@ internal sealed partial class Shell
         var backdrop = await StyleImage(1200, 640, false);
         // Returns the poster image for the "/poster" path and the backdrop image for any other
         // path.
-        PosterImage.Fetch = (h, _) => Task.FromResult(h.Poster == "/poster" ? poster : backdrop);
+        PosterImage.Fetch = (row, _) => Task.FromResult(row.Poster == "/poster" ? poster : backdrop);
         ShowConnected();
         tab = "홈";
         ApplyPageLayout(tab);
         var generation = BeginContent();
-        var cards = new ImageSession(api, api.BaseAddress);
-        var card = new CardRow("달의 기록", "2026", "달의 기록", "/poster", 7, 101, cards, generation, "/backdrop", Progress: 0.32,
+        var imageSession = new ImageSession(api, api.BaseAddress);
+        var card = new CardRow("달의 기록", "2026", "달의 기록", "/poster", 7, 101, imageSession, generation, "/backdrop", Progress: 0.32,
             Remaining: "2화 · 47분 남음", Metadata: "2026 · 시리즈 · 시즌 1 · 12화 제공",
             Description: "오래된 관측소에서 시작된 이야기. 서로 다른 시간을 살아온 사람들이 한 장의 기록을 따라 다시 만난다.",
             MetadataId: 55);

@@ -124,13 +124,13 @@ internal sealed partial class Shell
         internal Task<ImageSession> Session(LibraryRow row)
         {
             string key = SessionKey(row);
-            Task<ImageSession> b;
-            if (!sessions.TryGetValue(key, out b))
+            Task<ImageSession> session;
+            if (!sessions.TryGetValue(key, out session))
             {
-                b = OpenSession(row);
-                sessions[key] = b;
+                session = OpenSession(row);
+                sessions[key] = session;
             }
-            return b;
+            return session;
         }
 
         internal async Task<(LibraryRow row, SearchTitle[] titles, bool failed, bool forbidden)> SearchLibrary(LibraryRow row)
@@ -305,8 +305,8 @@ internal sealed partial class Shell
             CardRow[] cards = visible.Select(delegate(SearchTitle title)
             {
                 // The title's view position picks the session its card loads with.
-                int num = Array.IndexOf(views, title.Library);
-                ImageSession client = replies[num].client;
+                int viewIndex = Array.IndexOf(views, title.Library);
+                ImageSession client = replies[viewIndex].client;
                 return new CardRow(title.Title, title.Subtitle, title.Title, title.Poster, title.Library.Id, title.Item, client, content, null, 0L, 0.0, "", "", "", title.Metadata, 0L, 0L, 0L, title.Library.Kind == "tv");
             }).ToArray();
             owner.catalog.Browse(cards, false);
@@ -418,7 +418,7 @@ internal sealed partial class Shell
         /// failure is caught here and shown as a message instead. The check runs with restoreHome
         /// set to false.
         /// </summary>
-        internal async void OnRecheck(object a, RoutedEventArgs b)
+        internal async void OnRecheck(object sender, RoutedEventArgs e)
         {
             if (owner.busy)
             {
@@ -439,7 +439,7 @@ internal sealed partial class Shell
             }
         }
 
-        internal async void OnLogout(object a, RoutedEventArgs b)
+        internal async void OnLogout(object sender, RoutedEventArgs e)
         {
             await owner.Logout();
         }

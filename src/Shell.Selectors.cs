@@ -188,7 +188,7 @@ sealed partial class Shell
         // Release in finally runs only when WaitAsync succeeded, so a cancelled wait never
         // releases a slot it did not take.
         bool entered = false;
-        var request = main;
+        var client = main;
         try
         {
             await slots.WaitAsync(cancellation);
@@ -206,7 +206,7 @@ sealed partial class Shell
                 // The client is not disposed here; it stays in contentClients and is the one the
                 // ImageSession below receives.
                 contentClients.Add(opened);
-                request = opened;
+                client = opened;
             }
             if (home)
             {
@@ -215,7 +215,7 @@ sealed partial class Shell
                 var home_rows = Rows("home/sections", "sections");
                 var continued = Rows("continue-watching?limit=30", "items");
                 await Task.WhenAll(home_rows, continued);
-                return new SourceReply(job, new ImageSession(request, request.BaseAddress),
+                return new SourceReply(job, new ImageSession(client, client.BaseAddress),
                     home_rows.Result.Item1, home_rows.Result.Item2, continued.Result.Item1, continued.Result.Item2);
             }
             // Local jobs and admins use the global search. Others search the first view's library
@@ -224,14 +224,14 @@ sealed partial class Shell
                 ? "search?q=" + Uri.EscapeDataString(query) + "&types=movie,tv&limit=40"
                 : "libraries/" + job.Views[0].Id.ToString() + "/search?q=" + Uri.EscapeDataString(query) +
                   "&metadata_type=" + (job.Views[0].Kind == "tv" ? "2" : "1") + "&limit=40";
-            using var response = await request.GetAsync(path, cancellation);
+            using var response = await client.GetAsync(path, cancellation);
             response.EnsureSuccessStatusCode();
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation));
             var values = document.RootElement;
             // Any non-array root throws and is turned into a failed reply by the catch below.
             if (values.ValueKind != JsonValueKind.Array) throw new InvalidDataException();
             // Elements are cloned because the document is disposed when the method returns.
-            return new SourceReply(job, new ImageSession(request, request.BaseAddress),
+            return new SourceReply(job, new ImageSession(client, client.BaseAddress),
                 values.EnumerateArray().Select(x => x.Clone()).ToArray(), false, null, false);
         }
         catch
@@ -249,7 +249,7 @@ sealed partial class Shell
         {
             try
             {
-                using var response = await request.GetAsync(route_path, cancellation);
+                using var response = await client.GetAsync(route_path, cancellation);
                 response.EnsureSuccessStatusCode();
                 using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation));
                 // A missing field makes GetProperty throw, which the catch turns into an empty,

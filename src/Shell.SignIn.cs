@@ -316,7 +316,7 @@ internal sealed partial class Shell
                 // escaping the click handler.
                 var check = new Button { Content = "승인 확인" }; check.Click += auth.OnRecheck;
                 wait.Children.Add(check);
-                var out2 = new Button { Content = "로그아웃" }; out2.Click += auth.OnLogout; wait.Children.Add(out2);
+                var logout = new Button { Content = "로그아웃" }; logout.Click += auth.OnLogout; wait.Children.Add(logout);
                 body.Children.Clear();
                 body.Children.Add(wait);
             }

@@ -67,8 +67,8 @@ sealed partial class Shell
         PerfTrace.Begin("재생");
         await PauseMusicForVideo();
         detail.Play.IsEnabled = false;
-        HttpClient? persistence = null;
-        object? cleanup = null;
+        HttpClient? ownedClient = null;
+        object? caught = null;
         var cleanupKind = 0;
         try
         {
@@ -82,13 +82,13 @@ sealed partial class Shell
                 prepared ??= library.Peer == null
                     ? Client(api.BaseAddress, api.DefaultRequestHeaders.Authorization?.Parameter)
                     : await SourceAccess.Open(api, library, false, Client, detailScope.Token);
-                // persistence holds the client for as long as this method owns it, and the finally
+                // ownedClient holds the client for as long as this method owns it, and the finally
                 // block disposes whatever it still holds.
-                persistence = prepared;
+                ownedClient = prepared;
                 PlayerSourceAuthMs = timing.Elapsed.TotalMilliseconds; PerfTrace.Step("source-auth");
                 if (!Current(stamp) || content != contentGeneration || versionRevision != this.versionRevision || !detailOpen)
                 {
-                    persistence.Dispose();
+                    ownedClient.Dispose();
                     return;
                 }
                 var baseUrl = api.BaseAddress.AbsoluteUri;
@@ -106,13 +106,13 @@ sealed partial class Shell
                 // cancelled or closing, or once reopen finds the page or the library gone.
                 var reopen = new VodReopen { owner = this, stamp = stamp, content = content, library = library };
                 var created = new VodSession(
-                    persistence, vod, device, version.PartId, library.Id, detailDocument!.ViewItemId,
+                    ownedClient, vod, device, version.PartId, library.Id, detailDocument!.ViewItemId,
                     version.MetadataId > 0 ? version.MetadataId : versionTarget ?? 0L,
                     scope, () => reopen.IsStillCurrent() && !(vodSession == null || vodSession.Token.IsCancellationRequested || vodClosing),
                     VodTestSilent, true, null, null, null, preparation);
                 // The session now owns the client, and clearing this reference keeps the finally
                 // block from disposing it.
-                persistence = null;
+                ownedClient = null;
                 vodSession = created;
                 created.Variety = library.Name.Contains("예능");
                 // The Speed box index selects from this table. An index of -1, meaning nothing is
@@ -150,12 +150,12 @@ sealed partial class Shell
             catch (OperationCanceledException) { }
             catch (VodSession.StreamLimitException e)
             {
-                cleanup = e;
+                caught = e;
                 cleanupKind = 1;
             }
             catch (Exception e)
             {
-                cleanup = e;
+                caught = e;
                 cleanupKind = 2;
             }
             // A cancellation leaves cleanupKind at 0, so nothing is cleaned up and no message is
@@ -164,7 +164,7 @@ sealed partial class Shell
             {
                 case 1:
                 {
-                    var limit = (VodSession.StreamLimitException)cleanup!;
+                    var limit = (VodSession.StreamLimitException)caught!;
                     await CloseVod(true, "start");
                     // The queued flag is cleared after closing, so hitting a stream limit never
                     // starts an automatic retry.
@@ -176,7 +176,7 @@ sealed partial class Shell
                 }
                 case 2:
                 {
-                    var failure = (Exception)cleanup!;
+                    var failure = (Exception)caught!;
                     // The trace records the failure type, its message, the session's failure code
                     // and the first six lines of the stack.
                     ReviewTrace.Write("vod-start-failure", new
@@ -196,7 +196,7 @@ sealed partial class Shell
         }
         finally
         {
-            persistence?.Dispose();
+            ownedClient?.Dispose();
             // These are reset on every path, including the early return after the staleness check.
             vodStarting = null; vodStartPending = false;
             if (detailOpen && !vodClosing) detail.Play.IsEnabled = true;

@@ -26,7 +26,7 @@ internal sealed partial class Shell
         var checks = new List<string>();
         FixtureServer fixture = null;
         VodSession active = null;
-        object failure = null;
+        Exception failure = null;
         // Each stage opens one fixture-backed session through SubtitleRun and settles it again.
         var run = new SubtitleRun(this);
         async Task Open(string mode, string asset = null, int subtitleStatus = 0, int body = 0)
@@ -127,7 +127,7 @@ internal sealed partial class Shell
                     fixture.ForeignSubtitleRequests == 0, "no-korean-means-off-with-video-continuing");
                 await Settle();
                 Program.Stage = "subtitle-und-ass"; await Open("und-ass", Path.Combine(Path.GetDirectoryName(Program.SubtitleCheck), "subtitle-assets-20261024", "english-only.mkv"));
-                Proof(vod.Subs.SelectedItem is VodTrack aegisub && aegisub.External && aegisub.SubtitleId == 96 && aegisub.Inferred && fixture.Ready && fixture.ForeignSubtitleRequests == 0,
+                Proof(vod.Subs.SelectedItem is VodTrack assTrack && assTrack.External && assTrack.SubtitleId == 96 && assTrack.Inferred && fixture.Ready && fixture.ForeignSubtitleRequests == 0,
                     "untagged-korean-ass-auto-and-tagged-english-ass-never-fetched");
                 await CaptureWhilePresented(() => CaptureSubtitleMenu("subtitle-menu-ass"));
                 await Settle();
@@ -173,6 +173,6 @@ internal sealed partial class Shell
         windowCloseReady = true; window.Close();
         // ExceptionDispatchInfo rethrows with the original stack trace, and only after the window
         // is closed.
-        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture((Exception)failure).Throw();
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 }

@@ -38,9 +38,9 @@ internal sealed partial class Shell
             {
                 window.AppWindow.Hide();
                 device = "fixture-device";
-                ((UIElement)vodLayer).Visibility = Visibility.Visible;
-                ((UIElement)body).Visibility = Visibility.Collapsed;
-                ((UIElement)root).UpdateLayout();
+                vodLayer.Visibility = Visibility.Visible;
+                body.Visibility = Visibility.Collapsed;
+                root.UpdateLayout();
                 fixture = new VodFixture(Program.SubtitleAsset)
                 {
                     InitialReady = true,

@@ -72,8 +72,8 @@ internal sealed partial class Shell
                 .Where(item => item.Kind == "person")
                 .Select(item =>
                 {
-                    var poster = item.View.For();
-                    var images = new ImageSession(poster, poster.BaseAddress);
+                    var client = item.View.For();
+                    var images = new ImageSession(client, client.BaseAddress);
                     var path = PersonPhotos.Path(images.Origin, item.Thumb, vault: true);
                     var row = new CardRow(item.Title, "", item.Title, path, item.View.Id, 0, images, contentGeneration, null, 0, 0, "", "", "", 0, 0, 0, 0, false);
                     return new VaultActor(item.Key, item.Title, item.Subtitle ?? "", row, 0, [item.View], item.Thumb);
@@ -85,8 +85,8 @@ internal sealed partial class Shell
                 .Where(item => item.Kind == "item")
                 .Select(item =>
                 {
-                    var poster = item.View.For();
-                    var images = new ImageSession(poster, poster.BaseAddress);
+                    var client = item.View.For();
+                    var images = new ImageSession(client, client.BaseAddress);
                     return new CardRow(item.Title, item.View.VaultCaption(item.Subtitle ?? ""), item.Title, item.Thumb, item.View.Id, 0, images, contentGeneration, null, 0, 0, "", "", "", long.Parse(item.Key, CultureInfo.InvariantCulture), 0, 0, 0, false);
                 })
                 .ToArray();

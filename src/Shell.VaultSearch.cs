@@ -118,10 +118,10 @@ internal sealed partial class Shell {
     /// propagates.
     /// </summary>
     async Task<(T[] Cards, HttpStatusCode Status)> ReadVault<T>(HttpClient main, LibraryRow row, string path, Func<JsonElement, ImageSession, T> parse, CancellationToken cancellation) {
-        var slots = SearchSlots(main, row);
+        var slot = SearchSlots(main, row);
         // The wait sits outside the try, so the Release in finally runs only after a slot was
         // really taken.
-        await slots.WaitAsync(cancellation);
+        await slot.WaitAsync(cancellation);
         try {
             var client = SpoilerAccess.For(row);
             if (client is null) return ([], HttpStatusCode.Forbidden);
@@ -148,7 +148,7 @@ internal sealed partial class Shell {
         } catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) {
             return ([], HttpStatusCode.RequestTimeout);
         } finally {
-            slots.Release();
+            slot.Release();
         }
     }
 
@@ -345,7 +345,7 @@ internal sealed partial class Shell {
             if (selectedView is null) return;
             // The jump and content generations are compared after the await, so a failure message
             // appears only if no newer jump or content change came in between.
-            var request = ++jumpGeneration;
+            var jump = ++jumpGeneration;
             var content = contentGeneration;
             var cancellation = contentScope!.Token;
             currentSort = "title";
@@ -361,7 +361,7 @@ internal sealed partial class Shell {
                 return;
             }
             var found = await catalog.JumpToAsync(target, cancellation);
-            if (request == jumpGeneration && content == contentGeneration && !found)
+            if (jump == jumpGeneration && content == contentGeneration && !found)
                 subtitle.Text = "초성 위치로 이동하지 못했습니다. 다시 선택해 주세요.";
         }
 
