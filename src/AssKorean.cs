@@ -46,8 +46,8 @@ internal static class AssKorean
     using var reader = new StringReader(text);
     var events = false;
     var columns = 0;
-    var total = 0;
-    var nonHangul = 0;
+    var hangul = 0;
+    var letters = 0;
     while (reader.ReadLine() is { } raw)
     {
       var line = raw.TrimStart();
@@ -70,22 +70,22 @@ internal static class AssKorean
       // intact.
       var fields = line["Dialogue:".Length..].Split(',', columns);
       if (fields.Length != columns) continue;
-      var text0 = fields[^1];
-      text0 = Decorations.Replace(text0, "");
-      foreach (var rune in text0.EnumerateRunes())
+      var dialogue = fields[^1];
+      dialogue = Decorations.Replace(dialogue, "");
+      foreach (var rune in dialogue.EnumerateRunes())
       {
         // Every letter is counted here, Hangul included, so the final ratio compares Hangul
         // syllables with all letters.
         if (Rune.IsLetter(rune))
-          nonHangul++;
+          letters++;
         var value = rune.Value;
         if (value is >= 0xAC00 and <= 0xD7A3)
-          total++;
+          hangul++;
       }
     }
     // For example, 25 syllables among 80 letters match because 250 >= 240, while 25 among 90
     // letters do not.
-    return total >= 20 && total * 10 >= nonHangul * 3;
+    return hangul >= 20 && hangul * 10 >= letters * 3;
   }
 
   /// Number of columns of a Format line, or 0 unless text is the last column

@@ -423,10 +423,10 @@ internal sealed class DetailCanvas : UserControl
         metadata.Children.Clear();
         var grid = new LeanGridView { SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true }; videoGrid = grid;
         foreach (var item in values) {
-            var text = new StackPanel { Width = 260, Spacing = 8, Tag = item };
-            text.Children.Add(new PosterImage { DataContext = card with { Poster = item.Image, Landscape = null }, Height = 146 });
-            text.Children.Add(Label(item.Title, 14)); var subtitle = Label(item.Subtitle, 12); subtitle.Foreground = Theme.Mute; text.Children.Add(subtitle);
-            grid.Items.Add(new GridViewItem { Content = text, Tag = item });
+            var panel = new StackPanel { Width = 260, Spacing = 8, Tag = item };
+            panel.Children.Add(new PosterImage { DataContext = card with { Poster = item.Image, Landscape = null }, Height = 146 });
+            panel.Children.Add(Label(item.Title, 14)); var subtitle = Label(item.Subtitle, 12); subtitle.Foreground = Theme.Mute; panel.Children.Add(subtitle);
+            grid.Items.Add(new GridViewItem { Content = panel, Tag = item });
         }
         grid.ItemClick += async (_, e) => { if (e.ClickedItem is FrameworkElement { Tag: MetadataItem preview } && ActivateMetadata != null) await ActivateMetadata(preview); };
         metadata.Children.Add(grid); grid.SizeChanged += (_, _) => FitVideos();

@@ -10,7 +10,7 @@ namespace Norrevel.Windows.Dev;
 
 using System.Text.Json;
 
-/// <summary>Deterministic HTTP peer for the OSDevice detail proof; no real library data leaves this process.</summary>
+/// <summary>Fixture handler for the detail-page checks: answers with canned data, so no real library data leaves this process.</summary>
 internal sealed class DetailFixture : HttpMessageHandler {
     /// <summary>
     /// Counts every request, including ones that end by throwing for an unknown route.

@@ -57,8 +57,8 @@ internal static class DetailWire
     private static MetadataItem[] ReadMetadata(JsonElement section)
     {
         var groups = Array(section, "groups");
-        if (groups.Length == 0) return Array(section, "items").Select(i => Primitives(i, "")).ToArray();
-        return groups.SelectMany(g => Array(g, "items").Select(i => Primitives(i, String(g, "id")))).ToArray();
+        if (groups.Length == 0) return Array(section, "items").Select(i => ReadMetadataItem(i, "")).ToArray();
+        return groups.SelectMany(g => Array(g, "items").Select(i => ReadMetadataItem(i, String(g, "id")))).ToArray();
     }
     /// <summary>
     /// Only the four known types are kept; milliseconds become seconds, e.g. 5000–90000 gives 5–90.
@@ -169,7 +169,7 @@ internal static class DetailWire
     /// <summary>
     /// Action type and value are read only when action is an object; otherwise both are null.
     /// </summary>
-    internal static MetadataItem Primitives(JsonElement i, string group) => new(String(i, "title"),
+    internal static MetadataItem ReadMetadataItem(JsonElement i, string group) => new(String(i, "title"),
         String(i, "subtitle"), CatalogRules.String(i, "image_url"),
         i.TryGetProperty("action", out var a) && a.ValueKind == JsonValueKind.Object ? String(a, "type") : null,
         i.TryGetProperty("action", out a) && a.ValueKind == JsonValueKind.Object ? String(a, "value") : null, group);

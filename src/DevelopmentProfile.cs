@@ -119,11 +119,11 @@ internal static class SecureLoginStore
                 (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
                 return null;
             // Passing false gives the plain bytes. They are deserialized below and then zeroed.
-            var encrypted = CredentialProtector.Transform(File.ReadAllBytes(path), device,
-                                                          false);
+            var plain = CredentialProtector.Transform(File.ReadAllBytes(path), device,
+                                                      false);
             try
             {
-                var value = JsonSerializer.Deserialize<SavedLogin>(encrypted);
+                var value = JsonSerializer.Deserialize<SavedLogin>(plain);
                 // A null result, another schema, another device, or a field over its limit is
                 // rejected. A null Token is allowed.
                 return value is { Schema: 1, DeviceId: var id } && id == device &&
@@ -131,7 +131,7 @@ internal static class SecureLoginStore
                        value.Token?.Length is null or <= 16000
                     ? value : null;
             }
-            finally { CryptographicOperations.ZeroMemory(encrypted); }
+            finally { CryptographicOperations.ZeroMemory(plain); }
         }
         catch { return null; }
     }

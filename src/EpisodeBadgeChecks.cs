@@ -15,7 +15,7 @@ using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
-/// <summary>OSDevice runtime proof for source-scoped badges, live realization, and overlay geometry.</summary>
+/// <summary>Badge checks in a live window: source-scoped badges, live realization and overlay geometry.</summary>
 internal sealed class EpisodeBadgeChecks(string output) {
     internal static string? Output { get; set; }
     private readonly string outputPath = output;

@@ -13,7 +13,7 @@ using System.Linq;
 using System.Net;
 using System.Text.Json;
 
-/// <summary>OSDevice semantic proof for shared choseong matching and account-generation query discipline.</summary>
+/// <summary>Checks shared choseong matching and that title-index queries keep to the account generation.</summary>
 internal static class InitialSearchChecks {
     internal sealed class Api : HttpMessageHandler {
         internal int Lists;

@@ -69,7 +69,7 @@ internal sealed class LazyImageTickets
     {
         var raw = lazy.PathAndQuery;
         var key = Key(origin, raw);
-        Batch task;
+        Batch batch;
         bool send = false;
         Dictionary<string, string?>? map;
         long stamp;
@@ -83,25 +83,25 @@ internal sealed class LazyImageTickets
             // minutes; after that the path is batched again.
             if (minted.TryGetValue(key, out var remembered) && now() - remembered.At < Fresh)
                 return CatalogRules.ImageUri(origin, remembered.Url);
-            if (!open.TryGetValue(client, out task!))
+            if (!open.TryGetValue(client, out batch!))
             {
-                task = new Batch();
-                open[client] = task;
+                batch = new Batch();
+                open[client] = batch;
                 // whichever fires first sends; the other finds the batch gone
-                _ = FlushLater(client, task);
+                _ = FlushLater(client, batch);
             }
             // A path asked for twice in one batch is posted once, and all its callers share the
             // answer.
-            if (!task.Urls.Contains(raw)) task.Urls.Add(raw);
+            if (!batch.Urls.Contains(raw)) batch.Urls.Add(raw);
             // A full batch leaves open here and is sent below, outside the lock; its FlushLater
             // later finds it gone and does nothing.
-            if (task.Urls.Count >= MaxBatch) { open.Remove(client); send = true; }
+            if (batch.Urls.Count >= MaxBatch) { open.Remove(client); send = true; }
         }
         finally { Monitor.Exit(gate); }
-        if (send) _ = Send(client, task);
+        if (send) _ = Send(client, batch);
         // The caller's token only abandons its own wait, and the batch and its POST carry on for
         // others.
-        map = await task.Done.Task.WaitAsync(cancellation).ConfigureAwait(false);
+        map = await batch.Done.Task.WaitAsync(cancellation).ConfigureAwait(false);
         // A failed post, a missing key or a null answer all yield null, which the cache reports as
         // not found.
         if (map is null || !map.TryGetValue(raw, out var answer) || answer is null) return null;

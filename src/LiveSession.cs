@@ -196,10 +196,10 @@ internal sealed partial class LiveSession{
     var bad=native.PollEndError();
     if(bad<0)throw new IOException();
     if(native.Loaded>0){
-     var hwnd=native.Read("display-swapchain");
+     var swapchain=native.Read("display-swapchain");
      // Ready requires both a nonzero swapchain handle and a positive video width. A handle alone
      // does not count.
-     if(hwnd!=null&&long.TryParse(hwnd,NumberStyles.Integer,CultureInfo.InvariantCulture,out var value)&&value!=0&&Number("video-params/w")>0){
+     if(swapchain!=null&&long.TryParse(swapchain,NumberStyles.Integer,CultureInfo.InvariantCulture,out var value)&&value!=0&&Number("video-params/w")>0){
       bridge.Set(new IntPtr(value));Ready=true;
       break;
      }
@@ -268,7 +268,7 @@ internal sealed partial class LiveSession{
  internal object DisplayFacts()=>new{ready=Ready,stage=Stage,panel_width=view.Video.ActualWidth,panel_height=view.Video.ActualHeight,
   video_width=Number("video-params/w"),video_height=Number("video-params/h"),time_pos=Number("time-pos"),current_vo=native?.Read("current-vo"),
   composition_size=native?.Read("d3d11-composition-size"),surface_bound=(bridge?.Attached??IntPtr.Zero)!=IntPtr.Zero,
-  current_chain_matches=long.TryParse(native?.Read("display-swapchain"),NumberStyles.Integer,CultureInfo.InvariantCulture,out var hwnd)&&bridge?.Attached is{} b&&b.ToInt64()==hwnd,
+  current_chain_matches=long.TryParse(native?.Read("display-swapchain"),NumberStyles.Integer,CultureInfo.InvariantCulture,out var swapchain)&&bridge?.Attached is{} b&&b.ToInt64()==swapchain,
   vo_frames=native?.Read("vo-delayed-frame-count"),render_frames=native?.Read("estimated-frame-number")};
 
  /// <summary>

@@ -70,9 +70,9 @@ static class VaultResumeRemove
 
     internal static void Attach(Microsoft.UI.Xaml.Controls.ContentControl container, Func<CardRow, Task> remove)
     {
-        if (buttons.TryGetValue(container, out var shown))
+        if (buttons.TryGetValue(container, out var existing))
         {
-            shown.Visibility = Visibility.Collapsed;
+            existing.Visibility = Visibility.Collapsed;
             return;
         }
         var frame = (container.ContentTemplateRoot as HomeTile)?.ArtworkFrame.Child as Grid;

@@ -30,13 +30,13 @@ static class PeopleChecks
         internal static void Run()
         {
             const string place = "local", type = "movie", library = "영화", series = "시리즈", show = "tv";
-            const long movie = 7;
+            const long viewId = 7;
             // Both views share id 7 but differ in place and names, so the merge check can see that
             // both survive, in order.
-            LibraryRow local = new(place, series, show, movie, null, place, null, false),
-                remote = new("peer", library, type, movie, 4, "peer", null, false);
+            LibraryRow local = new(place, series, show, viewId, null, place, null, false),
+                remote = new("peer", library, type, viewId, 4, "peer", null, false);
             var uri = new Uri("https://people.invalid/");
-            var poster = new CardRow("송강호", "", "", null, movie, 0, new ImageSession(null!, uri), 1, null,
+            var poster = new CardRow("송강호", "", "", null, viewId, 0, new ImageSession(null!, uri), 1, null,
                 0, 0, "", "", "", 0, 0, 0, 0, false);
             var hit = new PeopleHit("tmdb:1", "송강호", "", "", null, poster, 3, [local], true);
             // Changes views, count, job and poster so the merge result shows which entry each
@@ -47,7 +47,7 @@ static class PeopleChecks
             var joined = PeopleHit.Merge([hit, source], "송강호").Single();
             // Counts add up (3 + 4 = 7). Views keep the order local then remote. Poster and Job
             // must equal the second entry's values, and Thumb stays null.
-            Require(joined.Count == movie && joined.Views.SequenceEqual([local, remote])
+            Require(joined.Count == 7 && joined.Views.SequenceEqual([local, remote])
                 && joined.Portrait.Poster == "/poster" && joined.Thumb == null
                 && joined.Job == source.Job, "merge retains the first source and all views");
             // The cast name is padded with spaces, yet the first check expects it to match the

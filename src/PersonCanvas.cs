@@ -166,7 +166,7 @@ internal sealed class PersonCanvas : UserControl
     internal void RestoreFocus()
     {
         scroll.ChangeView(null, returnOffset, null, true);
-        (returnFocus ?? (Control)Back).Focus(FocusState.Programmatic);
+        (returnFocus ?? Back).Focus(FocusState.Programmatic);
     }
 
     internal void ShowActor(MetadataItem item, CardRow source, double width, int scale)

@@ -58,7 +58,7 @@ internal static class PopularityRules {
         if (!data.TryGetProperty("boards", out var boards) || boards.ValueKind != JsonValueKind.Object ||
             !boards.TryGetProperty(board, out var source) || source.ValueKind != JsonValueKind.Array) return [];
         // Library matches are used only when the data records when they were made.
-        JsonElement? matches = null; if (data.TryGetProperty("matches", out var all) && all.ValueKind == JsonValueKind.Object && all.TryGetProperty(board, out var board2) && board2.ValueKind == JsonValueKind.Object && CatalogRules.String(data, "matched_at") is not null) matches = board2;
+        JsonElement? matches = null; if (data.TryGetProperty("matches", out var all) && all.ValueKind == JsonValueKind.Object && all.TryGetProperty(board, out var boardMatches) && boardMatches.ValueKind == JsonValueKind.Object && CatalogRules.String(data, "matched_at") is not null) matches = boardMatches;
         // Boards other than the overall one are shown only together with their matches.
         if (board != "overall" && matches is null) return [];
         var result = new List<RankedEntry>();
@@ -78,7 +78,7 @@ internal static class PopularityRules {
             LibraryRow? row = null; JsonElement? card = null;
             // The official source also contains many entries without a local library.
             if (content.TryGetProperty("id", out var external) && matches is JsonElement links && links.TryGetProperty(Id(external), out var link) &&
-                link.TryGetProperty("library", out var library) && link.TryGetProperty("card", out var voyager)) {
+                link.TryGetProperty("library", out var library) && link.TryGetProperty("card", out var matchedCard)) {
                 var libraryId = CatalogRules.Number(library, "id");
                 // Rows without a Peer compare as "local"; a link with no server_id gives an empty
                 // string and so matches no row.
@@ -87,7 +87,7 @@ internal static class PopularityRules {
                 row = allowed.FirstOrDefault(x => x.Id == libraryId && (x.Peer?.ToString() ?? "local") == server && x.Kind == (movie ? "movie" : "tv"));
                 // The card is kept only together with a linked row and is cloned so it outlives
                 // the caller's document.
-                if (row is not null) card = voyager.Clone();
+                if (row is not null) card = matchedCard.Clone();
             }
             result.Add(new(result.Count + 1, title, year, poster, row, card, sourceRank));
             // Stops after ten kept entries and ignores the rest of the array.

@@ -247,10 +247,10 @@ internal static class Review3Checks
             {
                 // Concurrent Resolve calls may reach the delegate, so the batch log is locked.
                 lock (posts) posts.Add(urls.ToArray());
-                Dictionary<string, string> by = reject
+                Dictionary<string, string> minted = reject
                     ? []
                     : urls.ToDictionary(x => x, x => x.Split('?')[0] + "?ticket=t" + posts.Count);
-                return Task.FromResult(by);
+                return Task.FromResult(minted);
             },
             () => clock);
         // Neither the minting delegate nor the cache's fetch delegate below uses this client.

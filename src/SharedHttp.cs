@@ -308,17 +308,16 @@ static class SourceAccess
         if (string.IsNullOrWhiteSpace(token)) throw new InvalidDataException();
         // 30 minutes applies when expires_at is absent, is not a string, or does not parse.
         var expires = DateTime.UtcNow.AddMinutes(30);
-        var declared = json.RootElement;
-        if (declared.TryGetProperty("expires_at", out var stamp)
+        if (json.RootElement.TryGetProperty("expires_at", out var stamp)
             && stamp.ValueKind == JsonValueKind.String
-            && DateTimeOffset.TryParse(stamp.GetString(), out var authority))
+            && DateTimeOffset.TryParse(stamp.GetString(), out var declaredExpiry))
         {
             // The declared expiry minus ten minutes, capped at six hours from now. A server time
             // one hour ahead gives 50 minutes; two days ahead gives 6 hours. A server time under
             // ten minutes ahead is already past, so the next Open issues again.
             expires = new[]
             {
-                authority.UtcDateTime.AddMinutes(-10),
+                declaredExpiry.UtcDateTime.AddMinutes(-10),
                 DateTime.UtcNow.AddHours(6),
             }.Min();
         }

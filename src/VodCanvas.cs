@@ -613,7 +613,6 @@ internal sealed class VodCanvas : UserControl
         MenuFlyout flyout = new();
         foreach (object item in model.Items.Cast<object>())
         {
-            object choice = item;
             ToggleMenuFlyoutItem menu = new()
             {
                 Text = item.ToString() ?? "",
@@ -621,7 +620,7 @@ internal sealed class VodCanvas : UserControl
             };
             menu.Click += (_, _) =>
             {
-                model.SelectedItem = choice;
+                model.SelectedItem = item;
                 Wake();
             };
             flyout.Items.Add(menu);

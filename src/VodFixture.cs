@@ -323,9 +323,9 @@ sealed class VodFixture : IAsyncDisposable
                 // the loop.
                 while (!stop.IsCancellationRequested && ws.State == WebSocketState.Open)
                 {
-                    byte[] b = await Read(ws, stop.Token);
-                    if (b.Length == 0) return;
-                    using var doc = JsonDocument.Parse(b);
+                    byte[] message = await Read(ws, stop.Token);
+                    if (message.Length == 0) return;
+                    using var doc = JsonDocument.Parse(message);
                     var root = doc.RootElement;
                     ControlMessages++;
                     if (CatalogRules.String(root, "type") != "progress"

@@ -181,7 +181,7 @@ internal static class VodRecoveryChecks
         await using var fixture = new VodFixture(null);
         var source = new VodSource(new Uri(fixture.Origin, "alternating"), new Dictionary<string, string>(), "proxy", "", null, null, null, 0);
         await using var relay = new VodRelay(source, null);
-        const long far = 3L * 1_073_741_824L;
+        const long far = VodFixture.AlternatingOffset;
         // One 40-second budget covers the whole sequence, including the 19-second wait.
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
         for (int i = 0; i < 20; i++)
@@ -240,7 +240,7 @@ internal static class VodRecoveryChecks
                 prefix.Add(oneByte[0]);
             } while (prefix.Count < 1024 && !prefix.TakeLast(4).SequenceEqual<byte>([13, 10, 13, 10]));
             var headers = Encoding.ASCII.GetString(prefix.ToArray());
-            const long total = 3L * 1_073_741_824L + 67_108_864L;
+            const long total = VodFixture.AlternatingLength;
             if (!headers.StartsWith("HTTP/1.1 206 ", StringComparison.Ordinal)
                 || !headers.Contains($"Content-Range: bytes {start}-{total - 1}/{total}\r\n")
                 || !headers.Contains($"Content-Length: {total - start}\r\n"))

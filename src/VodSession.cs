@@ -364,8 +364,7 @@ internal sealed partial class VodSession {
     private Uri WsUri(string path) {
         var uri = VodSource.SafeUri(api.BaseAddress!, path, true);
         if (uri.Query.Length > 0) throw new InvalidDataException();
-        var builder = new UriBuilder(uri) { Scheme = uri.Scheme == "https" ? "wss" : "ws" };
-        return builder.Uri;
+        return new UriBuilder(uri) { Scheme = uri.Scheme == "https" ? "wss" : "ws" }.Uri;
     }
     /// <summary>
     /// The Authorization header is copied from the api client only when asked.
@@ -919,19 +918,19 @@ internal sealed partial class VodSession {
     /// goes from milliseconds to seconds. The final reset makes SubtitleControls send sub-pos
     /// again.
     /// </summary>
-    private void ApplyEngine(VodNative engine) {
+    private void ApplyEngine(VodNative player) {
         static string Number(double value) => value.ToString(CultureInfo.InvariantCulture);
         var value = preference;
-        engine.Queue("set", "hwdec", "d3d11va");
-        engine.Queue("set", "sub-color", value.SubtitleColor == "yellow" ? "#FFE14D" : "#FFFFFF");
-        engine.Queue("set", "sub-bold", value.SubtitleBold ? "yes" : "no");
-        engine.Queue("set", "sub-border-style", value.SubtitleBackground > 0 ? "background-box" : "outline-and-shadow");
-        engine.Queue("set", "sub-back-color", "#" + ((int)Math.Round(value.SubtitleBackground * 2.55)).ToString("X2") + "000000");
-        engine.Queue("set", "sub-ass-override", value.KeepAssStyle ? "scale" : "force");
-        engine.Queue("set", "audio-spdif", value.Passthrough ? "ac3,eac3,dts,dts-hd,truehd" : "");
-        engine.Queue("set", "audio-channels", value.Stereo ? "stereo" : "auto-safe");
-        engine.Queue("set", "af", value.Normalize ? "lavfi=[dynaudnorm=f=250:g=31]" : "");
-        engine.Queue("set", "audio-delay", Number(value.AudioDelay / 1000));
+        player.Queue("set", "hwdec", "d3d11va");
+        player.Queue("set", "sub-color", value.SubtitleColor == "yellow" ? "#FFE14D" : "#FFFFFF");
+        player.Queue("set", "sub-bold", value.SubtitleBold ? "yes" : "no");
+        player.Queue("set", "sub-border-style", value.SubtitleBackground > 0 ? "background-box" : "outline-and-shadow");
+        player.Queue("set", "sub-back-color", "#" + ((int)Math.Round(value.SubtitleBackground * 2.55)).ToString("X2") + "000000");
+        player.Queue("set", "sub-ass-override", value.KeepAssStyle ? "scale" : "force");
+        player.Queue("set", "audio-spdif", value.Passthrough ? "ac3,eac3,dts,dts-hd,truehd" : "");
+        player.Queue("set", "audio-channels", value.Stereo ? "stereo" : "auto-safe");
+        player.Queue("set", "af", value.Normalize ? "lavfi=[dynaudnorm=f=250:g=31]" : "");
+        player.Queue("set", "audio-delay", Number(value.AudioDelay / 1000));
         subtitlePositionApplied = -1; SubtitleControls();
     }
 
@@ -1229,7 +1228,7 @@ internal sealed partial class VodSession {
         var options = new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = activity.Token };
         await Parallel.ForEachAsync(Enumerable.Range(0, candidates.Length), options, async (index, ct) => {
             try {
-                var bytes = await SubtitleBytes("subtitles/raw/" + candidates[index].Id, 4_194_304, ct);
+                var bytes = await SubtitleBytes("subtitles/raw/" + candidates[index].Id, SubtitleMemory.Maximum, ct);
                 checks[index] = AssKorean.Matches(bytes);
             } catch (HttpRequestException) {
             } catch (IOException) {
@@ -1252,13 +1251,13 @@ internal sealed partial class VodSession {
             : null;
         if (subtitle is null) throw new InvalidDataException();
         SubtitleFetches++;
-        var bytes = await SubtitleBytes("subtitles/raw/" + id, 4_194_304, ct);
+        var bytes = await SubtitleBytes("subtitles/raw/" + id, SubtitleMemory.Maximum, ct);
         var extension = SubtitlePolicy.Format(choice.Codec);
         if (subtitle.NeedsKoreanCheck && !AssKorean.Matches(bytes)) throw new InvalidDataException();
         try {
             SubtitleUtf8.GetString(bytes);
         } catch (DecoderFallbackException) when (!subtitle.NeedsKoreanCheck) {
-            bytes = await SubtitleBytes("subtitles/track/" + id + ".vtt", 4_194_304, ct);
+            bytes = await SubtitleBytes("subtitles/track/" + id + ".vtt", SubtitleMemory.Maximum, ct);
             SubtitleUtf8.GetString(bytes);
             extension = "vtt";
         }
