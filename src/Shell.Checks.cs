@@ -306,7 +306,7 @@ internal sealed partial class Shell
         try
         {
             root.UpdateLayout();
-            await Copy(path);
+            await SaveRootPng(path);
         }
         catch (Exception error) { Program.Failed(error); }
         windowCloseReady = true;

@@ -256,12 +256,12 @@ sealed partial class Shell
    /// it reads the TMDB person from the other tv and movie libraries of the page's source
    /// (PersonCreditsLoad), at most four at once, and keeps the credits each one lists.
    /// </summary>
-   async Task<CardRow[]> OtherLibraryCredits(PersonRoute page, string value)
+   async Task<CardRow[]> OtherLibraryCredits(PersonRoute page, string tmdbId)
    {
       if (isAdmin || page.Library.Peer is null || api is not { } main) return [];
       var load = new PersonCreditsLoad
       {
-         page = page, gate = new SemaphoreSlim(4), main = main, owner = this, value = value,
+         page = page, gate = new SemaphoreSlim(4), main = main, owner = this, tmdbId = tmdbId,
          content = contentGeneration, found = []
       };
       try { await Task.WhenAll(registry.Where(load.IsCreditSource).ToArray().Select(load.LoadCredits)); }

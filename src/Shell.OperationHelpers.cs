@@ -126,7 +126,7 @@ internal sealed partial class Shell
 
         public Shell owner;
 
-        public string value;
+        public string tmdbId;
 
         public long content;
 
@@ -169,7 +169,7 @@ internal sealed partial class Shell
                     // Opening the source client runs on the thread pool under the page token.
                     HttpClient httpClient = await Task.Run(new Func<Task<HttpClient>>(open.Open), page.Scope.Token);
                     using JsonDocument document = await ReadDetail(httpClient,
-                        "people/tmdb/" + Uri.EscapeDataString(this.value), page.Scope.Token);
+                        "people/tmdb/" + Uri.EscapeDataString(tmdbId), page.Scope.Token);
                     ImageSession images = new(httpClient, httpClient.BaseAddress);
                     // Each credit copies the page card but carries this source's images and the
                     // captured content generation.

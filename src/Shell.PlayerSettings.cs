@@ -233,7 +233,7 @@ internal sealed partial class Shell
     async Task SaveDetailCapture(string path)
     {
         File.Delete(path);
-        await Copy(path);
+        await SaveRootPng(path);
     }
 }
 

@@ -241,7 +241,7 @@ internal sealed partial class Shell
         /// <summary>
         /// Indexed like views; an entry keeps its default until Collect fills it.
         /// </summary>
-        public (SearchTitle[] titles, ImageSession client, bool failed)[] replies;
+        public (SearchTitle[] titles, ImageSession session, bool failed)[] replies;
 
         public Shell owner;
 
@@ -263,12 +263,12 @@ internal sealed partial class Shell
         /// </summary>
         internal async Task Collect(LibraryRow view, int index)
         {
-            (int index, SearchTitle[] titles, ImageSession client, bool failed) tuple = await SearchView(view, index);
+            (int index, SearchTitle[] titles, ImageSession session, bool failed) tuple = await SearchView(view, index);
             if (!IsCurrent())
             {
                 return;
             }
-            replies[tuple.Item1] = (titles: tuple.Item2, client: tuple.Item3, failed: tuple.Item4);
+            replies[tuple.Item1] = (titles: tuple.Item2, session: tuple.Item3, failed: tuple.Item4);
             Render(complete: false);
         }
 
@@ -288,7 +288,7 @@ internal sealed partial class Shell
         {
             // Titles from all replies so far are merged and matched against the query by
             // KoreanSearch.MatchMeili.
-            IReadOnlyList<SearchTitle> source = KoreanSearch.MatchMeili(replies.SelectMany(((SearchTitle[] titles, ImageSession client, bool failed) x) => x.titles ?? Array.Empty<SearchTitle>()), query);
+            IReadOnlyList<SearchTitle> source = KoreanSearch.MatchMeili(replies.SelectMany(((SearchTitle[] titles, ImageSession session, bool failed) x) => x.titles ?? Array.Empty<SearchTitle>()), query);
             if (complete)
             {
                 // The final render replaces the list with the full matched order.
@@ -306,13 +306,13 @@ internal sealed partial class Shell
             {
                 // The title's view position picks the session its card loads with.
                 int viewIndex = Array.IndexOf(views, title.Library);
-                ImageSession client = replies[viewIndex].client;
-                return new CardRow(title.Title, title.Subtitle, title.Title, title.Poster, title.Library.Id, title.Item, client, content, null, 0L, 0.0, "", "", "", title.Metadata, 0L, 0L, 0L, title.Library.Kind == "tv");
+                ImageSession session = replies[viewIndex].session;
+                return new CardRow(title.Title, title.Subtitle, title.Title, title.Poster, title.Library.Id, title.Item, session, content, null, 0L, 0.0, "", "", "", title.Metadata, 0L, 0L, 0L, title.Library.Kind == "tv");
             }).ToArray();
             owner.catalog.Browse(cards, false);
             owner.catalog.HideBrowseTools();
             // The subtitle shows the card count, plus a notice when any view failed.
-            owner.subtitle.Text = cards.Length + "작품" + (replies.Any(((SearchTitle[] titles, ImageSession client, bool failed) x) => x.failed) ? " · 일부 라이브러리는 검색하지 못했습니다." : "");
+            owner.subtitle.Text = cards.Length + "작품" + (replies.Any(((SearchTitle[] titles, ImageSession session, bool failed) x) => x.failed) ? " · 일부 라이브러리는 검색하지 못했습니다." : "");
             // Traced only on the final render or when cards exist, so empty partial renders are
             // not recorded.
             if (complete || cards.Length != 0)
@@ -321,7 +321,7 @@ internal sealed partial class Shell
             }
         }
 
-        internal async Task<(int index, SearchTitle[] titles, ImageSession client, bool failed)> SearchView(LibraryRow view, int index)
+        internal async Task<(int index, SearchTitle[] titles, ImageSession session, bool failed)> SearchView(LibraryRow view, int index)
         {
             // Release only after WaitAsync succeeded; a cancellation during the wait must not
             // release a slot that was never taken.
@@ -339,7 +339,7 @@ internal sealed partial class Shell
                 response.EnsureSuccessStatusCode();
                 string body = await response.Content.ReadAsStringAsync(cancellation);
                 using JsonDocument json = JsonDocument.Parse(body);
-                return (index: index, titles: TitleSearchIndex.Parse(view, json.RootElement), client: session, failed: false);
+                return (index: index, titles: TitleSearchIndex.Parse(view, json.RootElement), session: session, failed: false);
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {
@@ -349,7 +349,7 @@ internal sealed partial class Shell
             {
                 // Every other failure (an HTTP error or timeout, a bad reply, an address the
                 // source rejects) leaves this library empty, as LibrarySearch does.
-                return (index: index, titles: Array.Empty<SearchTitle>(), client: null, failed: true);
+                return (index: index, titles: Array.Empty<SearchTitle>(), session: null, failed: true);
             }
             finally
             {

@@ -28,7 +28,7 @@ namespace Norrevel.Windows.Dev;
 
 sealed partial class Shell
 {
-    async Task Copy(string path)
+    async Task SaveRootPng(string path)
     {
         // The render uses root's current layout, and the pixels come back as BGRA8, which
         // SetPixelData below declares as Bgra8 premultiplied.

@@ -68,7 +68,7 @@ internal sealed class VodCanvas : UserControl
     private readonly TextBlock nextLabel = VodCanvas.Label("", 15d);
     private readonly Grid overlay = new();
     private readonly Grid timeline = new();
-    private readonly PlaybackSurface tree = new();
+    private readonly PlaybackSurface surface = new();
     private readonly StackPanel controls = new() { Spacing = 14, Padding = new Thickness(40, 0, 40, 40) };
     private readonly StackPanel settingsContent = new() { Spacing = 24, Padding = new Thickness(24) };
     private readonly StackPanel episodeItems = new() { Orientation = Orientation.Horizontal, Spacing = 16 };
@@ -216,31 +216,31 @@ internal sealed class VodCanvas : UserControl
             this.PauseRequested?.Invoke();
         };
         // Only a click or double-click on the video itself toggles playback or full screen.
-        this.tree.Tapped += (_, e) =>
+        this.surface.Tapped += (_, e) =>
         {
             if (!OnVideo(e.OriginalSource)) { return; }
             e.Handled = true;
             if (this.SettingsOpen) { CloseSettings(); return; }
             this.clickTimer.Start();
         };
-        this.tree.DoubleTapped += (_, e) =>
+        this.surface.DoubleTapped += (_, e) =>
         {
             if (!OnVideo(e.OriginalSource)) { return; }
             e.Handled = true;
             this.clickTimer.Stop();
             this.FullRequested?.Invoke();
         };
-        this.tree.PointerWheelChanged += (_, e) =>
+        this.surface.PointerWheelChanged += (_, e) =>
         {
             if (e.Handled || this.SettingsOpen) { return; }
-            int delta = e.GetCurrentPoint(this.tree).Properties.MouseWheelDelta;
+            int delta = e.GetCurrentPoint(this.surface).Properties.MouseWheelDelta;
             if (delta == 0) { return; }
             e.Handled = true;
             this.WheelVolume?.Invoke(delta > 0 ? 5d : -5d);
         };
     }
 
-    private bool OnVideo(object source) => ReferenceEquals(source, this.Video) || ReferenceEquals(source, this.tree);
+    private bool OnVideo(object source) => ReferenceEquals(source, this.Video) || ReferenceEquals(source, this.surface);
 
     internal static int SubtitleHeightIndex(int position) =>
         Array.IndexOf(SubtitleHeights, SubtitleHeights.MinBy(h => Math.Abs(h - position)));
@@ -319,11 +319,11 @@ internal sealed class VodCanvas : UserControl
         VerticalContentAlignment = VerticalAlignment.Stretch;
         Padding = new Thickness(0);
         Margin = new Thickness(0);
-        this.tree.Padding = new Thickness(0);
+        this.surface.Padding = new Thickness(0);
         this.Video.Margin = new Thickness(0);
-        this.tree.Background = Theme.Black;
-        this.tree.Children.Add(this.Video);
-        this.tree.Children.Add(this.overlay);
+        this.surface.Background = Theme.Black;
+        this.surface.Children.Add(this.Video);
+        this.surface.Children.Add(this.overlay);
         AddWaiting();
         Border topFade = new() { Background = OverlayGradient(true), VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
         Border bottomFade = new() { Background = OverlayGradient(false), VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
@@ -333,8 +333,8 @@ internal sealed class VodCanvas : UserControl
         Loaded += (_, _) => SizeFade();
         void SizeFade()
         {
-            topFade.Height = Math.Max(tree.ActualHeight, ActualHeight) * 0.18d;
-            bottomFade.Height = Math.Max(tree.ActualHeight, ActualHeight) * 0.45d;
+            topFade.Height = Math.Max(surface.ActualHeight, ActualHeight) * 0.18d;
+            bottomFade.Height = Math.Max(surface.ActualHeight, ActualHeight) * 0.45d;
         }
 
         Grid header = new()
@@ -446,7 +446,7 @@ internal sealed class VodCanvas : UserControl
         this.skip.Visibility = Visibility.Collapsed;
         this.skip.Background = Theme.Ink;
         this.skip.Foreground = Theme.PrimaryInk;
-        this.tree.Children.Add(this.skip);
+        this.surface.Children.Add(this.skip);
         this.skip.Click += async (_, _) =>
         {
             if (this.currentMarker != null && this.Seek != null) { await this.Seek(this.currentMarker.End); }
@@ -454,7 +454,7 @@ internal sealed class VodCanvas : UserControl
         this.osd.HorizontalAlignment = HorizontalAlignment.Center;
         this.osd.VerticalAlignment = VerticalAlignment.Center;
         this.osd.Visibility = Visibility.Collapsed;
-        this.tree.Children.Add(this.osd);
+        this.surface.Children.Add(this.osd);
         StackPanel nextContent = new() { Spacing = 12, Padding = new Thickness(16) };
         StackPanel titleRow = new() { Orientation = Orientation.Horizontal, Spacing = 12 };
         titleRow.Children.Add(this.nextArt);
@@ -466,7 +466,7 @@ internal sealed class VodCanvas : UserControl
         nextContent.Children.Add(nextButtons);
         nextContent.Children.Add(this.nextProgress);
         this.nextCard.Child = nextContent;
-        this.tree.Children.Add(this.nextCard);
+        this.surface.Children.Add(this.nextCard);
         this.nextNow.Click += async (_, _) =>
         {
             if (this.NextRequested != null) { await this.NextRequested(); }
@@ -481,8 +481,8 @@ internal sealed class VodCanvas : UserControl
             this.NextCancelled?.Invoke();
         };
         this.settingsPanel.Child = new ScrollViewer { Content = this.settingsContent };
-        this.tree.Children.Add(this.settingsPanel);
-        Content = this.tree;
+        this.surface.Children.Add(this.settingsPanel);
+        Content = this.surface;
         this.Speed.ItemsSource = new[] { "0.75×", "1×", "1.25×", "1.5×", "1.75×", "2×" };
         this.Speed.SelectedIndex = 1;
         this.Audio.SelectionChanged += (_, _) => RefreshPills();
@@ -493,8 +493,8 @@ internal sealed class VodCanvas : UserControl
         this.subsPill.Click += (_, _) => Menu(this.Subs, this.subsPill);
         this.audioPill.Click += (_, _) => Menu(this.Audio, this.audioPill);
         this.speedPill.Click += (_, _) => Menu(this.Speed, this.speedPill);
-        this.tree.PointerMoved += (_, _) => Wake();
-        this.tree.PointerPressed += (_, _) => Wake();
+        this.surface.PointerMoved += (_, _) => Wake();
+        this.surface.PointerPressed += (_, _) => Wake();
         InitPointer();
         this.Position.AddHandler(PointerPressedEvent, new PointerEventHandler((_, _) =>
         {
@@ -521,7 +521,7 @@ internal sealed class VodCanvas : UserControl
             if (!this.paused && !this.dragging && !SettingsOpen && DateTime.UtcNow - this.input >= TimeSpan.FromSeconds(3))
             {
                 this.overlay.Visibility = Visibility.Collapsed;
-                this.tree.CursorVisible(false);
+                this.surface.CursorVisible(false);
             }
         };
         // The hide timer runs only while the canvas is loaded.
@@ -533,7 +533,7 @@ internal sealed class VodCanvas : UserControl
         Unloaded += (_, _) =>
         {
             this.hideTimer.Stop();
-            this.tree.CursorVisible(true);
+            this.surface.CursorVisible(true);
         };
     }
 
@@ -575,7 +575,7 @@ internal sealed class VodCanvas : UserControl
     {
         this.input = DateTime.UtcNow;
         this.overlay.Visibility = Visibility.Visible;
-        this.tree.CursorVisible(true);
+        this.surface.CursorVisible(true);
     }
 
     internal void ShowOsd(string value)
@@ -941,7 +941,7 @@ internal sealed class VodCanvas : UserControl
             Foreground = Theme.Sub,
             HorizontalAlignment = HorizontalAlignment.Center,
         });
-        this.tree.Children.Insert(this.tree.Children.IndexOf(this.Video) + 1, this.waiting);
+        this.surface.Children.Insert(this.surface.Children.IndexOf(this.Video) + 1, this.waiting);
     }
 
     internal void Waiting(bool value)
