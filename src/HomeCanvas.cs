@@ -49,10 +49,10 @@ internal sealed class HomeCanvas : UserControl
     internal IReadOnlyList<HomeRow> Rows = []; internal CardRow? Featured; internal readonly HashSet<HomeTile> BadgeTiles = [];
     internal Action<double>? Scrolled;
     /// <summary>
-    /// enriched holds origin/view/item keys (with the title for itemless cards), so HeroDetails is requested at most once per card
+    /// enriched holds the HeroKey of each card, so HeroDetails is requested at most once per card
     /// until Clear empties the set.
     /// </summary>
-    internal Func<CardRow, Task>? Info, Play, Hide; internal Func<CardRow, Task<CardRow?>>? HeroDetails; private readonly HashSet<string> enriched = [];
+    internal Func<CardRow, Task>? Info, Play, Hide; internal Func<CardRow, Task<CardRow?>>? HeroDetails; private readonly HashSet<(Uri, long, long, string)> enriched = [];
     internal Func<HomeRow, Task>? More;
     /// <summary>
     /// Rotate is attached by BuildHero. The timer is restarted on Loaded only when there are at
@@ -982,12 +982,12 @@ internal sealed class HomeCanvas : UserControl
         }
     }
     /// <summary>
-    /// The key is origin/view/item, plus the title when ItemId is not positive. A repeated key fails Add, so details are fetched at most once
+    /// The key is HeroKey. A repeated key fails Add, so details are fetched at most once
     /// per card until Clear. The fetch runs without being awaited.
     /// </summary>
     private void EnrichHero(CardRow card)
     {
-        if (HeroDetails is null || !enriched.Add($"{card.Images.Origin}/{card.ViewId}/{card.ItemId}/{(card.ItemId > 0 ? null : card.Title)}")) return;
+        if (HeroDetails is null || !enriched.Add(HeroKey(card))) return;
         _ = CompleteHero(card);
     }
     /// <summary>
