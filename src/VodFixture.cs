@@ -191,6 +191,14 @@ sealed class VodFixture : IAsyncDisposable
     /// independently. Multiplication binds tighter than XOR, so offset 1 gives 31 ^ 0 = 31, and
     /// offset 256 gives 7936 ^ 1 = 7937, which truncates to 1.
     /// </summary>
+    /// <summary>
+    /// The first and last byte a single range asks of a file of the given length, the end clamped
+    /// to the file; a suffix range (From null) counts back from the end.
+    /// </summary>
+    static (long From, long To) Span(RangeItemHeaderValue range, long length) =>
+        (range.From ?? Math.Max(0, length - (range.To ?? length)),
+         Math.Min(length - 1, range.From is null ? length - 1 : range.To ?? length - 1));
+
     internal static byte AlternatingByte(long offset) =>
         (byte)(offset * 31 ^ (offset >> 8) ^ (offset >> 16) ^ (offset >> 24) ^ (offset >> 32));
 
@@ -208,9 +216,7 @@ sealed class VodFixture : IAsyncDisposable
         // The end is clamped to the file. For example, "bytes=3221225472-" gives start =
         // AlternatingOffset and end = AlternatingLength - 1, which is 67,108,864 bytes, or 2,048
         // chunks sent at least 20 seconds apart in total.
-        long start = rv is { From: null } ? Math.Max(0, AlternatingLength - (rv.To ?? AlternatingLength)) : rv?.From ?? 0,
-            end = Math.Min(rv is { From: null } ? AlternatingLength - 1 : rv?.To ?? AlternatingLength - 1,
-            AlternatingLength - 1);
+        var (start, end) = rv is null ? (0L, AlternatingLength - 1) : Span(rv, AlternatingLength);
         string header = range is null
             ? ""
             : $"Content-Range: bytes {start}-{end}/{AlternatingLength}\r\n";
@@ -369,8 +375,7 @@ sealed class VodFixture : IAsyncDisposable
                     // 500, so it serves 500 to 999. "bytes=100-" serves 100 to the end, and
                     // "bytes=100-200" serves exactly those bytes, clamped to the file. A header
                     // that does not parse is ignored, and the whole file is sent with 200.
-                    media_from = range.From ?? Math.Max(0, media.Length - (range.To ?? media.Length));
-                    media_to = Math.Min(media.Length - 1, range.From is null ? media.Length - 1 : (range.To ?? media.Length - 1));
+                    (media_from, media_to) = Span(range, media.Length);
                     media_partial = true;
                 }
                 // Also catches an empty asset: media_from 0 is not below length 0, so the reply is
