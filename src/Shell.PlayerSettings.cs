@@ -232,7 +232,6 @@ internal sealed partial class Shell
     /// </summary>
     async Task SaveDetailCapture(string path)
     {
-        File.Delete(path);
         await SaveRootPng(path);
     }
 }
