@@ -204,6 +204,7 @@ sealed partial class Shell
             try
             {
                var current = await ReadPublicPersonFavorites(main, cancellation);
+               if (current.Status != HttpStatusCode.OK) throw new HttpRequestException(null, null, current.Status);
                var existing = current.Items.FirstOrDefault(item => item.Key == target.Key
                   && item.View.Peer == target.View.Peer && item.View.Id == target.View.Id);
                var exists = existing is not null;
@@ -243,6 +244,7 @@ sealed partial class Shell
                button.XamlRoot?.ShowNotice("찜 상태를 확인하지 못했습니다.",
                   AppNotificationSeverity.Error);
             }
+            catch (OperationCanceledException) { }
             finally
             {
                if (!cancellation.IsCancellationRequested) button.IsEnabled = true;

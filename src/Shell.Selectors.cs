@@ -115,7 +115,7 @@ sealed partial class Shell
     static bool Accepted_subtitle(VodTrack track) => track.Id == 0 || SubtitlePolicy.Korean(track.Language);
     static bool Generated_subtitle(VodTrack track) => track.SubtitleId == 92;
     static bool Simple_embedded(VodTrack track) => track.Type == "sub" && track.Language == "eng";
-    static bool Image_subtitle(VodTrack track) => track.Type == "sub" && track.External;
+    static bool Image_subtitle(VodTrack track) => track.Type == "sub" && track.Codec is "pgs" or "hdmv_pgs_subtitle" or "dvd_subtitle" or "dvb_subtitle" or "vobsub";
     static bool External_subtitle(VodTrack track) => track.Type == "sub" && track.External;
 
     static long Episode_id(EpisodeRow x) => x.Id;

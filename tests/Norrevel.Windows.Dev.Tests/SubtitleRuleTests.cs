@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using Norrevel.Windows.Dev;
 using Xunit;
@@ -23,5 +24,13 @@ public class SubtitleRuleTests
         Assert.False(AssKorean.Matches(Ass(Format, mixed)));
         Assert.False(AssKorean.Matches([0xC3, 0x28]));
         Assert.False(AssKorean.Matches([]));
+    }
+
+    [Fact]
+    public void ImageSubtitlesAreTheBitmapCodecsNotTheExternalTracks()
+    {
+        bool Image(VodTrack track) => (bool)typeof(Shell).GetMethod("Image_subtitle", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [track])!;
+        Assert.True(Image(new VodTrack(3, "sub", "ko", "", "hdmv_pgs_subtitle", 2)));
+        Assert.False(Image(new VodTrack(-1, "sub", "ko", "", "srt", null, External: true)));
     }
 }
